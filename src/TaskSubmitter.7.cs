@@ -1,0 +1,9 @@
+using System;
+using CV.WebServer.Handlers;
+
+namespace EvTaskMgrManaged
+{
+    partial class TaskSubmitter : CVWebHandlerBase, IDisposable
+    {
+    }
+}
