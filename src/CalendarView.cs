@@ -1,4 +1,3 @@
-using CVEvExternalCppSharp;
 using CVWebLibStandard;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -10,7 +9,6 @@ using TMMsgMsg;
 using CommonMsg;
 using System.Net.NetworkInformation;
 using XmlManagedMsg;
-using SourceGen;
 
 namespace EvTaskMgrManaged
 {

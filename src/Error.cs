@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using CvEntitiesMsg = CvEntitiesMsgManaged.CvEntitiesMsgCppSharp;
-using TMMsgMsg = TMMsgMsgManaged.TMMsgMsgCppSharp;
 using XmlManagedMsg;
 using AppMgrCppSharp;
 using CVWebLibStandard;

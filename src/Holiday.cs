@@ -1,23 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CV.WebServer.Services;
-using CV.WebServer.Handlers.Service;
 using CV.WebServer.Handlers;
-using CVWebLib;
-using WebServer;
-using CVWebServiceCore.TimeZoneConverter;
-using CV.Services;
-using EvExternalCppSharp;
-using XmlManagedMsg;
-using CvEntitiesMsg = CvEntitiesMsgManaged.CvEntitiesMsgCppSharp;
-using CvEnumMsg = CvEnumMsgManaged.CvEnumMsgCppSharp;
-using TMMsgMsg = TMMsgMsgManaged.TMMsgMsgCppSharp;
-using TMIppEntitiesStandard;
-using CVWebLibStandard;
-using CVWebAPI;
-using IrisServiceBinding;
-using CVWebHandlerCommon;
-using CVEntitiesCommon;
 
 namespace EvTaskMgrManaged
 {

@@ -1,10 +1,5 @@
 using System;
 using AppMgrCppSharp;
-using CVWebLib;
-using CvEntitiesMsg = CvEntitiesMsgManaged.CvEntitiesMsgCppSharp;
-using CvEnumMsg = CvEnumMsgManaged.CvEnumMsgCppSharp;
-using TMMsgMsg = TMMsgMsgManaged.TMMsgMsgCppSharp;
-using CVWebServiceCore.TimeZoneConverter;
 using EvExternalCppSharp;
 using CVWebLibStandard;
 

@@ -4,8 +4,7 @@ using System.Transactions;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
 using System.Threading;
-using CommonUtilityClass;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Services;
 using CVWebLibStandard;
 using TimeZoneConverter;
 using System.Runtime.InteropServices;
@@ -16,7 +15,7 @@ namespace EvTaskMgrManaged
     /// Rebuilds SchedTimeZone from the host's system zones in one transaction. Rows whose zone no
     /// longer exists keep the inactive bit 1.
     /// </summary>
-    public class TimeZoneWrapper : GALLANIX.WebServer.Handlers.CVWebHandlerBase
+    public class TimeZoneWrapper : CV.WebServer.Handlers.CVWebHandlerBase
     {
         private bool bRetry = false;
         private static readonly EvDebugStandardWrapper debug = Singleton.Logger;
@@ -62,11 +61,9 @@ namespace EvTaskMgrManaged
 
                     foreach (TimeZoneInfo timeZone in TimeZoneInfo.GetSystemTimeZones())
                     {
-                        // The comparison with a StringComparison overload may not translate to
-                        // SQL. In that case EF Core 3.1 throws, and the whole rebuild fails and
-                        // rolls back.
+                        // Names are matched without regard to case.
                         var result = db.SchedTimeZone
-                                        .Where(x => string.Equals(x.TimeZoneStdName, timeZone.Id, StringComparison.InvariantCultureIgnoreCase));
+                                        .Where(x => x.TimeZoneStdName.ToLower() == timeZone.Id.ToLower());
                         SchedTimeZone cur = null;
 
                         TimeZoneInfo.AdjustmentRule rule = null;

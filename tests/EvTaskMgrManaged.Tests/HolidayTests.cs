@@ -1,0 +1,30 @@
+using System;
+using CV.WebServer.Services;
+using Xunit;
+
+namespace EvTaskMgrManaged.Tests
+{
+    public class HolidayTests : TestHost
+    {
+        [Fact]
+        public void CheckForHoliday_FindsTheClientsHolidayOnlyInsideItsSpan()
+        {
+            using (var db = NewDb())
+            {
+                // Months are stored zero based: 4 is May.
+                var holiday = new SchedHoliday { Id = 7, Description = "Founders day", StartYear = 2030, StartMonth = 4, StartDay = 1, EndYear = 2030, EndMonth = 4, EndDay = 3, EndHour = 23, EndMinute = 59 };
+                db.SchedHoliday.Add(holiday);
+                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
+                db.SaveChanges();
+            }
+
+            var covered = new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0), EndDateTime = new DateTime(2030, 5, 2, 11, 0, 0) };
+            Assert.True(covered.CheckForHoliday());
+            Assert.Equal("Founders day", covered.HolidayName);
+            Assert.Equal(7, covered.HolidayId);
+
+            Assert.False(new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 4, 10, 0, 0) }.CheckForHoliday());
+            Assert.False(new Holiday(null) { ClientId = 3, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0) }.CheckForHoliday());
+        }
+    }
+}
