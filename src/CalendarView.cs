@@ -51,6 +51,33 @@ namespace EvTaskMgrManaged
         }
 
         /// <summary>
+        /// The run times of every scheduled task pattern inside [StartTime, EndTime). Each pattern
+        /// is worked out by FillTaskForCalendar on the thread pool; this waits until patternCount
+        /// is back to zero and returns what they collected.
+        /// </summary>
+        public List<TasksForCalendar> GetJobForGivenRange()
+        {
+            Dictionary<int, CalenderTaskInfo> patterns = new TaskMgr().GetInfoForPattern();
+            lock (thisLock)
+            {
+                patternCount = patterns.Count;
+            }
+            foreach (CalenderTaskInfo info in patterns.Values)
+            {
+                System.Threading.ThreadPool.QueueUserWorkItem(FillTaskForCalendar, info);
+            }
+            while (true)
+            {
+                lock (thisLock)
+                {
+                    if (patternCount <= 0)
+                        return new List<TasksForCalendar>(taskInfoList);
+                }
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
         /// Worker body taking a CalenderTaskInfo as object state, so it fits thread-pool callback
         /// signatures. Any exception is logged and the task is dropped from the result, but the
         /// pending count is still decremented.

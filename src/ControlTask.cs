@@ -1,23 +1,17 @@
 using System;
-using CVEvExternalCppSharp;
 using CVWebLibStandard;
 using System.Diagnostics;
 using AppMgrCppSharp;
 using AppMsg;
 using CommonMsg;
-using MqMsgMsg;
 using TMMsgMsg;
 using XmlManagedMsg;
 using System.Threading;
 using Microsoft.EntityFrameworkCore;
 using CV.WebServer.Services;
-using CVXMLManagedMsg;
 using System.Text;
-using CVWebServiceCore;
-using CVXmlManagedMsgWorkflowStandard.CVXmlManagedMsg.Workflow.MessageMsg;
-using CVXmlManagedMsgTaskMgrStandard;
 using EvExternalCppSharp;
-using SourceGen;
+using GenericResp = TMMsgMsg.GenericResp;
 
 namespace EvTaskMgrManaged
 {
@@ -227,8 +221,8 @@ namespace EvTaskMgrManaged
             var tmpError = new Error();
             tmpError.ErrorCode = 587203991;
 
-            if (messageType == (int)TagType.TMMSG_CREATETASKREQ
-                || messageType == (int)TagType.TMMSG_MODIFYTASKREQ)
+            if (messageType == (int)TagType.TAG_TMMSG_CREATETASKREQ
+                || messageType == (int)TagType.TAG_TMMSG_MODIFYTASKREQ)
             {
                 tmpError.ErrorCode = 587204001;
             }
@@ -338,7 +332,7 @@ namespace EvTaskMgrManaged
                     var xmlType = XMLDecoder.getTagType(req.xmlReq);
                     // Create-task requests are stamped as initiated from JAVASCRIPT before being
                     // written into the script.
-                    if (xmlType is TagType && ((TagType)xmlType) == TagType.TMMSG_CREATETASKREQ)
+                    if (xmlType is TagType && ((TagType)xmlType) == TagType.TAG_TMMSG_CREATETASKREQ)
                     {
                         XMLDecoder.ReadXml(req.xmlReq, tmReq);
 

@@ -80,6 +80,16 @@ namespace EvTaskMgrManaged
         public List<string> Container = new List<string>();
 
         /// <summary>
+        /// Error codes of the task manager's own requests.
+        /// </summary>
+        public enum Codes
+        {
+            TM_GET_TASKDETAIL_FAILED = 587205401,
+            TM_GET_VIEWCALENDAR_FAILED = 587205402,
+            CANNOT_RESUBMIT_DIFF_CREDENTIALS = 587205403
+        }
+
+        /// <summary>
         /// Returns the appropriate exit value for the error code
         /// </summary>
         /// <param name="errorCode"></param>

@@ -6,19 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using TimeZoneConverter;
-using CV.WebServer.Handlers.Edge.Helpers;
 
 // --- Packages included
 using CV.WebServer.Handlers;
-using CV.WebServer.Handlers.Blueprints;
-using CV.WebServer.Handlers.Configuration;
-using CV.WebServer.Handlers.CVBase;
-using CV.WebServer.Handlers.EdgeProfileService;
-using CV.WebServer.Services.Constants;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
-using ServiceControl = CV.WebServer.Handlers.ServiceControl;
 using CV.WebServer.Services;
 
 namespace EvTaskMgrManaged

@@ -1,11 +1,11 @@
 using System;
 using CV.WebServer.Messages;
-using AppMsg = CV.WebServer.Services.WebServiceCommon;
 using CV.WebServer.Handlers;
 using System.Collections.Generic;
 using CvEntitiesMsg;
+using EntityType = CvEntitiesMsg.EntityType;
+using TMMsgMsg;
 using branchMsg = XmlManagedMsg;
-using TMMsgMsg = CV.WebServer.Messages.TaskMgr;
 using CV.WebServer.Services;
 using CVWebLibStandard;
 using System.Linq;

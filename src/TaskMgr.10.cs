@@ -6,14 +6,9 @@ using System.Security.Cryptography;
 using System.Transactions;
 
 using AppMgrCppSharp;
+using CV.WebServer.Handlers;
 using CV.WebServer.Services;
 using TMMsgMsg;
-using WebHandlers.Services;
-using DataContracts;
-using QueryMgrManaged;
-using CV.WebServer.Utilities;
-using CV.WebServer.RPC;
-using useric.utilseric;
 using EvExternalCppSharp;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
@@ -21,10 +16,6 @@ using System.Collections.Immutable;
 using static TMMsgMsg.GetDashBoardCompCountsResp.Types;
 using System.Threading.Tasks;
 using static CvEntitiesMsg.EVGenericEnum.Types;
-using CVWebHandlerActivityMgr;
-using EvGenericSlicingInterface;
-using CVWebHandlerPolicyMgr;
-using EvSecretManagedWrapper;
 
 namespace EvTaskMgrManaged
 {
@@ -39,7 +30,7 @@ namespace EvTaskMgrManaged
         {
             TaskInfo taskInfo = taskReq.taskInfo;
             TMMsgMsg.Task task = taskInfo.task;
-            int taskId = (int)(task.task != null ? task.task.taskId : task.taskId);
+            int taskId = (int)(task.task != null ? task.task.taskId : (int)task.taskId);
             string taskName = task.task != null ? task.task.taskName : task.taskName;
             
             // Both flags are read from the stored task, not from the request, so a request cannot

@@ -1,19 +1,10 @@
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Handlers;
 using System;
 using CVWebLibStandard;
-using CVWebLibStandard.AppRoutingStandard;
 using AppMgrCppSharp;
-using XMLMessageBindings;
-using GALLANIX.WebServer.Exchange.Message;
-using CVWebLibStandard.ResponseCodes;
-using CVWebLibStandard.ResponseModel;
 using System.Linq;
-using man_cpp;
-using man;
 using TimeZoneConverter;
-using GALLANIX.WebServer.Exchange.Operations;
-using GALLANIX.WebServer.Services;
-using GALLANIX.WebServer.Exchange.Model;
+using CV.WebServer.Services;
 
 namespace EvTaskMgrManaged
 {
@@ -81,7 +72,7 @@ namespace EvTaskMgrManaged
                 _debug.LogFunction(1, "ValidateRPOSchedule", 0, "Error in Updating RPO for taskId: [{0}]", policyId);
                 _error.ErrorCode = 0x230005D0;
                 _error.ErrorString = string.Format("Failed to modify task. RPO Updation Failed for taskId: [{0}]", policyId);
-                CVWebLibStandard.Util.LogException("ValidateRPOSchedule", 0, _error.ErrorString, ex);
+                Util.LogException("ValidateRPOSchedule", 0, _error.ErrorString, ex);
                 // The ErrorString logged just above names the task; what the user sees is replaced
                 // with the exception message.
                 _error.ErrorString = string.Format("Failed to modify task [{0}]", ex.Message);
@@ -299,7 +290,7 @@ namespace EvTaskMgrManaged
                 _debug.LogFunction(1, "UpdateRPOPlanProp", 0, "Error in Updating RPO for taskId: [{0}]", policyId);
                 _error.ErrorCode = 0x230005D0;
                 _error.ErrorString = string.Format("Failed to modify task. RPO Updation Failed for taskId: [{0}]", policyId);
-                CVWebLibStandard.Util.LogException("UpdateRPOPlanProp", 0, _error.ErrorString, ex);
+                Util.LogException("UpdateRPOPlanProp", 0, _error.ErrorString, ex);
                 _error.ErrorString = string.Format("Failed to modify task [{0}]", ex.Message);
                 return false;
             }
@@ -430,7 +421,7 @@ namespace EvTaskMgrManaged
                 _debug.LogFunction(1, "UpdateBackupCopyRPOPlanProp", 0, "Error in Updating Backup copy RPO for taskId: [{0}]", taskId);
                 _error.ErrorCode = 0x230005D0;
                 _error.ErrorString = string.Format("Failed to modify task. Backup copy RPO update Failed for taskId: [{0}]", taskId);
-                CVWebLibStandard.Util.LogException("UpdateBackupCopyRPOPlanProp", 0, _error.ErrorString, ex);
+                Util.LogException("UpdateBackupCopyRPOPlanProp", 0, _error.ErrorString, ex);
                 _error.ErrorString = string.Format("Failed to modify task [{0}]", ex.Message);
                 // Any exception fails the modify, with the exception message as the error text.
                 return false;

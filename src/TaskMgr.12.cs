@@ -4,9 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Models;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Handlers;
+using CV.WebServer.Services;
 using CVWebLibStandard;
 using CvEntitiesMsg;
 using EvExternalCppSharp;
@@ -562,7 +561,7 @@ namespace EvTaskMgrManaged
                             DecoupleTask(taskReq, db);
                             break;
                         case TMMsgMsg.TaskOpType.TASK_OP_CHANGE_OWNER:
-                            ChangeTasksOwner(taskReq, db);
+                            _changeTasksOwner(taskReq, db);
                             break;
                         case TMMsgMsg.TaskOpType.TASK_OP_RESUBMIT_JOB:
                             ResubmitJob(taskReq, db);

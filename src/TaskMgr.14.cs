@@ -73,7 +73,7 @@ namespace EvTaskMgrManaged
                         if (task == null)
                         {
                             _error.ErrorCode = ECommCellHandlersBase.ErrorCode.FAILED_TO_GET_INFO;
-                            _error.LogError(0, string.Format("Task information for task can not be found, TaskId [{0}]", taskEntity.taskId));
+                            _error.LogError(string.Format("Task information for task can not be found, TaskId [{0}]", taskEntity.taskId));
                             _debug.LogFunction(0, string.Format("Task information for task can not be found, TaskId [{0}]", taskEntity.taskId));
                             return;
                         }
@@ -100,7 +100,7 @@ namespace EvTaskMgrManaged
                             {
                                 _error.ErrorCode = ECommCellHandlersBase.ErrorCode.SCHEDULE_PLAN_ASSOCIATION_FAILED;
                                 _error.Container.Add(planName);
-                                _error.LogError(0, string.Format("Schedule policy [{0}] is associated to plan. So deletion isnt allowed", taskEntity.taskId));
+                                _error.LogError(string.Format("Schedule policy [{0}] is associated to plan. So deletion isnt allowed", taskEntity.taskId));
                                 _debug.LogFunction(0, string.Format("Schedule policy [{0}] is associated to plan. So deletion isnt allowed", taskEntity.taskId));
                                 return;
                             }
@@ -116,7 +116,7 @@ namespace EvTaskMgrManaged
                         if ((task.Flags & (int)ECVTaskFlags.UM_TASK_VSA_AUTO) == (int)ECVTaskFlags.UM_TASK_VSA_AUTO)
                         {
                             _error.ErrorCode = ECommCellHandlersBase.ErrorCode.MANAGE_SCHEDULE_NOT_ALLOWED;
-                            _error.LogError(0, string.Format("Can not delete system created schedules"));
+                            _error.LogError(string.Format("Can not delete system created schedules"));
                             _debug.LogFunction(2, 0, string.Format("Can not delete system created schedules"));
                             return;
                         }
@@ -190,7 +190,7 @@ namespace EvTaskMgrManaged
                         if (canDelDDB)
                         {
                             _error.ErrorCode = (int)ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
-                            _error.LogError(0, string.Format("Can not delete system created DDB schedule"));
+                            _error.LogError(string.Format("Can not delete system created DDB schedule"));
                             _debug.LogFunction(2, 0, string.Format("Can not delete system created DDB schedule"));
                             return;
                         }
@@ -228,7 +228,7 @@ namespace EvTaskMgrManaged
                             {
                                 _error.ErrorCode = ECommCellHandlersBase.ErrorCode.DELETING_AGENTLESS_POLICY_NOT_ALLOWED;
                                 _error.ErrorString = string.Format("Agentless policy [{0}] cannot be deleted. Jobs are still running", task.TaskName);
-                                _error.LogError();
+                                _error.LogError("TaskMgr._deleteTask");
                                 return;
                             }
 

@@ -1,11 +1,10 @@
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Handlers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.Common;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Services;
 using TMMsgMsg;
 using System;
-using EvExternalCppSharp.EvSchedManaged;
 using EvExternalCppSharp;
 using System.Xml.Linq;
 using CVWebLibStandard;

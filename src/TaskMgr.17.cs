@@ -5,32 +5,14 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using CV.WebServer.Services;
 using CV.WebServer.Handlers;
-using CV.Services;
-using CVWebLib;
 using CVWebLibStandard;
-using WebServer;
-using CVWebHandlerCore.Services;
-using HandlerProcessSubtask;
-using CVWebServiceCore.TimeZoneConverter;
 using XmlManagedMsg;
-using TMMsgMsg = TMMsgMsgManaged.TMMsgMsgCppSharp;
-using CvEntitiesMsg = CvEntitiesMsgManaged.CvEntitiesMsgCppSharp;
-using CvEnumMsg = CvEnumMsgManaged.CvEnumMsgCppSharp;
 using EvExternalCppSharp;
 using AppMgrCppSharp;
-using TMIppEntitiesStandard;
 using System.Net.NetworkInformation;
 using System.Data;
-using IrisServiceBinding.Extensions;
-using CVWebHandlerCommon;
 using System.Dynamic;
-using CVWebHandlerBaseUtils;
-using CvEntitiesMsgCommonUtils;
-using CVXmlManagedMsgStandard;
-using CertHelperPkg;
-using IrisServiceBinding;
 using System.Transactions;
-using CVXmlManagedMsgBaseStandard;
 
 namespace EvTaskMgrManaged
 {

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Services;
-using GALLANIX.WebServer.Services.Database.CommServDBORM.Models;
+using CV.WebServer.Handlers;
+using CV.WebServer.Services;
 
 using EvExternalCppSharp;
 
@@ -273,7 +272,7 @@ namespace EvTaskMgrManaged
                 subm.LocaleId = LocaleId;
                 // Submitting the schedule.  -----------------------Starts here.        
                 bool mIsWorkFlow = ((taskReq.taskInfo.task.taskFlags != null) && (taskReq.taskInfo.task.taskFlags.workFlow)) ? true : false;
-                subm.SubmitImmediateTask(taskObj, mIsWorkFlow, 0);
+                subm.SubmitImmediateTask(taskObj, mIsWorkFlow, 0, taskReq.taskInfo.associations);
                 // Submitting the schedule.  -----------------------Ends here.
                 _previewer = subm.previewer;
                 _jobIdList = subm.jobIdList;
@@ -485,7 +484,7 @@ namespace EvTaskMgrManaged
 							// The existing-schedule check runs only when the pattern's freq_type
 							// is 0x1000, at least one association is present, and options are
 							// present. Only the first association is passed.
-							if ((subtask.pattern != null && subtask.pattern.freq_type == 0x1000) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
+							if ((subtask.pattern != null && (int)subtask.pattern.freq_type == 0x1000) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
 							{
 								TMMsgMsg.JobOption option = subtask.options;
 								CvEntitiesMsg.GenericEntity association = taskReq.taskInfo.associations[0];

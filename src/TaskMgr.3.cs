@@ -11,7 +11,6 @@ using System.Transactions;
 using CvEntitiesMsg;
 using AppMgrCppSharp;
 using XmlManagedMsg;
-using RESP;
 using CVWebLibStandard;
 using System.Xml.XPath;
 

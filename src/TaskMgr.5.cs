@@ -6,25 +6,14 @@ using System.Xml;
 using System.Web;
 using System.IO;
 
-using ApiMsg;
 using XmlManagedMsg;
-using WbCommWebApp;
 using CVWebLibStandard;
-using GALLANIX.WebServer.Utilities;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Services;
 using AppMgrCppSharp;
 using TMMsgMsg; 
 using CvEntitiesMsg;
-using ClientGroupMsg;
-using ClientMsg;
-using PolicyMsg;
-using MediaMgrMsg_Common_Classes;
-using LibraryMsg;
-using EntityMsg;
 using EvExternalCppSharp;
-using SchedMsgMsg;
-using ScriptMgrMsg_Common_Classes;
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Handlers;
 
 namespace EvTaskMgrManaged
 {

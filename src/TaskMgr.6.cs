@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Handlers;
+using CV.WebServer.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Xml.Linq;
 using System.Transactions;
@@ -13,11 +13,8 @@ using System.IO;
 using System.Xml.XPath;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using CommonCppSharedSwigStandard;
 using TMMsgMsg;
 using WorkflowMsg;
-using XmlEntitiesMsg;
-using CvDataTypeMsg;
 using CvEntitiesMsg;
 
 namespace EvTaskMgrManaged
@@ -431,7 +428,7 @@ namespace EvTaskMgrManaged
                                     //
                                     // fill alert param object with subtask related Id
                                     //
-                                    FillAlertObject(task.TaskId, EvExternalCppSharp.EvAlertManaged.CV_ALERT_ACTION.CV_ALERT_ACTION_TM_TASK_MODIFY, false);
+                                    FillAlertObject(task.TaskId, EvExternalCppSharp.EvAlertManaged.CV_ALERT_ACTION.CV_ALERT_ACTION_TM_TASK_MODIFY);
 
                                     //
                                     // compare original and updated info

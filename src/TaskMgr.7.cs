@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using GALLANIX.WebServer.Services;
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Services;
+using CV.WebServer.Handlers;
 using System.Transactions;
 using CvEntitiesMsg;
 using TMMsgMsg;
 using CVWebLibStandard;
-using EvProtocolSharp;
 using EvExternalCppSharp;
 
 namespace EvTaskMgrManaged
@@ -330,7 +329,7 @@ namespace EvTaskMgrManaged
         /// request entry. Identity covers every id, the type, and the include and exclude flags, so
         /// flipping exclude on an entity counts as one delete plus one insert.
         /// </summary>
-        private void fillMissingAssociations(ModifyTaskReq taskReq, TaskInfo origTaskInfo, GALLANIX.WebServer.Services.TmTask task)
+        private void fillMissingAssociations(ModifyTaskReq taskReq, TaskInfo origTaskInfo, CV.WebServer.Services.TmTask task)
         {
             List<GenericEntity> associatonsToInsert = new List<GenericEntity>();
             List<GenericEntity> associatonsToDelete = new List<GenericEntity>();
@@ -436,7 +435,7 @@ namespace EvTaskMgrManaged
         /// Links the task to the request's alert through the caller's db context. An alertId of 0
         /// is treated as no alert and writes nothing.
         /// </summary>
-        private void InsertAlert(ModifyTaskReq taskReq, GALLANIX.WebServer.Services.TmTask taskObj, ICVTMDataContext db, CommServDBORMContext dbContext)
+        private void InsertAlert(ModifyTaskReq taskReq, CV.WebServer.Services.TmTask taskObj, ICVTMDataContext db, CommServDBORMContext dbContext)
         {
             if (taskReq.taskInfo.task.alert != null && taskReq.taskInfo.task.alert.alertId != 0)
             {
@@ -454,7 +453,7 @@ namespace EvTaskMgrManaged
         /// request. Failures are logged and left in _error, not thrown. When both parts run, the
         /// second call overwrites the error code of the first.
         /// </summary>
-        private void InsertSecurityEntity(ModifyTaskReq taskReq, GALLANIX.WebServer.Services.TmTask taskObj, TaskInfo taskInfo)
+        private void InsertSecurityEntity(ModifyTaskReq taskReq, CV.WebServer.Services.TmTask taskObj, TaskInfo taskInfo)
         {
             if (taskReq.taskInfo.task.taskSecurity != null)
             {

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AppMgrCppSharp;
-using GALLANIX.WebServer.Services;
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Services;
+using CV.WebServer.Handlers;
 using CvEntitiesMsg;
 using TMMsgMsg;
-using TMMsgWfMsg;
+using EntityType = CvEntitiesMsg.EntityType;
 using CVWebLibStandard;
 using EvExternalCppSharp;
-using CVWebServiceCore;
 
 namespace EvTaskMgrManaged
 {

@@ -1,23 +1,16 @@
 using System.Collections.Generic;
 using System.Linq;
-using CVCSAppExternal;
-using TaskMsg;
 using TMMsgMsg;
-using CVEvExternalCppSharp;
-using CV.IDAInterface;
 using CV.WebServer.Services;
 using CV.WebServer.Handlers;
 using System.Net.Http;
 using System;
 using System.Xml.Linq;
-using CVUtilCppSharp;
 using System.Transactions;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using TaskMgrMsgMsg;
 using System.Security;
 using CvEntitiesMsg;
 using CVWebLibStandard;
-using CV.WebServer.Commands;
 
 namespace EvTaskMgrManaged
 {

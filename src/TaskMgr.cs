@@ -6,18 +6,18 @@ using System.Linq;
 using System.Transactions;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Handlers;
+using CV.WebServer.Services;
 using CvEntitiesMsg;
 using Microsoft.EntityFrameworkCore;
 using TMMsgMsg;
 using EvExternalCppSharp;
-using EvExternalCppSharp.EvAlertManaged;
+using static EvExternalCppSharp.EvAlertManaged;
 using CVWebLibStandard;
 
 namespace EvTaskMgrManaged
 {
-    public class TaskMgr : GALLANIX.WebServer.Handlers.CVWebHandlerBase
+    public partial class TaskMgr : CV.WebServer.Handlers.CVWebHandlerBase
     {
         private int _backupLevel;
         private bool _bListMedia;
@@ -29,30 +29,8 @@ namespace EvTaskMgrManaged
         private bool isOldStyleTaskConverted;
         static IntPtr _Handle;
         private bool addToWorkQueue;
-        private readonly EvDebugStandardWrapper _debug;
-        private readonly Security _security;
-        private readonly License _license;
-        private readonly Error _error;
         private bool shldMaintenanceBeRun;
-        private static readonly object ObjLock = new object();
-        private EvAlertManagedCppSharp alert;
-        private List<string> _jobIdList;
-        private List<GenericEntity> workQueueEntities;
-        private int evGuiOperationId;
 
-        public int LocaleId { get; set; }
-
-        public int UserId { get; set; }
-
-        public string InputXML { get; set; }
-
-        public bool FromUpgrade { get; set; }
-        
-        public bool EndUser  { get; set; }
-
-        public bool ignoreChecks { get; set; }
-        
-        public string logXML { get; set; }
         public bool _bPreview { get; set; }
 
         int ReadMachineUInfo(List<NameValue> piList, ref string machineUID, ref string machineName, ref string oldStyleTaskConverted)
@@ -271,7 +249,7 @@ namespace EvTaskMgrManaged
                 lock (ObjLock)
                 {
                     //An atomic operation
-                    using (var dbContext = GetService<DorneNiaDBORMContext>())
+                    using (var dbContext = GetService<CommServDBORMContext>())
                     {
                         // TM data-context calls, bit options, alerts, job submission, rescheduling
                         // and the security entity all share this transaction. Any early return or
@@ -635,7 +613,7 @@ namespace EvTaskMgrManaged
             return Util.ToXElement(Util.Merge(Util.ToXmlElement(xmlJobOption), xmlPasswordOption));
         }
 
-        private void RescheduleJob(TaskInfo taskInfo, TmTask taskObj, DorneNiaDBORMContext dbContext)
+        private void RescheduleJob(TaskInfo taskInfo, TmTask taskObj, CommServDBORMContext dbContext)
         {
             //Schedule
             if (taskInfo.task.taskType == TaskType.userdefined

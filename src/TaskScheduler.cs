@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
-using CommonUtilityClass;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Services;
 using CVWebLibStandard;
-using CVWebServiceCore;
 
 namespace EvTaskMgrManaged
 {
@@ -16,7 +14,7 @@ namespace EvTaskMgrManaged
     /// (Request), so set the property that the called method reads before calling it. Errors are
     /// reported through errorCode and errorString rather than thrown.
     /// </summary>
-    internal class TaskScheduler : GALLANIX.WebServer.Handlers.CVWebHandlerBase, IDisposable
+    internal class TaskScheduler : CV.WebServer.Handlers.CVWebHandlerBase, IDisposable
     {
         private bool disposed;
         private readonly bool ownDB;

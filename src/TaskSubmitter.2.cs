@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CV.WebServer.Services;
-using EVGuiMsg;
-using TaskStatusMsg;
 using TimeZoneConverter;
 using TMMsgMsg;
 using static EduJobWfMsgStandard.EDUJobWfMsg;
@@ -303,7 +301,7 @@ namespace EvTaskMgrManaged
                 sequenceNumber, initFrom, userId, encodedAssociations, crawlJobOptionsXML);
 
             GetService<ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, assocId, taskid, subTask.SubTaskId,
-                    subTask.SubTaskType, predecessor, sequenceNumber, 0, initFrom, userId, 0, 0, xmlAssociationsAsXElement, xmlCrawlJobOptions, out outJobId, out errorCode, out errorString, Db);
+                    subTask.SubTaskType, predecessor, sequenceNumber, 0, initFrom, userId, 0, 0, xmlAssociationsAsXElement, xmlCrawlJobOptions, ref outJobId, ref errorCode, ref errorString, Db);
             debug.LogFunction((uint)CV.WebServer.VerbosityLevels.stackTrace, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Step 4 Admin Job submission returned for subTaskId [{0}]", subTask.SubTaskId);
 
             if (errorCode == 0)

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
-using GALLANIX.WebServer.Handlers;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Handlers;
+using CV.WebServer.Services;
 using CVWebLibStandard;
 using Microsoft.EntityFrameworkCore;
 
@@ -53,7 +53,7 @@ namespace EvTaskMgrManaged
 				// A failed licence check only records the error and logs it; submission continues,
 				// and errorCode stays nonzero, which makes the errorCode > 0 checks after
 				// SubmitSubtask treat any step as failed.
-				if (!license.IsValidLicense(task))
+				if (!license.IsValidLicense(task, LocaleId))
 				{
 					errorCode = (int)EnumWebErrors.FAILURE_TASK_SUBMITTING_LICENSE_CHECK;
 					errorString = license.GetErrorString();

@@ -6,7 +6,7 @@ using System.Transactions;
 
 namespace EvTaskMgrManaged
 {
-    internal partial class TaskSubmitter : GALLANIX.WebServer.Handlers.CVWebHandlerBase
+    internal partial class TaskSubmitter : CV.WebServer.Handlers.CVWebHandlerBase
     { 
         /// <summary>
         /// Submits restore jobs for one subtask. Operation type 1007 on a schedule with app type
@@ -15,7 +15,7 @@ namespace EvTaskMgrManaged
         /// returns. Any exception is caught here and reported as an invalid schedule XML error, so
         /// callers never see it thrown.
         /// </summary>
-        private void SubmitRestoreJob(GALLANIX.WebServer.Services.TmSubTask subTask, long predecessor)
+        private void SubmitRestoreJob(CV.WebServer.Services.TmSubTask subTask, long predecessor)
         { 
             try
             {
@@ -155,7 +155,7 @@ namespace EvTaskMgrManaged
                         // The stored procedure decides whether replication should run. It also
                         // replaces TMInputXML with the replication entities it returns and fills
                         // jobSlots and messages.
-                        base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
                         Int32? noTasks = 0;
                         // Comparing with a nullable 0 is only true when the value is exactly 0. A
@@ -260,7 +260,7 @@ namespace EvTaskMgrManaged
                                 "Checking if Live Sync Replication needs to be run for subTaskId [{0}] request from [{1}]",
                                 subTask.SubTaskId, initFrom.ToString());
 
-                        base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
                         Int32? noTasks1 = 0;
                         if (noTasks1 == bRunNBMVersionAndRollOver)
@@ -299,7 +299,7 @@ namespace EvTaskMgrManaged
 
                 // Missing entities are added before any skip check, so this step runs even when
                 // the job is later skipped.
-                base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_AddMissingEnities(taskid, subTask.SubTaskId, ref jobSlots, ref messages, Db);
+                base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_AddMissingEnities(taskid, subTask.SubTaskId, ref jobSlots, ref messages, Db);
                 errorString = messages;
 
                 debug.LogFunction(3,
@@ -371,7 +371,7 @@ namespace EvTaskMgrManaged
                 }
                 else
                 {
-                    var jobRequest = new GALLANIX.WebServer.Services.TmJobRequest()
+                    var jobRequest = new CV.WebServer.Services.TmJobRequest()
                     {
                         Created = (int)Util.GetUnixTime(DateTime.Now),
                         InitiatedFrom = (int)initFrom,
@@ -444,7 +444,7 @@ namespace EvTaskMgrManaged
                                     "Calling TM_InsertJobAndOptions with inputs: JobRequestId[{0}], taskId[{1}], subtaskId[{2}], subTaskType[{3}], predecessor[{4}], status[{5}], userid[{6}] replicationIds [{7}]",
                                     jobRequest.JobRequestId, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, SubmitScriptJobs, userId, replicationIds);
 
-                                base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, entityList, entityInfo: null, ref submittedJobId, ref jobCreationError, ref messages, Db);
+                                base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, entityList, entityInfo: null, ref submittedJobId, ref jobCreationError, ref messages, Db);
 
                                 debug.LogFunction(5,
                                    "TaskSubmitter.SubmitRestoreJob", (UInt64)runTimeAssocId,
@@ -485,7 +485,7 @@ namespace EvTaskMgrManaged
                                         "TaskSubmitter.SubmitRestoreJob", 0,
                                         "Calling TM_InsertRunTaskOptions with inputs: taskId [{0}], subTaskId [{1}], jobId [{2}], request [{3}]",
                                         task.TaskId, subTask.SubTaskId, jobId, TMInputXML);
-                                    base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, TMInputXML, ref jobCreationError, ref messages, Db);
+                                    base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, TMInputXML, ref jobCreationError, ref messages, Db);
                                     errorCode = jobCreationError.Value;
                                     errorString = messages;
                                     if(errorCode != 0)
@@ -553,11 +553,11 @@ namespace EvTaskMgrManaged
                             if (subTask.OperationType == 1007 && jobsList != null && jobsList.Count > i && jobsList[i].siteInfo != null)
                             {
                                 System.Xml.Linq.XElement replicationInfo = System.Xml.Linq.XElement.Parse(XmlManagedMsg.XMLEncoder.encode(jobsList[i]));
-                                base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, replicationInfo, null, ref submittedJobId, ref jobCreationError, ref messages, Db);
+                                base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, replicationInfo, null, ref submittedJobId, ref jobCreationError, ref messages, Db);
                             }
                             else
                             {
-                                base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, entityList: null, entityInfo: null, ref submittedJobId, ref jobCreationError, ref messages, Db);
+                                base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_InsertJobAndOptions(jobRequest.JobRequestId, 0, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, 0, SubmitScriptJobs, userId, 0, 0, entityList: null, entityInfo: null, ref submittedJobId, ref jobCreationError, ref messages, Db);
                             }
                             
 
@@ -623,7 +623,7 @@ namespace EvTaskMgrManaged
                                     "TaskSubmitter.SubmitRestoreJob", 0,
                                     "Calling TM_InsertRunTaskOptions with inputs: taskId [{0}], subTaskId [{1}], jobId [{2}], request [{3}]",
                                     task.TaskId, subTask.SubTaskId, jobId, TMInputXML);
-                                base.GetService<GALLANIX.WebServer.Services.ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, TMInputXML, ref jobCreationError, ref messages, Db);
+                                base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, TMInputXML, ref jobCreationError, ref messages, Db);
                                 errorCode = jobCreationError.Value;
                                 errorString = messages;
                                 if (errorCode != 0)

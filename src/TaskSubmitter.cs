@@ -1,10 +1,9 @@
-using GALLANIX.WebServer.Intf;
-using GALLANIX.WebServer.Handlers;
+using CV.WebServer.Handlers;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
-using GALLANIX.WebServer.Services;
+using CV.WebServer.Services;
 
 namespace EvTaskMgrManaged
 {

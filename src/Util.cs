@@ -13,7 +13,7 @@ namespace EvTaskMgrManaged
     /// counts seconds from 1970-01-01 with no zone conversion, and a date that does not exist is
     /// returned as that zero time.
     /// </summary>
-    public class Util : CVWebHandlerBase
+    public partial class Util : CVWebHandlerBase
     {
         public const int Day_Seconds = 86400;
         private static readonly DateTime unixZero = new DateTime(1970, 1, 1);

@@ -61,22 +61,7 @@ namespace AppMsg
 
     public class LiveSyncReplicationResp
     {
-        public List<AppMsg.LiveSyncSiteInfo> siteInfo;
-    }
-
-    public class LiveSyncSite
-    {
-        public string clientName;
-        public string instanceName;
-    }
-
-    public class LiveSyncSiteInfo
-    {
-        public AppMsg.LiveSyncSite destination;
-        public bool isDumpEnabledSc;
-        public bool isisDumpEnabledScSet;
-        public AppMsg.LiveSyncSite source;
-        public CvEntitiesMsg.SubtaskEntity subTask;
+        public List<TMMsgMsg.LiveSyncReplicationInfo> siteInfo;
     }
 
     public class ShareFolderEmailInfo

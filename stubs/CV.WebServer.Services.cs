@@ -301,7 +301,7 @@ namespace CV.WebServer.Services
         public int Scheduling { get; set; }
         public int SkipDayNumber { get; set; }
         public int SkipOccurence { get; set; }
-        public ICollection<CV.WebServer.Services.TmRepeatPattern> TmRepeatPattern { get; set; }
+        public ICollection<CV.WebServer.Services.TmRepeatPattern> TmRepeatPattern { get; set; } = new List<CV.WebServer.Services.TmRepeatPattern>();
         public int TzId { get; set; }
     }
 
@@ -339,7 +339,7 @@ namespace CV.WebServer.Services
         public int PatternId { get; set; }
         public int Processed { get; set; }
         public int RunTimeId { get; set; }
-        public List<CV.WebServer.Services.TmRunTimeAssoc> TmRunTimeAssoc { get; set; }
+        public List<CV.WebServer.Services.TmRunTimeAssoc> TmRunTimeAssoc { get; set; } = new List<CV.WebServer.Services.TmRunTimeAssoc>();
     }
 
     public class TmRunTimeAssoc
@@ -367,8 +367,8 @@ namespace CV.WebServer.Services
         public int SubTaskType { get; set; }
         public CV.WebServer.Services.TmTask Task { get; set; }
         public int TaskId { get; set; }
-        public List<CV.WebServer.Services.TmPatternAssoc> TmPatternAssocs { get; set; }
-        public ICollection<CV.WebServer.Services.TmSubTaskOptions> TmSubTaskOptions { get; set; }
+        public List<CV.WebServer.Services.TmPatternAssoc> TmPatternAssocs { get; set; } = new List<CV.WebServer.Services.TmPatternAssoc>();
+        public ICollection<CV.WebServer.Services.TmSubTaskOptions> TmSubTaskOptions { get; set; } = new List<CV.WebServer.Services.TmSubTaskOptions>();
         public CV.WebServer.Services.TmSubTaskXmloptions TmSubTaskXmloptions { get; set; }
         public int Uninstalled { get; set; }
     }
@@ -420,10 +420,10 @@ namespace CV.WebServer.Services
         public int TaskId { get; set; }
         public string TaskName { get; set; }
         public int TaskType { get; set; }
-        public ICollection<CV.WebServer.Services.TmAssocEntity> TmAssocEntities { get; set; }
-        public List<CV.WebServer.Services.TmAssocFilter> TmAssocFilter { get; set; }
-        public List<CV.WebServer.Services.TmAssocWorkFlowEntity> TmAssocWorkFlowEntity { get; set; }
-        public ICollection<CV.WebServer.Services.TmSubTask> TmSubTask { get; set; }
+        public ICollection<CV.WebServer.Services.TmAssocEntity> TmAssocEntities { get; set; } = new List<CV.WebServer.Services.TmAssocEntity>();
+        public List<CV.WebServer.Services.TmAssocFilter> TmAssocFilter { get; set; } = new List<CV.WebServer.Services.TmAssocFilter>();
+        public List<CV.WebServer.Services.TmAssocWorkFlowEntity> TmAssocWorkFlowEntity { get; set; } = new List<CV.WebServer.Services.TmAssocWorkFlowEntity>();
+        public ICollection<CV.WebServer.Services.TmSubTask> TmSubTask { get; set; } = new List<CV.WebServer.Services.TmSubTask>();
         public int Uninstalled { get; set; }
     }
 

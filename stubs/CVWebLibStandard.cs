@@ -33,6 +33,11 @@ namespace CVWebLibStandard
             Write(level, function, 0, message, null);
         }
 
+        public void LogFunction(long level, long jobId, string message)
+        {
+            Write(level, "", jobId, message, null);
+        }
+
         public void LogFunction(long level, string message)
         {
             Write(level, "", 0, message, null);

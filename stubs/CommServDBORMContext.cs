@@ -40,6 +40,10 @@ namespace CV.WebServer.Services
         public DbSet<TmTask> TmTask { get; set; }
         public DbSet<UmgroupAssociation> UmgroupAssociation { get; set; }
         public DbSet<Umusers> Umusers { get; set; }
+        public DbSet<GxGlobalParam> GxGlobalParam { get; set; }
+        public DbSet<AppCommCell> AppCommCell { get; set; }
+        public DbSet<AppApplication> AppApplication { get; set; }
+        public DbSet<ArchGroup> ArchGroup { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
@@ -57,6 +61,10 @@ namespace CV.WebServer.Services
             b.Entity<SchedHoliday>().Property<int>("ClientId");
             b.Entity<SchedHoliday>().Property<int>("VtPolicyId");
             b.Entity<Umusers>().ToTable("UMUsers");
+            b.Entity<GxGlobalParam>().ToTable("GXGlobalParam").HasKey(g => g.Name);
+            b.Entity<AppCommCell>().ToTable("APP_CommCell");
+            b.Entity<AppApplication>().ToTable("APP_Application");
+            b.Entity<ArchGroup>().ToTable("archGroup");
             b.Entity<UmgroupAssociation>().HasKey(u => new { u.GroupId, u.Type1, u.Id1 });
 
             b.Entity<TmTask>().HasKey(t => t.TaskId);

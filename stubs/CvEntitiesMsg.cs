@@ -13,7 +13,7 @@ namespace CvEntitiesMsg
 
     public class CVTimeRange
     {
-        public string fromTime;
+        public int fromTime;
         public int toTime;
     }
 
@@ -145,7 +145,7 @@ namespace CvEntitiesMsg
 
     public class UserGroupEntity
     {
-        public bool userGroupId;
+        public int userGroupId;
     }
 
     public class VirtualAppEntity
@@ -155,6 +155,7 @@ namespace CvEntitiesMsg
 
     public class VMOpReq
     {
+        public TMMsgMsg.OneTouchResponse oneTouchResponse;
     }
 
     public class VMP_ValidateVmJobResult

@@ -92,7 +92,7 @@ namespace EvExternalCppSharp
         public void addGUIAuditParam(EvExternalCppSharp.EvMessageContainerCppSharp p1, string p2, string p3) { throw new NotImplementedException(); }
         public void Dispose() { throw new NotImplementedException(); }
         public int GetAuditOperationId() { throw new NotImplementedException(); }
-        public void GetAuditOpMessageId() { throw new NotImplementedException(); }
+        public int GetAuditOpMessageId() { throw new NotImplementedException(); }
         public void guiAudit() { throw new NotImplementedException(); }
         public void SetEntityParam(long p1, int p2) { throw new NotImplementedException(); }
         public void setGUIAuditOperation(int p1, int p2) { throw new NotImplementedException(); }
@@ -156,7 +156,7 @@ namespace EvExternalCppSharp
         public void Dispose() { throw new NotImplementedException(); }
         public bool FileExists() { throw new NotImplementedException(); }
         public bool GenerateScript(string p1, int p2, string p3, string p4) { throw new NotImplementedException(); }
-        public void GetInputFileName() { throw new NotImplementedException(); }
+        public string GetInputFileName() { throw new NotImplementedException(); }
         public string GetLastError() { throw new NotImplementedException(); }
         public bool IsDirectory() { throw new NotImplementedException(); }
         public bool SetDestClientInfo(int p1, string p2) { throw new NotImplementedException(); }
@@ -352,7 +352,7 @@ namespace EvExternalCppSharp
 
     public class XmlDiffManagedAuditHelperCppSharp
     {
-        public void AuditData(string p1, int p2, string p3, string p4, EvExternalCppSharp.EvGuiAuditCppSharp p5, int p6, string p7) { throw new NotImplementedException(); }
+        public void AuditData(int p1, int p2, string p3, string p4, EvExternalCppSharp.EvGuiAuditCppSharp p5, int p6, string p7) { throw new NotImplementedException(); }
     }
 
 }

@@ -24,6 +24,7 @@ namespace CV.WebServer
             var services = new ServiceCollection();
             services.AddTransient(_ => newContext());
             services.AddSingleton<ICVTaskMgrUtilDBContext>(new CVTaskMgrUtilDBContext(newContext));
+            services.AddSingleton<ICVTMDataContext>(new CVTMDataContext(newContext));
             CVWebHandlerBase.Services = services.BuildServiceProvider();
         }
     }

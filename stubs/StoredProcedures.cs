@@ -6,12 +6,71 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.EntityFrameworkCore;
 
 namespace CV.WebServer.Services
 {
+    public interface ICVTMDataContext
+    {
+        AppJobDetailUpdateSubscriptionResult AppJobDetailUpdateSubscription(int jobId, string subscriptionXml, CommServDBORMContext db);
+        XElement AppLiveSyncCheckReverseReplication(string inputXml);
+        XElement AppLiveSyncReplicationsGetInfo(string inputXml);
+        List<TMMsgMsg.SyncJobReqInfo> AppSyncGetJobReqInfo(int sourceSubclientId, int destClientId);
+        List<SyncInfo> AppSyncGetSyncList();
+        void AppSyncMaintenance(ref int returnValue, ref string returnMessage, ref XElement resultXml);
+        AppSyncProcessSyncJobResult AppSyncProcessSyncJob(int sourceSubclientId, int destClientId, string syncFolders, long jobId, long toTime, int operation);
+        List<GetStoragePolicyForUserResult> daGetStoragePolicyForUser(int userId, CommServDBORMContext db);
+        List<SEAGetEDiscoveryDatasourceJobOptionsResult> SEAGetEDiscoveryDatasourceJobOptions(int dataSourceId, int subTaskId, string sequenceNumber, int userId, out int jobType, out string jobOptions, out int errorCode, CommServDBORMContext db);
+        int sec_deleteSecurityAssociationsForEntity(int entityType1, int entityId1, int entityType2, int entityId2, int entityType3, int entityId3, int entityType4, int entityId4, int entityType5, int entityId5);
+        void TM_AddBitOptions(int taskId, int? subTaskId, int subTaskType, ref int? returnValue, ref string errorString, CommServDBORMContext db);
+        void TM_AddMissingEnities(int taskId, int? subTaskId, ref int? returnValue, ref string errorString, CommServDBORMContext db);
+        void TM_decoupleTask(int taskId, int subTaskId, string taskName, int userId, int assocId, ref int errorCode, ref string errorString);
+        void TM_doesLiveSyncTaskNeedToRun(int? taskId, int? subTaskId, int initFrom, ref int? needToRun, ref int? errorCode, ref string errorString, ref XElement resultXml, CommServDBORMContext db);
+        void TM_doesReplicationTaskNeedToRun(int? taskId, int? subTaskId, int initFrom, ref int? needToRun, ref int? errorCode, ref string errorString, ref XElement resultXml, CommServDBORMContext db);
+        List<CvEntitiesMsg.TM_AdminEntity> TM_GetAdminEntity(int taskId, int? subTaskId, int initFrom, CommServDBORMContext db);
+        IEnumerable<TM_BackupEntity> TM_GetBackupEntity(int taskId, int? subTaskId, string sequenceNumber, int initFrom, int backupLevel, XElement entities, ref string errorString, int? runTimeAssocId, XElement options, CommServDBORMContext db, int userId);
+        void TM_GetContinuousPatterns(ref int errorCode, ref string errorString);
+        void TM_GetJobCompletedPatterns(ref int errorCode, ref string errorString);
+        long? TM_GetNextJobId(CommServDBORMContext db);
+        void TM_GetTaskDetailByJob(long jobId, int userId, int localeId, ref XElement taskDetail);
+        void TM_GetVSAJobCompletedPatterns(ref int errorCode, ref string errorString);
+        XElement TM_GetXMLJobOptions(long jobId);
+        void TM_InsertJobAndOptions(int jobRequestId, int assocId, int taskId, int? subTaskId, int subTaskType, long predecessor, string sequenceNumber, int status, int initFrom, int userId, int jobTaskNo, int totalJobs, XElement entityList, XElement entityInfo, ref long? jobId, ref int? errorCode, ref string errorString, CommServDBORMContext db);
+        void TM_InsertJobOptions(int jobRequestId, int taskId, int? subTaskId, int userId, XElement options, long? jobId, ref int? errorCode, ref string errorString, CommServDBORMContext db);
+        void TM_InsertJobResubmitOptions(int taskId, int subTaskId, long jobId, ref int errorCode, ref string errorString);
+        void TM_InsertRunTaskOptions(int taskId, int? subTaskId, long jobId, XElement options, ref int? errorCode, ref string errorString, CommServDBORMContext db);
+        void TM_maintenance(ref XElement result, CommServDBORMContext db);
+        void TM_ProcessOSCRequest(int taskId, int? subTaskId, int userId, XElement request, ref int? needToRun, ref long? jobId, ref int? errorCode, ref string errorString, CommServDBORMContext db);
+        void TM_removeAlert(int taskId, int alertId);
+        void TM_ResetNextStartTimeForContSched(XElement entities, ref int? errorCode, ref string errorString, CommServDBORMContext db);
+        void TM_SecurityCheckForTask(int taskId, int userId, int? operation, ref string errorString, CommServDBORMContext db);
+        void TM_setAlert(int taskId, int alertId, CommServDBORMContext db);
+        CvEntitiesMsg.VMP_ValidateVmJobResult VMP_ValidateVMJob(int subTaskId, int userId, XElement entities, CommServDBORMContext db);
+    }
+
     public interface ICVTaskMgrUtilDBContext
     {
+        void changeTaskOwner(int oldUserId, int newUserId);
+        bool CheckIfSearchIsImplicitAssociatedtoScheduleOnly(int subTaskId);
+        void clearAllSchedulingFlagsOnStartUp();
+        void ClearPatternScheduling(long patternId);
+        void ClearSyncStatus(int sourceSubclientId, int destClientId);
+        void DeleteAllRunTimesForPattern(long patternId, CommServDBORMContext db);
+        void DeleteFromLMUserSearch(int searchId);
+        void DeleteScheduleAssociationForLMPolicy(int taskId);
+        void DeleteUnprocessedRunTimeForPattern(long patternId, CommServDBORMContext db);
+        object executeScalarWrapper(string sql);
+        bool GetIsScheduleAssociatedToPlan(long taskId, ref int errorCode, ref string errorString);
+        void MarkCreateTaskReqProcessed(int requestId);
+        void MarkPatternDeleted(long patternId, CommServDBORMContext db);
+        void MarkPatternDeletedForDeletedTask(long patternId, CommServDBORMContext db);
+        void MarkRunTimeAssocProcssed(int runTimeAssocId);
+        void MarkRunTimeProcssed(int runTimeId);
+        void sanitizeTMRunTimes();
+        void TM_GetNextBackupInfo(ref string xml);
+        IEnumerable<TM_TimezoneJobstartTime> TM_getTaskTimezones(int patternId, CommServDBORMContext db);
+        void TMFilterSubclientsByOperationWindowWrapper(ref string xml, int operation);
         TmTask GetTaskForPattern(long patternId, CommServDBORMContext db);
         TmRunTime GetRunTimeForPattern(long patternId, CommServDBORMContext db);
         TmSubTask GetSubTaskForRunTimeAssocId(int runTimeAssocId);
@@ -21,7 +80,7 @@ namespace CV.WebServer.Services
         int CheckIfException(int unixTime, int calendarId, int skipOccurence, int skipDay, int skipWhen, long skipDayNumber, CommServDBORMContext db);
     }
 
-    public class CVTaskMgrUtilDBContext : ICVTaskMgrUtilDBContext
+    public partial class CVTaskMgrUtilDBContext : ICVTaskMgrUtilDBContext
     {
         private static readonly DateTime unixZero = new DateTime(1970, 1, 1);
         private readonly Func<CommServDBORMContext> _newContext;
@@ -119,6 +178,16 @@ namespace CV.WebServer.Services
                 case 10: return weekend;
                 default: return (int)day.DayOfWeek == kind - 1;
             }
+        }
+    }
+
+    public partial class CVTMDataContext : ICVTMDataContext
+    {
+        private readonly Func<CommServDBORMContext> _newContext;
+
+        public CVTMDataContext(Func<CommServDBORMContext> newContext)
+        {
+            _newContext = newContext;
         }
     }
 }

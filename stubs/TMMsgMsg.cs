@@ -24,11 +24,6 @@ namespace TMMsgMsg
         public TMMsgMsg.VMProvisioningOption vmProvisioningOption;
     }
 
-    public static class AdminServerOperation
-    {
-        public static void PerformServerOperations() { throw new NotImplementedException(); }
-    }
-
     public class AdvancedRestoreOption
     {
         public string guid;
@@ -285,7 +280,7 @@ namespace TMMsgMsg
 
     public class CVBinaryDecoder
     {
-        public void UnserializeObject(byte[] p1) { throw new NotImplementedException(); }
+        public object UnserializeObject(byte[] p1) { throw new NotImplementedException(); }
     }
 
     public enum CVSchedulerSubTaskType
@@ -559,7 +554,7 @@ namespace TMMsgMsg
 
     public class GetTasksForCalendarResp
     {
-        public string tasks;
+        public List<TMMsgMsg.TasksForCalendar> tasks;
     }
 
     public enum GUI_OPERATION
@@ -705,12 +700,17 @@ namespace TMMsgMsg
 
     public class LiveSyncReplicationInfo
     {
+        public TMMsgMsg.SubClientEntity source;
+        public TMMsgMsg.SubClientEntity destination;
+        public CvEntitiesMsg.SubtaskEntity subTask;
+        public bool isDumpEnabledSc;
+        public bool isisDumpEnabledScSet;
     }
 
     public class LiveSyncReplicationReq
     {
         public TMMsgMsg.ListPropertyLevels propertyLevel;
-        public string siteInfo;
+        public TMMsgMsg.LiveSyncReplicationInfo siteInfo;
     }
 
     public enum LocaleMessages
@@ -1186,6 +1186,12 @@ namespace TMMsgMsg
     {
         public int clientId;
         public int subclientId;
+        public int applicationId;
+        public int instanceId;
+        public int backupsetId;
+        public string backupsetName;
+        public string clientName;
+        public string instanceName;
     }
 
     public class Subscription
@@ -1261,7 +1267,7 @@ namespace TMMsgMsg
         public int destClientId;
         public string destConfigOptions;
         public string destPath;
-        public string fromTime;
+        public int fromTime;
         public int ownerId;
         public string sourceConfigOptions;
         public int srcApplicationId;
@@ -1387,7 +1393,7 @@ namespace TMMsgMsg
         public List<TMMsgMsg.OperationEntity> operationEntities;
         public TMMsgMsg.TaskOpType opType;
         public TMMsgMsg.RunTaskOptions runTaskOptions;
-        public List<object> subtaskEntity;
+        public List<CvEntitiesMsg.SubtaskEntity> subtaskEntity;
         public List<CvEntitiesMsg.TaskEntity> taskEntities;
     }
 
@@ -1472,7 +1478,7 @@ namespace TMMsgMsg
         public List<uint> runTimes;
         public int subTaskId;
         public TMMsgMsg.SubTaskType subTaskType;
-        public long taskId;
+        public uint taskId;
         public string taskName;
     }
 
@@ -1637,11 +1643,6 @@ namespace TMMsgMsg
         public bool exportMediaAfterJobFinishes;
     }
 
-    public class VirtualMachineOption
-    {
-        public TMMsgMsg.OneTouchResponse oneTouchResponse;
-    }
-
     public class VirtualServerRstOption
     {
         public TMMsgMsg.DiskLevelVMRestoreOption diskLevelVMRestoreOption;
@@ -1706,7 +1707,7 @@ namespace TMMsgMsg
 
     public static class XMLTraverse
     {
-        public static void Traverse(string p1, TMMsgMsg.EntityTypeHandler p2, string p3, bool p4, bool p5) { throw new NotImplementedException(); }
+        public static XElement Traverse(string p1, TMMsgMsg.EntityTypeHandler p2, string p3, bool p4, bool p5) { throw new NotImplementedException(); }
     }
 
 }

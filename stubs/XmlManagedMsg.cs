@@ -16,6 +16,7 @@ namespace XmlManagedMsg
     {
         public static string encode(object message)
         {
+            if (message is XNode node) return node.ToString(SaveOptions.DisableFormatting);
             return ToElement(message.GetType().Name, message).ToString(SaveOptions.DisableFormatting);
         }
 
@@ -88,9 +89,11 @@ namespace XmlManagedMsg
             }
         }
 
-        public static void ReadXml(string xml, object message)
+        /// <summary>Fills the message from the XML and hands it back.</summary>
+        public static object ReadXml(string xml, object message)
         {
             Fill(XElement.Parse(xml), message);
+            return message;
         }
 
         internal static void Fill(XElement element, object target)
