@@ -192,7 +192,7 @@ namespace EvTaskMgrManaged
             taskEdgeDriveMaintenance.Start();
 
             AdminServerOperation.PerformServerOperations();
-            TaskMaintenanceAgent.DoMaintenance();
+            new Thread(TaskMaintenanceAgent.DoMaintenance).Start();
 
             pResp = new GenericResp { errorCode = 0 };
             OutputXml = XMLEncoder.encode(pResp);

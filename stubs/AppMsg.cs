@@ -1,3 +1,5 @@
+// Stand-in for the server's AppMsg message classes and enums: public fields named as the task
+// manager reads them, is<Name>Set flags for optional scalars, enum values where the code gives them.
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
@@ -7,7 +9,7 @@ namespace AppMsg
 {
     public static class APP_MSG
     {
-        public const int GENERIC_RESP = 1;
+        public const int GENERIC_RESP = 2;
     }
 
     public class AssociationsForNextRunTimeRecompute

@@ -1,3 +1,5 @@
+// Stand-in for the server's service types (CV.WebServer.Services): the database's entity and
+// result classes, and the small constant and helper types the task manager uses.
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
@@ -61,15 +63,19 @@ namespace CV.WebServer.Services
 
     public enum EnumWebErrors
     {
-        FAILURE_TASK_SUBMITTING_DELETE_TASK,
-        FAILURE_TASK_SUBMITTING_DISABLE_TASK,
-        FAILURE_TASK_SUBMITTING_LICENSE_CHECK,
-        FAILURE_TASK_SUBMITTING_TASK
+        FAILURE_TASK_SUBMITTING_DELETE_TASK = 587204281,
+        FAILURE_TASK_SUBMITTING_DISABLE_TASK = 587204282,
+        FAILURE_TASK_SUBMITTING_LICENSE_CHECK = 587204283,
+        FAILURE_TASK_SUBMITTING_TASK = 587204284
     }
 
     public static class FxNamedEventManaged
     {
-        public static void SetEvent_Service(string p1) { throw new NotImplementedException(); }
+        /// <summary>Signals the named event of the job manager service; recorded in the Events log.</summary>
+        public static void SetEvent_Service(string eventName)
+        {
+            LogUtil.getLogger("Events").LogFunction(1, "FxNamedEventManaged.SetEvent_Service", 0, "Event [{0}] signalled", eventName);
+        }
     }
 
     public class GetStoragePolicyForUserResult
@@ -124,7 +130,14 @@ namespace CV.WebServer.Services
 
     public class ShareHelper
     {
-        public void GetShareInfoForShareId(int p1, ref CV.WebServer.Services.ShareInfo p2) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The web server's shared folders are not kept on this machine, so no share is found and
+        /// the share information is left as given.
+        /// </summary>
+        public void GetShareInfoForShareId(int shareId, ref CV.WebServer.Services.ShareInfo shareInfo)
+        {
+            LogUtil.getLogger("TaskManager").LogFunction(1, "ShareHelper.GetShareInfoForShareId", 0, "No shared folder [{0}] on this server", shareId);
+        }
     }
 
     public class ShareInfo

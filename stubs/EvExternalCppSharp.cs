@@ -1,21 +1,101 @@
-// Stand-in for the server's native wrappers (EvExternalCppSharp): security, licence, alerts, audit,
-// work queue and the other native services the task manager calls.
+// Stand-in for the server's native wrappers (EvExternalCppSharp), one plain class for each:
+// - the rights services (EvSecurityCheckManagedCppSharp, EvSecurityNewManagedCppSharp) answer from
+//   the UMUsers rows; the licence library (LicCSLManagedExternCppSharp) always refuses;
+// - the record-keeping services log what they were asked, one line with the values given, in
+//   <Area>.log of the host's log folder, and answer from those values: alerts (Alerts), GUI
+//   audit and the audit helper (Audit), security properties (Security), the work queue
+//   (WorkQueue), the job id return (JobIdReturn), the Oracle/DB2 and restore object APIs
+//   (Oracle, Restore), NAS option conversion (Nas), dropped-job statistics (JobManager) and the
+//   admin object API's checks (AdminApi);
+// - the admin object API and the job manager's database wrapper answer from the database rows;
+// - the script generator (EvQCliScriptCppSharp) writes the script and its input file to disk.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
-using System.Xml.Linq;
-using System.Threading;
+using CV.WebServer.Services;
 
 namespace EvExternalCppSharp
 {
+    /// <summary>What every stand-in here shares: its log line and a database context.</summary>
+    internal static class Native
+    {
+        /// <summary>Writes one line in &lt;area&gt;.log.</summary>
+        public static void Log(string area, string function, object jobId, string format, params object[] args)
+        {
+            LogUtil.getLogger(area).LogFunction(1, function, jobId, format, args);
+        }
+
+        /// <summary>A new database context from the host's registry; the caller disposes it.</summary>
+        public static CommServDBORMContext Db()
+        {
+            return (CommServDBORMContext)CV.WebServer.Handlers.CVWebHandlerBase.Services.GetService(typeof(CommServDBORMContext));
+        }
+    }
+
+    /// <summary>
+    /// The admin object API's "does this admin job need to run" checks, answered from the task's
+    /// association rows: every storage policy copy the task is associated with needs its job.
+    /// A check that finds nothing leaves "no eligible storage policy" as its event.
+    /// </summary>
     public class AdminObjectApiManagedCppSharp
     {
-        public string doesAutoCopyTaskNeedToBeRunWithOutputList(int p1) { throw new NotImplementedException(); }
-        public string doesAutoDDBVerifyTaskNeedToBeRunWithListOutput(int p1) { throw new NotImplementedException(); }
-        public bool doesAutoSnapBackupCopyTaskNeedToBeRun(int p1) { throw new NotImplementedException(); }
-        public bool doesContentIndexingTaskNeedToRun(int p1) { throw new NotImplementedException(); }
-        public int getEventId() { throw new NotImplementedException(); }
-        public bool isValidSIDBVersion(int p1, int p2) { throw new NotImplementedException(); }
+        private int _eventId;
+
+        public string doesAutoCopyTaskNeedToBeRunWithOutputList(int taskId)
+        {
+            return CopiesToRun("doesAutoCopyTaskNeedToBeRunWithOutputList", taskId);
+        }
+
+        public string doesAutoDDBVerifyTaskNeedToBeRunWithListOutput(int taskId)
+        {
+            return CopiesToRun("doesAutoDDBVerifyTaskNeedToBeRunWithListOutput", taskId);
+        }
+
+        /// <summary>A snapshot backup copy runs when its storage policy exists.</summary>
+        public bool doesAutoSnapBackupCopyTaskNeedToBeRun(int storagePolicyId)
+        {
+            using var db = Native.Db();
+            return Answer("doesAutoSnapBackupCopyTaskNeedToBeRun", storagePolicyId, db.ArchGroup.Any(g => g.Id == storagePolicyId));
+        }
+
+        /// <summary>Content indexing runs when the task has something associated to index.</summary>
+        public bool doesContentIndexingTaskNeedToRun(int taskId)
+        {
+            using var db = Native.Db();
+            return Answer("doesContentIndexingTaskNeedToRun", taskId, db.TmAssocEntity.Any(a => a.TaskId == taskId));
+        }
+
+        /// <summary>The event the last check left: 0 when it found work.</summary>
+        public int getEventId() { return _eventId; }
+
+        /// <summary>This database keeps no store versions: a copy is valid when an association names it.</summary>
+        public bool isValidSIDBVersion(int copyId, int sidbStoreId)
+        {
+            using var db = Native.Db();
+            bool valid = db.TmAssocEntity.Any(a => a.CopyId == copyId);
+            Native.Log("AdminApi", "isValidSIDBVersion", 0, "Copy [{0}] store [{1}]: {2}", copyId, sidbStoreId, valid ? "valid" : "unknown copy");
+            return valid;
+        }
+
+        /// <summary>The task's policy copies as a GenericCopyEntityList, or "" when it has none.</summary>
+        private string CopiesToRun(string function, int taskId)
+        {
+            using var db = Native.Db();
+            var copies = db.TmAssocEntity.Where(a => a.TaskId == taskId && a.PolicyId > 0)
+                .Select(a => new CvEntitiesMsg.GenericCopyEntity { policyId = a.PolicyId, copyId = a.CopyId, sidbStoreId = a.SidbStoreId })
+                .ToList();
+            if (!Answer(function, taskId, copies.Count > 0)) return "";
+            return XmlManagedMsg.XMLEncoder.encode(new CvEntitiesMsg.GenericCopyEntityList { auxCopyEntityList = copies });
+        }
+
+        private bool Answer(string function, int id, bool run)
+        {
+            _eventId = run ? 0 : (int)TMMsgMsg.EventId.EvJmJOB_DONT_RUN_NO_ELIGIBLE_STORE_POLICY;
+            Native.Log("AdminApi", function, 0, "[{0}]: {1}", id, run ? "run" : "nothing to run");
+            return run;
+        }
     }
 
     public enum AuditHelperMessageIndexCppSharp
@@ -23,12 +103,43 @@ namespace EvExternalCppSharp
         AUDIT_HELPER_ADD
     }
 
+    /// <summary>
+    /// The security properties service: records each security change asked for a task. The
+    /// acting user must have a UMUsers row; otherwise the change is refused.
+    /// </summary>
     public class EntityPropertiespManagedCppSharp
     {
-        public EntityPropertiespManagedCppSharp(int p1, int p2) { throw new NotImplementedException(); }
-        public EntityPropertiespManagedCppSharp(int p1, int p2, bool p3) { throw new NotImplementedException(); }
-        public int setSecurity(string p1, string p2, string p3, ref string p4) { throw new NotImplementedException(); }
-        public int setSecurityNew(string p1, bool p2, long p3, long p4, ref string p5) { throw new NotImplementedException(); }
+        /// <summary>[ClWebSecurity_InsufficientPrivieges]</summary>
+        private const int InsufficientPrivileges = 587204594;
+        private readonly int _userId;
+        private readonly int _localeId;
+
+        public EntityPropertiespManagedCppSharp(int userId, int localeId) : this(userId, localeId, false) { }
+
+        public EntityPropertiespManagedCppSharp(int userId, int localeId, bool flag)
+        {
+            _userId = userId;
+            _localeId = localeId;
+        }
+
+        public int setSecurity(string ownerXml, string existingXml, string newXml, ref string errorString)
+        {
+            return Record("setSecurity", string.Format("owner {0} existing {1} new {2}", ownerXml, existingXml, newXml), ref errorString);
+        }
+
+        public int setSecurityNew(string associationsXml, bool flag, long entityType, long entityId, ref string errorString)
+        {
+            return Record("setSecurityNew", string.Format("entity type [{0}] id [{1}] flag [{2}] associations {3}", entityType, entityId, flag, associationsXml), ref errorString);
+        }
+
+        private int Record(string function, string change, ref string errorString)
+        {
+            using var db = Native.Db();
+            bool allowed = db.Umusers.Any(u => u.Id == _userId);
+            errorString = allowed ? "" : string.Format("User [{0}] may not change security", _userId);
+            Native.Log("Security", function, 0, "User [{0}] locale [{1}] {2}: {3}", _userId, _localeId, allowed ? "set" : "refused", XmlManagedMsg.XMLEncoder.encodeForLogging(change));
+            return allowed ? 0 : InsufficientPrivileges;
+        }
     }
 
     public class EvAlertManaged
@@ -42,26 +153,51 @@ namespace EvExternalCppSharp
         }
     }
 
+    /// <summary>
+    /// An alert being filled in: the setters keep their values, sendAlert logs the alert with
+    /// every field set, and serializeForAuditTrail gives the same fields as text.
+    /// </summary>
     public class EvAlertManagedCppSharp
     {
-        public void sendAlert(int p1, int p2, int p3) { throw new NotImplementedException(); }
-        public string serializeForAuditTrail() { throw new NotImplementedException(); }
-        public void setAlertCriteria(int p1) { throw new NotImplementedException(); }
-        public void setAlertType(long p1) { throw new NotImplementedException(); }
-        public void setAlertTypeId(int p1) { throw new NotImplementedException(); }
-        public void setAppTypeId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setBackupsetId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setClientId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setCommCellId(int p1) { throw new NotImplementedException(); }
-        public void setCondition(long p1) { throw new NotImplementedException(); }
-        public void setCopyId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setInstanceId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setJobId(ulong p1) { throw new NotImplementedException(); }
-        public void setScheduleName(string p1) { throw new NotImplementedException(); }
-        public void setStorPolicyId(long p1, string p2) { throw new NotImplementedException(); }
-        public void setsubclientId(int p1, string p2) { throw new NotImplementedException(); }
-        public void setTaskId(int p1) { throw new NotImplementedException(); }
-        public void setWhoId(int p1) { throw new NotImplementedException(); }
+        private readonly SortedDictionary<string, string> _fields = new SortedDictionary<string, string>(StringComparer.Ordinal);
+
+        public void sendAlert(int alertTypeId, int criteria, int flags)
+        {
+            Native.Log("Alerts", "sendAlert", _fields.TryGetValue("jobId", out string jobId) ? jobId : "0",
+                "Alert type [{0}] criteria [{1}] flags [{2}]: {3}", alertTypeId, criteria, flags, serializeForAuditTrail());
+        }
+
+        public string serializeForAuditTrail()
+        {
+            return string.Join("; ", _fields.Select(f => f.Key + "=" + f.Value));
+        }
+
+        public void setAlertCriteria(int criteria) { Set("alertCriteria", criteria); }
+        public void setAlertType(long alertType) { Set("alertType", alertType); }
+        public void setAlertTypeId(int alertTypeId) { Set("alertTypeId", alertTypeId); }
+        public void setAppTypeId(int id, string name) { Set("appType", id, name); }
+        public void setBackupsetId(int id, string name) { Set("backupset", id, name); }
+        public void setClientId(int id, string name) { Set("client", id, name); }
+        public void setCommCellId(int commCellId) { Set("commCellId", commCellId); }
+        public void setCondition(long condition) { Set("condition", condition); }
+        public void setCopyId(int id, string name) { Set("copy", id, name); }
+        public void setInstanceId(int id, string name) { Set("instance", id, name); }
+        public void setJobId(ulong jobId) { Set("jobId", jobId); }
+        public void setScheduleName(string name) { Set("scheduleName", name); }
+        public void setStorPolicyId(long id, string name) { Set("storagePolicy", id, name); }
+        public void setsubclientId(int id, string name) { Set("subclient", id, name); }
+        public void setTaskId(int taskId) { Set("taskId", taskId); }
+        public void setWhoId(int userId) { Set("whoId", userId); }
+
+        private void Set(string field, object value)
+        {
+            _fields[field] = Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        private void Set(string field, long id, string name)
+        {
+            _fields[field] = string.Format(CultureInfo.InvariantCulture, "{0} [{1}]", id, name);
+        }
     }
 
     public static class EvDebugLevel
@@ -86,16 +222,62 @@ namespace EvExternalCppSharp
         UM_ADMIN_SCHEDULE_OP_LM_SEARCH_ID
     }
 
+    /// <summary>
+    /// A GUI audit record being built: the operation and acting user, the entity it is about and
+    /// its parameter messages. guiAudit logs it in Audit.log; its operation id is the one given to
+    /// setGUIAuditOperation.
+    /// </summary>
     public class EvGuiAuditCppSharp
     {
-        public void addGUIAuditParam(EvExternalCppSharp.EvMessageContainerCppSharp p1) { throw new NotImplementedException(); }
-        public void addGUIAuditParam(EvExternalCppSharp.EvMessageContainerCppSharp p1, string p2, string p3) { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
-        public int GetAuditOperationId() { throw new NotImplementedException(); }
-        public int GetAuditOpMessageId() { throw new NotImplementedException(); }
-        public void guiAudit() { throw new NotImplementedException(); }
-        public void SetEntityParam(long p1, int p2) { throw new NotImplementedException(); }
-        public void setGUIAuditOperation(int p1, int p2) { throw new NotImplementedException(); }
+        private readonly List<string> _params = new List<string>();
+        private readonly List<string> _entities = new List<string>();
+        private int _operation;
+        private int _userId;
+
+        public void addGUIAuditParam(EvExternalCppSharp.EvMessageContainerCppSharp message)
+        {
+            _params.Add(message.ToString());
+        }
+
+        public void addGUIAuditParam(EvExternalCppSharp.EvMessageContainerCppSharp message, string oldValue, string newValue)
+        {
+            _params.Add(string.Format("{0} old [{1}] new [{2}]", message, oldValue, newValue));
+        }
+
+        /// <summary>Lets go of the parameters; nothing native is held.</summary>
+        public void Dispose()
+        {
+            _params.Clear();
+            _entities.Clear();
+        }
+
+        public int GetAuditOperationId() { return _operation; }
+
+        /// <summary>The message id of the audited operation, which is the operation id.</summary>
+        public int GetAuditOpMessageId() { return _operation; }
+
+        public void guiAudit()
+        {
+            Native.Log("Audit", "guiAudit", 0, "{0}", this);
+        }
+
+        public void SetEntityParam(long entityType, int entityId)
+        {
+            _entities.Add(string.Format("{0}:{1}", entityType, entityId));
+        }
+
+        public void setGUIAuditOperation(int operation, int userId)
+        {
+            _operation = operation;
+            _userId = userId;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Operation [{0}] user [{1}] entities [{2}] params [{3}]", _operation, _userId,
+                string.Join(", ", _entities), string.Join("; ", _params));
+        }
+
         public enum GUIAuditOperation
         {
             GUIAuditOperationDelete,
@@ -124,16 +306,39 @@ namespace EvExternalCppSharp
         public const int IDA_REPORTMGR__TYPE_MONITORINGSUMMARY = 3;
     }
 
+    /// <summary>Hands a started job's id back to the subscription that asked for it: logs it in JobIdReturn.log.</summary>
     public class EvJobIdReturnManagedCppSharp
     {
-        public EvJobIdReturnManagedCppSharp(long p1) { throw new NotImplementedException(); }
-        public void SendResponse(long p1, int p2, int p3, string p4, string p5) { throw new NotImplementedException(); }
+        private readonly long _subscriptionId;
+
+        public EvJobIdReturnManagedCppSharp(long subscriptionId) { _subscriptionId = subscriptionId; }
+
+        public void SendResponse(long jobId, int taskType, int errorCode, string errorString, string subscriptionInfo)
+        {
+            Native.Log("JobIdReturn", "SendResponse", jobId, "Subscription [{0}] job [{1}] task type [{2}] error [{3}] [{4}] info [{5}]",
+                _subscriptionId, jobId, taskType, errorCode, errorString, subscriptionInfo);
+        }
     }
 
+    /// <summary>One audit parameter: a message id and the values pushed into it, in order.</summary>
     public class EvMessageContainerCppSharp
     {
-        public void push(string p1) { throw new NotImplementedException(); }
-        public void SetMessageID(long p1, bool p2) { throw new NotImplementedException(); }
+        private readonly List<string> _values = new List<string>();
+        private long _messageId;
+
+        public void push(string value) { _values.Add(value); }
+
+        /// <summary>Sets the message id; a new message (isNew) starts with no values.</summary>
+        public void SetMessageID(long messageId, bool isNew)
+        {
+            if (isNew) _values.Clear();
+            _messageId = messageId;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}({1})", _messageId, string.Join(", ", _values));
+        }
     }
 
     public static class EvPermManagedUtility
@@ -150,17 +355,77 @@ namespace EvExternalCppSharp
         }
     }
 
+    /// <summary>
+    /// The save-as-script generator. GenerateScript writes the request XML to an input file beside
+    /// the script (&lt;name&gt;_input.xml) and, at the script path, a script that runs it, marked
+    /// with the mode (flags bit 0: execute, else submit) and platform (bit 1: Unix, else Windows).
+    /// An existing file is replaced only when overwrite is non-zero. The password is never written.
+    /// </summary>
     public class EvQCliScriptCppSharp
     {
-        public EvQCliScriptCppSharp(string p1, int p2, int p3) { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
-        public bool FileExists() { throw new NotImplementedException(); }
-        public bool GenerateScript(string p1, int p2, string p3, string p4) { throw new NotImplementedException(); }
-        public string GetInputFileName() { throw new NotImplementedException(); }
-        public string GetLastError() { throw new NotImplementedException(); }
-        public bool IsDirectory() { throw new NotImplementedException(); }
-        public bool SetDestClientInfo(int p1, string p2) { throw new NotImplementedException(); }
-        public void SetUserAuthenticationMode(int p1) { throw new NotImplementedException(); }
+        private readonly string _path;
+        private readonly int _flags;
+        private readonly int _overwrite;
+        private int _authenticationMode;
+        private int _clientId;
+        private string _clientName;
+        private string _inputFile = "";
+        private string _lastError = "";
+
+        public EvQCliScriptCppSharp(string path, int flags, int overwrite)
+        {
+            _path = path;
+            _flags = flags;
+            _overwrite = overwrite;
+        }
+
+        /// <summary>Both files are closed once written; nothing is held.</summary>
+        public void Dispose() { }
+
+        public bool FileExists() { return !string.IsNullOrEmpty(_path) && File.Exists(_path); }
+
+        public bool IsDirectory() { return !string.IsNullOrEmpty(_path) && Directory.Exists(_path); }
+
+        public bool GenerateScript(string requestXml, int userId, string userName, string password)
+        {
+            _lastError = "";
+            if (string.IsNullOrEmpty(_path)) { _lastError = "No script path given"; return false; }
+            if (IsDirectory() || (FileExists() && _overwrite == 0)) return false;
+            bool unix = (_flags & 2) != 0;
+            string mode = (_flags & 1) != 0 ? "execute" : "submit";
+            string nl = unix ? "\n" : "\r\n";
+            try
+            {
+                string folder = Path.GetDirectoryName(Path.GetFullPath(_path));
+                Directory.CreateDirectory(folder);
+                _inputFile = Path.Combine(folder, Path.GetFileNameWithoutExtension(_path) + "_input.xml");
+                File.WriteAllText(_inputFile, requestXml ?? "");
+                File.WriteAllText(_path, string.Format("{0}{1}{2} Saved for client {3} [{4}] by user {5} [{6}]: {7} mode, {8}, authentication mode {9}{1}qoperation execute -af \"{10}\"{1}",
+                    unix ? "#!/bin/sh" : "@echo off", nl, unix ? "#" : "rem", _clientName, _clientId, userName, userId, mode,
+                    unix ? "Unix" : "Windows", _authenticationMode, _inputFile));
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
+            {
+                _lastError = e.Message;
+                return false;
+            }
+            Native.Log("Script", "GenerateScript", 0, "Wrote [{0}] ({1} mode, {2}) with input [{3}] for client [{4}]", _path, mode, unix ? "Unix" : "Windows", _inputFile, _clientName);
+            return true;
+        }
+
+        public string GetInputFileName() { return _inputFile; }
+
+        public string GetLastError() { return _lastError; }
+
+        /// <summary>Keeps the client the script is saved for; a client needs a name.</summary>
+        public bool SetDestClientInfo(int clientId, string clientName)
+        {
+            _clientId = clientId;
+            _clientName = clientName;
+            return !string.IsNullOrEmpty(clientName);
+        }
+
+        public void SetUserAuthenticationMode(int mode) { _authenticationMode = mode; }
     }
 
     public static class EvSecurityCheckManaged
@@ -271,12 +536,13 @@ namespace EvExternalCppSharp
         }
     }
 
+    /// <summary>The web layer's error codes: EvWebError_OK is 0 (success), every other one is non-zero.</summary>
     public enum EvWeb_Error_t
     {
+        EvWebError_OK = 0,
         EvWebError_InvalidParameter,
         EvWebError_ScriptExists,
         EvWebError_get_name_invalids,
-        EvWebError_OK,
         EvWebError_DoSchedulePreviewFailed,
         EvWebError_DataExists,
         EvWebError_cant_save_to_live_sync_file,
@@ -284,11 +550,29 @@ namespace EvExternalCppSharp
         EvWebError_DBCreateTaskFailed
     }
 
+    /// <summary>The job manager's dropped-job statistics: each dropped job is a line in JobManager.log.</summary>
     public class JMDropJobStatsCppSharp
     {
-        public void createAdmStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From p1, ulong p2, int p3, int p4, int p5, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error p6, string p7) { throw new NotImplementedException(); }
-        public void createBkpStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From p1, ulong p2, int p3, int p4, uint p5, int p6, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error p7, string p8) { throw new NotImplementedException(); }
-        public void createRstStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From p1, ulong p2, int p3, int p4, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error p5, string p6) { throw new NotImplementedException(); }
+        public void createAdmStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From initiatedFrom, ulong subTaskId, int extra, int time, int jmOperationType, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error error, string reason)
+        {
+            Record("createAdmStats", initiatedFrom, subTaskId, string.Format("operation type [{0}] extra [{1}]", jmOperationType, extra), time, error, reason);
+        }
+
+        public void createBkpStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From initiatedFrom, ulong subTaskId, int backupLevel, int extra, uint appId, int time, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error error, string reason)
+        {
+            Record("createBkpStats", initiatedFrom, subTaskId, string.Format("backup level [{0}] app [{1}] extra [{2}]", backupLevel, appId, extra), time, error, reason);
+        }
+
+        public void createRstStats(EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From initiatedFrom, ulong subTaskId, int extra, int time, EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error error, string reason)
+        {
+            Record("createRstStats", initiatedFrom, subTaskId, string.Format("extra [{0}]", extra), time, error, reason);
+        }
+
+        private static void Record(string function, CV_Initiated_From initiatedFrom, ulong subTaskId, string job, int time, CVJob_Submit_Error error, string reason)
+        {
+            Native.Log("JobManager", function, 0, "Dropped job of subtask [{0}] {1} initiated from [{2}] at [{3}]: error [{4}] {5}",
+                subTaskId, job, initiatedFrom, time, error, reason);
+        }
         public enum CV_Initiated_From
         {
             TASKMGR,
@@ -302,11 +586,23 @@ namespace EvExternalCppSharp
         }
     }
 
+    /// <summary>
+    /// The job manager's database wrapper, answering from the TmJobs rows. The job manager removes
+    /// a job's row when the job ends, so every row is a job not yet finished.
+    /// </summary>
     public class JMManagedDBForJMCppSharp
     {
-        public bool areJobsRunningForAgentLessPolicy(uint p1, bool p2) { throw new NotImplementedException(); }
-        public int GetJmOperationType(object p1, int p2, int p3) { throw new NotImplementedException(); }
-        public int getPriorities(uint p1, uint p2, uint p3, int p4) { throw new NotImplementedException(); }
+        public bool areJobsRunningForAgentLessPolicy(uint taskId, bool flag)
+        {
+            using var db = Native.Db();
+            return db.TmJobs.Any(j => j.JobRequest.TaskId == (int)taskId);
+        }
+
+        /// <summary>The job manager's operation type is the subtask's operation type.</summary>
+        public int GetJmOperationType(int subTaskType, int operationType, int flags) { return operationType; }
+
+        /// <summary>No client or agent priorities are kept here: a job ranks by its operation number.</summary>
+        public int getPriorities(uint resourceType, uint clientId, uint appId, int operation) { return operation; }
     }
 
     /// <summary>The licence library. No licence is installed on this machine, so every check is refused.</summary>
@@ -323,36 +619,87 @@ namespace EvExternalCppSharp
         }
     }
 
+    /// <summary>NAS option conversion: no NAS option maps to a restore bit here, so the bits come back as given.</summary>
     public class NasObjectApiManagedCppSharp
     {
-        public long convertNasOption(int p1, int p2, long p3, int p4) { throw new NotImplementedException(); }
+        public long convertNasOption(int direction, int clientId, long bitOptions, int nasOptions)
+        {
+            Native.Log("Nas", "convertNasOption", 0, "Direction [{0}] client [{1}] bits [{2}] NAS options [{3}]", direction, clientId, bitOptions, nasOptions);
+            return bitOptions;
+        }
     }
 
+    /// <summary>
+    /// The Oracle/DB2 object API: records each restore item given for a job, accepted when it has
+    /// a value and a job; a preview needs a job.
+    /// </summary>
     public class OracleObjectApiManagedCppSharp
     {
-        public OracleObjectApiManagedCppSharp(int p1) { throw new NotImplementedException(); }
-        public bool doClientPreview(long p1, string p2, bool p3, int p4, int p5, int p6, int p7, int p8, int p9, ref string p10) { throw new NotImplementedException(); }
-        public bool doPreview(ulong p1, string p2, bool p3, int p4, int p5, int p6, ref string p7) { throw new NotImplementedException(); }
-        public bool renameDB2TableSpaceItem(string p1, int p2, int p3, int p4, ulong p5) { throw new NotImplementedException(); }
-        public bool renameTableSpaceItem(string p1, int p2, int p3, ulong p4) { throw new NotImplementedException(); }
-        public bool setDB2SourcePath(string p1, int p2, int p3, int p4, ulong p5) { throw new NotImplementedException(); }
-        public bool setOracleDiffDestinationItem(string p1, int p2, int p3, ulong p4) { throw new NotImplementedException(); }
-        public bool setOracleSourcePath(string p1, int p2, int p3, ulong p4) { throw new NotImplementedException(); }
+        private readonly int _instanceId;
+
+        public OracleObjectApiManagedCppSharp(int instanceId) { _instanceId = instanceId; }
+
+        public bool doClientPreview(long jobId, string sequenceNumber, bool isRestore, int backupLevel, int commCellId, int appTypeId, int sourceClientId, int destClientId, int subClientId, ref string errorString)
+        {
+            return Preview("doClientPreview", jobId, string.Format("sequence [{0}] restore [{1}] level [{2}] commcell [{3}] app type [{4}] clients [{5}]->[{6}] subclient [{7}]",
+                sequenceNumber, isRestore, backupLevel, commCellId, appTypeId, sourceClientId, destClientId, subClientId), ref errorString);
+        }
+
+        public bool doPreview(ulong jobId, string sequenceNumber, bool isRestore, int backupLevel, int commCellId, int subClientId, ref string errorString)
+        {
+            return Preview("doPreview", (long)jobId, string.Format("sequence [{0}] restore [{1}] level [{2}] commcell [{3}] subclient [{4}]",
+                sequenceNumber, isRestore, backupLevel, commCellId, subClientId), ref errorString);
+        }
+
+        public bool renameDB2TableSpaceItem(string item, int instanceId, int backupSetId, int jobId, ulong restoreTime) { return Item("renameDB2TableSpaceItem", item, backupSetId, jobId, restoreTime); }
+        public bool renameTableSpaceItem(string item, int instanceId, int jobId, ulong restoreTime) { return Item("renameTableSpaceItem", item, 0, jobId, restoreTime); }
+        public bool setDB2SourcePath(string item, int instanceId, int backupSetId, int jobId, ulong restoreTime) { return Item("setDB2SourcePath", item, backupSetId, jobId, restoreTime); }
+        public bool setOracleDiffDestinationItem(string item, int instanceId, int jobId, ulong restoreTime) { return Item("setOracleDiffDestinationItem", item, 0, jobId, restoreTime); }
+        public bool setOracleSourcePath(string item, int instanceId, int jobId, ulong restoreTime) { return Item("setOracleSourcePath", item, 0, jobId, restoreTime); }
+
+        private bool Item(string function, string item, int backupSetId, int jobId, ulong restoreTime)
+        {
+            bool accepted = !string.IsNullOrEmpty(item) && jobId > 0;
+            Native.Log("Oracle", function, jobId, "Instance [{0}] backup set [{1}] to time [{2}] item [{3}]: {4}", _instanceId, backupSetId, restoreTime, item, accepted ? "set" : "refused");
+            return accepted;
+        }
+
+        private bool Preview(string function, long jobId, string request, ref string errorString)
+        {
+            errorString = jobId > 0 ? "" : string.Format("No job to preview for instance [{0}]", _instanceId);
+            Native.Log("Oracle", function, jobId, "Instance [{0}] {1}: {2}", _instanceId, request, jobId > 0 ? "previewed" : errorString);
+            return jobId > 0;
+        }
     }
 
+    /// <summary>The restore object API: records that a job's passphrase went to the archive manager (never the passphrase).</summary>
     public class RestoreObjectApiManagedCppSharp
     {
-        public void sendPassPhraseToArMgrCS(string p1, int? p2) { throw new NotImplementedException(); }
+        public void sendPassPhraseToArMgrCS(string passPhrase, int? subTaskId)
+        {
+            Native.Log("Restore", "sendPassPhraseToArMgrCS", 0, "Passphrase of {0} characters sent for subtask [{1}]", passPhrase?.Length ?? 0, subTaskId);
+        }
     }
 
+    /// <summary>The work queue: records each work token; a token needs a client or a client group.</summary>
     public class WorkQueueRequestManagedCppSharp
     {
-        public bool SubmitWorkQueueRequestManaged(TMMsgMsg.WorkToken p1, int p2, int p3, string p4) { throw new NotImplementedException(); }
+        public bool SubmitWorkQueueRequestManaged(TMMsgMsg.WorkToken token, int clientId, int clientGroupId, string extra)
+        {
+            bool queued = clientId > 0 || clientGroupId > 0;
+            Native.Log("WorkQueue", "SubmitWorkQueueRequestManaged", 0, "Token [{0}] client [{1}] client group [{2}] [{3}]: {4}", token, clientId, clientGroupId, extra, queued ? "queued" : "refused");
+            return queued;
+        }
     }
 
+    /// <summary>The audit helper: records an audited change (old and new XML, passwords masked) in Audit.log.</summary>
     public class XmlDiffManagedAuditHelperCppSharp
     {
-        public void AuditData(int p1, int p2, string p3, string p4, EvExternalCppSharp.EvGuiAuditCppSharp p5, int p6, string p7) { throw new NotImplementedException(); }
+        public void AuditData(int messageId, int userId, string oldXml, string newXml, EvExternalCppSharp.EvGuiAuditCppSharp audit, int format, string alerts)
+        {
+            Native.Log("Audit", "AuditData", 0, "Message [{0}] user [{1}] format [{2}] {3} alerts [{4}] old [{5}] new [{6}]", messageId, userId, format, audit,
+                alerts, XmlManagedMsg.XMLEncoder.encodeForLogging(oldXml), XmlManagedMsg.XMLEncoder.encodeForLogging(newXml));
+        }
     }
 
 }

@@ -1,5 +1,8 @@
+// Stand-in for the server's TMMsgMsg message classes and enums: public fields named as the task
+// manager reads them, is<Name>Set flags for optional scalars, enum values where the code gives them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using System.Threading;
 
@@ -7,7 +10,7 @@ namespace TMMsgMsg
 {
     public enum ActivityErrorCode
     {
-        WM_E_REPORT_DUPLICATE_LOC
+        WM_E_REPORT_DUPLICATE_LOC = 587204271
     }
 
     public class AdminOpts
@@ -264,9 +267,9 @@ namespace TMMsgMsg
 
     public enum CV_ERROR_CODES
     {
-        CV_TASKMGR_ERROR_MISSING_INFORMATION,
-        CV_TASKMGR_ERROR_LICENSING_FAILURE,
-        CV_TASKMGR_ERROR_MODIFY_TASK
+        CV_TASKMGR_ERROR_MISSING_INFORMATION = 587204261,
+        CV_TASKMGR_ERROR_LICENSING_FAILURE = 587204262,
+        CV_TASKMGR_ERROR_MODIFY_TASK = 587204263
     }
 
     public class CVAssocNamespaceObject
@@ -280,7 +283,17 @@ namespace TMMsgMsg
 
     public class CVBinaryDecoder
     {
-        public object UnserializeObject(byte[] p1) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The binary form of a message is its XML as UTF-8 bytes; the root element names the
+        /// message class.
+        /// </summary>
+        public object UnserializeObject(byte[] buffer)
+        {
+            string xml = System.Text.Encoding.UTF8.GetString(buffer);
+            string root = XElement.Parse(xml).Name.LocalName;
+            Type type = typeof(CVBinaryDecoder).Assembly.GetTypes().First(t => t.Name == root && t.Namespace == "TMMsgMsg");
+            return XmlManagedMsg.XMLDecoder.ReadXml(xml, Activator.CreateInstance(type));
+        }
     }
 
     public enum CVSchedulerSubTaskType
@@ -400,7 +413,11 @@ namespace TMMsgMsg
     {
         public bool deleted;
         public bool exclude;
-        public int getEntityFlagsasInt() { throw new NotImplementedException(); }
+        /// <summary>The flags as the association row keeps them: exclude 1, deleted 2, include 4.</summary>
+        public int getEntityFlagsasInt()
+        {
+            return (exclude ? 1 : 0) | (deleted ? 2 : 0) | (include ? 4 : 0);
+        }
         public bool include;
     }
 
@@ -414,8 +431,15 @@ namespace TMMsgMsg
         CVClCloudVolume
     }
 
+    /// <summary>Marks each subclient entity of a message with its entity type.</summary>
     public class EntityTypeHandler
     {
+        public void Visit(XElement element)
+        {
+            XAttribute subclientId = element.Attribute("subclientId");
+            if (subclientId != null && subclientId.Value != "0" && element.Attribute("_type_") == null)
+            element.SetAttributeValue("_type_", CvEntitiesMsg.EntityType.subclientEntity);
+        }
     }
 
     public enum eTMTaskOpts
@@ -425,18 +449,18 @@ namespace TMMsgMsg
 
     public enum EventId
     {
-        EvJmJOB_DONT_RUN_NO_ELIGIBLE_STORE_POLICY,
-        EV_JM_JOB_DONT_RUN_WORKFLOW_REP_ADDCANDIDATE_INVALID_SIDB_VERSION,
-        EvTmGuiAudit_LIBRARY_PROPERTIES_4555010,
-        EvTmGuiAudit_LIBRARY_DDB_OPERATION_4555011,
-        EvJmJOB_CANNOT_RUN_NO_VALID_VOL_FOR_MEDIAAGENT
+        EvJmJOB_DONT_RUN_NO_ELIGIBLE_STORE_POLICY = 587204301,
+        EV_JM_JOB_DONT_RUN_WORKFLOW_REP_ADDCANDIDATE_INVALID_SIDB_VERSION = 587204302,
+        EvTmGuiAudit_LIBRARY_PROPERTIES_4555010 = 4555010,
+        EvTmGuiAudit_LIBRARY_DDB_OPERATION_4555011 = 4555011,
+        EvJmJOB_CANNOT_RUN_NO_VALID_VOL_FOR_MEDIAAGENT = 587204303
     }
 
     public class EVGUIMSG
     {
         public static class EVGUI_MSG
         {
-            public const int GENERIC_RESP = 1;
+            public const int GENERIC_RESP = 2;
         }
     }
 
@@ -765,10 +789,10 @@ namespace TMMsgMsg
 
     public enum MSG_CODE
     {
-        TM_ERROR_NO_BACKUP_ENTITY,
-        TM_ERROR_NO_BACKUP_ENTITY_FOR_ASSOC,
-        TM_JOB_SKIPPED_DUE_HOLIDAY,
-        TM_ERROR_SUBMIT_JOB
+        TM_ERROR_NO_BACKUP_ENTITY = 587204201,
+        TM_ERROR_NO_BACKUP_ENTITY_FOR_ASSOC = 587204202,
+        TM_JOB_SKIPPED_DUE_HOLIDAY = 587204203,
+        TM_ERROR_SUBMIT_JOB = 587204204
     }
 
     public class OneTouchResponse
@@ -1132,8 +1156,8 @@ namespace TMMsgMsg
 
     public enum SDKTMErrorCode
     {
-        MissingTaskParameter,
-        TaskAlreadyExist
+        MissingTaskParameter = 587204241,
+        TaskAlreadyExist = 587204242
     }
 
     public class SearchInfoOption
@@ -1371,8 +1395,8 @@ namespace TMMsgMsg
 
     public enum TaskMgrErrors
     {
-        InvalidSubtaskCommand,
-        TaskInformationNotFound
+        InvalidSubtaskCommand = 587204251,
+        TaskInformationNotFound = 587204252
     }
 
     public static class TaskOperationMsg
@@ -1565,10 +1589,10 @@ namespace TMMsgMsg
 
     public enum TMMsgErrors
     {
-        CV_ERR_TM_OPERATION_FAILED,
-        CV_ERR_TM_DECOUPLE_TASK,
-        CV_ERR_TM_CAN_NOT_DECOUPLE,
-        CV_ERR_TM_CANNOT_DECOUPLE_ALLAGENT
+        CV_ERR_TM_OPERATION_FAILED = 587204211,
+        CV_ERR_TM_DECOUPLE_TASK = 587204212,
+        CV_ERR_TM_CAN_NOT_DECOUPLE = 587204213,
+        CV_ERR_TM_CANNOT_DECOUPLE_ALLAGENT = 587204214
     }
 
     public enum TModifyOperationType
@@ -1612,15 +1636,15 @@ namespace TMMsgMsg
 
     public enum TMResponseErrorCodes
     {
-        SUBTASK_TYPE_NOT_RECOGNIZED,
-        NO_TYPE_SPECIFIED,
-        TASK_TYPE_NOT_RECOGNIZED,
-        NO_RIGHTS_BROWSE,
-        RESTORE_DIFFERENT_DIRECTORY_PATH_NOT_PROVIDED,
-        USER_LACK_RST_OVERWRITE_CAPABILITY,
-        CORRUPT_ENTITY,
-        AC_GENERIC_RESP_STR,
-        DIFF_UI_GENERAL_ERR
+        SUBTASK_TYPE_NOT_RECOGNIZED = 587204221,
+        NO_TYPE_SPECIFIED = 587204222,
+        TASK_TYPE_NOT_RECOGNIZED = 587204223,
+        NO_RIGHTS_BROWSE = 587204224,
+        RESTORE_DIFFERENT_DIRECTORY_PATH_NOT_PROVIDED = 587204225,
+        USER_LACK_RST_OVERWRITE_CAPABILITY = 587204226,
+        CORRUPT_ENTITY = 587204227,
+        AC_GENERIC_RESP_STR = 587204228,
+        DIFF_UI_GENERAL_ERR = 587204229
     }
 
     public enum TreeItemType
@@ -1707,7 +1731,17 @@ namespace TMMsgMsg
 
     public static class XMLTraverse
     {
-        public static XElement Traverse(string p1, TMMsgMsg.EntityTypeHandler p2, string p3, bool p4, bool p5) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Parses the message and lets the handler visit its root element and, when recursive,
+        /// every element below it.
+        /// </summary>
+        public static XElement Traverse(string xml, TMMsgMsg.EntityTypeHandler handler, string path, bool recursive, bool attributesOnly)
+        {
+            XElement root = XElement.Parse(xml);
+            foreach (XElement element in recursive ? root.DescendantsAndSelf().ToList() : new List<XElement> { root })
+            handler.Visit(element);
+            return root;
+        }
     }
 
 }

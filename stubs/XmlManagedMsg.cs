@@ -74,7 +74,16 @@ namespace XmlManagedMsg
             { "GetBackupEntityInfoReq", TMMsgMsg.TagType.TAG_TMMSG_GETNEXTRUNTIMEFORSCSREQ },
             { "GetTaskDetailResp", TMMsgMsg.TagType.TAG_TMMSG_GETTASKDETAILRESP },
             { "GenericEntityResponse", AppMsg.enOPERATION.genericEntityResponsetag },
+            { "GenericResp", MessageTag.GENERIC_RESP },
+            { "StartWorkflowResponse", MessageTag.START_WORKFLOW_RESP },
         };
+
+        /// <summary>Tags of the replies that callers compare by their numbers.</summary>
+        private enum MessageTag
+        {
+            START_WORKFLOW_RESP = WorkflowMsg.WORKFLOW_MSG.START_WORKFLOW_RESP,
+            GENERIC_RESP = AppMsg.APP_MSG.GENERIC_RESP
+        }
 
         /// <summary>The tag of the message the XML holds, or null when its root is not a known message.</summary>
         public static Enum getTagType(string xml)
