@@ -159,10 +159,10 @@ namespace CV.WebServer.Services
 
     public enum TaskState
     {
-        eDATAAGING,
-        eADMIN,
-        eCSCOPYPREP,
-        eDATASYNC
+        eDATAAGING = 3,
+        eADMIN = 2,
+        eCSCOPYPREP = 4,
+        eDATASYNC = 7
     }
 
     public enum TaskSubType
