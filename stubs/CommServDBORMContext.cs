@@ -1,7 +1,8 @@
 // Stand-in for the server's database: an EF Core context on a SQLite file. The schema comes from
 // the model (EnsureCreated); seed.sql, embedded beside it, loads the plainest data the jobs need.
-// ExecuteCommand runs the SQL the code gives after turning SQL Server words ([dbo]., (NOLOCK))
-// into SQLite's.
+// The file is kept in WAL mode, so a stored procedure that opens its own context can write while
+// the caller's context is still reading. ExecuteCommand runs the SQL the code gives after turning
+// SQL Server words ([dbo]., (NOLOCK)) into SQLite's.
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -44,6 +45,10 @@ namespace CV.WebServer.Services
         public DbSet<AppCommCell> AppCommCell { get; set; }
         public DbSet<AppApplication> AppApplication { get; set; }
         public DbSet<ArchGroup> ArchGroup { get; set; }
+        public DbSet<TmJobOptions> TmJobOptions { get; set; }
+        public DbSet<AppSyncCloudStats> AppSyncCloudStats { get; set; }
+        public DbSet<AppJobSubscription> AppJobSubscription { get; set; }
+        public DbSet<OperationWindow> OperationWindow { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
@@ -66,6 +71,10 @@ namespace CV.WebServer.Services
             b.Entity<AppApplication>().ToTable("APP_Application");
             b.Entity<ArchGroup>().ToTable("archGroup");
             b.Entity<UmgroupAssociation>().HasKey(u => new { u.GroupId, u.Type1, u.Id1 });
+            b.Entity<TmJobOptions>();
+            b.Entity<AppSyncCloudStats>().ToTable("APP_SyncCloudStats");
+            b.Entity<AppJobSubscription>().HasKey(s => new { s.SubscriptionId, s.JobId });
+            b.Entity<OperationWindow>();
 
             b.Entity<TmTask>().HasKey(t => t.TaskId);
             b.Entity<TmSubTask>().HasKey(s => s.SubTaskId);
@@ -100,10 +109,12 @@ namespace CV.WebServer.Services
             b.Entity<TmJobs>().HasOne(j => j.JobRequest).WithMany().HasForeignKey(j => j.JobRequestId);
         }
 
-        /// <summary>Creates the database from the model and loads the seed, the first time only.</summary>
+        /// <summary>Creates the database from the model and loads the seed the first time; sets WAL mode every time.</summary>
         public void EnsureSeeded()
         {
-            if (!Database.EnsureCreated()) return;
+            bool created = Database.EnsureCreated();
+            Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL;");
+            if (!created) return;
             using var stream = typeof(CommServDBORMContext).Assembly.GetManifestResourceStream("seed.sql");
             using var reader = new StreamReader(stream);
             Database.ExecuteSqlRaw(reader.ReadToEnd());
