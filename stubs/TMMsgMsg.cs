@@ -1542,11 +1542,11 @@ namespace TMMsgMsg
         Admin_Task = 28,
         LINUX_DYNAMIC_RESTORE = 29,
         schedulepolicy = 4,
-        userdefined = 30,
+        userdefined = 2,
         sql_plan_report = 31,
         INTELLISNAP = 32,
-        ASSOCIATION = 33,
-        PREDEFINED = 34
+        ASSOCIATION = 4,
+        PREDEFINED = 3
     }
 
     public enum TaskTypes
