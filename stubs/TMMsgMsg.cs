@@ -1524,7 +1524,7 @@ namespace TMMsgMsg
         snap_mount = 17,
         continuous_data_replicator = 18,
         ONETIME = 19,
-        iDA = 20,
+        iDA = 1,
         eDiscovery = 21,
         TASK_BACKUP = 10,
         TASK_BACKUP_RESTORE = 2,
