@@ -95,8 +95,8 @@ namespace EvTaskMgrManaged
 
             foreach (SubTaskInfo subTask in taskReq.taskInfo.subTasks)
             {
-                // An inner subTask with an id of 0 or less falls back to the outer subTaskId. Id 1
-                // is treated as "new schedule" and goes to InsertSubTask instead of being matched.
+                // An inner subTask with an id of 0 or less falls back to the outer subTaskId. Id 0
+                // is a new schedule and goes to InsertSubTask instead of being matched.
                 int subTaskId = subTask.subTask.subTask != null && subTask.subTask.subTask.subtaskId > 0 ? subTask.subTask.subTask.subtaskId : subTask.subTask.subTaskId;
                 string subTaskName = subTask.subTask.subTask != null ? subTask.subTask.subTask.subtaskName : subTask.subTask.subTaskName;
 
@@ -119,7 +119,7 @@ namespace EvTaskMgrManaged
                     return false;
                 }
 
-                if (subTaskId != 1)
+                if (subTaskId > 0)
                 {
                     // Single() throws if the id is not among this task's schedules, or if it
                     // appears more than once. An unknown id therefore surfaces as an exception,

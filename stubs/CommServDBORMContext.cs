@@ -5,6 +5,10 @@
 // SQL Server words ([dbo]., (NOLOCK)) into SQLite's.
 using System;
 using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -107,6 +111,10 @@ namespace CV.WebServer.Services
             b.Entity<TmJobs>().HasKey(j => j.JobId);
             b.Entity<TmJobs>().Property(j => j.JobId).ValueGeneratedNever();
             b.Entity<TmJobs>().HasOne(j => j.JobRequest).WithMany().HasForeignKey(j => j.JobRequestId);
+
+            // The server's database converts text to a number in a query; SQLite does it with CAST.
+            b.HasDbFunction(typeof(Convert).GetMethod(nameof(Convert.ToInt32), new[] { typeof(string) }))
+             .HasTranslation(args => new SqlUnaryExpression(ExpressionType.Convert, args.First(), typeof(int), new IntTypeMapping("INTEGER")));
         }
 
         /// <summary>Creates the database from the model and loads the seed the first time; sets WAL mode every time.</summary>
