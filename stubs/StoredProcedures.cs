@@ -1049,6 +1049,14 @@ namespace CV.WebServer.Services
                 subTasks = subTasks.Select(s => SubTaskMessage(task, s, jobOptions ?? s.TmSubTaskXmloptions?.XmlValue)).ToList(),
                 associations = jobEntities != null && jobEntities.Count > 0 ? jobEntities : task.TmAssocEntities.Select(ProcedureRows.GenericEntity).ToList()
             };
+            // A job runs as an immediate job of its subtask, so its detail is that immediate task:
+            // no name or pattern of its own; the subtasks still name the task they belong to.
+            info.task.taskType = TMMsgMsg.TaskType.iDA;
+            info.task.taskId = 0;
+            info.task.taskName = null;
+            info.task.task = null;
+            info.task.GUID = null;
+            info.subTasks.ForEach(s => s.pattern = null);
             taskDetail = ProcedureRows.Xml(new TMMsgMsg.GetTaskDetailResp { taskInfo = info });
         }
 
