@@ -49,7 +49,7 @@ namespace EvTaskMgrManaged
             }
             foreach (int runTimeAssocId in due)
             {
-                using (var submitter = new TaskSubmitter(null) { runTimeAssocId = runTimeAssocId })
+                using (var submitter = new TaskSubmitter(null) { runTimeAssocId = runTimeAssocId, isActivityEnabled = true, isGlobalHoliday = false })
                 {
                     submitter.SubmitScheduleTask();
                 }

@@ -546,6 +546,7 @@ namespace TMMsgMsg
 
     public class GetBackupEntityInfoReq
     {
+        public CvEntitiesMsg.GenericEntity storagePolicy;
     }
 
     public class GetBackupEntityResp
