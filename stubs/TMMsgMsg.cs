@@ -357,11 +357,11 @@ namespace TMMsgMsg
     {
         public static class ErrorCode
         {
-            public const int DELETING_AGENTLESS_POLICY_NOT_ALLOWED = 1;
-            public const int FAILED = 2;
-            public const int FAILED_TO_GET_INFO = 3;
-            public const int MANAGE_SCHEDULE_NOT_ALLOWED = 4;
-            public const int SCHEDULE_PLAN_ASSOCIATION_FAILED = 5;
+            public const int DELETING_AGENTLESS_POLICY_NOT_ALLOWED = 587204291;
+            public const int FAILED = 587204292;
+            public const int FAILED_TO_GET_INFO = 587204293;
+            public const int MANAGE_SCHEDULE_NOT_ALLOWED = 587204294;
+            public const int SCHEDULE_PLAN_ASSOCIATION_FAILED = 587204295;
         }
     }
 
