@@ -550,7 +550,8 @@ namespace CV.WebServer.Services
         /// <summary>
         /// For the storage policy the GetBackupEntityInfoReq names (any storagePolicyId attribute; none
         /// means every storage policy), the BackupEntityInfoList of its subclients, each with the
-        /// scheduled backup subtasks that cover it and their next run time still to come (0 when none).
+        /// scheduled backup subtasks that cover it; an automatic or continuous one also carries the time
+        /// of its pending run.
         /// </summary>
         public void TM_GetNextBackupInfo(ref string xml)
         {
@@ -581,7 +582,10 @@ namespace CV.WebServer.Services
                             _type_ = CvEntitiesMsg.EntityType.SUBTASK, subtaskId = s.SubTaskId, subtaskName = s.SubTaskName,
                             taskId = s.TaskId, taskName = s.TaskName
                         },
-                        freqType = s.FreqType, isfreqTypeSet = true, nextScheduleTime = next,
+                        // The task manager computes the next time of time-based schedules itself; only
+                        // automatic and continuous schedules come with the time of their pending run.
+                        freqType = s.FreqType, isfreqTypeSet = true,
+                        nextScheduleTime = s.FreqType == 1024 || s.FreqType == ProcedureRows.Continuous ? next : 0,
                         timezoneName = new TMMsgMsg.TimeZoneEntity { TimeZoneID = (uint)s.TzId, TimeZoneName = zone }
                     });
                 }
@@ -1018,9 +1022,10 @@ namespace CV.WebServer.Services
         }
 
         /// <summary>
-        /// GetTaskDetailResp with the task the job ran for: the task, the job's subtask with the options
-        /// stored with the job (else the subtask's) and its pattern, and the entities the job ran on
-        /// (else the task's associations). A job or user not found gives a GenericResp with an error.
+        /// GetTaskDetailResp with the task the job ran for, as the immediate task it ran as: the job's
+        /// subtask with the options stored with the job (else the subtask's), and the entities the
+        /// job ran on (else the task's associations). An unknown job raises an error; an unknown
+        /// user gives a GenericResp with an error.
         /// </summary>
         public void TM_GetTaskDetailByJob(long jobId, int userId, int localeId, ref XElement taskDetail)
         {
@@ -1030,9 +1035,12 @@ namespace CV.WebServer.Services
                                     where j.JobId == jobId
                                     select r).FirstOrDefault();
             TmTask task = request == null ? null : db.TmTask.AsNoTracking().Include(t => t.TmAssocEntities).FirstOrDefault(t => t.TaskId == request.TaskId);
-            if (task == null || !ProcedureRows.UserExists(db, userId))
+            // Like the procedure, an unknown job raises an error; an unknown user is answered.
+            if (task == null)
+                throw new InvalidOperationException($"No task found for job [{jobId}]");
+            if (!ProcedureRows.UserExists(db, userId))
             {
-                string reason = task == null ? $"No task found for job [{jobId}]" : $"User [{userId}] not found";
+                string reason = $"User [{userId}] not found";
                 taskDetail = ProcedureRows.Xml(new TMMsgMsg.GenericResp { errorCode = ProcedureRows.ErrNotFound, errorMessage = reason, displayErrorMessage = reason });
                 return;
             }
