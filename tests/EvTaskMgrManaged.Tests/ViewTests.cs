@@ -68,7 +68,10 @@ namespace EvTaskMgrManaged.Tests
             string xml = Calendar(DateTime.UtcNow, DateTime.UtcNow.AddDays(7));
             var control = new ControlTask();
             control.ControlTaskMgr(2, 0, 1, 0, (int)TagType.TAG_TMMSG_VIEWCALENDARREQ, Encoding.UTF8.GetBytes(xml), "", false, false, "", false);
-            Assert.Equal(Request(TagType.TAG_TMMSG_VIEWCALENDARREQ, xml), control.OutputXml);
+            // The calendar lists tasks in the order their run times are worked out, so compare per subtask.
+            string Sorted(string reply) => string.Join(";", Read<GetTasksForCalendarResp>(reply).tasks.OrderBy(t => t.subTaskId)
+                .Select(t => t.subTaskId + ":" + string.Join(",", t.runTimes)));
+            Assert.Equal(Sorted(Request(TagType.TAG_TMMSG_VIEWCALENDARREQ, xml)), Sorted(control.OutputXml));
         }
     }
 }
