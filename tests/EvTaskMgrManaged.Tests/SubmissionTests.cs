@@ -1,0 +1,94 @@
+using System;
+using System.Linq;
+using CV.WebServer.Services;
+using Microsoft.EntityFrameworkCore;
+using TMMsgMsg;
+using Xunit;
+
+namespace EvTaskMgrManaged.Tests
+{
+    /// <summary>Job submission (TaskSubmitter) and the run agent that feeds it due schedules.</summary>
+    public class SubmissionTests : TestHost
+    {
+        /// <summary>Makes the task's daily run time due a minute ago and returns its association id.</summary>
+        private static int MakeDailyRunDue(int taskId)
+        {
+            using var db = NewDb();
+            int pattern = db.TmPatternAssoc.Single(a => db.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == taskId && s.SubTaskName == "Daily incremental")).PatternId;
+            TmRunTimeAssoc assoc = db.TmRunTimeAssoc.Single(a => db.TmRunTime.Any(r => r.RunTimeId == a.RunTimeId && r.PatternId == pattern));
+            assoc.NextRunTime = DateTime.Now.AddMinutes(-1);
+            db.SaveChanges();
+            return assoc.RunTimeAssocId;
+        }
+
+        [Fact]
+        public void ImmediateBackupSubtask_RecordsAJob()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            using var db = NewDb();
+            TmTask task = db.TmTask.Include(t => t.TmAssocEntities).Single(t => t.TaskId == taskId);
+            int subTaskId = db.TmSubTask.First(s => s.TaskId == taskId).SubTaskId;
+            var submitter = new TaskSubmitter(db) { isActivityEnabled = true, userId = 1 };
+
+            Assert.Equal(0, submitter.SubmitImmediateTask(task, false, subTaskId, null));
+
+            Assert.Equal(submitter.jobIdList.Single(), db.TmJobs.Include(j => j.JobRequest).Single(j => j.JobRequest.SubTaskId == subTaskId).JobId.ToString());
+        }
+
+        [Fact]
+        public void DisabledAndDeletedTasks_AreRefusedWithTheirCodes()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            using var db = NewDb();
+            TmPatternAssoc assoc = db.TmPatternAssoc.First(a => db.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == taskId));
+            TmTask task = db.TmTask.Single(t => t.TaskId == taskId);
+
+            task.Disabled = 1;
+            db.SaveChanges();
+            Assert.Equal((int)EnumWebErrors.FAILURE_TASK_SUBMITTING_DISABLE_TASK, new TaskSubmitter(db) { taskid = taskId, isActivityEnabled = true }.SubmitTask(assoc));
+            task.Deleted = 1;
+            db.SaveChanges();
+            Assert.Equal((int)EnumWebErrors.FAILURE_TASK_SUBMITTING_DELETE_TASK, new TaskSubmitter(db) { taskid = taskId, isActivityEnabled = true }.SubmitTask(assoc));
+            Assert.Equal(0, db.TmJobs.Count());
+        }
+
+        [Fact]
+        public void HolidayOfTheClient_SkipsTheScheduledJob()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            int due = MakeDailyRunDue(taskId);
+            using (var db = NewDb())
+            {
+                DateTime now = DateTime.Now;
+                var holiday = new SchedHoliday { Id = 3, Description = "Closed", StartYear = now.Year, StartMonth = now.Month - 1, StartDay = now.Day, EndYear = now.Year, EndMonth = now.Month - 1, EndDay = now.Day, EndHour = 23, EndMinute = 59, EndSecond = 59 };
+                db.SchedHoliday.Add(holiday);
+                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
+                db.SaveChanges();
+            }
+
+            var submitter = new TaskSubmitter(null) { runTimeAssocId = due, isActivityEnabled = true };
+            submitter.SubmitScheduleTask();
+
+            Assert.Contains("Closed", submitter.errorString);
+            Assert.Equal(0, Jobs());
+            using var check = NewDb();
+            Assert.Equal(1, check.TmRunTimeAssoc.Single(a => a.RunTimeAssocId == due).Processed);
+        }
+
+        [Fact]
+        public void RunAgent_SubmitsADueRunTimeOnceAndMarksItProcessed()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            int due = MakeDailyRunDue(taskId);
+
+            new TaskRunAgent().SubmitDueRunTimes();
+            new TaskRunAgent().SubmitDueRunTimes();
+
+            using var db = NewDb();
+            Assert.Equal(taskId, db.TmJobs.Include(j => j.JobRequest).Single().JobRequest.TaskId);
+            TmRunTimeAssoc assoc = db.TmRunTimeAssoc.Single(a => a.RunTimeAssocId == due);
+            Assert.Equal(1, assoc.Processed);
+            Assert.Equal(1, db.TmRunTime.Single(r => r.RunTimeId == assoc.RunTimeId).Processed);
+        }
+    }
+}
