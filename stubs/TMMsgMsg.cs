@@ -894,10 +894,10 @@ namespace TMMsgMsg
 
     public enum PatternFreqType
     {
-        OSC,
-        AUTOMATIC,
-        SMART,
-        AFTER_JOB
+        OSC = 1024,
+        AUTOMATIC = 1024,
+        SMART = 4096,
+        AFTER_JOB = 512
     }
 
     public enum PolicyType
@@ -1519,7 +1519,7 @@ namespace TMMsgMsg
         snap_source = 16,
         snap_mount = 17,
         continuous_data_replicator = 18,
-        ONETIME = 19,
+        ONETIME = 1,
         iDA = 1,
         eDiscovery = 21,
         TASK_BACKUP = 10,
