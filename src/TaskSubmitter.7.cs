@@ -104,19 +104,7 @@ namespace EvTaskMgrManaged
         {
             try
             {
-                TmJobRequest jobRequest = new TmJobRequest
-                {
-                    Created = Util.GetUnixTime(DateTime.Now),
-                    InitiatedFrom = (int)initFrom,
-                    OperationType = subTask.OperationType,
-                    SubTaskId = subTask.SubTaskId,
-                    SubTaskType = subTask.SubTaskType,
-                    TaskId = taskid,
-                    UserId = userId,
-                    SubOperationType = subTask.SubOperationType
-                };
-                Db.TmJobRequest.Add(jobRequest);
-                Db.SaveChanges();
+                TmJobRequest jobRequest = AddJobRequest(Db, taskid, subTask);
 
                 long? outJobId = 0;
                 int? outErrorCode = 0;
@@ -215,6 +203,27 @@ namespace EvTaskMgrManaged
         }
 
         /// <summary>
+        /// Saves the job request the subtask's jobs are recorded under.
+        /// </summary>
+        private TmJobRequest AddJobRequest(CommServDBORMContext db, int taskId, TmSubTask subTask)
+        {
+            TmJobRequest jobRequest = new TmJobRequest
+            {
+                Created = Util.GetUnixTime(DateTime.Now),
+                InitiatedFrom = (int)initFrom,
+                OperationType = subTask.OperationType,
+                SubTaskId = subTask.SubTaskId,
+                SubTaskType = subTask.SubTaskType,
+                TaskId = taskId,
+                UserId = userId,
+                SubOperationType = subTask.SubOperationType
+            };
+            db.TmJobRequest.Add(jobRequest);
+            db.SaveChanges();
+            return jobRequest;
+        }
+
+        /// <summary>
         /// Records one job request for the subtask and one backup job per entity.
         /// </summary>
         private void SubmitBackupEntities(CommServDBORMContext db, int taskId, int subTaskId, List<TM_BackupEntity> entities, Func<TM_BackupEntity, int> backupLevel, string function)
@@ -223,19 +232,7 @@ namespace EvTaskMgrManaged
             {
                 if (entities.Count == 0) return;
                 TmSubTask subTask = db.TmSubTask.Single(s => s.SubTaskId == subTaskId);
-                TmJobRequest jobRequest = new TmJobRequest
-                {
-                    Created = Util.GetUnixTime(DateTime.Now),
-                    InitiatedFrom = (int)initFrom,
-                    OperationType = subTask.OperationType,
-                    SubTaskId = subTaskId,
-                    SubTaskType = subTask.SubTaskType,
-                    TaskId = taskId,
-                    UserId = userId,
-                    SubOperationType = subTask.SubOperationType
-                };
-                db.TmJobRequest.Add(jobRequest);
-                db.SaveChanges();
+                TmJobRequest jobRequest = AddJobRequest(db, taskId, subTask);
                 int jobTaskNo = 1;
                 foreach (TM_BackupEntity entity in entities)
                 {
