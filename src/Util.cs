@@ -1150,16 +1150,24 @@ namespace EvTaskMgrManaged
         #region operations, maintenance and alerts
 
         /// <summary>
-        /// Whether an operation window lets the operation run now. No operation window is kept on
-        /// this machine, so every operation is allowed and the error code is 0.
+        /// Whether the operation may run now: not while an operation window of the client (or of
+        /// every client) that covers the operation is closed. A window closes [StartTime, EndTime)
+        /// seconds after local midnight, on the days of its DayMask (bit 0 Sunday; 0 every day).
+        /// The error code stays 0; the caller names the refusal.
         /// </summary>
         public static bool IsOperationAllowed(int clientId, int appTypeId, int operation, int instanceId, int backupsetId, int subclientId,
             long taskId, int category, CommServDBORMContext db, out int errorCode)
         {
             errorCode = 0;
-            Singleton.Logger.LogFunction(5, "Util.IsOperationAllowed", 0, "Operation [{0}] on client [{1}] subclient [{2}] for task [{3}]: no operation window, allowed",
-                operation, clientId, subclientId, taskId);
-            return true;
+            DateTime now = DateTime.Now;
+            int second = (int)now.TimeOfDay.TotalSeconds;
+            bool closed = db.OperationWindow.AsNoTracking()
+                .Where(w => (w.ClientId == 0 || w.ClientId == clientId) && (w.Operations == 0 || (w.Operations & operation) != 0)).ToList()
+                .Any(w => (w.DayMask == 0 || (w.DayMask & (1 << (int)now.DayOfWeek)) != 0) &&
+                          (w.StartTime <= w.EndTime ? second >= w.StartTime && second < w.EndTime : second >= w.StartTime || second < w.EndTime));
+            Singleton.Logger.LogFunction(5, "Util.IsOperationAllowed", 0, "Operation [{0}] on client [{1}] subclient [{2}] for task [{3}]: {4}",
+                operation, clientId, subclientId, taskId, closed ? "operation window closed" : "allowed");
+            return !closed;
         }
 
         public static bool IsOperationAllowed(int clientId, int appTypeId, int operation, int instanceId, int backupsetId, int subclientId,
