@@ -47,7 +47,7 @@ namespace CV.WebServer.Services
 
     public enum DefaultTimeZones
     {
-        eCS_DEFAULTTZ_TIME_ZONE_ID
+        eCS_DEFAULTTZ_TIME_ZONE_ID = 1000
     }
 
     public static class Enums
@@ -167,7 +167,7 @@ namespace CV.WebServer.Services
 
     public enum TaskSubType
     {
-        eDAILY
+        eDAILY = 4
     }
 
     public enum TaskTypeConst
