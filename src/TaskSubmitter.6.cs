@@ -451,20 +451,7 @@ namespace EvTaskMgrManaged
                         // One job request row is saved first. The insert procedure needs its
                         // generated JobRequestId, so SaveChanges must run before
                         // TM_InsertJobAndOptions.
-                        TmJobRequest jobReq = new TmJobRequest
-                        {
-                            Created = (int)Util.GetUnixTime(DateTime.Now),
-                            InitiatedFrom = (int)initFrom,
-                            OperationType = subTask.OperationType,
-                            SubTaskId = subTask.SubTaskId,
-                            SubTaskType = subTask.SubTaskType,
-                            TaskId = taskid,
-                            UserId = userId,
-                            SubOperationType = subTask.SubOperationType
-                        };
-
-                        Db.TmJobRequest.Add(jobReq);
-                        Db.SaveChanges();
+                        TmJobRequest jobReq = AddJobRequest(Db, taskid, subTask);
 
                         // With multiple VM jobs and exactly one entity, that entity gets
                         // noOfVMDJobs jobs, numbered by assocPos. With any other count, the normal
