@@ -134,6 +134,8 @@ namespace EvTaskMgrManaged
                             valid = true;
                             break;
                     }
+                    if (!valid)
+                        break;
                 }
             }
 
@@ -191,6 +193,8 @@ namespace EvTaskMgrManaged
                             valid = true;
                             break;
                     }
+                    if (!valid)
+                        break;
                 }
             }
             return valid;

@@ -240,6 +240,8 @@ namespace EvTaskMgrManaged
             new OptionEntry("options[1]/restoreOptions[1]/browseOption[1]/mediaOption[1]/@passPhrase", 0, OptionTypeConst.TM_OPTION_TYPE_STRING),
             new OptionEntry("options[1]/restoreOptions[1]/browseOption[1]/timeRange", Container, OptionTypeConst.TM_OPTION_TYPE_UNKNOWN),
             new OptionEntry("options[1]/restoreOptions[1]/browseOption[1]/timeRange[1]/@toTime", 0, OptionTypeConst.TM_OPTION_TYPE_INTEGER),
+            new OptionEntry("options[1]/restoreOptions[1]/commonOptions", Container, OptionTypeConst.TM_OPTION_TYPE_UNKNOWN),
+            new OptionEntry("options[1]/restoreOptions[1]/commonOptions[1]/@indexFreeRestore", 0, OptionTypeConst.TM_OPTION_TYPE_BOOLEAN),
             new OptionEntry("options[1]/restoreOptions[1]/oracleOpt", Container, OptionTypeConst.TM_OPTION_TYPE_UNKNOWN),
             new OptionEntry("options[1]/restoreOptions[1]/oracleOpt[1]/@renamePathForAllTablespaces", 0, OptionTypeConst.TM_OPTION_TYPE_STRING),
             new OptionEntry("options[1]/adminOpts", Container, OptionTypeConst.TM_OPTION_TYPE_UNKNOWN),

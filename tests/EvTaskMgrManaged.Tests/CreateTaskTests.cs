@@ -83,7 +83,11 @@ namespace EvTaskMgrManaged.Tests
             Assert.Equal((int)CV_ERROR_CODES.CV_TASKMGR_ERROR_MODIFY_TASK, Read<GenericResp>(Request(TagType.TAG_TMMSG_MODIFYTASKREQ, ghost)).errorCode);
             Assert.Equal(587204001, Read<GenericResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, "<CreateTaskReq />")).errorCode);
             // A licensed backup task with associations is refused at the licence check.
-            Assert.Equal(587204042, Read<GenericResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ImmediateTask().Replace("taskType=\"iDA\"", "taskType=\"backup\""))).errorCode);
+            string licensed = ImmediateTask().Replace("taskType=\"iDA\"", "taskType=\"backup\"");
+            Assert.Equal(587204042, Read<GenericResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, licensed)).errorCode);
+            // A later subtask that needs no licence does not lift the refusal.
+            string withAuxCopy = licensed.Replace("</taskInfo>", "<subTasks><subTask subTaskType=\"SUBTASK_AUXCOPY\" operationType=\"2\" /></subTasks></taskInfo>");
+            Assert.Equal(587204042, Read<GenericResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, withAuxCopy)).errorCode);
 
             using var db = NewDb();
             Assert.Equal(1, db.TmTask.Count());

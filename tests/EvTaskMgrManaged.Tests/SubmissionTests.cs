@@ -53,6 +53,19 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void IndexFreeRestore_NeedsTheLicenceTheSubmitterChecks()
+        {
+            string restore = "<subTasks><subTask subTaskType=\"restore\" operationType=\"RESTORE\" />" +
+                             "<options><restoreOptions><commonOptions indexFreeRestore=\"true\" /></restoreOptions></options></subTasks>";
+            string create = $"<CreateTaskReq><taskInfo><task taskType=\"backup\" initiatedFrom=\"UserGUI\" />{SeededSubclient}{restore}</taskInfo></CreateTaskReq>";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, create, ignoreChecks: true)).taskId;
+
+            using var db = NewDb();
+            TmTask task = db.TmTask.Include(t => t.TmAssocEntities).Include(t => t.TmSubTask).ThenInclude(s => s.TmSubTaskOptions).Single(t => t.TaskId == taskId);
+            Assert.False(new License().IsValidLicense(task, 0));
+        }
+
+        [Fact]
         public void HolidayOfTheClient_SkipsTheScheduledJob()
         {
             int taskId = CreateScheduledTask("Nightly");

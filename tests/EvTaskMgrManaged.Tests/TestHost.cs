@@ -33,10 +33,10 @@ namespace EvTaskMgrManaged.Tests
             return Service<CommServDBORMContext>();
         }
 
-        protected static string Request(TagType type, string xml, int userId = 1)
+        protected static string Request(TagType type, string xml, int userId = 1, bool ignoreChecks = false)
         {
             var control = new ControlTask();
-            control.ControlTaskMgr(2, 0, userId, DateTime.Now.Ticks, (int)type, xml, "", false, false, "", false);
+            control.ControlTaskMgr(2, 0, userId, DateTime.Now.Ticks, (int)type, xml, "", false, false, "", ignoreChecks);
             return control.OutputXml;
         }
 
