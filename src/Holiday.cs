@@ -245,15 +245,15 @@ namespace EvTaskMgrManaged
 
             if (
                 //Current month is LT End month
-                _currentDate.Month < holiday.EndMonth || 
+                _currentDate.Month < (holiday.EndMonth + 1) || 
                 //OR current month == end month and curr day is LT end day
-                (_currentDate.Month == holiday.EndMonth && _currentDate.Day < holiday.EndDay) ||
+                (_currentDate.Month == (holiday.EndMonth + 1) && _currentDate.Day < holiday.EndDay) ||
                 //OR curr month == end month and curr day == end day and hour is LT end hour
-                (_currentDate.Month == holiday.EndMonth && _currentDate.Day == holiday.EndDay && _currentDate.Hour < holiday.EndHour) ||
+                (_currentDate.Month == (holiday.EndMonth + 1) && _currentDate.Day == holiday.EndDay && _currentDate.Hour < holiday.EndHour) ||
                 //OR curr month == end month and curr day == end day and curr hour == end hour and min is LT
-                (_currentDate.Month == holiday.EndMonth && _currentDate.Day == holiday.EndDay && _currentDate.Hour == holiday.EndHour && _currentDate.Minute < holiday.EndMinute) ||
+                (_currentDate.Month == (holiday.EndMonth + 1) && _currentDate.Day == holiday.EndDay && _currentDate.Hour == holiday.EndHour && _currentDate.Minute < holiday.EndMinute) ||
                 //OR curr month == end month and curr day == end day and curr hour == end hour and curr min == end min and seconds are LT
-                (_currentDate.Month == holiday.EndMonth && _currentDate.Day == holiday.EndDay && _currentDate.Hour == holiday.EndHour &&
+                (_currentDate.Month == (holiday.EndMonth + 1) && _currentDate.Day == holiday.EndDay && _currentDate.Hour == holiday.EndHour &&
                  _currentDate.Minute == holiday.EndMinute && _currentDate.Second < holiday.EndSecond)
             )
             {

@@ -26,5 +26,22 @@ namespace EvTaskMgrManaged.Tests
             Assert.False(new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 4, 10, 0, 0) }.CheckForHoliday());
             Assert.False(new Holiday(null) { ClientId = 3, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0) }.CheckForHoliday());
         }
+
+        [Fact]
+        public void CheckForHoliday_FindsAYearlyHolidayThatRunsAcrossTheYearEnd()
+        {
+            // No years: a yearly holiday from five days after today round to two days after today,
+            // so it covers now.
+            DateTime start = DateTime.Today.AddDays(5), end = DateTime.Today.AddDays(2);
+            using (var db = NewDb())
+            {
+                var holiday = new SchedHoliday { Id = 8, Description = "Year round", StartMonth = start.Month - 1, StartDay = start.Day, EndMonth = end.Month - 1, EndDay = end.Day, EndHour = 23, EndMinute = 59 };
+                db.SchedHoliday.Add(holiday);
+                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
+                db.SaveChanges();
+            }
+
+            Assert.True(new Holiday(null) { ClientId = 2, StartDateTime = DateTime.Now }.CheckForHoliday());
+        }
     }
 }
