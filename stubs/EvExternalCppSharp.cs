@@ -400,7 +400,7 @@ namespace EvExternalCppSharp
                 Directory.CreateDirectory(folder);
                 _inputFile = Path.Combine(folder, Path.GetFileNameWithoutExtension(_path) + "_input.xml");
                 File.WriteAllText(_inputFile, requestXml ?? "");
-                File.WriteAllText(_path, string.Format("{0}{1}{2} Saved for client {3} [{4}] by user {5} [{6}]: {7} mode, {8}, authentication mode {9}{1}qoperation execute -af \"{10}\"{1}",
+                File.WriteAllText(_path, string.Format("{0}{1}{2} Saved for client {3} [{4}] by user {5} [{6}]: {7} mode, {8}, authentication mode {9}{1}{7} \"{10}\"{1}",
                     unix ? "#!/bin/sh" : "@echo off", nl, unix ? "#" : "rem", _clientName, _clientId, userName, userId, mode,
                     unix ? "Unix" : "Windows", _authenticationMode, _inputFile));
             }

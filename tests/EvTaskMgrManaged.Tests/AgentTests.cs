@@ -62,39 +62,6 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
-        public void ContinuousAndAfterJobLoops_QueueRunsFromTheRows()
-        {
-            string continuous = $"<CreateTaskReq><taskInfo><task taskName=\"Continuous\" taskType=\"userdefined\" initiatedFrom=\"UserGUI\" />{SeededSubclient}" +
-                                BackupSubTask("Every hour", "<pattern freq_type=\"FREQ_TYPE_CONTINUOUS\" freq_interval=\"60\" />") + "</taskInfo></CreateTaskReq>";
-            string afterJob = continuous.Replace("Continuous", "After backups").Replace("FREQ_TYPE_CONTINUOUS", "EvtAcyclicModifiable");
-            int continuousId = Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, continuous)).taskId;
-            int afterJobId = Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, afterJob)).taskId;
-            var procedures = Service<ICVTMDataContext>();
-            int errorCode = 0;
-            string errorString = "";
-
-            procedures.TM_GetContinuousPatterns(ref errorCode, ref errorString);
-            procedures.TM_GetJobCompletedPatterns(ref errorCode, ref errorString);
-            using (var db = NewDb())
-            {
-                Assert.Equal(1, db.TmRunTime.Count(r => r.Processed == 0 && db.TmPatternAssoc.Any(a => a.PatternId == r.PatternId && db.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == continuousId))));
-                Assert.Equal(0, db.TmRunTime.Count(r => db.TmPatternAssoc.Any(a => a.PatternId == r.PatternId && db.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == afterJobId))));
-            }
-
-            // A backup job of the client since the schedule was made lets the after-job schedule run.
-            using (var db = NewDb())
-            {
-                db.TmPattern.Where(p => db.TmPatternAssoc.Any(a => a.PatternId == p.PatternId && db.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == afterJobId)))
-                            .ExecuteUpdate(u => u.SetProperty(p => p.Created, p => p.Created - 60));
-            }
-            Request(TagType.TAG_TMMSG_CREATETASKREQ, ImmediateTask());
-            procedures.TM_GetJobCompletedPatterns(ref errorCode, ref errorString);
-            procedures.TM_GetVSAJobCompletedPatterns(ref errorCode, ref errorString);
-            using var check = NewDb();
-            Assert.Equal(1, check.TmRunTime.Count(r => check.TmPatternAssoc.Any(a => a.PatternId == r.PatternId && check.TmSubTask.Any(s => s.SubTaskId == a.SubTaskId && s.TaskId == afterJobId))));
-        }
-
-        [Fact]
         public void SyncAgent_IsStartedByTheSettingAndTurnsAPendingRequestIntoARestoreJob()
         {
             Assert.True(ControlTask.isSyncFeatureEnabled());

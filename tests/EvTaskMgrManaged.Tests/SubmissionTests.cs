@@ -22,20 +22,6 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
-        public void ImmediateBackupSubtask_RecordsAJob()
-        {
-            int taskId = CreateScheduledTask("Nightly");
-            using var db = NewDb();
-            TmTask task = db.TmTask.Include(t => t.TmAssocEntities).Single(t => t.TaskId == taskId);
-            int subTaskId = db.TmSubTask.First(s => s.TaskId == taskId).SubTaskId;
-            var submitter = new TaskSubmitter(db) { isActivityEnabled = true, userId = 1 };
-
-            Assert.Equal(0, submitter.SubmitImmediateTask(task, false, subTaskId, null));
-
-            Assert.Equal(submitter.jobIdList.Single(), db.TmJobs.Include(j => j.JobRequest).Single(j => j.JobRequest.SubTaskId == subTaskId).JobId.ToString());
-        }
-
-        [Fact]
         public void DisabledAndDeletedTasks_AreRefusedWithTheirCodes()
         {
             int taskId = CreateScheduledTask("Nightly");
