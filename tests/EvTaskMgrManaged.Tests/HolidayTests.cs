@@ -9,14 +9,8 @@ namespace EvTaskMgrManaged.Tests
         [Fact]
         public void CheckForHoliday_FindsTheClientsHolidayOnlyInsideItsSpan()
         {
-            using (var db = NewDb())
-            {
-                // Months are stored zero based: 4 is May.
-                var holiday = new SchedHoliday { Id = 7, Description = "Founders day", StartYear = 2030, StartMonth = 4, StartDay = 1, EndYear = 2030, EndMonth = 4, EndDay = 3, EndHour = 23, EndMinute = 59 };
-                db.SchedHoliday.Add(holiday);
-                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
-                db.SaveChanges();
-            }
+            // Months are stored zero based: 4 is May.
+            AddClientHoliday(new SchedHoliday { Id = 7, Description = "Founders day", StartYear = 2030, StartMonth = 4, StartDay = 1, EndYear = 2030, EndMonth = 4, EndDay = 3, EndHour = 23, EndMinute = 59 }, 2);
 
             var covered = new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0), EndDateTime = new DateTime(2030, 5, 2, 11, 0, 0) };
             Assert.True(covered.CheckForHoliday());
@@ -33,13 +27,7 @@ namespace EvTaskMgrManaged.Tests
             // No years: a yearly holiday from five days after today round to two days after today,
             // so it covers now.
             DateTime start = DateTime.Today.AddDays(5), end = DateTime.Today.AddDays(2);
-            using (var db = NewDb())
-            {
-                var holiday = new SchedHoliday { Id = 8, Description = "Year round", StartMonth = start.Month - 1, StartDay = start.Day, EndMonth = end.Month - 1, EndDay = end.Day, EndHour = 23, EndMinute = 59 };
-                db.SchedHoliday.Add(holiday);
-                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
-                db.SaveChanges();
-            }
+            AddClientHoliday(new SchedHoliday { Id = 8, Description = "Year round", StartMonth = start.Month - 1, StartDay = start.Day, EndMonth = end.Month - 1, EndDay = end.Day, EndHour = 23, EndMinute = 59 }, 2);
 
             Assert.True(new Holiday(null) { ClientId = 2, StartDateTime = DateTime.Now }.CheckForHoliday());
         }

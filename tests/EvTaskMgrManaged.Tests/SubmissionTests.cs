@@ -56,14 +56,8 @@ namespace EvTaskMgrManaged.Tests
         {
             int taskId = CreateScheduledTask("Nightly");
             int due = MakeDailyRunDue(taskId);
-            using (var db = NewDb())
-            {
-                DateTime now = DateTime.Now;
-                var holiday = new SchedHoliday { Id = 3, Description = "Closed", StartYear = now.Year, StartMonth = now.Month - 1, StartDay = now.Day, EndYear = now.Year, EndMonth = now.Month - 1, EndDay = now.Day, EndHour = 23, EndMinute = 59, EndSecond = 59 };
-                db.SchedHoliday.Add(holiday);
-                db.Entry(holiday).Property("ClientId").CurrentValue = 2;
-                db.SaveChanges();
-            }
+            DateTime now = DateTime.Now;
+            AddClientHoliday(new SchedHoliday { Id = 3, Description = "Closed", StartYear = now.Year, StartMonth = now.Month - 1, StartDay = now.Day, EndYear = now.Year, EndMonth = now.Month - 1, EndDay = now.Day, EndHour = 23, EndMinute = 59, EndSecond = 59 }, 2);
 
             var submitter = new TaskSubmitter(null) { runTimeAssocId = due, isActivityEnabled = true };
             submitter.SubmitScheduleTask();

@@ -73,6 +73,15 @@ namespace EvTaskMgrManaged.Tests
 
         protected static string Operation(string opType, string body = "") => $"<TaskOperationReq opType=\"{opType}\" initiatedFrom=\"UserGUI\">{body}</TaskOperationReq>";
 
+        /// <summary>Stores the holiday as one of the client's.</summary>
+        protected static void AddClientHoliday(SchedHoliday holiday, int clientId)
+        {
+            using var db = NewDb();
+            db.SchedHoliday.Add(holiday);
+            db.Entry(holiday).Property("ClientId").CurrentValue = clientId;
+            db.SaveChanges();
+        }
+
         protected static int Jobs()
         {
             using var db = NewDb();
