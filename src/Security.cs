@@ -104,6 +104,8 @@ namespace EvTaskMgrManaged
                         {
                             foreach (TMMsgMsg.SubTaskInfo subTaskInfo in taskInfo.subTasks)
                             {
+                                // Each subtask is judged on its own; the first one denied denies the task.
+                                isRights = false;
                                 switch (subTaskInfo.subTask.subTaskType)
                                 {
                                     case TMMsgMsg.SubTaskType.SUBTASK_BACKUP:
@@ -646,6 +648,9 @@ namespace EvTaskMgrManaged
                                         ErrorCode = (int)TMMsgMsg.TMResponseErrorCodes.SUBTASK_TYPE_NOT_RECOGNIZED;
                                         break;
                                 }
+
+                                if (!isRights)
+                                    break;
                             }
                         }
                         else if (taskInfo.task.taskType == TMMsgMsg.TaskType.TASK_POLICY)
@@ -1263,6 +1268,7 @@ namespace EvTaskMgrManaged
                                                 if (!isRights)
                                                 {
                                                     ErrorString = securityCheck.getResponseString();
+                                                    break;
                                                 }
                                             }
                                             break;
