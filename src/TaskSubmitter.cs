@@ -139,11 +139,6 @@ namespace EvTaskMgrManaged
                             tmAssoc.ClientGroupId, tmAssoc.ClientId, tmAssoc.ApptypeId, tmAssoc.InstanceId, tmAssoc.BackupsetId, tmAssoc.SubclientId, tmAssoc.entityId);
                             assocs.Add(tmAssoc);
                             filteredGenericAssociations.Add(genericAssoc);
-                            // The same TmAssocEntity instance goes into assocs and
-                            // fileteredAssociations; it is added again to fileteredAssociations by
-                            // the exclusion loop below, so schedule entities appear twice in that
-                            // list unless a later step rebuilds it.
-                            fileteredAssociations.Add(tmAssoc);
                         }
                     }
                     else

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using CV.WebServer.Services;
 using Microsoft.EntityFrameworkCore;
 using TMMsgMsg;
@@ -66,6 +67,19 @@ namespace EvTaskMgrManaged.Tests
             Assert.Equal(0, Jobs());
             using var check = NewDb();
             Assert.Equal(1, check.TmRunTimeAssoc.Single(a => a.RunTimeAssocId == due).Processed);
+        }
+
+        [Fact]
+        public void ArchiveLifecycle_StartsOneWorkflowPerEntity()
+        {
+            string create = "<CreateTaskReq><taskInfo><task taskType=\"iDA\" initiatedFrom=\"UserGUI\" />" + SeededSubclient.Replace(" />", " workflowId=\"7\" />") +
+                            "<subTasks><subTask subTaskType=\"admin\" operationType=\"0\" /><options><adminOpts /></options></subTasks></taskInfo></CreateTaskReq>";
+
+            var reply = Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, create));
+            // The workflows start on the thread pool.
+            SpinWait.SpinUntil(() => Jobs() > 1, 2000);
+            Assert.Single(reply.jobIds);
+            Assert.Equal(1, Jobs());
         }
 
         [Fact]
