@@ -130,11 +130,9 @@ namespace EvTaskMgrManaged
                                             debug.LogFunction("TaskSubmitter.SubmitRestoreJob", (UInt64)runTimeAssocId,
                                                 "Got failback request for subTaskId [{0}] request from [{1}]", subTask.SubTaskId, initFrom.ToString());
                                         }
-                                        // ToList never returns null, so this flag is set even when
-                                        // no matching option was found. As a result, any request
-                                        // that carries options limits replication to a single
-                                        // thread further down.
-                                        if(selectedOption != null)
+                                        // Only a request that carries the option limits
+                                        // replication to a single thread further down.
+                                        if(selectedOption.Count > 0)
                                         {
                                             foreach (var item in selectedOption)
                                             {

@@ -83,6 +83,27 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void SiteReplication_RunWithOtherOptions_KeepsOneJobPerVm()
+        {
+            string vm(int instanceId) => $"<associations clientId=\"2\" applicationId=\"106\" instanceId=\"{instanceId}\" backupsetId=\"1\" subclientId=\"1\" />";
+            string create = $"<CreateTaskReq><taskInfo><task taskName=\"Site replication\" taskType=\"userdefined\" initiatedFrom=\"UserGUI\" />{vm(1)}{vm(2)}{vm(3)}" +
+                            $"<subTasks><subTask subTaskType=\"restore\" operationType=\"1007\" subTaskName=\"Replicate\" />{Daily(3600)}<options><restoreOptions /></options></subTasks></taskInfo></CreateTaskReq>";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, create)).taskId;
+            int subTaskId;
+            using (var db = NewDb())
+            {
+                subTaskId = db.TmSubTask.Single(s => s.TaskId == taskId).SubTaskId;
+                db.GxGlobalParam.Add(new GxGlobalParam { Name = "maxJobsPerSyncSchedule", Value = "4" });
+                db.SaveChanges();
+            }
+
+            Request(TagType.TAG_TMMSG_TASKOPERATIONREQ, Operation("TASK_OP_EXECUTE", $"<operationEntities><subTaskEntity subtaskId=\"{subTaskId}\" /></operationEntities>" +
+                    "<runTaskOptions><options optionId=\"7\" type=\"1\" value=\"1\" /></runTaskOptions>"));
+
+            Assert.Equal(3, Jobs());
+        }
+
+        [Fact]
         public void RunAgent_SubmitsADueRunTimeOnceAndMarksItProcessed()
         {
             int taskId = CreateScheduledTask("Nightly");
