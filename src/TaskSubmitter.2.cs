@@ -351,9 +351,9 @@ namespace EvTaskMgrManaged
 
                 RunTaskOptions runTaskOptions = new RunTaskOptions();
 
-                // The options list stays null unless both the subtask options and the crawl
-                // options are non-empty, so an empty RunTaskOptions is encoded in that case.
-                if (subTask?.TmSubTaskOptions?.Count > 0 && crawlJobOptions?.Count > 0)
+                // The options list stays null when there are no crawl options, so an empty
+                // RunTaskOptions is encoded in that case.
+                if (crawlJobOptions?.Count > 0)
                 {
                     runTaskOptions.options = new List<OptionFilter>();
                     // Remove crawl job options provided by the UI user to run the task.
