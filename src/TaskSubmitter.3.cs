@@ -382,10 +382,8 @@ namespace EvTaskMgrManaged
 					CreatePreviewInfo(iTask, subtask);
 				}
 
-				// This break comes before the errorCode check, so when an external data processor
-				// step fails, this method still returns 0 and the failure is only visible through
-				// errorCode.
-				if (bExtDataProcExists)
+				// A failed external data processor step goes on to the errorCode check below.
+				if (bExtDataProcExists && errorCode <= 0)
 				{
 					//We only want to submit one subtask in this case
 					debug.LogFunction(2, "TaskSubmitter.SubmitImmediateTask", (ulong)runTimeAssocId,
