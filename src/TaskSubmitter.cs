@@ -99,10 +99,7 @@ namespace EvTaskMgrManaged
                             tmAssoc.WorkflowId = assoc.workFlowId;
                             tmAssoc.SidbStoreId = assoc.sidbStoreId;
                             tmAssoc.LibraryId = assoc.libraryId;
-                            // LogMonitoringPolicyId is filled from policyId here while
-                            // genericAssoc.policyId below comes from logMonitoringPolicyId, so the
-                            // two lists can carry different values for this field.
-                            tmAssoc.LogMonitoringPolicyId = assoc.policyId;
+                            tmAssoc.LogMonitoringPolicyId = assoc.logMonitoringPolicyId;
                             tmAssoc.ClientGroupId = assoc.clientGroupId;
                             tmAssoc.ClientId = assoc.clientId;
                             tmAssoc.ApptypeId = assoc.appTypeId;
@@ -278,11 +275,10 @@ namespace EvTaskMgrManaged
                 // thread pool and the method returns.
                 if (subTask.OperationType == (int)TMMsgMsg.SchOperationType.ARCHIVELIFECYCLE)
                 {
-                    if ((int)TMMsgMsg.TaskType.ADMIN == task.TaskType)
+                    if ((int)TMMsgMsg.TaskType.ADMIN == task.TaskType && adminEntities != null)
                     {
                         // For ADMIN tasks the workflow options come from each schedule entity, not
-                        // the sub-task option used below. adminEntities can be null here, in which
-                        // case the foreach throws and the catch below reports it.
+                        // the sub-task option used below.
                         foreach (var jobToSubmit in adminEntities)
                         {
                             ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessWorkFlow), new WorkflowData
@@ -332,6 +328,7 @@ namespace EvTaskMgrManaged
                             {
                                 debug.LogFunction(5, "TaskSubmitter.SubmitAdminJob", 0, SQlwriter.GetStringBuilder().ToString());
                                 Util.LogException("TaskSubmitter.SubmitAdminJob", runTimeAssocId, errorString, e);
+                                throw;
                             }
                         }
 
@@ -799,8 +796,7 @@ namespace EvTaskMgrManaged
                     EvMessageContainerCppSharp evMessageSdt = new EvMessageContainerCppSharp();
                     XmlManagedMsg.XMLDecoder.ReadXml(XElement.Parse(subTask.TmSubTaskXmloptions.XmlValue).ToString(), option);
                     int libraryId = 0;
-                    // library is checked for null here but read again for libraryName without a
-                    // check; adminOpts and libraryOption are not checked.
+                    // adminOpts and libraryOption are not checked.
                     if (option.adminOpts.libraryOption.library != null)
                     {
                         libraryId = option.adminOpts.libraryOption.library.libraryId;
@@ -811,7 +807,7 @@ namespace EvTaskMgrManaged
                     evMessageSdt.SetMessageID((int)TMMsgMsg.EventId.EvTmGuiAudit_LIBRARY_DDB_OPERATION_4555011, true);
                     // Any operation other than REMOVE is audited as START.
                     evMessageSdt.push((option.adminOpts.libraryOption.operation == (TMMsgMsg.LibraryOperationType.REMOVE) ? ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.REMOVE)).ToString() : ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.START)).ToString()));
-                    evMessageSdt.push(option.adminOpts.libraryOption.library.libraryName);
+                    evMessageSdt.push(option.adminOpts.libraryOption.library?.libraryName ?? "");
                     evGui.addGUIAuditParam(evMessageSdt);
                     evGui.guiAudit();
                     evGui.Dispose();
