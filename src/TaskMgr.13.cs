@@ -196,6 +196,8 @@ namespace EvTaskMgrManaged
                         }
 
                         ts.inputXml = this.InputXML;
+                        // The submitter is shared by every entity, so only this entity's job ids are kept.
+                        ts.jobIdList.Clear();
                         ts.SubmitImmediateTask(task, isSynchronous ,subTaskId, operationEntity.associations);
                         foreach (string id in ts.jobIdList)
                         {

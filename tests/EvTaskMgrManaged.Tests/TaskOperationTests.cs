@@ -61,6 +61,18 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void Execute_OfTwoSubtasksAnswersEachJobOnce()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            int[] subTaskIds;
+            using (var db = NewDb()) subTaskIds = db.TmSubTask.Where(s => s.TaskId == taskId).Select(s => s.SubTaskId).ToArray();
+            string entities = string.Concat(subTaskIds.Select(id => $"<operationEntities><subTaskEntity subtaskId=\"{id}\" /></operationEntities>"));
+            var reply = Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_TASKOPERATIONREQ, Operation("TASK_OP_EXECUTE", entities)));
+            using var check = NewDb();
+            Assert.Equal(check.TmJobs.Select(j => j.JobId.ToString()).OrderBy(j => j), reply.jobIds.OrderBy(j => j));
+        }
+
+        [Fact]
         public void DeleteAlerts_TakesTheAlertOffTheTask()
         {
             int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ScheduledTask("Nightly").Replace("initiatedFrom=\"UserGUI\" />", "initiatedFrom=\"UserGUI\"><alert alertId=\"5\" /></task>"))).taskId;
