@@ -340,10 +340,9 @@ namespace EvTaskMgrManaged
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
                     patternRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                     patternRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                    // timeZone is dereferenced without a null check. Every repeat row gets the
-                    // pattern's raw TimeZoneID, not the validated timezoneId that ModifySubTask
-                    // computed.
-                    patternRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                    // Every repeat row gets the validated time zone ModifySubTask stored on the
+                    // pattern, as a new task's repeat rows do.
+                    patternRepeatData.TzId = patternData.TzId;
                     patternRepeatData.Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                     vectorIndex++;
                 }
@@ -368,7 +367,7 @@ namespace EvTaskMgrManaged
                         curRepeatData.OnDay = (int)newRepeatPattern.onDay;
                         curRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                         curRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                        curRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                        curRepeatData.TzId = patternData.TzId;
                         curRepeatData.Description =
                             Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                         vectorIndex++;
@@ -385,7 +384,7 @@ namespace EvTaskMgrManaged
                             OnOccurence = (int)newRepeatPattern.occurrence,
                             RepeatOn = (int)newRepeatPattern.repeatOn,
                             Exception = (byte)(newRepeatPattern.exception ? 1 : 0),
-                            TzId = (int)newPattern.timeZone.TimeZoneID,
+                            TzId = patternData.TzId,
                             Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId)
                         };
                         vectorIndex++;
@@ -405,7 +404,7 @@ namespace EvTaskMgrManaged
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
                     patternRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                     patternRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                    patternRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                    patternRepeatData.TzId = patternData.TzId;
                     patternRepeatData.Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                     vectorIndex++;
                 }

@@ -73,6 +73,23 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void Modify_KeepsRepeatRowsOfAPatternWithNoTimeZone()
+        {
+            int taskId = CreateScheduledTask("Nightly");
+            int daily;
+            using (var db = NewDb()) daily = db.TmSubTask.Single(s => s.TaskId == taskId && s.SubTaskName == "Daily incremental").SubTaskId;
+            string repeat = Daily(75600).Replace(" />", "><repeatPattern exception=\"true\" occurrence=\"1\" onDay=\"1\" onDayNumber=\"1\" repeatOn=\"1\" /></pattern>");
+            string modify = $"<ModifyTaskReq><taskInfo><task taskId=\"{taskId}\" taskName=\"Nightly\" taskType=\"userdefined\" />{SeededSubclient}" +
+                            BackupSubTask("Daily incremental", repeat, subTaskId: daily) + "</taskInfo></ModifyTaskReq>";
+
+            Assert.Equal(taskId, Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_MODIFYTASKREQ, modify)).taskId);
+
+            using var check = NewDb();
+            TmPattern pattern = check.TmPatternAssoc.Include(a => a.Pattern).ThenInclude(p => p.TmRepeatPattern).Single(a => a.SubTaskId == daily).Pattern;
+            Assert.Equal(1000, pattern.TmRepeatPattern.Single().TzId);
+        }
+
+        [Fact]
         public void Mistakes_AreAnsweredWithTheCodesErrorAndWriteNothing()
         {
             CreateScheduledTask("Nightly");
