@@ -628,9 +628,9 @@ namespace EvTaskMgrManaged
             bool isEnable)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _enableDisableTask(taskReq, db, isEnable);
                 count++;
@@ -638,7 +638,6 @@ namespace EvTaskMgrManaged
                 // set.
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.EnableDisableTask", 0,
@@ -656,15 +655,14 @@ namespace EvTaskMgrManaged
         public void DeleteTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _deleteTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteTask", 0,
@@ -681,15 +679,14 @@ namespace EvTaskMgrManaged
         public void RunTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _runTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.RunTask", 0,
@@ -706,15 +703,14 @@ namespace EvTaskMgrManaged
         public void DeleteAlertOfTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _deleteAlertOfTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteAlertOfTask", 0,
@@ -732,15 +728,14 @@ namespace EvTaskMgrManaged
          public void CloneTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _cloneTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.CloneTask", 0,
@@ -757,15 +752,14 @@ namespace EvTaskMgrManaged
         private void DecoupleTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _decoupleTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DecoupleTask", 0,
