@@ -162,8 +162,8 @@ namespace EvTaskMgrManaged
         }
 
         /// <summary>
-        /// Only DbException marks the attempt for retry. Any other exception is swallowed and
-        /// leaves ErrorCode as it was before the call.
+        /// Only DbException marks the attempt for retry. Any exception fails the attempt with
+        /// CV_ERR_TM_OPERATION_FAILED, so a resubmit that never ran is not taken for a success.
         /// </summary>
         void _resubmitJob(TaskMgr tm)
         {
@@ -184,6 +184,7 @@ namespace EvTaskMgrManaged
             }
             catch(Exception ex)
             {
+                _error.ErrorCode = (int)TMMsgErrors.CV_ERR_TM_OPERATION_FAILED;
                 if (ex is DbException)
                 {
                     bRetry = true;
