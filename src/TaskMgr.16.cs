@@ -479,16 +479,20 @@ namespace EvTaskMgrManaged
                                 _debug.LogFunction(1, "UpdateInternalMap", 0, string.Format("Not processing subtaskID [{0}] since we dont have sufficient information for it. ", schInfo.scheduleEntity.subtaskId));
                                 continue;
                             }
-                            mapKey.calenderInfo = retInfo[schInfo.scheduleEntity.subtaskId];
+                            // Each key gets its own copy of the subtask's calendar info, so one
+                            // key's time zone and occurrence count do not reach the others.
+                            CalenderTaskInfo shared = retInfo[schInfo.scheduleEntity.subtaskId];
+                            mapKey.calenderInfo = new CalenderTaskInfo { Pattern = shared.Pattern, TaskId = shared.TaskId, TaskName = shared.TaskName,
+                                SubTaskType = shared.SubTaskType, OperationType = shared.OperationType, NextRunTime = shared.NextRunTime,
+                                SubTaskId = shared.SubTaskId, Occurence = shared.Occurence, timeZoneName = shared.timeZoneName };
                         }
                         // A job start time that is not set is stored as -1, so it still takes part
                         // in the key.
                         mapKey.jobStartTime = schInfo.isjobStartTimeSet ? schInfo.jobStartTime : -1;
                         mapKey.timezoneName = schInfo?.timezoneName?.TimeZoneName;
                         mapKey.subtaskId = schInfo.scheduleEntity.subtaskId;
-                        // The schedule's own time zone overrides the one on the calendar info. The
-                        // calendar object comes from the shared retInfo entry, so every key built
-                        // from that subtask sees the change.
+                        // The schedule's own time zone overrides the one on this key's calendar
+                        // info.
                         if (!string.IsNullOrEmpty(mapKey.timezoneName) && mapKey.calenderInfo != null)
                             mapKey.calenderInfo.timeZoneName = mapKey.timezoneName;
 
