@@ -53,9 +53,9 @@ namespace EvTaskMgrManaged
             backupEntityInfoList.subclientInfo = new List<TMMsgMsg.BackupEntityInfo>();
             foreach (TMMsgMsg.BackupEntityInfo info in origBackupInfoList.subclientInfo)
             {
-                // Entries whose subclient or client id is zero or negative are dropped. A null
-                // subclient gives a null comparison, which is false, so it is not skipped here.
-                if (info.subclient?.subclientId <=0 || info.subclient?.clientId <= 0)
+                // Entries with no subclient, or whose subclient or client id is zero or negative,
+                // are dropped.
+                if (info.subclient == null || info.subclient.subclientId <=0 || info.subclient.clientId <= 0)
                     continue;
                 SubclientClient sbClient;
                 TMMsgMsg.BackupEntityInfo backupEntityInfo;
