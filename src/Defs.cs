@@ -70,10 +70,10 @@ namespace EvTaskMgrManaged
             /// </summary>
             public bool Equals(SubclientClient x, SubclientClient y)
             {
-                // The branch is chosen by x alone, so Equals(a, b) can differ from Equals(b, a)
-                // when only one side has a subclient.
+                // Client ids are compared only when neither side has a subclient, matching
+                // GetHashCode, which hashes such keys by client.
                 if ((x.subclientId > 0 && x.subclientId == y.subclientId) ||
-                    (x.subclientId <= 0 && x.clientId == y.clientId))
+                    (x.subclientId <= 0 && y.subclientId <= 0 && x.clientId == y.clientId))
                 {
                     return true;
                 }

@@ -38,9 +38,15 @@ namespace EvTaskMgrManaged
                         foreach (CvEntitiesMsg.SubtaskEntity subTaskEntity in taskReq.subtaskEntity)
                         {
                             TmSubTask subtaskRecord2Del = db.TmSubTask.Where(s => s.SubTaskId == subTaskEntity.subtaskId).FirstOrDefault();
-                            // Two subtasks of the same task add that task twice, and the loop then
-                            // processes it twice.
-                            taskEntityToDelete.Add(new CvEntitiesMsg.TaskEntity { taskId = subtaskRecord2Del.TaskId });
+                            if (subtaskRecord2Del == null)
+                            {
+                                _error.ErrorCode = ECommCellHandlersBase.ErrorCode.FAILED_TO_GET_INFO;
+                                _error.LogError(string.Format("Subtask information can not be found, SubTaskId [{0}]", subTaskEntity.subtaskId));
+                                return;
+                            }
+                            // Two subtasks of the same task add that task once.
+                            if (!taskEntityToDelete.Any(t => t.taskId == subtaskRecord2Del.TaskId))
+                                taskEntityToDelete.Add(new CvEntitiesMsg.TaskEntity { taskId = subtaskRecord2Del.TaskId });
                         }
                     }
                     else
@@ -136,7 +142,7 @@ namespace EvTaskMgrManaged
                             // from the log monitoring policy the schedule belongs to. The policy
                             // id is kept so that the association can be removed after the task is
                             // marked deleted.
-                            if (subTask.SubTaskType == (int)ECVTaskTypes.TASK_TYPE_SCHEDULE && subTask.OperationType == 4039)
+                            if (subTask != null && subTask.SubTaskType == (int)ECVTaskTypes.TASK_TYPE_SCHEDULE && subTask.OperationType == 4039)
                             {
                                 removeAssociationInLMUS = true;
                                 logMonitoringSearchID = (ulong)cvTask.subTasks.ElementAt(0).options.adminOpts.logMonitoringOption.monitoringPolicyEntity.policyId;

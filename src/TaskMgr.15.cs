@@ -45,7 +45,17 @@ namespace EvTaskMgrManaged
                             TmSubTask subtask = db.TmSubTask
                                                     .Where(s => (s.SubTaskId == subTaskEntity.subtaskId))
                                                     .FirstOrDefault();
+                            if (subtask == null)
+                            {
+                                _error.ErrorCode = (int)TMMsgErrors.CV_ERR_TM_OPERATION_FAILED;
+                                _error.LogError("TaskMgr._enableDisableTask", 0,
+                                            string.Format("Subtask information can not be found, SubTaskId [{0}]", subTaskEntity.subtaskId));
+                                return;
+                            }
 
+                            // Two subtasks of the same task add that task once.
+                            if (taskEntities.Any(t => t.taskId == subtask.TaskId))
+                                continue;
                             CvEntitiesMsg.TaskEntity taskEntity = new CvEntitiesMsg.TaskEntity();
                             taskEntity.taskId = subtask.TaskId;
                             taskEntities.Add(taskEntity);
@@ -92,7 +102,7 @@ namespace EvTaskMgrManaged
                                                                 .Where(h0 => (h0.a.WorkflowId == entity.workflowId || entity.workflowId == 0))
                                                                 .Where(h0 => (h0.a.TrackingPolicyId == entity.trackingPolicyId || entity.trackingPolicyId == 0))
                                                                 .Select(h0 => h0.t).ToList();
-                                    if (task != null)
+                                    if (task.Count > 0)
                                     {
                                         foreach (TmTask tasks in task)
                                         {
@@ -159,7 +169,7 @@ namespace EvTaskMgrManaged
                         // Log monitoring subtasks are authorised against their monitoring policy
                         // rather than the generic task credentials. The policy id comes from the
                         // first subtask's admin options.
-                        if (subTask.SubTaskType == (int)CVSchedulerSubTaskType.LOGMONITORING && (subTask.OperationType == (int)SchedulerSubtaskType.LOGMONITORING))
+                        if (subTask != null && subTask.SubTaskType == (int)CVSchedulerSubTaskType.LOGMONITORING && (subTask.OperationType == (int)SchedulerSubtaskType.LOGMONITORING))
                         {
                             ulong policyId = new Util().GetTaskInfo(task.TaskId, UserId, LocaleId, null).subTasks.ElementAt(0).options.adminOpts.logMonitoringOption.monitoringPolicyEntity.policyId;
                             canManage = _security.canEditLMSchedule((uint)UserId, (uint)policyId, (uint)task.TaskId, LocaleId);
