@@ -340,10 +340,9 @@ namespace EvTaskMgrManaged
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
                     patternRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                     patternRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                    // timeZone is dereferenced without a null check. Every repeat row gets the
-                    // pattern's raw TimeZoneID, not the validated timezoneId that ModifySubTask
-                    // computed.
-                    patternRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                    // Every repeat row gets the validated time zone ModifySubTask stored on the
+                    // pattern, as a new task's repeat rows do.
+                    patternRepeatData.TzId = patternData.TzId;
                     patternRepeatData.Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                     vectorIndex++;
                 }
@@ -368,7 +367,7 @@ namespace EvTaskMgrManaged
                         curRepeatData.OnDay = (int)newRepeatPattern.onDay;
                         curRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                         curRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                        curRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                        curRepeatData.TzId = patternData.TzId;
                         curRepeatData.Description =
                             Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                         vectorIndex++;
@@ -385,7 +384,7 @@ namespace EvTaskMgrManaged
                             OnOccurence = (int)newRepeatPattern.occurrence,
                             RepeatOn = (int)newRepeatPattern.repeatOn,
                             Exception = (byte)(newRepeatPattern.exception ? 1 : 0),
-                            TzId = (int)newPattern.timeZone.TimeZoneID,
+                            TzId = patternData.TzId,
                             Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId)
                         };
                         vectorIndex++;
@@ -405,7 +404,7 @@ namespace EvTaskMgrManaged
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
                     patternRepeatData.OnOccurence = (int)newRepeatPattern.occurrence;
                     patternRepeatData.RepeatOn = (int)newRepeatPattern.repeatOn;
-                    patternRepeatData.TzId = (int)newPattern.timeZone.TimeZoneID;
+                    patternRepeatData.TzId = patternData.TzId;
                     patternRepeatData.Description = Util.GetDescriptionForRepeatPattern(newRepeatPattern, LocaleId);
                     vectorIndex++;
                 }
@@ -629,9 +628,9 @@ namespace EvTaskMgrManaged
             bool isEnable)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _enableDisableTask(taskReq, db, isEnable);
                 count++;
@@ -639,7 +638,6 @@ namespace EvTaskMgrManaged
                 // set.
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.EnableDisableTask", 0,
@@ -657,15 +655,14 @@ namespace EvTaskMgrManaged
         public void DeleteTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _deleteTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteTask", 0,
@@ -682,15 +679,14 @@ namespace EvTaskMgrManaged
         public void RunTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _runTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.RunTask", 0,
@@ -707,15 +703,14 @@ namespace EvTaskMgrManaged
         public void DeleteAlertOfTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _deleteAlertOfTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteAlertOfTask", 0,
@@ -733,15 +728,14 @@ namespace EvTaskMgrManaged
          public void CloneTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _cloneTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.CloneTask", 0,
@@ -758,15 +752,14 @@ namespace EvTaskMgrManaged
         private void DecoupleTask(TMMsgMsg.TaskOperationReq taskReq, CommServDBORMContext db)
         {
             int count = 0;
-            bRetry = false;
             do
             {
+                bRetry = false;
                 _error.ErrorCode = 0;
                 _decoupleTask(taskReq, db);
                 count++;
                 if (bRetry && count < 3)
                 {
-                    bRetry = false;
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DecoupleTask", 0,
