@@ -40,9 +40,10 @@ namespace EvTaskMgrManaged
         {
             bool isException = false;
             EvDebugStandardWrapper debug = Singleton.Logger;
+            TaskMgr taskMgr = null;
             try
             {
-                var taskMgr = new TaskMgr()
+                taskMgr = new TaskMgr()
                 {
                     CommcellId = commcellId,
                     LocaleId = localeId,
@@ -63,6 +64,7 @@ namespace EvTaskMgrManaged
                 debug.LogFunction("ControlTask.ControlTaskMgr", 0, "Exception : {0}", e.ToString());
                 Util.LogException("ControlTask.ControlTaskMgr", 0, errorString, e);
                 isException = true;
+                OutputXml = taskMgr?.OutputXML;
             }
 
             // An error produced by TaskMgr before it threw is kept in preference to the generic
@@ -93,9 +95,10 @@ namespace EvTaskMgrManaged
         {
             bool isException = false;
             EvDebugStandardWrapper debug = Singleton.Logger;
+            TaskMgr taskMgr = null;
             try
             {
-                var taskMgr = new TaskMgr()
+                taskMgr = new TaskMgr()
                 {
                     CommcellId = commcellId,
                     LocaleId = localeId,
@@ -120,6 +123,7 @@ namespace EvTaskMgrManaged
                 debug.LogFunction("ControlTask.ControlTaskMgr", 0, "Exception : {0}", e.ToString());
                 Util.LogException("ControlTask.ControlTaskMgr", 0, errorString, e);
                 isException = true;
+                OutputXml = taskMgr?.OutputXML;
             }
 
             if (isException && String.IsNullOrEmpty(OutputXml))

@@ -73,6 +73,17 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void ReusedControlTask_AnswersAFailedCallWithAnError()
+        {
+            var control = new ControlTask();
+            void Send(string xml) => control.ControlTaskMgr(2, 0, 1, 0, (int)TagType.TAG_TMMSG_CREATETASKREQ, System.Text.Encoding.UTF8.GetBytes(xml), "", false, false, "", false);
+            Send(ImmediateTask());
+            Assert.True(Read<CreateTaskResp>(control.OutputXml).taskId > 0);
+            Send("<NoSuchMessage />");
+            Assert.Equal(587204001, Read<GenericResp>(control.OutputXml).errorCode);
+        }
+
+        [Fact]
         public void Mistakes_AreAnsweredWithTheCodesErrorAndWriteNothing()
         {
             CreateScheduledTask("Nightly");
