@@ -450,12 +450,11 @@ namespace EvTaskMgrManaged
 
             foreach (var item in taskReq.taskInfo.workflows)
             {
-                // An item without a workflow ends the loop and still returns true, so the items
-                // after it are not stored.
+                // An item without a workflow is skipped; the items after it are still stored.
                 if (item.workflow == null)
                 {
                     _debug.LogFunction(2, "TaskMgr.InsertWorkflowEntity", 0, "Association list is missing the workflow.");
-                    return true;
+                    continue;
                 }
                 var entity = item.workflow;
                 TmAssocWorkFlowEntity taskAsscData = new()
@@ -730,9 +729,8 @@ namespace EvTaskMgrManaged
                     ReadNode(optionXML, tmSubTask.TmSubTaskOptions, options);
                 }
 
-                // This line dereferences optionXML without a null check, so when GetOptionXML
-                // returns null this line throws.
-                tmSubTask.TmSubTaskXmloptions = new TmSubTaskXmloptions { XmlValue = optionXML.ToString() };
+                // Without option XML the subtask is stored with its option row holding no value.
+                tmSubTask.TmSubTaskXmloptions = new TmSubTaskXmloptions { XmlValue = optionXML?.ToString() };
 
                 // if pattern is missing for the subtask it means its an immediate job and insert the subtask to be executed now
                 if (subtaskInfo.pattern == null)

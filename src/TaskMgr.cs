@@ -51,7 +51,7 @@ namespace EvTaskMgrManaged
                 {
                     oldStyleTaskConverted = item.value;
                 }
-                if (!(string.IsNullOrEmpty(machineUID)) && !(string.IsNullOrEmpty(machineName)))
+                if (!(string.IsNullOrEmpty(machineUID)) && !(string.IsNullOrEmpty(machineName)) && !(string.IsNullOrEmpty(oldStyleTaskConverted)))
                 {
                     break;
                 }

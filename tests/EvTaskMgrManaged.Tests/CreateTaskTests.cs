@@ -73,6 +73,15 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void CreateWithoutOptions_StoresTheSubtask()
+        {
+            string noOptions = ScheduledTask("Plain").Replace("<options><backupOpts backupLevel=\"INCREMENTAL\" /></options>", "");
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, noOptions)).taskId;
+            using var db = NewDb();
+            Assert.Equal(2, db.TmSubTask.Count(s => s.TaskId == taskId));
+        }
+
+        [Fact]
         public void ReusedControlTask_AnswersAFailedCallWithAnError()
         {
             var control = new ControlTask();
