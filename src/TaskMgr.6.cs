@@ -379,7 +379,7 @@ namespace EvTaskMgrManaged
                         // Only subtask and synthetic full changes are audited. The subtask name is
                         // taken from the nested subtask object when present, otherwise from the
                         // flat field.
-                        if (taskreq.taskInfo.task.taskType == TaskType.CV_TASK_TYPE_SUBTASK && taskreq.taskInfo.subTasks!=null)
+                        if (taskreq.taskInfo.task.taskType == TaskType.CV_TASK_TYPE_SUBTASK && taskreq.taskInfo.subTasks!=null && taskreq.taskInfo.subTasks.Count > 0)
                         {
                             string name = taskreq.taskInfo.subTasks[0].subTask.subTask != null ? taskreq.taskInfo.subTasks[0].subTask.subTask.subtaskName : taskreq.taskInfo.subTasks[0].subTask.subTaskName;
                             evAudit.setGUIAuditOperation(0x5400004F, UserId);

@@ -39,9 +39,8 @@ namespace EvTaskMgrManaged
                         // request entry is appended as is (else branch).
                         if (origTaskInfo.associations != null && origTaskInfo.associations.Count>0)
                         {
-                            // The full-key match only succeeds for stored entries whose type is
-                            // 158 and whose entityId matches. For any other stored type it finds
-                            // nothing, and the subclient fallback below decides.
+                            // The full-key match compares every id; entityId counts only for
+                            // stored entries of type 158.
                             GenericEntity existedEntity = origTaskInfo.associations.Find(a => a.clientGroupId == associaton.clientGroupId && 
                             a.clientId == associaton.clientId && a.applicationId == associaton.applicationId && 
                             a.instanceId == associaton.instanceId && a.backupsetId == associaton.backupsetId && 
@@ -51,7 +50,7 @@ namespace EvTaskMgrManaged
                             a.trackingPolicyId == associaton.trackingPolicyId && a.mediaAgentId == associaton.mediaAgentId && 
                             a.agentlessPolicyId == associaton.agentlessPolicyId && a.workflowId == associaton.workflowId && 
                             a.sidbStoreId == associaton.sidbStoreId && a.libraryId == associaton.libraryId && 
-                            a.policyId == associaton.policyId && ((int)a._type_ == 158 && a.entityId == associaton.entityId));
+                            a.policyId == associaton.policyId && ((int)a._type_ != 158 || a.entityId == associaton.entityId));
 
                             // Fallback match on subclientId alone, used only for real subclients
                             // (id > 0). For example, request subclientId 12 matches the first

@@ -31,12 +31,12 @@ namespace EvTaskMgrManaged
             // A null name becomes empty so that CompareTo below can be called on it. An empty name
             // skips the duplicate check and is still stored.
             taskName = (taskName == null ? "" : taskName);
-            // The nested task name wins over the outer taskName only when the two differ and the
-            // outer one still equals the stored name. If the outer name changed from the stored
-            // one, it is taken instead. Example: stored "A", outer "B", nested "C" gives "B";
-            // stored "A", outer "A", nested "C" gives "C".
+            // The nested task name wins over the outer taskName when the outer one is missing or
+            // still equals the stored name. If the outer name changed from the stored one, it is
+            // taken instead. Example: stored "A", outer "B", nested "C" gives "B"; stored "A",
+            // outer "A" or none, nested "C" gives "C".
             if (taskName.CompareTo(taskReq.taskInfo.task.taskName) != 0
-                && taskReq.taskInfo.task.taskName.CompareTo(taskObj.TaskName) != 0)
+                && taskReq.taskInfo.task.taskName != null && taskReq.taskInfo.task.taskName.CompareTo(taskObj.TaskName) != 0)
             {
                 //Take the TaskName set in Task Request
                 taskName = taskReq.taskInfo.task.taskName;
@@ -417,11 +417,11 @@ namespace EvTaskMgrManaged
             }
 
             var updatedData = new List<TmAssocEntity>();
-            // The stored rows are split by Exclude: Exclude 0 goes into excludedData and Exclude 1
+            // The stored rows are split by Exclude: Exclude 1 goes into excludedData and Exclude 0
             // into includedData. The requested entities are split by flags.exclude, where a null
             // flags counts as not excluded.
-            var excludedData = taskData.TmAssocEntities.Where(t => t.Exclude == 0).ToList();
-            var includedData = taskData.TmAssocEntities.Where(t => t.Exclude == 1).ToList();
+            var excludedData = taskData.TmAssocEntities.Where(t => t.Exclude == 1).ToList();
+            var includedData = taskData.TmAssocEntities.Where(t => t.Exclude == 0).ToList();
             var excludedenityData = taskReq.taskInfo.associations.Where(t => t.flags != null && t.flags.exclude == true).ToList();
             var includedenityData = taskReq.taskInfo.associations.Where(t => t.flags == null || t.flags.exclude == false).ToList();
             // The exclude and include halves are merged on their own. A stored row can only be

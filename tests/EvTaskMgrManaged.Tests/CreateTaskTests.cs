@@ -82,6 +82,25 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void Modify_TakesTheNestedNameAndKeepsStoredAssociations()
+        {
+            string client = "<associations clientId=\"2\" />";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ScheduledTask("Nightly").Replace(SeededSubclient, client))).taskId;
+            string Modify(string taskInfo) => Request(TagType.TAG_TMMSG_MODIFYTASKREQ, $"<ModifyTaskReq><taskInfo{taskInfo}</taskInfo></ModifyTaskReq>");
+            // A nested name without an outer one renames the task.
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify($" taskOperation=\"EV_ADD\"><task taskType=\"userdefined\"><task taskId=\"{taskId}\" taskName=\"Renamed\" /></task>{client}")).taskId);
+            // The client sent again keeps its one row, and an excluded subclient gets a row of its own.
+            string task = $"><task taskId=\"{taskId}\" taskName=\"Renamed\" />";
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify(task + client)).taskId);
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify(task + client + SeededSubclient.Replace(" />", "><flags exclude=\"true\" /></associations>"))).taskId);
+
+            using var db = NewDb();
+            Assert.Equal("Renamed", db.TmTask.Single(t => t.TaskId == taskId).TaskName);
+            var rows = db.TmAssocEntity.Where(a => a.TaskId == taskId).OrderBy(a => a.AssocId).Select(a => $"{a.SubclientId}/{a.Exclude}");
+            Assert.Equal(new[] { "0/0", "1/1" }, rows);
+        }
+
+        [Fact]
         public void ReusedControlTask_AnswersAFailedCallWithAnError()
         {
             var control = new ControlTask();
