@@ -702,14 +702,12 @@ namespace EvTaskMgrManaged
                     case subTaskFileType.PRIMITIVE:
                         {
                             subTaskOptions1.OptionId = taskUtil.GetOptionid(path);
-                            // For PRIMITIVE the stored value is the raw attribute text.
-                            // DecodeXMLString works on a copy (xattr), so whatever it decodes does
-                            // not reach Value here.
-                            subTaskOptions1.Value = attVal.Value;
-
+                            // For PRIMITIVE the stored value is the attribute text as
+                            // DecodeXMLString decodes it on a copy (xattr).
                             var xattr = new XAttribute(attVal);
 
                             Util.DecodeXMLString(xattr, path, oType);
+                            subTaskOptions1.Value = xattr.Value;
                             break;
                         }
                     case subTaskFileType.SOURCE:
@@ -759,7 +757,7 @@ namespace EvTaskMgrManaged
                     if (optid >= 0)
                     {
                         var xattr = new XAttribute(attribute);
-                        // Unlike the PRIMITIVE case, the value stored here is read from the copy
+                        // As in the PRIMITIVE case, the value stored here is read from the copy
                         // after DecodeXMLString has run on it.
                         Util.DecodeXMLString(xattr, attPath, o_type);
 

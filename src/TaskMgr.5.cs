@@ -397,7 +397,7 @@ namespace EvTaskMgrManaged
                                     }
 
                                     //Since backuptype ASR is not filtered in case of this report, this value is made default.
-                                    if (subTask.options.adminOpts.reportOption.commonOpt.reportType == EvIdTypes.IDA_REPORTMGR__TYPE_JOBCHARTS__TOPCLIENTFAILUREREASONS &&
+                                    if (subTask.options.adminOpts.reportOption.commonOpt?.reportType == EvIdTypes.IDA_REPORTMGR__TYPE_JOBCHARTS__TOPCLIENTFAILUREREASONS &&
                                         reportOption.jobSummaryReport != null && reportOption.jobSummaryReport.jobOptions != null && 
                                         reportOption.jobSummaryReport.jobOptions.backupTypes != null && !reportOption.jobSummaryReport.jobOptions.backupTypes.automatedSystemRecovery)
                                     {
@@ -445,7 +445,7 @@ namespace EvTaskMgrManaged
                                     }
 
                                     //Removing default value timeFormat of JSON, after json get auto-syn based on language on report mgr
-                                    if (string.Equals(reportOption.commonOpt.timeFormat, "hh:mm:ss am/pm", StringComparison.CurrentCultureIgnoreCase))
+                                    if (string.Equals(reportOption.commonOpt?.timeFormat, "hh:mm:ss am/pm", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         node = subTaskNode.ParentNode.SelectSingleNode("options/adminOpts/reportOption/commonOpt");
                                         if (node != null && node.Attributes != null)
@@ -457,7 +457,7 @@ namespace EvTaskMgrManaged
 
 
                                     //Removing default value dateFormat of JSON, after json get auto-syn based on language on report mgr
-                                    if (string.Equals(reportOption.commonOpt.dateFormat, "mm/dd/yyyy", StringComparison.CurrentCultureIgnoreCase))
+                                    if (string.Equals(reportOption.commonOpt?.dateFormat, "mm/dd/yyyy", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         node = subTaskNode.ParentNode.SelectSingleNode("options/adminOpts/reportOption/commonOpt");
                                         if (node != null && node.Attributes != null)

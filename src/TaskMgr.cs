@@ -608,7 +608,7 @@ namespace EvTaskMgrManaged
             // Only elements that carry a password attribute are taken from the stored job options,
             // then merged into the new options. For example, a resubmitted job keeps its stored
             // passwords.
-            IEnumerable<XElement> xmlPasswordOption = ((IEnumerable<XElement>)GetService<ICVTMDataContext>().TM_GetXMLJobOptions(_resubmitJobId).XPathEvaluate
+            IEnumerable<XElement> xmlPasswordOption = ((IEnumerable<object>)GetService<ICVTMDataContext>().TM_GetXMLJobOptions(_resubmitJobId).XPathEvaluate
                 (".//*[@password]")).Cast<XElement>();
             return Util.ToXElement(Util.Merge(Util.ToXmlElement(xmlJobOption), xmlPasswordOption));
         }
