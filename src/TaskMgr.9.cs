@@ -172,7 +172,7 @@ namespace EvTaskMgrManaged
                 var workflow = workflowAssociation.workflow;
                 // Existing rows are matched on workflow id plus an exact, case-sensitive title
                 // comparison, so a changed title is treated as a different association.
-                TmAssocWorkFlowEntity existingOldEntity = oldEntities.Find(a => a.WorkflowId == (int)workflow.workflowId && a.EntityTitle.CompareTo(workflowAssociation.workflowTitle) == 0);
+                TmAssocWorkFlowEntity existingOldEntity = oldEntities.Find(a => a.WorkflowId == (int)workflow.workflowId && string.Compare(a.EntityTitle, workflowAssociation.workflowTitle) == 0);
                 // Missing flags count as include, so a request without flags adds or updates the
                 // association.
                 if (workflow.flags == null || (workflow.flags != null && workflow.flags.include == true))

@@ -101,6 +101,17 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void Modify_ResendsAWorkflowWithoutATitle()
+        {
+            string workflow = "<workflows><workflow workflowId=\"7\" /></workflows>";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ScheduledTask("Nightly").Replace("</taskInfo>", workflow + "</taskInfo>"))).taskId;
+            string modify = $"<ModifyTaskReq><taskInfo><task taskId=\"{taskId}\" taskName=\"Nightly\" />{workflow}</taskInfo></ModifyTaskReq>";
+            Assert.Equal(taskId, Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_MODIFYTASKREQ, modify)).taskId);
+            using var db = NewDb();
+            Assert.Equal(7, db.TmTask.Include(t => t.TmAssocWorkFlowEntity).Single(t => t.TaskId == taskId).TmAssocWorkFlowEntity.Single().WorkflowId);
+        }
+
+        [Fact]
         public void ReusedControlTask_AnswersAFailedCallWithAnError()
         {
             var control = new ControlTask();
