@@ -90,6 +90,56 @@ namespace EvTaskMgrManaged.Tests
         }
 
         [Fact]
+        public void CreateWithoutOptions_StoresTheSubtask()
+        {
+            string noOptions = ScheduledTask("Plain").Replace("<options><backupOpts backupLevel=\"INCREMENTAL\" /></options>", "");
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, noOptions)).taskId;
+            using var db = NewDb();
+            Assert.Equal(2, db.TmSubTask.Count(s => s.TaskId == taskId));
+        }
+
+        [Fact]
+        public void Modify_TakesTheNestedNameAndKeepsStoredAssociations()
+        {
+            string client = "<associations clientId=\"2\" />";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ScheduledTask("Nightly").Replace(SeededSubclient, client))).taskId;
+            string Modify(string taskInfo) => Request(TagType.TAG_TMMSG_MODIFYTASKREQ, $"<ModifyTaskReq><taskInfo{taskInfo}</taskInfo></ModifyTaskReq>");
+            // A nested name without an outer one renames the task.
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify($" taskOperation=\"EV_ADD\"><task taskType=\"userdefined\"><task taskId=\"{taskId}\" taskName=\"Renamed\" /></task>{client}")).taskId);
+            // The client sent again keeps its one row, and an excluded subclient gets a row of its own.
+            string task = $"><task taskId=\"{taskId}\" taskName=\"Renamed\" />";
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify(task + client)).taskId);
+            Assert.Equal(taskId, Read<CreateTaskResp>(Modify(task + client + SeededSubclient.Replace(" />", "><flags exclude=\"true\" /></associations>"))).taskId);
+
+            using var db = NewDb();
+            Assert.Equal("Renamed", db.TmTask.Single(t => t.TaskId == taskId).TaskName);
+            var rows = db.TmAssocEntity.Where(a => a.TaskId == taskId).OrderBy(a => a.AssocId).Select(a => $"{a.SubclientId}/{a.Exclude}");
+            Assert.Equal(new[] { "0/0", "1/1" }, rows);
+        }
+
+        [Fact]
+        public void Modify_ResendsAWorkflowWithoutATitle()
+        {
+            string workflow = "<workflows><workflow workflowId=\"7\" /></workflows>";
+            int taskId = (int)Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_CREATETASKREQ, ScheduledTask("Nightly").Replace("</taskInfo>", workflow + "</taskInfo>"))).taskId;
+            string modify = $"<ModifyTaskReq><taskInfo><task taskId=\"{taskId}\" taskName=\"Nightly\" />{workflow}</taskInfo></ModifyTaskReq>";
+            Assert.Equal(taskId, Read<CreateTaskResp>(Request(TagType.TAG_TMMSG_MODIFYTASKREQ, modify)).taskId);
+            using var db = NewDb();
+            Assert.Equal(7, db.TmTask.Include(t => t.TmAssocWorkFlowEntity).Single(t => t.TaskId == taskId).TmAssocWorkFlowEntity.Single().WorkflowId);
+        }
+
+        [Fact]
+        public void ReusedControlTask_AnswersAFailedCallWithAnError()
+        {
+            var control = new ControlTask();
+            void Send(string xml) => control.ControlTaskMgr(2, 0, 1, 0, (int)TagType.TAG_TMMSG_CREATETASKREQ, System.Text.Encoding.UTF8.GetBytes(xml), "", false, false, "", false);
+            Send(ImmediateTask());
+            Assert.True(Read<CreateTaskResp>(control.OutputXml).taskId > 0);
+            Send("<NoSuchMessage />");
+            Assert.Equal(587204001, Read<GenericResp>(control.OutputXml).errorCode);
+        }
+
+        [Fact]
         public void Mistakes_AreAnsweredWithTheCodesErrorAndWriteNothing()
         {
             CreateScheduledTask("Nightly");
