@@ -128,7 +128,7 @@ namespace EvTaskMgrManaged
                     return;
                 }
             }
-            _activeEndDate = Pattern.ActiveEndDate ?? DateTime.MaxValue;
+            _activeEndDate = Pattern.ActiveEndDate ?? DateTime.MaxValue.Date;
             if (_activeEndDate.Year == 1970) _activeEndDate = new DateTime(9999, 1, 1);
             // If the end date is before the start date, _initialize stays false, and every later
             // calculation fails with "Object not inialized".

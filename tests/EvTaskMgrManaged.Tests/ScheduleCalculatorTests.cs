@@ -11,7 +11,6 @@ namespace EvTaskMgrManaged.Tests
         /// <summary>Saves the pattern (with its repeat rows) and asks the calculator for its next run.</summary>
         private static (bool ok, DateTime next, int error) Next(TmPattern pattern, DateTime now, DateTime lastRun, params TmRepeatPattern[] repeats)
         {
-            pattern.ActiveEndDate ??= new DateTime(2035, 1, 1);
             using var db = NewDb();
             db.TmPattern.Add(pattern);
             db.SaveChanges();
