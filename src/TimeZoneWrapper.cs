@@ -73,11 +73,10 @@ namespace EvTaskMgrManaged
                             // search for the current year
                             foreach (TimeZoneInfo.AdjustmentRule r in timeZone.GetAdjustmentRules())
                             {
-                                // A rule is used only when it both starts and ends in the current
-                                // year. A multi-year rule leaves fUseDST false, and the zone is
-                                // stored as having no DST.
-                                if (r.DateStart.Year == DateTime.Now.Year &&
-                                    r.DateEnd.Year == DateTime.Now.Year)
+                                // The first rule whose years take in the current year is used,
+                                // whether it covers this year alone or several.
+                                if (r.DateStart.Year <= DateTime.Now.Year &&
+                                    r.DateEnd.Year >= DateTime.Now.Year)
                                 {
                                     rule = r;
                                     break;
