@@ -150,7 +150,7 @@ namespace EvTaskMgrManaged
             // The run-count limit is checked before anything else, so a pattern that has used up
             // its runs reports ERROR_SCH_CAL_MAX_OCCURENCE even when other settings are also
             // invalid.
-            if (Pattern.ActiveEndOccurence > 0)
+            if (Pattern?.ActiveEndOccurence > 0)
             {
                 if (Occurence >= Pattern.ActiveEndOccurence)
                 {

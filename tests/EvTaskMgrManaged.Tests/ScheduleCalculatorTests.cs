@@ -122,6 +122,8 @@ namespace EvTaskMgrManaged.Tests
             using (var calc = new ScheduleCalculator(db) { PatternId = 999 })
             {
                 Assert.Equal(587204029, calc.ErrorCode);
+                Assert.False(calc.GetNextRunTime(ref next));
+                Assert.Equal(587204030, calc.ErrorCode);
             }
         }
     }
