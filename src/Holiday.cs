@@ -206,10 +206,10 @@ namespace EvTaskMgrManaged
             }
 
             //The holiday month is zero based, so +1
-            var rangeStart = new DateTime(startYear, holiday.StartMonth+1, holiday.StartDay, holiday.StartHour, holiday.StartMinute, holiday.StartSecond);
-            // An invalid day for the month, such as the 29th of February in a non-leap year,
-            // throws here. CheckForHoliday catches this and returns false.
-            var rangeEnd = new DateTime(endYear, holiday.EndMonth+1, holiday.EndDay, holiday.EndHour, holiday.EndMinute, holiday.EndSecond);
+            var rangeStart = new DateTime(startYear, holiday.StartMonth+1, Math.Min(holiday.StartDay, DateTime.DaysInMonth(startYear, holiday.StartMonth+1)), holiday.StartHour, holiday.StartMinute, holiday.StartSecond);
+            // A day past the end of the month, such as the 29th of February in a non-leap year,
+            // falls back to the last day of that month.
+            var rangeEnd = new DateTime(endYear, holiday.EndMonth+1, Math.Min(holiday.EndDay, DateTime.DaysInMonth(endYear, holiday.EndMonth+1)), holiday.EndHour, holiday.EndMinute, holiday.EndSecond);
 
             //Current is between start and end of holiday
             if ((StartDateTime >= rangeStart && EndDateTime <= rangeEnd) ||

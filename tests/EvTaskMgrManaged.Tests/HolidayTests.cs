@@ -31,5 +31,17 @@ namespace EvTaskMgrManaged.Tests
 
             Assert.True(new Holiday(null) { ClientId = 2, StartDateTime = DateTime.Now }.CheckForHoliday());
         }
+
+        [Fact]
+        public void CheckForHoliday_ChecksTheNextHolidayAfterAYearlyLeapDay()
+        {
+            // A yearly 28th to 29th of February; in a year with no 29th it ends on the 28th.
+            AddClientHoliday(new SchedHoliday { Id = 9, Description = "Leap day", StartMonth = 1, StartDay = 28, EndMonth = 1, EndDay = 29, EndHour = 23, EndMinute = 59 }, 2);
+            AddClientHoliday(new SchedHoliday { Id = 10, Description = "Founders day", StartYear = 2030, StartMonth = 4, StartDay = 1, EndYear = 2030, EndMonth = 4, EndDay = 3, EndHour = 23, EndMinute = 59 }, 2);
+
+            var covered = new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0) };
+            Assert.True(covered.CheckForHoliday());
+            Assert.Equal(10, covered.HolidayId);
+        }
     }
 }
