@@ -216,7 +216,9 @@ namespace EvTaskMgrManaged
             //Current Start falls in the middle of a holiday
             (StartDateTime >= rangeStart && StartDateTime <= rangeEnd) ||
             //Current End falls in the middle of a holiday
-            (EndDateTime >= rangeStart && EndDateTime <= rangeEnd))
+            (EndDateTime >= rangeStart && EndDateTime <= rangeEnd) ||
+            //Current span covers the whole holiday
+            (StartDateTime <= rangeStart && EndDateTime >= rangeEnd))
             {
                 HolidayName = holiday.Description;
                 HolidayId = holiday.Id;

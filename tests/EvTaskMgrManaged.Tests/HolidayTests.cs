@@ -16,6 +16,7 @@ namespace EvTaskMgrManaged.Tests
             Assert.True(covered.CheckForHoliday());
             Assert.Equal("Founders day", covered.HolidayName);
             Assert.Equal(7, covered.HolidayId);
+            Assert.True(new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 4, 30, 10, 0, 0), EndDateTime = new DateTime(2030, 5, 4, 10, 0, 0) }.CheckForHoliday());
 
             Assert.False(new Holiday(null) { ClientId = 2, StartDateTime = new DateTime(2030, 5, 4, 10, 0, 0) }.CheckForHoliday());
             Assert.False(new Holiday(null) { ClientId = 3, StartDateTime = new DateTime(2030, 5, 2, 10, 0, 0) }.CheckForHoliday());
