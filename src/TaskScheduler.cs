@@ -242,8 +242,9 @@ namespace EvTaskMgrManaged
                     DateTime nextRunTimesInTimezone = new DateTime(0);
                     bool fChangedPatternStartTimes = false;
                     // A non-negative jobStartTime overrides the pattern start for this zone only.
-                    // It is restored once the zone is done. On paths that continue or return
-                    // before the restore, the override stays in Pattern.ActiveStartTime.
+                    // Each zone starts from the pattern's own start, so an override left by a
+                    // skipped zone does not carry over; it is also restored once the zone is done.
+                    Pattern.ActiveStartTime = currentPatternStartTime;
                     if (timezone.jobStartTime >= 0)
                     {
                         Pattern.ActiveStartTime = timezone.jobStartTime;
