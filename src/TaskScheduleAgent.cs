@@ -68,7 +68,7 @@ namespace EvTaskMgrManaged
 
                     // The timestamp is reset after every sanitize attempt, including failed ones,
                     // so a failing sanitize is not retried on each pass.
-                    if (DateTime.Now.Subtract(lastRuntimeSanitizedTime).Minutes >= 30)
+                    if (DateTime.Now.Subtract(lastRuntimeSanitizedTime).TotalMinutes >= 30)
                     {
                         sanitizeTMRunTimes(db);
                         logger.LogFunction(
