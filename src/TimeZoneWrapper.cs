@@ -21,8 +21,8 @@ namespace EvTaskMgrManaged
         private static readonly EvDebugStandardWrapper debug = Singleton.Logger;
 
         /// <summary>
-        /// bRetry is set only when the failure is a DbException. BuildTimeZonesTable reads it to
-        /// decide whether to try again.
+        /// bRetry is set only when the failure is a DbException, or a save failure wrapping one.
+        /// BuildTimeZonesTable reads it to decide whether to try again.
         /// </summary>
         internal TMMsgMsg.GenericResp _BuildTimeZonesTableWrapper()
         {
@@ -190,8 +190,8 @@ namespace EvTaskMgrManaged
                     outputMsg.errorMessage = String.Format("Failed to update timezone information.");
                     // log to the event viewer
                     Util.LogException("_BuildTimeZonesTableWrapper", 0, outputMsg.errorMessage, e);
-                    // check if this is a transient error by type
-                    if ((e is DbException))
+                    // check if this is a transient error by type, raw or wrapped by a save
+                    if (e is DbException || e.InnerException is DbException)
                     {
                         bRetry = true;
                     }
