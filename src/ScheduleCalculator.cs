@@ -110,6 +110,7 @@ namespace EvTaskMgrManaged
         private void Intialize(int value, bool dblookup)
         {
             _patternId = value;
+            _initialize = false;
             if (dblookup)
             {
                 // Setting Pattern here runs Intialize again with dblookup false. The inner call
