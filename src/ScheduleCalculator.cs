@@ -705,7 +705,7 @@ namespace EvTaskMgrManaged
             // Values outside 1 to 127 are not a valid weekday mask.
             if (Pattern.FreqInterval < 1 || Pattern.FreqInterval > 127)
             {
-                ErrorCode = ERROR_SCH_CAL_OCCURENCE_EXCEEDED;
+                ErrorCode = ERROR_SCH_CAL_PARAM;
                 ErrorString = $"Invalid Pattern freq interval passed for patternId [{_patternId}] in DoCalculationNextRunTimeWeekly, freq {Pattern.FreqInterval}";
                 return false;
             }

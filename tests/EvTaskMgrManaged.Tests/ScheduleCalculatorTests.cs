@@ -102,7 +102,7 @@ namespace EvTaskMgrManaged.Tests
         public void BadPatterns_AreRefusedWithTheirErrorCodes()
         {
             Assert.Equal(587204052, Next(Pattern(3, new DateTime(2030, 1, 1)), new DateTime(2029, 12, 1), Never).error);
-            Assert.Equal(587204031, Next(Pattern(8, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
+            Assert.Equal(587204030, Next(Pattern(8, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
             Assert.Equal(587204030, Next(Pattern(16, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
 
             var ended = Pattern(4, new DateTime(2030, 1, 1), interval: 1);
