@@ -177,6 +177,7 @@ namespace EvTaskMgrManaged
             catch (System.Exception ex)
             {
                 ErrorCode = 587204053; //TaskMgrCouldNotQueryDb
+                ErrorString = "Failed to check the holidays";
                 Util.LogException("CheckForHoliday", 0, ErrorString, ex);
                 return false;
             }
