@@ -177,6 +177,7 @@ namespace EvTaskMgrManaged
             catch (System.Exception ex)
             {
                 ErrorCode = 587204053; //TaskMgrCouldNotQueryDb
+                ErrorString = "Failed to check the holidays";
                 Util.LogException("CheckForHoliday", 0, ErrorString, ex);
                 return false;
             }
@@ -206,17 +207,19 @@ namespace EvTaskMgrManaged
             }
 
             //The holiday month is zero based, so +1
-            var rangeStart = new DateTime(startYear, holiday.StartMonth+1, holiday.StartDay, holiday.StartHour, holiday.StartMinute, holiday.StartSecond);
-            // An invalid day for the month, such as the 29th of February in a non-leap year,
-            // throws here. CheckForHoliday catches this and returns false.
-            var rangeEnd = new DateTime(endYear, holiday.EndMonth+1, holiday.EndDay, holiday.EndHour, holiday.EndMinute, holiday.EndSecond);
+            var rangeStart = new DateTime(startYear, holiday.StartMonth+1, Math.Min(holiday.StartDay, DateTime.DaysInMonth(startYear, holiday.StartMonth+1)), holiday.StartHour, holiday.StartMinute, holiday.StartSecond);
+            // A day past the end of the month, such as the 29th of February in a non-leap year,
+            // falls back to the last day of that month.
+            var rangeEnd = new DateTime(endYear, holiday.EndMonth+1, Math.Min(holiday.EndDay, DateTime.DaysInMonth(endYear, holiday.EndMonth+1)), holiday.EndHour, holiday.EndMinute, holiday.EndSecond);
 
             //Current is between start and end of holiday
             if ((StartDateTime >= rangeStart && EndDateTime <= rangeEnd) ||
             //Current Start falls in the middle of a holiday
             (StartDateTime >= rangeStart && StartDateTime <= rangeEnd) ||
             //Current End falls in the middle of a holiday
-            (EndDateTime >= rangeStart && EndDateTime <= rangeEnd))
+            (EndDateTime >= rangeStart && EndDateTime <= rangeEnd) ||
+            //Current span covers the whole holiday
+            (StartDateTime <= rangeStart && EndDateTime >= rangeEnd))
             {
                 HolidayName = holiday.Description;
                 HolidayId = holiday.Id;

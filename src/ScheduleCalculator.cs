@@ -110,6 +110,7 @@ namespace EvTaskMgrManaged
         private void Intialize(int value, bool dblookup)
         {
             _patternId = value;
+            _initialize = false;
             if (dblookup)
             {
                 // Setting Pattern here runs Intialize again with dblookup false. The inner call
@@ -128,7 +129,7 @@ namespace EvTaskMgrManaged
                     return;
                 }
             }
-            _activeEndDate = Pattern.ActiveEndDate ?? DateTime.MaxValue;
+            _activeEndDate = Pattern.ActiveEndDate ?? DateTime.MaxValue.Date;
             if (_activeEndDate.Year == 1970) _activeEndDate = new DateTime(9999, 1, 1);
             // If the end date is before the start date, _initialize stays false, and every later
             // calculation fails with "Object not inialized".
@@ -150,7 +151,7 @@ namespace EvTaskMgrManaged
             // The run-count limit is checked before anything else, so a pattern that has used up
             // its runs reports ERROR_SCH_CAL_MAX_OCCURENCE even when other settings are also
             // invalid.
-            if (Pattern.ActiveEndOccurence > 0)
+            if (Pattern?.ActiveEndOccurence > 0)
             {
                 if (Occurence >= Pattern.ActiveEndOccurence)
                 {
@@ -704,7 +705,7 @@ namespace EvTaskMgrManaged
             // Values outside 1 to 127 are not a valid weekday mask.
             if (Pattern.FreqInterval < 1 || Pattern.FreqInterval > 127)
             {
-                ErrorCode = ERROR_SCH_CAL_OCCURENCE_EXCEEDED;
+                ErrorCode = ERROR_SCH_CAL_PARAM;
                 ErrorString = $"Invalid Pattern freq interval passed for patternId [{_patternId}] in DoCalculationNextRunTimeWeekly, freq {Pattern.FreqInterval}";
                 return false;
             }

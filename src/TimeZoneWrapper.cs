@@ -21,8 +21,8 @@ namespace EvTaskMgrManaged
         private static readonly EvDebugStandardWrapper debug = Singleton.Logger;
 
         /// <summary>
-        /// bRetry is set only when the failure is a DbException. BuildTimeZonesTable reads it to
-        /// decide whether to try again.
+        /// bRetry is set only when the failure is a DbException, or a save failure wrapping one.
+        /// BuildTimeZonesTable reads it to decide whether to try again.
         /// </summary>
         internal TMMsgMsg.GenericResp _BuildTimeZonesTableWrapper()
         {
@@ -73,11 +73,10 @@ namespace EvTaskMgrManaged
                             // search for the current year
                             foreach (TimeZoneInfo.AdjustmentRule r in timeZone.GetAdjustmentRules())
                             {
-                                // A rule is used only when it both starts and ends in the current
-                                // year. A multi-year rule leaves fUseDST false, and the zone is
-                                // stored as having no DST.
-                                if (r.DateStart.Year == DateTime.Now.Year &&
-                                    r.DateEnd.Year == DateTime.Now.Year)
+                                // The first rule whose years take in the current year is used,
+                                // whether it covers this year alone or several.
+                                if (r.DateStart.Year <= DateTime.Now.Year &&
+                                    r.DateEnd.Year >= DateTime.Now.Year)
                                 {
                                     rule = r;
                                     break;
@@ -191,8 +190,8 @@ namespace EvTaskMgrManaged
                     outputMsg.errorMessage = String.Format("Failed to update timezone information.");
                     // log to the event viewer
                     Util.LogException("_BuildTimeZonesTableWrapper", 0, outputMsg.errorMessage, e);
-                    // check if this is a transient error by type
-                    if ((e is DbException))
+                    // check if this is a transient error by type, raw or wrapped by a save
+                    if (e is DbException || e.InnerException is DbException)
                     {
                         bRetry = true;
                     }

@@ -11,7 +11,6 @@ namespace EvTaskMgrManaged.Tests
         /// <summary>Saves the pattern (with its repeat rows) and asks the calculator for its next run.</summary>
         private static (bool ok, DateTime next, int error) Next(TmPattern pattern, DateTime now, DateTime lastRun, params TmRepeatPattern[] repeats)
         {
-            pattern.ActiveEndDate ??= new DateTime(2035, 1, 1);
             using var db = NewDb();
             db.TmPattern.Add(pattern);
             db.SaveChanges();
@@ -103,7 +102,7 @@ namespace EvTaskMgrManaged.Tests
         public void BadPatterns_AreRefusedWithTheirErrorCodes()
         {
             Assert.Equal(587204052, Next(Pattern(3, new DateTime(2030, 1, 1)), new DateTime(2029, 12, 1), Never).error);
-            Assert.Equal(587204031, Next(Pattern(8, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
+            Assert.Equal(587204030, Next(Pattern(8, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
             Assert.Equal(587204030, Next(Pattern(16, new DateTime(2030, 1, 1), interval: 0), new DateTime(2029, 12, 1), Never).error);
 
             var ended = Pattern(4, new DateTime(2030, 1, 1), interval: 1);
@@ -123,6 +122,8 @@ namespace EvTaskMgrManaged.Tests
             using (var calc = new ScheduleCalculator(db) { PatternId = 999 })
             {
                 Assert.Equal(587204029, calc.ErrorCode);
+                Assert.False(calc.GetNextRunTime(ref next));
+                Assert.Equal(587204030, calc.ErrorCode);
             }
         }
     }
