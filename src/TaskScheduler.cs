@@ -373,7 +373,7 @@ namespace EvTaskMgrManaged
         {
             try
             {
-                var taskScheduler = new TaskMgr();
+                var taskMgr = new TaskMgr();
                 Umusers user = null;
 
                 var createRequest = db.TmCreateTaskRequest.Where(r => r.Id == Request.Id).FirstOrDefault();
@@ -395,39 +395,39 @@ namespace EvTaskMgrManaged
                 }
 
                 // The commcell id is fixed at 2 for every queued request.
-                taskScheduler.CommcellId = 2;
-                taskScheduler.LocaleId = createRequest.LocaleId;
-                taskScheduler.SequenceNumber = createRequest.SequenceNumber;
+                taskMgr.CommcellId = 2;
+                taskMgr.LocaleId = createRequest.LocaleId;
+                taskMgr.SequenceNumber = createRequest.SequenceNumber;
 
                 if (user != null)
                 {
-                    taskScheduler.UserId = user.Id;
+                    taskMgr.UserId = user.Id;
                 }
                 else
                 {
-                    taskScheduler.UserId = createRequest.UserId;
+                    taskMgr.UserId = createRequest.UserId;
                 }
 
                 //decode message type
-                taskScheduler.InputXML = createRequest.XmlValue.ToString();
+                taskMgr.InputXML = createRequest.XmlValue.ToString();
                 GetService<ICVTaskMgrUtilDBContext>().MarkCreateTaskReqProcessed(createRequest.Id);
 
-                Enum messageType = XmlManagedMsg.XMLDecoder.getTagType(taskScheduler.InputXML);
+                Enum messageType = XmlManagedMsg.XMLDecoder.getTagType(taskMgr.InputXML);
                 if (messageType != null)
                 {
-                    taskScheduler.MessageType = messageType.GetHashCode();
+                    taskMgr.MessageType = messageType.GetHashCode();
 
                     debug.LogFunction("TaskScheduler.CreateRequest", 0,
                                       string.Format(
                                           "Submitting task request for requestId [{0}] with tag type [{1}] localeId [{2}], sequenceNumber [{3}], userId [{4}]",
                                           createRequest.Id, messageType.ToString(), createRequest.LocaleId, createRequest.SequenceNumber, createRequest.UserId));
 
-                    taskScheduler.ControlTaskMgr();
+                    taskMgr.ControlTaskMgr();
                 }
                 else
                 {
                     debug.LogFunction("TaskScheduler.CreateRequest", 0,
-                                      "Could not get tag type from XML message [{0}]", taskScheduler.logXML);
+                                      "Could not get tag type from XML message [{0}]", taskMgr.logXML);
                 }
             }
             catch (Exception e)
