@@ -90,9 +90,9 @@ namespace EvTaskMgrManaged
                                                                         !patternsProcessedIds.Contains(pa.PatternId) &&
                                                                         pa.Deleted != 1 &&
                                                                         pa.Disabled != 1 &&
-                                                                        pa.FreqType != 512 &&
-                                                                        pa.FreqType != 1024 &&
-                                                                        pa.FreqType != 4096);
+                                                                        pa.FreqType != (int)TMMsgMsg.PatternFreqType.AFTER_JOB &&
+                                                                        pa.FreqType != (int)TMMsgMsg.PatternFreqType.AUTOMATIC &&
+                                                                        pa.FreqType != (int)TMMsgMsg.PatternFreqType.SMART);
 
                         // Enumerating the query runs it against the database, and the context
                         // stays open until the loop ends.

@@ -274,7 +274,7 @@ namespace EvTaskMgrManaged
                         // The three frequency types 512, 1024 and 4096 have no computable next
                         // time, so a failure for them skips the zone instead of deleting the
                         // pattern.
-                        if (512 == Pattern.FreqType || 1024 == Pattern.FreqType || 4096 == Pattern.FreqType)
+                        if ((int)TMMsgMsg.PatternFreqType.AFTER_JOB == Pattern.FreqType || (int)TMMsgMsg.PatternFreqType.AUTOMATIC == Pattern.FreqType || (int)TMMsgMsg.PatternFreqType.SMART == Pattern.FreqType)
                         {
                             //skip automatic, smart, after job completes
                             debug.LogFunction(1, "TaskScheduler.RescheduleTask", 0,
@@ -395,7 +395,7 @@ namespace EvTaskMgrManaged
                 }
 
                 // The commcell id is fixed at 2 for every queued request.
-                taskMgr.CommcellId = 2;
+                taskMgr.CommcellId = SchedulerConstants.DefaultCommcellId;
                 taskMgr.LocaleId = createRequest.LocaleId;
                 taskMgr.SequenceNumber = createRequest.SequenceNumber;
 
