@@ -83,11 +83,11 @@ namespace EvTaskMgrManaged
                     {
                         // Patterns that still have an unprocessed run-time row are left out, so
                         // only patterns with no pending run are queued.
-                        var patternsProcessedIds = commservdbCtx.TmRunTime.Where(rt => rt.Processed == 0).Select(rt => rt.PatternId);
+                        var pendingPatternIds = commservdbCtx.TmRunTime.Where(rt => rt.Processed == 0).Select(rt => rt.PatternId);
                         // Deleted and disabled patterns are excluded, along with three frequency
                         // types that this loop does not reschedule.
                         var patterns = commservdbCtx.TmPattern.Where(pa =>
-                                                                        !patternsProcessedIds.Contains(pa.PatternId) &&
+                                                                        !pendingPatternIds.Contains(pa.PatternId) &&
                                                                         pa.Deleted != 1 &&
                                                                         pa.Disabled != 1 &&
                                                                         pa.FreqType != (int)TMMsgMsg.PatternFreqType.AFTER_JOB &&
