@@ -111,11 +111,10 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                var timezoneListTmp = GetListOfTimezones(Pattern.PatternId, db);
                 // ToList never returns null, so the invalid timezone branch below cannot be
                 // reached through this path; an empty list simply yields no associations and no
                 // TmRunTime.
-                var timezoneList = timezoneListTmp.ToList();
+                var timezoneList = GetListOfTimezones(Pattern.PatternId, db).ToList();
                 if (timezoneList == null)
                 {
                     errorCode = 587204027;
