@@ -473,7 +473,7 @@ namespace EvTaskMgrManaged
                                     return false;
                                 }
 
-                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, (int)expattern.RepeatOn, (uint)expattern.OnDayNumber);
+                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, expattern.RepeatOn, (uint)expattern.OnDayNumber);
                                 if (skipFlag)
                                 {
                                     _done = false;
@@ -552,7 +552,7 @@ namespace EvTaskMgrManaged
                     case 8:
                         return Util.GetlastDay(year, month);
                     default:
-                        return Util.GetlastWeekOfday(year, month, (DayOfWeek)((int)FreqInterval - 1));
+                        return Util.GetlastWeekOfday(year, month, (DayOfWeek)(FreqInterval - 1));
                 }
             }
             switch (FreqInterval)
@@ -565,7 +565,7 @@ namespace EvTaskMgrManaged
                     // For "any day", the Nth occurrence is simply day N of the month.
                     return new Util().IncrementDay(FreqRelativeInterval, year, month, 1);
                 default:
-                    return Util.GetNthDayOfWeek(year, month, (DayOfWeek)((int)FreqInterval - 1), FreqRelativeInterval);
+                    return Util.GetNthDayOfWeek(year, month, (DayOfWeek)(FreqInterval - 1), FreqRelativeInterval);
             }
         }
 
@@ -633,7 +633,7 @@ namespace EvTaskMgrManaged
                                     return false;
                                 }
 
-                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, (int)expattern.RepeatOn, (uint)expattern.OnDayNumber);
+                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, expattern.RepeatOn, (uint)expattern.OnDayNumber);
                                 if (skipFlag)
                                 {
                                     _done = false;
@@ -774,7 +774,7 @@ namespace EvTaskMgrManaged
                                     ErrorString = $"Invalid repeate Pattern freq recurrenct passed for patternId [{_patternId}] in DoCalculationNextRunTimeWeekly, freq {Pattern.FreqRecurrenceFactor}";
                                     return false;
                                 }
-                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, (int)expattern.RepeatOn, (uint)expattern.OnDayNumber);
+                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, expattern.RepeatOn, (uint)expattern.OnDayNumber);
                                 if (skipFlag)
                                 {
                                     _done = false;
@@ -867,7 +867,7 @@ namespace EvTaskMgrManaged
         {
             if (calId > 1)
             {
-                if (GetService<ICVTaskMgrUtilDBContext>().CheckIfException((int)Util.GetUnixTime(nextRunTime), calId, skipOccurence, skipDay, skipWhen, skipDayNumber, db) == 1)
+                if (GetService<ICVTaskMgrUtilDBContext>().CheckIfException(Util.GetUnixTime(nextRunTime), calId, skipOccurence, skipDay, skipWhen, skipDayNumber, db) == 1)
                 {
                     return true;
                 }
@@ -1076,7 +1076,7 @@ namespace EvTaskMgrManaged
                                     ErrorString = $"Invalid repeate Pattern freq recurrenct passed for patternId [{_patternId}] in DoCalculationNextRunTimeWeekly, freq {Pattern.FreqRecurrenceFactor}";
                                     return false;
                                 }
-                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, (int)expattern.RepeatOn, expattern.OnDayNumber);
+                                skipFlag = CheckIfException(nextRunTime, Pattern.CalendarId, expattern.OnOccurence, expattern.OnDay, expattern.RepeatOn, expattern.OnDayNumber);
                                 if (skipFlag)
                                 {
                                     _done = false;

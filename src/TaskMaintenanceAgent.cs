@@ -39,7 +39,7 @@ namespace EvTaskMgrManaged
                             util.TM_maintenance(ref result);
                             if (result != null && !string.IsNullOrEmpty(result.ToString()))
                             {
-                                logger.LogFunction((int)LogLevel.CV_DEBUG, "TaskMaintenanceAgent.DoMaintenance", 0,
+                                logger.LogFunction(LogLevel.CV_DEBUG, "TaskMaintenanceAgent.DoMaintenance", 0,
                                     "Ouput from maintenance procedure [{0}]", result.ToString());
                             }
 
@@ -56,7 +56,7 @@ namespace EvTaskMgrManaged
                         Util.LogException("StartMaintenanceThread", 0, errorString, ex);
                     }
 
-                    logger.LogFunction((int)LogLevel.CV_DEBUG_INTENSE, "TaskMaintenanceAgent.DoMaintenance", 0, "Maintenance thread run on the task manager");
+                    logger.LogFunction(LogLevel.CV_DEBUG_INTENSE, "TaskMaintenanceAgent.DoMaintenance", 0, "Maintenance thread run on the task manager");
                     //wait 3 hours 10 minutes
                     Thread.Sleep(11400000);
                 }

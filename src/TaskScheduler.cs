@@ -339,9 +339,9 @@ namespace EvTaskMgrManaged
                 //Insert TmRuntime record
                 if (r_new.NextRunTime != null)
                 {
-                    // NextTime holds the same instant as Unix seconds. The int cast is valid up to
+                    // NextTime holds the same instant as Unix seconds. The int is valid up to
                     // 2038-range values.
-                    r_new.NextTime = (int)Util.GetUnixTime((DateTime)r_new.NextRunTime);
+                    r_new.NextTime = Util.GetUnixTime((DateTime)r_new.NextRunTime);
 
                     debug.LogFunction(5, "TaskScheduler.RescheduleTask", 0,
                                           "Insert on Submit for patternId [{0}]", Pattern.PatternId);
