@@ -725,7 +725,7 @@ namespace EvTaskMgrManaged
                     int offset = CalculateWeekOffset();
                     // The offset counts from the day before lastRunDate, so 86400 seconds are
                     // taken back off to land on the matching day itself.
-                    nextRunTime = lastRunDate.AddSeconds(Pattern.ActiveStartTime + offset - 86400);
+                    nextRunTime = lastRunDate.AddSeconds(Pattern.ActiveStartTime + offset - Util.Day_Seconds);
                     isSchedule_Set = true;
                 }
                 else if (Pattern.FreqSubdayInterval == 0)
@@ -1107,7 +1107,7 @@ namespace EvTaskMgrManaged
                 return false;
             // For TzId 1001 the time is built from the raw ActiveStartDate. Every other zone uses
             // lastRunDate, the day start of the last run or of the start date.
-            if (Pattern.TzId == 1001)
+            if (Pattern.TzId == (int)PatternTimeZone.CLIENT)
             {
                 nextRunTime = (Pattern.ActiveStartDate ?? DateTime.MinValue).AddSeconds(Pattern.ActiveStartTime);
             }

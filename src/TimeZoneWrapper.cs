@@ -228,7 +228,7 @@ namespace EvTaskMgrManaged
                 //Increment retry count
                 nCurAttempt++;
 
-                if (!bRetry || nCurAttempt >= 3)
+                if (!bRetry || nCurAttempt >= SchedulerConstants.retryCount)
                 {
                     break;
                 }
@@ -241,7 +241,7 @@ namespace EvTaskMgrManaged
 
                 debug.LogFunction(1, "BuildTimeZonesTable", 0,
                     "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                    nCurAttempt, (3 - nCurAttempt), retryDelay);
+                    nCurAttempt, (SchedulerConstants.retryCount - nCurAttempt), retryDelay);
 
                 Thread.Sleep(retryDelay * 1000);
             }
