@@ -1175,7 +1175,7 @@ namespace EvTaskMgrManaged
         public static bool IsOperationAllowed(int clientId, int appTypeId, int operation, int instanceId, int backupsetId, int subclientId,
             int taskId, int category, CommServDBORMContext db)
         {
-            return IsOperationAllowed(clientId, appTypeId, operation, instanceId, backupsetId, subclientId, (long)taskId, category, db, out _);
+            return IsOperationAllowed(clientId, appTypeId, operation, instanceId, backupsetId, subclientId, taskId, category, db, out _);
         }
 
         /// <summary>Runs the database's task manager maintenance and hands its output back.</summary>
