@@ -111,11 +111,10 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                var timezoneListTmp = GetListOfTimezones(Pattern.PatternId, db);
                 // ToList never returns null, so the invalid timezone branch below cannot be
                 // reached through this path; an empty list simply yields no associations and no
                 // TmRunTime.
-                var timezoneList = timezoneListTmp.ToList();
+                var timezoneList = GetListOfTimezones(Pattern.PatternId, db).ToList();
                 if (timezoneList == null)
                 {
                     errorCode = 587204027;
@@ -274,7 +273,7 @@ namespace EvTaskMgrManaged
                         // The three frequency types 512, 1024 and 4096 have no computable next
                         // time, so a failure for them skips the zone instead of deleting the
                         // pattern.
-                        if (512 == Pattern.FreqType || 1024 == Pattern.FreqType || 4096 == Pattern.FreqType)
+                        if ((int)TMMsgMsg.PatternFreqType.AFTER_JOB == Pattern.FreqType || (int)TMMsgMsg.PatternFreqType.AUTOMATIC == Pattern.FreqType || (int)TMMsgMsg.PatternFreqType.SMART == Pattern.FreqType)
                         {
                             //skip automatic, smart, after job completes
                             debug.LogFunction(1, "TaskScheduler.RescheduleTask", 0,
@@ -340,9 +339,9 @@ namespace EvTaskMgrManaged
                 //Insert TmRuntime record
                 if (r_new.NextRunTime != null)
                 {
-                    // NextTime holds the same instant as Unix seconds. The int cast is valid up to
+                    // NextTime holds the same instant as Unix seconds. The int is valid up to
                     // 2038-range values.
-                    r_new.NextTime = (int)Util.GetUnixTime((DateTime)r_new.NextRunTime);
+                    r_new.NextTime = Util.GetUnixTime((DateTime)r_new.NextRunTime);
 
                     debug.LogFunction(5, "TaskScheduler.RescheduleTask", 0,
                                           "Insert on Submit for patternId [{0}]", Pattern.PatternId);
@@ -373,7 +372,7 @@ namespace EvTaskMgrManaged
         {
             try
             {
-                var taskScheduler = new TaskMgr();
+                var taskMgr = new TaskMgr();
                 Umusers user = null;
 
                 var createRequest = db.TmCreateTaskRequest.Where(r => r.Id == Request.Id).FirstOrDefault();
@@ -395,39 +394,39 @@ namespace EvTaskMgrManaged
                 }
 
                 // The commcell id is fixed at 2 for every queued request.
-                taskScheduler.CommcellId = 2;
-                taskScheduler.LocaleId = createRequest.LocaleId;
-                taskScheduler.SequenceNumber = createRequest.SequenceNumber;
+                taskMgr.CommcellId = SchedulerConstants.DefaultCommcellId;
+                taskMgr.LocaleId = createRequest.LocaleId;
+                taskMgr.SequenceNumber = createRequest.SequenceNumber;
 
                 if (user != null)
                 {
-                    taskScheduler.UserId = user.Id;
+                    taskMgr.UserId = user.Id;
                 }
                 else
                 {
-                    taskScheduler.UserId = createRequest.UserId;
+                    taskMgr.UserId = createRequest.UserId;
                 }
 
                 //decode message type
-                taskScheduler.InputXML = createRequest.XmlValue.ToString();
+                taskMgr.InputXML = createRequest.XmlValue.ToString();
                 GetService<ICVTaskMgrUtilDBContext>().MarkCreateTaskReqProcessed(createRequest.Id);
 
-                Enum messageType = XmlManagedMsg.XMLDecoder.getTagType(taskScheduler.InputXML);
+                Enum messageType = XmlManagedMsg.XMLDecoder.getTagType(taskMgr.InputXML);
                 if (messageType != null)
                 {
-                    taskScheduler.MessageType = messageType.GetHashCode();
+                    taskMgr.MessageType = messageType.GetHashCode();
 
                     debug.LogFunction("TaskScheduler.CreateRequest", 0,
                                       string.Format(
                                           "Submitting task request for requestId [{0}] with tag type [{1}] localeId [{2}], sequenceNumber [{3}], userId [{4}]",
                                           createRequest.Id, messageType.ToString(), createRequest.LocaleId, createRequest.SequenceNumber, createRequest.UserId));
 
-                    taskScheduler.ControlTaskMgr();
+                    taskMgr.ControlTaskMgr();
                 }
                 else
                 {
                     debug.LogFunction("TaskScheduler.CreateRequest", 0,
-                                      "Could not get tag type from XML message [{0}]", taskScheduler.logXML);
+                                      "Could not get tag type from XML message [{0}]", taskMgr.logXML);
                 }
             }
             catch (Exception e)
