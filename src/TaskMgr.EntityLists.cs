@@ -162,7 +162,7 @@ namespace EvTaskMgrManaged
 
         }
 
-        private void InserWorkflowtEntity(List<workflowAssociation> newEntities, ref List<TmAssocWorkFlowEntity> oldEntities)
+        private void InsertWorkflowEntity(List<workflowAssociation> newEntities, ref List<TmAssocWorkFlowEntity> oldEntities)
         {
             int oldCount = oldEntities.Count;
             int newCount = newEntities.Count;

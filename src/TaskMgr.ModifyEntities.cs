@@ -467,8 +467,8 @@ namespace EvTaskMgrManaged
             // Exclude is 0, and requested excluded workflows into the rows whose Exclude is 1. The
             // result is written back with Clear and reassignment, so stored rows that no merge
             // call keeps are dropped.
-            InserWorkflowtEntity(includedenityData, ref excludedData);
-            InserWorkflowtEntity(excludedenityData, ref includedData);
+            InsertWorkflowEntity(includedenityData, ref excludedData);
+            InsertWorkflowEntity(excludedenityData, ref includedData);
             wfupdatedData.AddRange(excludedData);
             wfupdatedData.AddRange(includedData);
             taskData.TmAssocWorkFlowEntity.Clear();
