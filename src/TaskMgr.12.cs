@@ -592,7 +592,7 @@ namespace EvTaskMgrManaged
                         {
                             _debug.LogFunction(1, "TaskMgr.PerformTaskOperation", 0,
                                 $"Submitting work queue request");
-                            inserIntotWorkQueue(workQueueEntities);
+                            insertIntoWorkQueue(workQueueEntities);
                         }
                     }
                     else

@@ -330,7 +330,7 @@ namespace EvTaskMgrManaged
                                 _debug.LogFunction(1, "TaskMgr.modifyTask", 0, "Submitting work queue request");
                                 // Queue entries and the maintenance flag are fields set by earlier
                                 // steps in this call.
-                                inserIntotWorkQueue(workQueueEntities);
+                                insertIntoWorkQueue(workQueueEntities);
                             }
 
                             _debug.LogFunction(3, "TaskMgr.modifyTask", 0, "Step 12 after inserting work queue entries");

@@ -328,7 +328,7 @@ namespace EvTaskMgrManaged
                                 {
                                     _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.createTask",
                                                 0, "Submitting work queue request");
-                                    inserIntotWorkQueue(workQueueEntities);
+                                    insertIntoWorkQueue(workQueueEntities);
                                 }
 
                                 _debug.LogFunction(EvDebugLevelWrapper.Debug3, "TaskMgr.createTask", 0, "Step 9 after inserting work queue entries");
@@ -522,7 +522,7 @@ namespace EvTaskMgrManaged
         /// Duplicate ids are dropped, so each client or group gets at most one osSchedule token. A
         /// failed submit is logged and the loop carries on.
         /// </summary>
-        private void inserIntotWorkQueue(List<GenericEntity> workQueueEntities)
+        private void insertIntoWorkQueue(List<GenericEntity> workQueueEntities)
         {
             WorkQueueRequestManagedCppSharp _workQueue = new WorkQueueRequestManagedCppSharp();
             List<int> uniqueClientGroups = new List<int>();
