@@ -243,7 +243,7 @@ namespace EvTaskMgrManaged
                     foreach (var assoc in oldSubtaskData.Task.TmAssocEntities)
                     {
                         GenericEntity tempEntity = new GenericEntity();
-                        copyAssociationToEnitty(assoc, ref tempEntity);
+                        copyAssociationToEntity(assoc, ref tempEntity);
                         entityMAs.Add(tempEntity);
                     }
 
@@ -262,7 +262,7 @@ namespace EvTaskMgrManaged
                     foreach (var assoc in oldSubtaskData.Task.TmAssocEntities)
                     {
                         GenericEntity entity = new GenericEntity();
-                        copyAssociationToEnitty(assoc, ref entity);
+                        copyAssociationToEntity(assoc, ref entity);
                         addEntityToWorkQueue(entity, ref workQueueEntities, db);
                     }
                 }

@@ -65,7 +65,7 @@ namespace EvTaskMgrManaged
         }
 
         /*
-         * will need copyEnittyToAssociation() to copy entity to task association for update
+         * will need copyEntityToAssociation() to copy entity to task association for update
          */
         private void InsertEntity(List<GenericEntity> newEntities, ref List<TmAssocEntity> oldEntities)
         {
@@ -82,7 +82,7 @@ namespace EvTaskMgrManaged
                 foreach (GenericEntity entity in newEntities)
                 {
                     TmAssocEntity oldEntity = oldEntities[entityCount];
-                    copyEnittyToAssociation(entity, ref oldEntity);
+                    copyEntityToAssociation(entity, ref oldEntity);
                     entityCount++;
                 }
             }
@@ -95,7 +95,7 @@ namespace EvTaskMgrManaged
                     if (entityCount < oldCount)
                     {
                         TmAssocEntity oldEntity = oldEntities[entityCount];
-                        copyEnittyToAssociation(entity, ref oldEntity);
+                        copyEntityToAssociation(entity, ref oldEntity);
                         entityCount++;
                         continue;
                     }
@@ -151,7 +151,7 @@ namespace EvTaskMgrManaged
                 foreach (GenericEntity entity in newEntities)
                 {
                     TmAssocEntity oldEntity = oldEntities[entityCount];
-                    copyEnittyToAssociation(entity, ref oldEntity);
+                    copyEntityToAssociation(entity, ref oldEntity);
                     entityCount++;
                 }
                 // After overwriting the first newCount rows, the surplus tail is dropped; with 5
@@ -195,7 +195,7 @@ namespace EvTaskMgrManaged
                     }
                     else
                     {
-                        copyWorkflowEnittyToAssociation(workflowAssociation, ref existingOldEntity);
+                        copyWorkflowEntityToAssociation(workflowAssociation, ref existingOldEntity);
                     }
                 }
                 else if (workflow.flags != null && workflow.flags.deleted == true)

@@ -253,7 +253,7 @@ namespace EvTaskMgrManaged
                     foreach (var item in task.TmAssocEntities)
                     {
                         GenericEntity entity = new GenericEntity();
-                        copyAssociationToEnitty(item, ref entity);
+                        copyAssociationToEntity(item, ref entity);
                         entities.Add(entity);
 
                     }
@@ -592,7 +592,7 @@ namespace EvTaskMgrManaged
                         foreach (var association in taskData.TmAssocEntities)
                         {
                             GenericEntity entity = new GenericEntity();
-                            copyAssociationToEnitty(association, ref entity);
+                            copyAssociationToEntity(association, ref entity);
                             addEntityToWorkQueue(entity, ref workQueueEntities, db);
                             entities.Add(entity);
                         }
@@ -604,7 +604,7 @@ namespace EvTaskMgrManaged
                         foreach (var item in taskData.TmAssocEntities)
                         {
                             GenericEntity entity = new GenericEntity();
-                            copyAssociationToEnitty(item, ref entity);
+                            copyAssociationToEntity(item, ref entity);
 
                             if (item.ClientId > 0 || item.ClientGroupId > 0)
                             {

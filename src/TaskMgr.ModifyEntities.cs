@@ -179,7 +179,7 @@ namespace EvTaskMgrManaged
         /// type-specific id: the sea data source for one type, the plan for the other, and 0 for
         /// all other types.
         /// </summary>
-        private void copyEnittyToAssociation(GenericEntity entity, ref TmAssocEntity assoc)
+        private void copyEntityToAssociation(GenericEntity entity, ref TmAssocEntity assoc)
         {
             assoc.ApptypeId = entity.applicationId;
             assoc.AssocType = (int)entity._type_;
@@ -223,10 +223,10 @@ namespace EvTaskMgrManaged
         }
 
         /// <summary>
-        /// This is the reverse of copyEnittyToAssociation. Flags are not restored, only exclude,
+        /// This is the reverse of copyEntityToAssociation. Flags are not restored, only exclude,
         /// and a new EntityFlags is created only when Exclude is above 0.
         /// </summary>
-        private void copyAssociationToEnitty(TmAssocEntity assoc, ref GenericEntity entity)
+        private void copyAssociationToEntity(TmAssocEntity assoc, ref GenericEntity entity)
         {
             entity.applicationId = assoc.ApptypeId;
             entity._type_ = (EntityType)assoc.AssocType;
@@ -269,7 +269,7 @@ namespace EvTaskMgrManaged
             }
         }
 
-        private void copyWorkflowEnittyToAssociation(workflowAssociation wfEntity, ref TmAssocWorkFlowEntity assoc)
+        private void copyWorkflowEntityToAssociation(workflowAssociation wfEntity, ref TmAssocWorkFlowEntity assoc)
         {
             GenericEntity entity = wfEntity.workflow;
             assoc.WorkflowOption = wfEntity.workflowJobOptions;
@@ -283,7 +283,7 @@ namespace EvTaskMgrManaged
 
         }
 
-        private void copyAssociationToWorkflowEnitty(TmAssocWorkFlowEntity assoc, ref workflowAssociation wfEntity)
+        private void copyAssociationToWorkflowEntity(TmAssocWorkFlowEntity assoc, ref workflowAssociation wfEntity)
         {
             // A missing workflow entity is created, so the stored type, id and exclude state
             // always have somewhere to go.
@@ -387,7 +387,7 @@ namespace EvTaskMgrManaged
                         {
                             GenericEntity entity = new GenericEntity();
                             // Construct the enity information
-                            copyAssociationToEnitty(assoc, ref entity);
+                            copyAssociationToEntity(assoc, ref entity);
 
                             _debug.LogFunction(3, "TaskMgr.InsertEntity", 0ul, "Add old entity to work queue clientId [{0}] clientGroupId [{1}].",
                                 entity.clientId, entity.clientGroupId);

@@ -424,7 +424,7 @@ namespace EvTaskMgrManaged
                     if (eToDelete == null)
                     {
                         GenericEntity associatonToAdd = new GenericEntity();
-                        copyAssociationToEnitty(associaton, ref associatonToAdd);
+                        copyAssociationToEntity(associaton, ref associatonToAdd);
                         taskReq.taskInfo.associations.Add(associatonToAdd);
                     }
                 }
