@@ -93,13 +93,13 @@ namespace EvTaskMgrManaged
                                 .Where(x => string.Compare(x.guid, duplicateGuids.ToList()[0]) == 0)
                                 .Select(x => x.name).ToList();
                             string duplicatedOptionsAppended = string.Join(",", duplicatedOptions);
-                            EVEventCppSharp isEvent = new EVEventCppSharp();
+                            EVEventCppSharp ev = new EVEventCppSharp();
                             _error.ErrorCode = (int)ActivityErrorCode.WM_E_REPORT_DUPLICATE_LOC;
                             string buffer = "";
-                            isEvent.push(duplicatedOptionsAppended);
+                            ev.push(duplicatedOptionsAppended);
                             // The message is formatted into a buffer of at most 1024 characters,
                             // in the caller's locale.
-                            isEvent.evPrintf((uint)_error.ErrorCode, ref buffer, 1024, LocaleId);
+                            ev.evPrintf((uint)_error.ErrorCode, ref buffer, 1024, LocaleId);
                             _error.ErrorString = buffer;
                             _error.DisplayErrorString = buffer;
                             _error.LogError("TaskMgr.UpdateTask");
@@ -304,9 +304,9 @@ namespace EvTaskMgrManaged
 
         private void InsertEntity(ModifyTaskReq taskReq, TmTask taskData, CommServDBORMContext db)
         {
-            var newdata = new List<TmAssocEntity>();
+            var storedData = new List<TmAssocEntity>();
             var newEntities = new List<GenericEntity>();
-            var deletingSweepEntities = new List<GenericEntity>();
+            var addedSweepEntities = new List<GenericEntity>();
             var origSweepEntities = new List<GenericEntity>();
 
             var utilEntity = new Util();
@@ -318,7 +318,7 @@ namespace EvTaskMgrManaged
             {
                 // This is a snapshot of the stored associations, taken before they are replaced,
                 // for comparing against the request.
-                newdata.AddRange(taskData.TmAssocEntities.ToList());
+                storedData.AddRange(taskData.TmAssocEntities.ToList());
             }
 
             // new options
@@ -341,7 +341,7 @@ namespace EvTaskMgrManaged
                     if (isEntityStillAssociated)
                     {
                         // Add new entities for OSC update
-                        var assocResult = newdata.Where(e => e.ClientId == entity.clientId &&
+                        var assocResult = storedData.Where(e => e.ClientId == entity.clientId &&
                                 e.ClientGroupId == entity.clientGroupId &&
                                 e.ApptypeId == entity.applicationId &&
                                 e.InstanceId == entity.instanceId &&
@@ -358,20 +358,20 @@ namespace EvTaskMgrManaged
                             // sweep entities are then queued in a single batch after the loop.
                             if (oscDump)
                             {
-                                deletingSweepEntities.Add(entity);
+                                addedSweepEntities.Add(entity);
                             }
                         }
                     }
                 }
 
-                if(deletingSweepEntities.Count > 0)
+                if(addedSweepEntities.Count > 0)
                 {
                     _debug.LogFunction(4, "TaskMgr.InsertEntity", 0ul, "Fetching media agents as this is OSC dump sweep schedule.");
-                    utilEntity.AddLogSweepEntitiesToWorkQueue(deletingSweepEntities, ref workQueueEntities, db);
+                    utilEntity.AddLogSweepEntitiesToWorkQueue(addedSweepEntities, ref workQueueEntities, db);
                 }
 
                 // Remove old entities
-                foreach (TmAssocEntity assoc in newdata)
+                foreach (TmAssocEntity assoc in storedData)
                 {
                     bool isEntityStillAssociated = assoc.ClientId > 0 || assoc.ClientGroupId > 0;
 
@@ -386,7 +386,7 @@ namespace EvTaskMgrManaged
                         if (assocResult == null)
                         {
                             GenericEntity entity = new GenericEntity();
-                            // Construct the enity information
+                            // Construct the entity information
                             copyAssociationToEntity(assoc, ref entity);
 
                             _debug.LogFunction(3, "TaskMgr.InsertEntity", 0ul, "Add old entity to work queue clientId [{0}] clientGroupId [{1}].",
@@ -422,12 +422,12 @@ namespace EvTaskMgrManaged
             // flags counts as not excluded.
             var excludedData = taskData.TmAssocEntities.Where(t => t.Exclude == 1).ToList();
             var includedData = taskData.TmAssocEntities.Where(t => t.Exclude == 0).ToList();
-            var excludedenityData = taskReq.taskInfo.associations.Where(t => t.flags != null && t.flags.exclude == true).ToList();
-            var includedenityData = taskReq.taskInfo.associations.Where(t => t.flags == null || t.flags.exclude == false).ToList();
+            var excludedEntityData = taskReq.taskInfo.associations.Where(t => t.flags != null && t.flags.exclude == true).ToList();
+            var includedEntityData = taskReq.taskInfo.associations.Where(t => t.flags == null || t.flags.exclude == false).ToList();
             // The exclude and include halves are merged on their own. A stored row can only be
             // matched against a requested entity that has the same exclude state.
-            InsertEntity(excludedenityData, ref excludedData);
-            InsertEntity(includedenityData, ref includedData);
+            InsertEntity(excludedEntityData, ref excludedData);
+            InsertEntity(includedEntityData, ref includedData);
             updatedData.AddRange(excludedData);
             updatedData.AddRange(includedData);
             // The association collection is cleared and then replaced. A stored row survives only
@@ -438,12 +438,12 @@ namespace EvTaskMgrManaged
 
         private void InsertWorkflowEntity(ModifyTaskReq taskReq, TmTask taskData)
         {
-            var newdata = new List<TmAssocEntity>();
+            var storedData = new List<TmAssocEntity>();
             var newEntities = new List<workflowAssociation>();
             // candidate for deletion
             if (taskData.TmAssocEntities != null)
             {
-                newdata.AddRange(taskData.TmAssocEntities.ToList());
+                storedData.AddRange(taskData.TmAssocEntities.ToList());
             }
 
             // new options
@@ -459,18 +459,18 @@ namespace EvTaskMgrManaged
             }
 
             var wfupdatedData = new List<TmAssocWorkFlowEntity>();
-            var excludedData = taskData.TmAssocWorkFlowEntity.Where(t => t.Exclude == 0).ToList();
-            var includedData = taskData.TmAssocWorkFlowEntity.Where(t => t.Exclude == 1).ToList();
-            var excludedenityData = taskReq.taskInfo.workflows.Where(t => (t.workflow != null) && t.workflow.flags != null && t.workflow.flags.exclude == true).ToList();
-            var includedenityData = taskReq.taskInfo.workflows.Where(t => (t.workflow == null) || t.workflow.flags == null || t.workflow.flags.exclude == false).ToList();
+            var includedData = taskData.TmAssocWorkFlowEntity.Where(t => t.Exclude == 0).ToList();
+            var excludedData = taskData.TmAssocWorkFlowEntity.Where(t => t.Exclude == 1).ToList();
+            var excludedEntityData = taskReq.taskInfo.workflows.Where(t => (t.workflow != null) && t.workflow.flags != null && t.workflow.flags.exclude == true).ToList();
+            var includedEntityData = taskReq.taskInfo.workflows.Where(t => (t.workflow == null) || t.workflow.flags == null || t.workflow.flags.exclude == false).ToList();
             // Requested workflows without the exclude flag are merged into the stored rows whose
             // Exclude is 0, and requested excluded workflows into the rows whose Exclude is 1. The
             // result is written back with Clear and reassignment, so stored rows that no merge
             // call keeps are dropped.
-            InsertWorkflowEntity(includedenityData, ref excludedData);
-            InsertWorkflowEntity(excludedenityData, ref includedData);
-            wfupdatedData.AddRange(excludedData);
+            InsertWorkflowEntity(includedEntityData, ref includedData);
+            InsertWorkflowEntity(excludedEntityData, ref excludedData);
             wfupdatedData.AddRange(includedData);
+            wfupdatedData.AddRange(excludedData);
             taskData.TmAssocWorkFlowEntity.Clear();
             taskData.TmAssocWorkFlowEntity = wfupdatedData;
         }
