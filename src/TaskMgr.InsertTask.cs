@@ -129,7 +129,7 @@ namespace EvTaskMgrManaged
         {
             if(taskReq.taskInfo.task.taskSecurity != null)
             {
-                String onwerStr = "";
+                String ownerStr = "";
                 String existingStr = "";
                 String newStr = "";
                 String errorString = "";
@@ -142,11 +142,11 @@ namespace EvTaskMgrManaged
                 // TaskId must already be assigned before this runs.
                 entity.subtask.taskId = taskObj.TaskId;
 
-                onwerStr = XmlManagedMsg.XMLEncoder.encode(entity);
+                ownerStr = XmlManagedMsg.XMLEncoder.encode(entity);
                 newStr = XmlManagedMsg.XMLEncoder.encode(taskReq.taskInfo.task.taskSecurity); 
                 existingStr = XmlManagedMsg.XMLEncoder.encode(taskInfo.task.taskSecurity);
                                 
-                _error.ErrorCode = (int)entityController.setSecurity(onwerStr, existingStr, newStr, ref errorString);
+                _error.ErrorCode = (int)entityController.setSecurity(ownerStr, existingStr, newStr, ref errorString);
                 _error.ErrorString = errorString;
             }   
             if(taskReq.taskInfo.task.securityAssociations != null)
@@ -525,12 +525,12 @@ namespace EvTaskMgrManaged
 										// argument. For example, entries "a" and "b" with the same
 										// guid give "a,b".
 										var esxServerName = subtask.options.restoreOptions.virtualServerRstOption.diskLevelVMRestoreOption.advancedRestoreOptions.Where(x => string.Compare(x.guid, duplicateGuids.ToList()[0]) == 0).Select(x => x.name).ToList();
-										string removedTaskId = string.Join(",", esxServerName);
+										string duplicateNames = string.Join(",", esxServerName);
 
 										EVEventCppSharp ev = new EVEventCppSharp();
 										_error.ErrorCode = (int)(EvWeb_Error_t.EvWebError_DataMgmt_LS_AlreadyExists);
 										string errorString1 = "";
-										ev.push(removedTaskId);
+										ev.push(duplicateNames);
 										ev.evPrintf((uint)_error.ErrorCode, ref errorString1, (uint)1024, (uint)LocaleId);
 										_error.ErrorString = errorString1;
 										_error.DisplayErrorString = errorString1;
