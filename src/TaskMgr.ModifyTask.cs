@@ -172,11 +172,11 @@ namespace EvTaskMgrManaged
                             string machineUName = "";
                             string machineUID = "";
                             int status = 0;
-                            string machineOS = "";
+                            string oldStyleTaskConverted = "";
 
                             // A failed read is only logged; the machine UID and user name are
                             // still stored, possibly empty.
-                            status = ReadMachineUInfo(taskreq.processinginstructioninfo.attributes, ref machineUID, ref machineUName, ref machineOS);
+                            status = ReadMachineUInfo(taskreq.processinginstructioninfo.attributes, ref machineUID, ref machineUName, ref oldStyleTaskConverted);
                             if (status == 0)
                             {
                                 _debug.LogFunction(3, "TaskMgr.modifyTask", 0, string.Format("ReadMachineUInfo returned machine UID [{0}] UName [{1}]",
@@ -373,7 +373,7 @@ namespace EvTaskMgrManaged
 
                         EvGuiAuditCppSharp evAudit = new EvGuiAuditCppSharp();
                         EvMessageContainerCppSharp msg = new EvMessageContainerCppSharp();
-                        bool dptParam = true;
+                        bool addAuditParam = true;
 
 
                         // Only subtask and synthetic full changes are audited. The subtask name is
@@ -389,21 +389,21 @@ namespace EvTaskMgrManaged
                                 msg.push(name);
                             }
                             else
-                                dptParam = false;
+                                addAuditParam = false;
                         }
                         else if (taskreq.taskInfo.task.taskType == TaskType.CV_TASK_TYPE_SYNTHETIC_FULL)
                         {
-                            string tasname = (taskreq.taskInfo.task.task != null) && (!string.IsNullOrEmpty(taskreq.taskInfo.task.task.taskName)) ? taskreq.taskInfo.task.task.taskName : taskreq.taskInfo.task.taskName;
+                            string taskName = (taskreq.taskInfo.task.task != null) && (!string.IsNullOrEmpty(taskreq.taskInfo.task.task.taskName)) ? taskreq.taskInfo.task.task.taskName : taskreq.taskInfo.task.taskName;
                             // A null name becomes empty so that push always gets a string.
-                            if (tasname == null)
-                                tasname = "";
+                            if (taskName == null)
+                                taskName = "";
                             evAudit.setGUIAuditOperation(0x54000052, UserId);
                             msg.SetMessageID(0x550000DA, true);
 
-                            msg.push(tasname);
+                            msg.push(taskName);
 
                         }
-                        if (dptParam)
+                        if (addAuditParam)
                             evAudit.addGUIAuditParam(msg);
 
                         _debug.LogFunction(3, "TaskMgr.modifyTask", 0, "Do Audit");
