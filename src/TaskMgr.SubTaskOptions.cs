@@ -282,14 +282,14 @@ namespace EvTaskMgrManaged
                     //set retry interval for snaprecovery
                     if ((subtaskData != null) && (subtaskData.SubTaskType == ((int)SubTaskTypeConst.RESTORE)) && (subtaskData.TmPatternAssocs != null) && (subtaskData.TmPatternAssocs.SingleOrDefault() != null) && (subtaskData.TmPatternAssocs.Single().Pattern != null) && (subtaskData.TmPatternAssocs.Single().Pattern.FreqType == ((int)FreqType.TMTASKMGR_UNCONFIGURED_EVENTS) && subtaskData.TmPatternAssocs.Single().Pattern.FreqInterval > 0))
                     {
-                        TmSubTaskOptions retryCountOpt = new TmSubTaskOptions
+                        TmSubTaskOptions retryIntervalOpt = new TmSubTaskOptions
                         {
                             OptionId = ((int)OptionIDv2.UAC_RETRYINTERVAL_OPT),
                             Type = (int)GenericOptionType.GENERIC_OPTION_TYPE_INT,
                             Value = subtaskData.TmPatternAssocs.Single().Pattern.FreqInterval.ToString()
                         };
 
-                        subTaskOptions.Add(retryCountOpt);
+                        subTaskOptions.Add(retryIntervalOpt);
                     }
 
                     break;
@@ -746,8 +746,7 @@ namespace EvTaskMgrManaged
                                                         select at;
                 foreach (XAttribute attribute in attributelist)
                 {
-                    string ARGCASTSTRING3 = attribute.Name.ToString();
-                    string attPath = path + "@" + ARGCASTSTRING3;
+                    string attPath = path + "@" + attribute.Name.ToString();
 
                     long optid = taskUtil.GetOptionid(attPath);
                     int o_type = taskUtil.GetTypeOfOption(attPath);
