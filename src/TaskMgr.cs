@@ -524,7 +524,7 @@ namespace EvTaskMgrManaged
         /// </summary>
         private void insertIntoWorkQueue(List<GenericEntity> workQueueEntities)
         {
-            WorkQueueRequestManagedCppSharp _workQueue = new WorkQueueRequestManagedCppSharp();
+            WorkQueueRequestManagedCppSharp workQueue = new WorkQueueRequestManagedCppSharp();
             List<int> uniqueClientGroups = new List<int>();
             List<int> uniqueClients = new List<int>();
             foreach (GenericEntity item in workQueueEntities)
@@ -556,7 +556,7 @@ namespace EvTaskMgrManaged
             {
                 _debug.LogFunction(EvDebugLevelWrapper.Debug3,"TaskMgr.inserIntotWorkQueue", 0,
                         "Insert work token for clientId [{0}].", clId);
-                if (!_workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, clId, 0, ""))
+                if (!workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, clId, 0, ""))
                 {
                     _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.inserIntotWorkQueue", 0,
                         "ErrorString [Unable to insert work token for clientId [{0}].]", clId);
@@ -566,7 +566,7 @@ namespace EvTaskMgrManaged
             {
                 _debug.LogFunction(EvDebugLevelWrapper.Debug3, "TaskMgr.inserIntotWorkQueue", 0,
                         "Insert work token for clientGroupId [{0}].", grpId);
-                if (!_workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, 0, grpId, ""))
+                if (!workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, 0, grpId, ""))
                 {
                     _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.inserIntotWorkQueue", 0,
                         "ErrorString [Unable to insert work token for clientGroupId [{0}].]", grpId);
@@ -574,7 +574,7 @@ namespace EvTaskMgrManaged
             }
         }
 
-        private void SubmitJobResubmitOptions(int taskId, long _resubmitJobId)
+        private void SubmitJobResubmitOptions(int taskId, long resubmitJobId)
         {
             int errorCode = 0;
             string errorString = "";
@@ -586,7 +586,7 @@ namespace EvTaskMgrManaged
             ICVTMDataContext oldContext = GetService<ICVTMDataContext>();
             oldContext.TM_InsertJobResubmitOptions(taskId,
                                     UserId,
-                                    _resubmitJobId,
+                                    resubmitJobId,
                                     ref errorCode,
                                     ref errorString);
 
@@ -600,15 +600,15 @@ namespace EvTaskMgrManaged
             }
         }
 
-        private XElement GetMergedXMLOptions(XElement xmlJobOption, long _resubmitJobId)
+        private XElement GetMergedXMLOptions(XElement xmlJobOption, long resubmitJobId)
         {
             _debug.LogFunction(EvDebugLevelWrapper.Debug4, "TaskMgr.SubmitJobGetOptions", 0,
-                    "Getting resubmit job options for jobId [{0}]", _resubmitJobId);
+                    "Getting resubmit job options for jobId [{0}]", resubmitJobId);
 
             // Only elements that carry a password attribute are taken from the stored job options,
             // then merged into the new options. For example, a resubmitted job keeps its stored
             // passwords.
-            IEnumerable<XElement> xmlPasswordOption = ((IEnumerable<object>)GetService<ICVTMDataContext>().TM_GetXMLJobOptions(_resubmitJobId).XPathEvaluate
+            IEnumerable<XElement> xmlPasswordOption = ((IEnumerable<object>)GetService<ICVTMDataContext>().TM_GetXMLJobOptions(resubmitJobId).XPathEvaluate
                 (".//*[@password]")).Cast<XElement>();
             return Util.ToXElement(Util.Merge(Util.ToXmlElement(xmlJobOption), xmlPasswordOption));
         }
