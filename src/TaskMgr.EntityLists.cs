@@ -236,7 +236,7 @@ namespace EvTaskMgrManaged
                     }
                     TmAssocFilter filter = new TmAssocFilter()
                     {
-                        FilterType = 1,
+                        FilterType = (int)AssocFilterTypeConst.appGroup,
                         FilterValue = groupEntity.appGroupId
                     };
                     taskData.TmAssocFilter.Add(filter);
@@ -262,7 +262,7 @@ namespace EvTaskMgrManaged
                     }
                     TmAssocFilter filter = new TmAssocFilter()
                     {
-                        FilterType = 2,
+                        FilterType = (int)AssocFilterTypeConst.appType,
                         FilterValue = agentTypeEntity.appTypeId
                     };
                     taskData.TmAssocFilter.Add(filter);

@@ -499,7 +499,7 @@ namespace EvTaskMgrManaged
                     }
 
                     TmAssocFilter filter = new();
-                    filter.FilterType = 1;
+                    filter.FilterType = (int)AssocFilterTypeConst.appGroup;
                     filter.FilterValue = membership.appGroupId;
                     taskData.TmAssocFilter.Add(filter);
                 }
@@ -539,7 +539,7 @@ namespace EvTaskMgrManaged
                     }
 
                     TmAssocFilter filter = new();
-                    filter.FilterType = 2;
+                    filter.FilterType = (int)AssocFilterTypeConst.appType;
                     filter.FilterValue = membership.appTypeId;
                     taskData.TmAssocFilter.Add(filter);
                 }
@@ -561,9 +561,9 @@ namespace EvTaskMgrManaged
             CommServDBORMContext db)
         {
             Util util = new ();
-            if (subtaskInfo.pattern != null && (int)subtaskInfo.pattern.freq_type == 1024)
+            if (subtaskInfo.pattern != null && (int)subtaskInfo.pattern.freq_type == (int)PatternFreqType.OSC)
             {
-                if ((int)subtaskInfo.subTask.operationType == 4020)
+                if ((int)subtaskInfo.subTask.operationType == (int)TaskOperationTypeConst.INSTALL_UPDATES)
                 {
                     // For OSU subtasks create separate work items for each client,
                     // Skip client group, plan and client association
@@ -639,11 +639,11 @@ namespace EvTaskMgrManaged
             }
 
             TmPattern? pattern = tmPatternAssoc.Pattern;
-            if (pattern != null && pattern.FreqType == 1024)
+            if (pattern != null && pattern.FreqType == (int)PatternFreqType.OSC)
             {
                 JobOption options = new JobOption();
                 XMLDecoder.ReadXml(subtask.TmSubTaskXmloptions.XmlValue, options);
-                if (subtask.OperationType == 4020)
+                if (subtask.OperationType == (int)TaskOperationTypeConst.INSTALL_UPDATES)
                 {
                     // For OSU subtasks create separate work items for each client,
                     // Skip client group, plan and client association
@@ -756,7 +756,7 @@ namespace EvTaskMgrManaged
                     }
 
                     //TmPattern
-                    uint timezoneId = 1000;
+                    uint timezoneId = (uint)PatternTimeZone.COMMSERVE;
                     if (subtaskInfo.pattern.timeZone != null)
                     {
                         timezoneId = subtaskInfo.pattern.timeZone.TimeZoneID;
@@ -764,17 +764,17 @@ namespace EvTaskMgrManaged
                         if (timezoneId == 0)
                         {
                             _debug.LogFunction(1, function, 0, "Pattern does not have TimeZone ID. Using Commcell Time Zone");
-                            timezoneId = 1000u;
+                            timezoneId = (uint)PatternTimeZone.COMMSERVE;
                         }
-                        else if (timezoneId != 1001u
-                              && timezoneId != 1000u)
+                        else if (timezoneId != (uint)PatternTimeZone.CLIENT
+                              && timezoneId != (uint)PatternTimeZone.COMMSERVE)
                         {
                             SchedTimeZone? schedTimeZone = context.SchedTimeZone.Where(tz => tz.TimeZoneId == timezoneId).FirstOrDefault();
 
                             if (schedTimeZone == null || schedTimeZone.Flags > 0)
                             {
                                 _debug.LogFunction(1, function, 0, "Pattern has invalid TimeZone ID. Using Commcell Time Zone");
-                                timezoneId = 1000u;
+                                timezoneId = (uint)PatternTimeZone.COMMSERVE;
                             }
                         }
                     }
@@ -825,8 +825,8 @@ namespace EvTaskMgrManaged
                         // For types 8 and 2048, a positive freq_interval is used as the day mask.
                         // Otherwise the mask is built from daysToRun, and it stays 1 when neither
                         // is given.
-                        case (FreqType)8:
-                        case (FreqType)2048:
+                        case FreqType.WEEKLY:
+                        case FreqType.FREQ_TYPE_WEEKLY_NON_TMR:
                             {
                                 int iMask = 1;
                                 if (subtaskInfo.pattern.freq_interval > 0)
@@ -843,7 +843,7 @@ namespace EvTaskMgrManaged
 
                             break;
 
-                        case (FreqType)4:
+                        case FreqType.DAILY:
                             {
                                 // For type 4, a zero interval is stored as 1.
                                 if (subtaskInfo.pattern.freq_interval == 0)
@@ -853,8 +853,8 @@ namespace EvTaskMgrManaged
                             }
                             break;
 
-                        case (FreqType)16:
-                        case (FreqType)32:
+                        case FreqType.MONTHLY:
+                        case FreqType.MONTHLY_RELATIVE:
                             {
                                 // for monthly relative or yearly relative pattern, daysToRun does not have freq_interval
                                 int iMask = 1;    //if days To Run is noy specified it is set to first Day of the month

@@ -484,7 +484,7 @@ namespace EvTaskMgrManaged
 							// The existing-schedule check runs only when the pattern's freq_type
 							// is 0x1000, at least one association is present, and options are
 							// present. Only the first association is passed.
-							if ((subtask.pattern != null && (int)subtask.pattern.freq_type == 0x1000) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
+							if ((subtask.pattern != null && subtask.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_CONTINUOUS) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
 							{
 								TMMsgMsg.JobOption option = subtask.options;
 								CvEntitiesMsg.GenericEntity association = taskReq.taskInfo.associations[0];
@@ -558,7 +558,7 @@ namespace EvTaskMgrManaged
                 }
                 // The commcell id defaults to 2 unless the request names one. Convert.ToByte
                 // throws for values above 255, and that lands in the catch below.
-                byte origCCID = 2;
+                byte origCCID = SchedulerConstants.DefaultCommcellId;
 				// A new GUID is generated unless the request supplies a non-empty one.
 				string guid = Guid.NewGuid().ToString();
                 if (taskReq.taskInfo.task.originalCC != null) {

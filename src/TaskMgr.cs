@@ -742,7 +742,7 @@ namespace EvTaskMgrManaged
         void SendAlert(int inTaskId, CV_ALERT_ACTION inAction, bool isAuditBasedAlert)
         {
             string errorString = "SendAlert";
-            alert.setCommCellId(2);
+            alert.setCommCellId(SchedulerConstants.DefaultCommcellId);
             alert.setWhoId(UserId);
             alert.setAlertType(((long)CV_ALERT_TYPE.ALL_ALERTS));
             alert.setCondition((long)inAction);
@@ -772,7 +772,7 @@ namespace EvTaskMgrManaged
         /// </summary>
         void FillAlertObject(int inTaskId, CV_ALERT_ACTION inAction)
         {
-            alert.setCommCellId(2);
+            alert.setCommCellId(SchedulerConstants.DefaultCommcellId);
             alert.setWhoId(UserId);
             alert.setAlertType(((long)CV_ALERT_TYPE.ALL_ALERTS));
             alert.setCondition((long)inAction);
