@@ -109,7 +109,7 @@ namespace EvTaskMgrManaged
                         ClientGroupId = entity.clientGroupId,
                         ClientId = entity.clientId,
                         CopyId = entity.copyId,
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         Flags = entity.flags == null ? 0 : entity.flags.getEntityFlagsasInt(),
                         InstanceId = entity.instanceId,
                         PolicyId = entity.storagePolicyId,
@@ -182,7 +182,7 @@ namespace EvTaskMgrManaged
                         existingOldEntity = new TmAssocWorkFlowEntity()
                         {
                             AssocType = (int)workflow._type_,
-                            Created = (int)Util.GetUnixTime(DateTime.Now),
+                            Created = Util.GetUnixTime(DateTime.Now),
                             Modified = 0,
                             Flags = workflow.flags == null ? 0 : workflow.flags.getEntityFlagsasInt(),
                             Exclude = (byte)(workflow.flags != null && workflow.flags.exclude == true ? 1 : 0),

@@ -804,7 +804,7 @@ namespace EvTaskMgrManaged
                             FreqType = (int)subtaskInfo.pattern.freq_type,
                             LocalEndDate = (int)subtaskInfo.pattern.active_end_date,
                             LocalStartDate = subtaskInfo.pattern.active_start_date > 0
-                                ? Convert.ToInt32(subtaskInfo.pattern.active_start_date) : (int)Util.GetUnixTime(Util.GetDayStart(DateTime.Now)),
+                                ? Convert.ToInt32(subtaskInfo.pattern.active_start_date) : Util.GetUnixTime(Util.GetDayStart(DateTime.Now)),
                             Name = subtaskInfo.pattern.name,
                             OwnerId = UserId,
                             SkipDayNumber = (int)subtaskInfo.pattern.skipDayNumber,

@@ -588,7 +588,7 @@ namespace EvTaskMgrManaged
                     SequenceNumber = SequenceNumber,
                     TaskName = taskName,
                     TaskType = (int)taskReq.taskInfo.task.taskType,
-                    Created = (int)Util.GetUnixTime(DateTime.Now),
+                    Created = Util.GetUnixTime(DateTime.Now),
                     LocaleId = LocaleId,
                     OwnerId = ownerId,
                     Status = (int)TMMsgMsg.JobState.TASK_STATUS_ACTIVE,

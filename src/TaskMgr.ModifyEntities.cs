@@ -77,7 +77,7 @@ namespace EvTaskMgrManaged
             {
                 var singleSubTask = taskReq.taskInfo.subTasks[0];
                 if (singleSubTask.subTask.subTaskType == SubTaskType.RESTORE
-                                 && (int)singleSubTask.subTask.operationType == (int)OperationType.ADVANCED_BACKUP_OPTIONS
+                                 && (int)singleSubTask.subTask.operationType == OperationType.ADVANCED_BACKUP_OPTIONS
                                      && taskReq.taskInfo.associations != null
                                          && taskReq.taskInfo.associations.Count() > 0)
                 {
@@ -142,8 +142,8 @@ namespace EvTaskMgrManaged
             // changed.
             taskObj.SequenceNumber = SequenceNumber;
             taskObj.TaskName = taskName;
-            // The modified time is Unix seconds from the local clock, cast to int.
-            taskObj.Modified = (int)Util.GetUnixTime(DateTime.Now);
+            // The modified time is Unix seconds from the local clock.
+            taskObj.Modified = Util.GetUnixTime(DateTime.Now);
             // Each flag is copied only when its is...Set marker is true. Missing flags leave the
             // stored byte unchanged.
             if (taskReq.taskInfo.task.taskFlags != null)
@@ -276,7 +276,7 @@ namespace EvTaskMgrManaged
             assoc.EntityTitle = wfEntity.workflowTitle;
             assoc.AssocType = (int)entity._type_;
             // Every copy stamps the current Unix time as the modified time.
-            assoc.Modified = (int)Util.GetUnixTime(DateTime.Now);
+            assoc.Modified = Util.GetUnixTime(DateTime.Now);
             assoc.Flags = entity.flags == null ? 0 : entity.flags.getEntityFlagsasInt();
             assoc.WorkflowId = (int)entity.workflowId;
             assoc.Exclude = (entity.flags != null && entity.flags.exclude) ? (byte)1 : (byte)0;

@@ -478,7 +478,7 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = ep.setSecurity(xmlExtraInfo, xmlSecurity, xmlSecurityMaster, ref outBuf);
                 _error.ErrorString = outBuf;
 
-                if (_error.ErrorCode != (int)ErrorCode.errorCode.success)
+                if (_error.ErrorCode != ErrorCode.errorCode.success)
                 {
                     _debug.LogFunction(1, "TaskMgr.InsertSecurityEntity", 0, "Failed when setting security with error message [{0}], [{1}]", _error.ErrorCode, _error.ErrorString);
                 }
@@ -503,7 +503,7 @@ namespace EvTaskMgrManaged
                 _error.ErrorString = outBuf;
                 _error.DisplayErrorString = outBuf;
 
-                if (_error.ErrorCode != (int)ErrorCode.errorCode.success)
+                if (_error.ErrorCode != ErrorCode.errorCode.success)
                 {
                     _debug.LogFunction(1, "TaskMgr.InsertSecurityEntity", 0, "Failed when setting security associations with error message [{0}]", _error.ErrorString);
                 }

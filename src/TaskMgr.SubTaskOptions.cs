@@ -305,7 +305,7 @@ namespace EvTaskMgrManaged
                     dataContext.TM_AddBitOptions(task.TaskId, subtaskData.SubTaskId, subtaskData.SubTaskType, ref lRetValue, ref errorString, dbContext);
                     _debug.LogFunction(5, "TaskMgr.AddBitOptions", 0, "{0}", errorString);
 
-                    if (lRetValue != (int)ErrorCode.ERROR_CODE_TM_NOERROR)
+                    if (lRetValue != ErrorCode.ERROR_CODE_TM_NOERROR)
                     {
                         _debug.LogFunction(1, "TaskMgr.AddBitOptions", 0, "Could not set bit options for subTaskId [{0}]. ErrorString [{1}]", subtaskData.SubTaskId, errorString);
                     }
@@ -322,7 +322,7 @@ namespace EvTaskMgrManaged
                     dataContextAdmin.TM_AddBitOptions(task.TaskId, subtaskData.SubTaskId, subtaskData.SubTaskType, ref lRetValueAdmin, ref errorStringAdmin, dbContext);
                     _debug.LogFunction(5, "TaskMgr.AddBitOptions", 0, "{0}", errorStringAdmin);
 
-                    if (lRetValueAdmin != (int)ErrorCode.ERROR_CODE_TM_NOERROR)
+                    if (lRetValueAdmin != ErrorCode.ERROR_CODE_TM_NOERROR)
                     {
                         _debug.LogFunction(1, "TaskMgr.AddBitOptions", 0, "Could not set bit options for subTaskId [{0}]. ErrorString [{1}]", subtaskData.SubTaskId, errorStringAdmin);
                     }
