@@ -492,7 +492,7 @@ namespace EvTaskMgrManaged
                 {
                     if (membership.appGroupId < 0)
                     {
-                        _error.ErrorCode = _error.ErrorCode = 587204223;
+                        _error.ErrorCode = 587204223;
                         _error.ErrorString = $"Invalid application group [{membership.appGroupId}] [{membership.appGroupName}].";
                         _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                         return false;
@@ -524,7 +524,7 @@ namespace EvTaskMgrManaged
                             42 == membership.appTypeId ||
                             43 == membership.appTypeId)
                         {
-                            _error.ErrorCode = _error.ErrorCode = 587204534;
+                            _error.ErrorCode = 587204534;
                             _error.ErrorString = $"Association for specific Windows File System agent is not allowed.";
                             _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                             return false;
@@ -532,7 +532,7 @@ namespace EvTaskMgrManaged
                     }
                     if (membership.appTypeId < 0)
                     {
-                        _error.ErrorCode = _error.ErrorCode = 587204223;
+                        _error.ErrorCode = 587204223;
                         _error.ErrorString = $"Invalid application type [{membership.appTypeId}] [{membership.appTypeName}].";
                         _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                         return false;
