@@ -518,11 +518,11 @@ namespace EvTaskMgrManaged
                     // any other type.
                     if (!FromUpgrade)
                     {
-                        if (11 == membership.appTypeId ||
-                            33 == membership.appTypeId ||
-                            34 == membership.appTypeId ||
-                            42 == membership.appTypeId ||
-                            43 == membership.appTypeId)
+                        if (APPTYPECONSTANTS.UNUSED_CV_APPTYPE_11 == membership.appTypeId ||
+                            APPTYPECONSTANTS.CV_APPTYPE_WINDOWS_FILESYSTEM == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_XP64_BIT == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_WIN2003_32BIT == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_WIN2003_64BIT == membership.appTypeId)
                         {
                             _error.ErrorCode = 587204534;
                             _error.ErrorString = $"Association for specific Windows File System agent is not allowed.";

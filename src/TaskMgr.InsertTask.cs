@@ -399,7 +399,7 @@ namespace EvTaskMgrManaged
 
                 _debug.LogFunction(Enums.EnLogLevel.Enum_INFO, "TaskMgr.DoPreview", 0, string.Format("Call DoClientPreview with appTypeid [{0}] instanceid [{1}] subclientId [{2}] sequence number [{3}] commcell Id [{4}] sourceClient Id [{5}] destinationClient Id [{6}]", appTypeId, instanceId, subClientId, sequenceNumber, commCellId, sourceClientId, destClientId));
                 
-                if (!oracleApi.doClientPreview(jobId, sequenceNumber, subTask.SubTaskType == 3, _backupLevel, commCellId, appTypeId, sourceClientId, destClientId, subClientId, ref errString))
+                if (!oracleApi.doClientPreview(jobId, sequenceNumber, subTask.SubTaskType == (int)SubTaskTypeConst.RESTORE, _backupLevel, commCellId, appTypeId, sourceClientId, destClientId, subClientId, ref errString))
                 {
                     _debug.LogFunction(Enums.EnLogLevel.Enum_ERROR, "TaskMgr.DoPreview", 0, "Preview failed with error code [{0}] ErrorString [{1}]", _error.ErrorCode, errString);
                     _error.ErrorCode = (int)EvWeb_Error_t.EvWebError_DoSchedulePreviewFailed;
@@ -410,7 +410,7 @@ namespace EvTaskMgrManaged
             else
             {
                 _debug.LogFunction(Enums.EnLogLevel.Enum_INFO, "TaskMgr.DoPreview", 0, string.Format("Call DoPreview with appType id [{0}] instance id [{1}] subclient Id [{2}] sequence number [{3}] commcell Id [{4}]", appTypeId, instanceId, subClientId, sequenceNumber, commCellId));
-                if (!oracleApi.doPreview((ulong)jobId, sequenceNumber, subTask.SubTaskType == 3, _backupLevel, commCellId, subClientId, ref errString))
+                if (!oracleApi.doPreview((ulong)jobId, sequenceNumber, subTask.SubTaskType == (int)SubTaskTypeConst.RESTORE, _backupLevel, commCellId, subClientId, ref errString))
                 {
                     _debug.LogFunction(Enums.EnLogLevel.Enum_ERROR, "TaskMgr.DoPreview", 0, "Preview failed with errorcode [{0}] ErrorString [{1}]", _error.ErrorCode, errString);
                     _error.ErrorCode = (int)EvWeb_Error_t.EvWebError_DoSchedulePreviewFailed;
