@@ -129,7 +129,7 @@ namespace EvTaskMgrManaged
         {
             if(taskReq.taskInfo.task.taskSecurity != null)
             {
-                String onwerStr = "";
+                String ownerStr = "";
                 String existingStr = "";
                 String newStr = "";
                 String errorString = "";
@@ -142,11 +142,11 @@ namespace EvTaskMgrManaged
                 // TaskId must already be assigned before this runs.
                 entity.subtask.taskId = taskObj.TaskId;
 
-                onwerStr = XmlManagedMsg.XMLEncoder.encode(entity);
+                ownerStr = XmlManagedMsg.XMLEncoder.encode(entity);
                 newStr = XmlManagedMsg.XMLEncoder.encode(taskReq.taskInfo.task.taskSecurity); 
                 existingStr = XmlManagedMsg.XMLEncoder.encode(taskInfo.task.taskSecurity);
                                 
-                _error.ErrorCode = (int)entityController.setSecurity(onwerStr, existingStr, newStr, ref errorString);
+                _error.ErrorCode = (int)entityController.setSecurity(ownerStr, existingStr, newStr, ref errorString);
                 _error.ErrorString = errorString;
             }   
             if(taskReq.taskInfo.task.securityAssociations != null)
@@ -399,7 +399,7 @@ namespace EvTaskMgrManaged
 
                 _debug.LogFunction(Enums.EnLogLevel.Enum_INFO, "TaskMgr.DoPreview", 0, string.Format("Call DoClientPreview with appTypeid [{0}] instanceid [{1}] subclientId [{2}] sequence number [{3}] commcell Id [{4}] sourceClient Id [{5}] destinationClient Id [{6}]", appTypeId, instanceId, subClientId, sequenceNumber, commCellId, sourceClientId, destClientId));
                 
-                if (!oracleApi.doClientPreview(jobId, sequenceNumber, subTask.SubTaskType == 3, _backupLevel, commCellId, appTypeId, sourceClientId, destClientId, subClientId, ref errString))
+                if (!oracleApi.doClientPreview(jobId, sequenceNumber, subTask.SubTaskType == (int)SubTaskTypeConst.RESTORE, _backupLevel, commCellId, appTypeId, sourceClientId, destClientId, subClientId, ref errString))
                 {
                     _debug.LogFunction(Enums.EnLogLevel.Enum_ERROR, "TaskMgr.DoPreview", 0, "Preview failed with error code [{0}] ErrorString [{1}]", _error.ErrorCode, errString);
                     _error.ErrorCode = (int)EvWeb_Error_t.EvWebError_DoSchedulePreviewFailed;
@@ -410,7 +410,7 @@ namespace EvTaskMgrManaged
             else
             {
                 _debug.LogFunction(Enums.EnLogLevel.Enum_INFO, "TaskMgr.DoPreview", 0, string.Format("Call DoPreview with appType id [{0}] instance id [{1}] subclient Id [{2}] sequence number [{3}] commcell Id [{4}]", appTypeId, instanceId, subClientId, sequenceNumber, commCellId));
-                if (!oracleApi.doPreview((ulong)jobId, sequenceNumber, subTask.SubTaskType == 3, _backupLevel, commCellId, subClientId, ref errString))
+                if (!oracleApi.doPreview((ulong)jobId, sequenceNumber, subTask.SubTaskType == (int)SubTaskTypeConst.RESTORE, _backupLevel, commCellId, subClientId, ref errString))
                 {
                     _debug.LogFunction(Enums.EnLogLevel.Enum_ERROR, "TaskMgr.DoPreview", 0, "Preview failed with errorcode [{0}] ErrorString [{1}]", _error.ErrorCode, errString);
                     _error.ErrorCode = (int)EvWeb_Error_t.EvWebError_DoSchedulePreviewFailed;
@@ -484,7 +484,7 @@ namespace EvTaskMgrManaged
 							// The existing-schedule check runs only when the pattern's freq_type
 							// is 0x1000, at least one association is present, and options are
 							// present. Only the first association is passed.
-							if ((subtask.pattern != null && (int)subtask.pattern.freq_type == 0x1000) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
+							if ((subtask.pattern != null && subtask.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_CONTINUOUS) && (taskReq.taskInfo.associations != null) && (taskReq.taskInfo.associations.Count() > 0) && (subtask.options != null))
 							{
 								TMMsgMsg.JobOption option = subtask.options;
 								CvEntitiesMsg.GenericEntity association = taskReq.taskInfo.associations[0];
@@ -525,12 +525,12 @@ namespace EvTaskMgrManaged
 										// argument. For example, entries "a" and "b" with the same
 										// guid give "a,b".
 										var esxServerName = subtask.options.restoreOptions.virtualServerRstOption.diskLevelVMRestoreOption.advancedRestoreOptions.Where(x => string.Compare(x.guid, duplicateGuids.ToList()[0]) == 0).Select(x => x.name).ToList();
-										string removedTaskId = string.Join(",", esxServerName);
+										string duplicateNames = string.Join(",", esxServerName);
 
 										EVEventCppSharp ev = new EVEventCppSharp();
 										_error.ErrorCode = (int)(EvWeb_Error_t.EvWebError_DataMgmt_LS_AlreadyExists);
 										string errorString1 = "";
-										ev.push(removedTaskId);
+										ev.push(duplicateNames);
 										ev.evPrintf((uint)_error.ErrorCode, ref errorString1, (uint)1024, (uint)LocaleId);
 										_error.ErrorString = errorString1;
 										_error.DisplayErrorString = errorString1;
@@ -558,7 +558,7 @@ namespace EvTaskMgrManaged
                 }
                 // The commcell id defaults to 2 unless the request names one. Convert.ToByte
                 // throws for values above 255, and that lands in the catch below.
-                byte origCCID = 2;
+                byte origCCID = SchedulerConstants.DefaultCommcellId;
 				// A new GUID is generated unless the request supplies a non-empty one.
 				string guid = Guid.NewGuid().ToString();
                 if (taskReq.taskInfo.task.originalCC != null) {
@@ -588,7 +588,7 @@ namespace EvTaskMgrManaged
                     SequenceNumber = SequenceNumber,
                     TaskName = taskName,
                     TaskType = (int)taskReq.taskInfo.task.taskType,
-                    Created = (int)Util.GetUnixTime(DateTime.Now),
+                    Created = Util.GetUnixTime(DateTime.Now),
                     LocaleId = LocaleId,
                     OwnerId = ownerId,
                     Status = (int)TMMsgMsg.JobState.TASK_STATUS_ACTIVE,

@@ -65,7 +65,7 @@ namespace EvTaskMgrManaged
         }
 
         /*
-         * will need copyEnittyToAssociation() to copy entity to task association for update
+         * will need copyEntityToAssociation() to copy entity to task association for update
          */
         private void InsertEntity(List<GenericEntity> newEntities, ref List<TmAssocEntity> oldEntities)
         {
@@ -82,7 +82,7 @@ namespace EvTaskMgrManaged
                 foreach (GenericEntity entity in newEntities)
                 {
                     TmAssocEntity oldEntity = oldEntities[entityCount];
-                    copyEnittyToAssociation(entity, ref oldEntity);
+                    copyEntityToAssociation(entity, ref oldEntity);
                     entityCount++;
                 }
             }
@@ -95,7 +95,7 @@ namespace EvTaskMgrManaged
                     if (entityCount < oldCount)
                     {
                         TmAssocEntity oldEntity = oldEntities[entityCount];
-                        copyEnittyToAssociation(entity, ref oldEntity);
+                        copyEntityToAssociation(entity, ref oldEntity);
                         entityCount++;
                         continue;
                     }
@@ -109,7 +109,7 @@ namespace EvTaskMgrManaged
                         ClientGroupId = entity.clientGroupId,
                         ClientId = entity.clientId,
                         CopyId = entity.copyId,
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         Flags = entity.flags == null ? 0 : entity.flags.getEntityFlagsasInt(),
                         InstanceId = entity.instanceId,
                         PolicyId = entity.storagePolicyId,
@@ -151,7 +151,7 @@ namespace EvTaskMgrManaged
                 foreach (GenericEntity entity in newEntities)
                 {
                     TmAssocEntity oldEntity = oldEntities[entityCount];
-                    copyEnittyToAssociation(entity, ref oldEntity);
+                    copyEntityToAssociation(entity, ref oldEntity);
                     entityCount++;
                 }
                 // After overwriting the first newCount rows, the surplus tail is dropped; with 5
@@ -162,7 +162,7 @@ namespace EvTaskMgrManaged
 
         }
 
-        private void InserWorkflowtEntity(List<workflowAssociation> newEntities, ref List<TmAssocWorkFlowEntity> oldEntities)
+        private void InsertWorkflowEntity(List<workflowAssociation> newEntities, ref List<TmAssocWorkFlowEntity> oldEntities)
         {
             int oldCount = oldEntities.Count;
             int newCount = newEntities.Count;
@@ -182,7 +182,7 @@ namespace EvTaskMgrManaged
                         existingOldEntity = new TmAssocWorkFlowEntity()
                         {
                             AssocType = (int)workflow._type_,
-                            Created = (int)Util.GetUnixTime(DateTime.Now),
+                            Created = Util.GetUnixTime(DateTime.Now),
                             Modified = 0,
                             Flags = workflow.flags == null ? 0 : workflow.flags.getEntityFlagsasInt(),
                             Exclude = (byte)(workflow.flags != null && workflow.flags.exclude == true ? 1 : 0),
@@ -195,7 +195,7 @@ namespace EvTaskMgrManaged
                     }
                     else
                     {
-                        copyWorkflowEnittyToAssociation(workflowAssociation, ref existingOldEntity);
+                        copyWorkflowEntityToAssociation(workflowAssociation, ref existingOldEntity);
                     }
                 }
                 else if (workflow.flags != null && workflow.flags.deleted == true)
@@ -236,7 +236,7 @@ namespace EvTaskMgrManaged
                     }
                     TmAssocFilter filter = new TmAssocFilter()
                     {
-                        FilterType = 1,
+                        FilterType = (int)AssocFilterTypeConst.appGroup,
                         FilterValue = groupEntity.appGroupId
                     };
                     taskData.TmAssocFilter.Add(filter);
@@ -262,7 +262,7 @@ namespace EvTaskMgrManaged
                     }
                     TmAssocFilter filter = new TmAssocFilter()
                     {
-                        FilterType = 2,
+                        FilterType = (int)AssocFilterTypeConst.appType,
                         FilterValue = agentTypeEntity.appTypeId
                     };
                     taskData.TmAssocFilter.Add(filter);

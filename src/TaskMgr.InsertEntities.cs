@@ -253,7 +253,7 @@ namespace EvTaskMgrManaged
                     foreach (var item in task.TmAssocEntities)
                     {
                         GenericEntity entity = new GenericEntity();
-                        copyAssociationToEnitty(item, ref entity);
+                        copyAssociationToEntity(item, ref entity);
                         entities.Add(entity);
 
                     }
@@ -492,14 +492,14 @@ namespace EvTaskMgrManaged
                 {
                     if (membership.appGroupId < 0)
                     {
-                        _error.ErrorCode = _error.ErrorCode = 587204223;
+                        _error.ErrorCode = 587204223;
                         _error.ErrorString = $"Invalid application group [{membership.appGroupId}] [{membership.appGroupName}].";
                         _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                         return false;
                     }
 
                     TmAssocFilter filter = new();
-                    filter.FilterType = 1;
+                    filter.FilterType = (int)AssocFilterTypeConst.appGroup;
                     filter.FilterValue = membership.appGroupId;
                     taskData.TmAssocFilter.Add(filter);
                 }
@@ -518,13 +518,13 @@ namespace EvTaskMgrManaged
                     // any other type.
                     if (!FromUpgrade)
                     {
-                        if (11 == membership.appTypeId ||
-                            33 == membership.appTypeId ||
-                            34 == membership.appTypeId ||
-                            42 == membership.appTypeId ||
-                            43 == membership.appTypeId)
+                        if (APPTYPECONSTANTS.UNUSED_CV_APPTYPE_11 == membership.appTypeId ||
+                            APPTYPECONSTANTS.CV_APPTYPE_WINDOWS_FILESYSTEM == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_XP64_BIT == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_WIN2003_32BIT == membership.appTypeId ||
+                            APPTYPECONSTANTS.LEGACY_CV_APPTYPE_WIN2003_64BIT == membership.appTypeId)
                         {
-                            _error.ErrorCode = _error.ErrorCode = 587204534;
+                            _error.ErrorCode = 587204534;
                             _error.ErrorString = $"Association for specific Windows File System agent is not allowed.";
                             _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                             return false;
@@ -532,14 +532,14 @@ namespace EvTaskMgrManaged
                     }
                     if (membership.appTypeId < 0)
                     {
-                        _error.ErrorCode = _error.ErrorCode = 587204223;
+                        _error.ErrorCode = 587204223;
                         _error.ErrorString = $"Invalid application type [{membership.appTypeId}] [{membership.appTypeName}].";
                         _error.LogError("TaskMgr.InsertAssocFilter", _error.ErrorString);
                         return false;
                     }
 
                     TmAssocFilter filter = new();
-                    filter.FilterType = 2;
+                    filter.FilterType = (int)AssocFilterTypeConst.appType;
                     filter.FilterValue = membership.appTypeId;
                     taskData.TmAssocFilter.Add(filter);
                 }
@@ -561,9 +561,9 @@ namespace EvTaskMgrManaged
             CommServDBORMContext db)
         {
             Util util = new ();
-            if (subtaskInfo.pattern != null && (int)subtaskInfo.pattern.freq_type == 1024)
+            if (subtaskInfo.pattern != null && (int)subtaskInfo.pattern.freq_type == (int)PatternFreqType.OSC)
             {
-                if ((int)subtaskInfo.subTask.operationType == 4020)
+                if ((int)subtaskInfo.subTask.operationType == (int)TaskOperationTypeConst.INSTALL_UPDATES)
                 {
                     // For OSU subtasks create separate work items for each client,
                     // Skip client group, plan and client association
@@ -592,7 +592,7 @@ namespace EvTaskMgrManaged
                         foreach (var association in taskData.TmAssocEntities)
                         {
                             GenericEntity entity = new GenericEntity();
-                            copyAssociationToEnitty(association, ref entity);
+                            copyAssociationToEntity(association, ref entity);
                             addEntityToWorkQueue(entity, ref workQueueEntities, db);
                             entities.Add(entity);
                         }
@@ -604,7 +604,7 @@ namespace EvTaskMgrManaged
                         foreach (var item in taskData.TmAssocEntities)
                         {
                             GenericEntity entity = new GenericEntity();
-                            copyAssociationToEnitty(item, ref entity);
+                            copyAssociationToEntity(item, ref entity);
 
                             if (item.ClientId > 0 || item.ClientGroupId > 0)
                             {
@@ -639,11 +639,11 @@ namespace EvTaskMgrManaged
             }
 
             TmPattern? pattern = tmPatternAssoc.Pattern;
-            if (pattern != null && pattern.FreqType == 1024)
+            if (pattern != null && pattern.FreqType == (int)PatternFreqType.OSC)
             {
                 JobOption options = new JobOption();
                 XMLDecoder.ReadXml(subtask.TmSubTaskXmloptions.XmlValue, options);
-                if (subtask.OperationType == 4020)
+                if (subtask.OperationType == (int)TaskOperationTypeConst.INSTALL_UPDATES)
                 {
                     // For OSU subtasks create separate work items for each client,
                     // Skip client group, plan and client association
@@ -756,7 +756,7 @@ namespace EvTaskMgrManaged
                     }
 
                     //TmPattern
-                    uint timezoneId = 1000;
+                    uint timezoneId = (uint)PatternTimeZone.COMMSERVE;
                     if (subtaskInfo.pattern.timeZone != null)
                     {
                         timezoneId = subtaskInfo.pattern.timeZone.TimeZoneID;
@@ -764,17 +764,17 @@ namespace EvTaskMgrManaged
                         if (timezoneId == 0)
                         {
                             _debug.LogFunction(1, function, 0, "Pattern does not have TimeZone ID. Using Commcell Time Zone");
-                            timezoneId = 1000u;
+                            timezoneId = (uint)PatternTimeZone.COMMSERVE;
                         }
-                        else if (timezoneId != 1001u
-                              && timezoneId != 1000u)
+                        else if (timezoneId != (uint)PatternTimeZone.CLIENT
+                              && timezoneId != (uint)PatternTimeZone.COMMSERVE)
                         {
                             SchedTimeZone? schedTimeZone = context.SchedTimeZone.Where(tz => tz.TimeZoneId == timezoneId).FirstOrDefault();
 
                             if (schedTimeZone == null || schedTimeZone.Flags > 0)
                             {
                                 _debug.LogFunction(1, function, 0, "Pattern has invalid TimeZone ID. Using Commcell Time Zone");
-                                timezoneId = 1000u;
+                                timezoneId = (uint)PatternTimeZone.COMMSERVE;
                             }
                         }
                     }
@@ -804,7 +804,7 @@ namespace EvTaskMgrManaged
                             FreqType = (int)subtaskInfo.pattern.freq_type,
                             LocalEndDate = (int)subtaskInfo.pattern.active_end_date,
                             LocalStartDate = subtaskInfo.pattern.active_start_date > 0
-                                ? Convert.ToInt32(subtaskInfo.pattern.active_start_date) : (int)Util.GetUnixTime(Util.GetDayStart(DateTime.Now)),
+                                ? Convert.ToInt32(subtaskInfo.pattern.active_start_date) : Util.GetUnixTime(Util.GetDayStart(DateTime.Now)),
                             Name = subtaskInfo.pattern.name,
                             OwnerId = UserId,
                             SkipDayNumber = (int)subtaskInfo.pattern.skipDayNumber,
@@ -825,8 +825,8 @@ namespace EvTaskMgrManaged
                         // For types 8 and 2048, a positive freq_interval is used as the day mask.
                         // Otherwise the mask is built from daysToRun, and it stays 1 when neither
                         // is given.
-                        case (FreqType)8:
-                        case (FreqType)2048:
+                        case FreqType.WEEKLY:
+                        case FreqType.FREQ_TYPE_WEEKLY_NON_TMR:
                             {
                                 int iMask = 1;
                                 if (subtaskInfo.pattern.freq_interval > 0)
@@ -843,7 +843,7 @@ namespace EvTaskMgrManaged
 
                             break;
 
-                        case (FreqType)4:
+                        case FreqType.DAILY:
                             {
                                 // For type 4, a zero interval is stored as 1.
                                 if (subtaskInfo.pattern.freq_interval == 0)
@@ -853,8 +853,8 @@ namespace EvTaskMgrManaged
                             }
                             break;
 
-                        case (FreqType)16:
-                        case (FreqType)32:
+                        case FreqType.MONTHLY:
+                        case FreqType.MONTHLY_RELATIVE:
                             {
                                 // for monthly relative or yearly relative pattern, daysToRun does not have freq_interval
                                 int iMask = 1;    //if days To Run is noy specified it is set to first Day of the month
