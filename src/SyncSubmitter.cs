@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using CvEntitiesMsg;
 using EntityType = CvEntitiesMsg.EntityType;
 using TMMsgMsg;
-using branchMsg = XmlManagedMsg;
 using CV.WebServer.Services;
 using CVWebLibStandard;
 using System.Linq;
@@ -187,7 +186,7 @@ namespace EvTaskMgrManaged
             TMMsgMsg.CreateTaskReq createTaskReq = CreateSyncJobRequest(srcEntity, destClient, sourceItems,useMapFile, syncOptions, timeRange, syncJobFlags, sourceConfigOptions, destConfigOptions);
 
             // The request is sent to the task manager as encoded XML, not as an object.
-            taskmgr.InputXML = branchMsg.XMLEncoder.encode(createTaskReq);
+            taskmgr.InputXML = XmlManagedMsg.XMLEncoder.encode(createTaskReq);
             err = taskmgr.ControlTaskMgr();
 
             // A zero return from ControlTaskMgr means success, and only then is OutputXML decoded
@@ -197,7 +196,7 @@ namespace EvTaskMgrManaged
                 TMMsgMsg.CreateTaskResp createTaskResp = new TMMsgMsg.CreateTaskResp();
 
                 debug.LogFunction(0x3, "TaskSubmitter.submitSyncJob", 0, "XML response = {0}", taskmgr.OutputXML);
-                branchMsg.XMLDecoder.ReadXml(taskmgr.OutputXML, createTaskResp);
+                XmlManagedMsg.XMLDecoder.ReadXml(taskmgr.OutputXML, createTaskResp);
                 this.jobIdList = createTaskResp.jobIds;
 
                 // Only the first returned job ID is kept. An empty list leaves jobId at 0, which
@@ -248,7 +247,7 @@ namespace EvTaskMgrManaged
             if (destConfigOptionsXML != null && destConfigOptionsXML.Length > 0)
             {
                 AppMsg.SyncConfigOptions destConfigOptions = new AppMsg.SyncConfigOptions();
-                branchMsg.XMLDecoder.ReadXml(destConfigOptionsXML, destConfigOptions);
+                XmlManagedMsg.XMLDecoder.ReadXml(destConfigOptionsXML, destConfigOptions);
 
                 if (destConfigOptions.destinationOptions != null && destConfigOptions.destinationOptions.filterCriteria != null)
                 {
@@ -317,7 +316,7 @@ namespace EvTaskMgrManaged
                             browseFilter.whereClause.Add(browseFilterCriteria);
                         }
                         //Convert Query schema to xml
-                        string xmlBrowseFilter = branchMsg.XMLEncoder.encode(browseFilter);
+                        string xmlBrowseFilter = XmlManagedMsg.XMLEncoder.encode(browseFilter);
                         fileOption.browseFilters = new List<String>();
                         fileOption.browseFilters.Add(xmlBrowseFilter);
                         debug.LogFunction(0x5, "TaskSubmitter.CreateSyncJobRequest", 0, "Browse Filter XML is [{0}].", xmlBrowseFilter);
@@ -335,7 +334,7 @@ namespace EvTaskMgrManaged
             {
                 // From here on the same string is treated as sync option XML. In the non-map-file
                 // branch below it is also added as the literal destination path.
-                branchMsg.XMLDecoder.ReadXml(syncOptions, syncOpts);
+                XmlManagedMsg.XMLDecoder.ReadXml(syncOptions, syncOpts);
                 // With a map file, no destPath is set. The map file is attached only when the
                 // marker file exists on the local disk.
                 if (useMapFile)
