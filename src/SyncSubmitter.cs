@@ -172,7 +172,7 @@ namespace EvTaskMgrManaged
             jobId = 0;
 
             TaskMgr taskmgr = new TaskMgr();
-            taskmgr.CommcellId = 0x2;
+            taskmgr.CommcellId = SchedulerConstants.DefaultCommcellId;
             taskmgr.LocaleId = this.LocaleId;
             taskmgr.SequenceNumber = sequenceNumber;
             taskmgr.UserId = UserId;
@@ -180,7 +180,7 @@ namespace EvTaskMgrManaged
             taskmgr.EndUser = false;
             taskmgr.ignoreChecks = false;
             taskmgr.ConnectionString = "";
-            taskmgr.MessageType = 216380445;
+            taskmgr.MessageType = (int)TMMsgMsg.TagType.TAG_TMMSG_CREATETASKREQ;
 
             debug.LogFunction(0x3, "TaskSubmitter.submitSyncJob", 0, "Creating sync job request");
             TMMsgMsg.CreateTaskReq createTaskReq = CreateSyncJobRequest(srcEntity, destClient, sourceItems,useMapFile, syncOptions, timeRange, syncJobFlags, sourceConfigOptions, destConfigOptions);
@@ -228,7 +228,7 @@ namespace EvTaskMgrManaged
             TMMsgMsg.BrowseOption browseOption = new TMMsgMsg.BrowseOption();
             destination.destClient = new ClientEntity();
             destination.destClient.clientId = destClient.clientId;
-            browseOption.commCellId = 2;
+            browseOption.commCellId = SchedulerConstants.DefaultCommcellId;
             browseOption.timeRange = timeRange;
             browseOption.includeMetaData = true;
             // Deleted items are included in the browse, so files that were later deleted can still

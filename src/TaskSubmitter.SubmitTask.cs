@@ -419,7 +419,7 @@ namespace EvTaskMgrManaged
 							SubTask = subTask,
 							InstanceId = assoc.InstanceId,
 							SubClientId = assoc.SubclientId,
-							CommCellId = 2,
+							CommCellId = SchedulerConstants.DefaultCommcellId,
 							SourceClientId = assoc.ClientId,
 							AppTypeId = assoc.ApptypeId
 						};
