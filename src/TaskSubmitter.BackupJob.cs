@@ -66,9 +66,9 @@ namespace EvTaskMgrManaged
                 bool bAutomatic = initFrom == initFromConst.automatic;
                 bool bGotBackupEntity = false;
                 bool bHandleMultiVMContinuousSchedFromScript = false;
-                // For GUI runs and TaskType 1, the caller waits for an answer. An empty result
+                // For GUI runs and immediate tasks, the caller waits for an answer. An empty result
                 // must then give a caller-visible error message.
-                bool bImmediateRequest = initFrom == initFromConst.GUI || task.TaskType == 1;
+                bool bImmediateRequest = initFrom == initFromConst.GUI || task.TaskType == (int)TaskType.IMMEDIATE;
                 bool bWaitForQueueUserWorkItem = false;
                 List<int> cloudLaptopClients = new List<int>();
                 int noEntityErrorCode = (int)MSG_CODE.TM_ERROR_NO_BACKUP_ENTITY;
@@ -79,10 +79,10 @@ namespace EvTaskMgrManaged
 
                 debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 2 Job is getting submitted for taskId [{0}] with subTaskId [{1}]", taskid, subTask.SubTaskId);
                 
-                // A script run of a TaskType 1 task with exactly one association of a
+                // A script run of an immediate task with exactly one association of a
                 // virtualization-style app type builds its entity directly. It does not call
                 // TM_GetBackupEntity.
-                if (task.TaskType == 1 && initFrom == initFromConst.script)
+                if (task.TaskType == (int)TaskType.IMMEDIATE && initFrom == initFromConst.script)
                 {
                     if (task?.TmAssocEntities != null && task.TmAssocEntities.Count == 1 &&
                         (task.TmAssocEntities.ElementAt(0).ApptypeId == (int)App_Type.ESX || task.TmAssocEntities.ElementAt(0).ApptypeId == (int)App_Type.HYPERV ||
@@ -283,7 +283,7 @@ namespace EvTaskMgrManaged
                                 // entity. Three entities and two associations send six alerts.
                                 foreach (var assocTask in task.TmAssocEntities)
                                 {
-                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), 1010, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                 }
                                 errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId {2} with backup level {3}", holidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
                                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, errorString);
@@ -345,7 +345,7 @@ namespace EvTaskMgrManaged
                                     {
                                         if(assocTask.SubclientId == backupEnt.appId)
                                         {
-                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), 1010, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                         }
                                     }
                                     errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId [{2}] with backup level {3}", foundHolidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
@@ -491,10 +491,10 @@ namespace EvTaskMgrManaged
                                 {
                                     debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, string.Format("Backup Job with jobId [{0}] is submitted for appId [{1}] with backup level [{2}] for taskId [{3}] subTaskId [{4}] timezone [{5}] jobStartTime [{6}]", jobId, backupEnt.appId, backupEnt.bkpLevel, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString()));
                                 }
-                                // For a VSA synthetic full (level 4) started from a parent job,
+                                // For a VSA synthetic full started from a parent job,
                                 // the parent job id, parent app id and a start reason are saved as
                                 // run task options of the new job.
-                                if (backupEnt.bkpLevel == 4 && backupEnt.appTypeId == (int)App_Type.VSA && backupEnt.parentJobId > 0)
+                                if (backupEnt.bkpLevel == Util.Backup_Level.SYNTHFULL_JOB && backupEnt.appTypeId == (int)App_Type.VSA && backupEnt.parentJobId > 0)
                                 {
 
                                     TaskOperationReq taskOperationReq = new TaskOperationReq();

@@ -485,14 +485,14 @@ namespace EvTaskMgrManaged
                 foreach (var entity in entityList)
                 {
                     this.SendJobSkippedAlert(subTask, entity, this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
-                                              1010, this.errorString,
+                                              (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                               SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
                 }
             }
             else
             {
                 this.SendJobSkippedAlert(subTask, new TmAssocEntity(), this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
-                                         1010, this.errorString,
+                                         (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                          SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
             }
 

@@ -22,7 +22,7 @@ namespace EvTaskMgrManaged
                 Int32? jobSlots = 0;
                 int maxNumberOfThreads = 0;
                 // Takes the value 1 only when the request came from a script. It can later be
-                // reset to 0 for release 15 clients, or forced to 2 for task type 6, and it is
+                // reset to 0 for release 15 clients, or forced to 2 for file system preview tasks, and it is
                 // passed as the status to TM_InsertJobAndOptions.
                 int SubmitScriptJobs = (initFrom == initFromConst.script) ? 1 : 0;
 
@@ -283,9 +283,9 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                // Task type 6 always submits with status 2, overriding both the script and release
-                // checks.
-                if (task.TaskType == 6)
+                // A file system preview task always submits with status 2, overriding both the
+                // script and release checks.
+                if (task.TaskType == (int)CV.WebServer.Services.TaskTypeConst.IMMEDIATE_FS_PREVIEW)
                 {
                     SubmitScriptJobs = 2;
                 }

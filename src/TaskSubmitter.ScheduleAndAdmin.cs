@@ -76,17 +76,17 @@ namespace EvTaskMgrManaged
         // runtimeassoc defined tart time
         public int? jobStartTime { get; set; }
         /// <summary>
-        /// Holiday checks are skipped for task type 6, when explicitly suppressed, and for task
-        /// type 1 unless it was initiated from source 6.
+        /// Holiday checks are skipped for file system preview tasks, when explicitly suppressed,
+        /// and for immediate tasks unless they were initiated automatically.
         /// </summary>
         private bool checkForHoliday
         {
             get
             {
-                if (task.TaskType == 6 || skipHolidayCheck)
+                if (task.TaskType == (int)TaskTypeConst.IMMEDIATE_FS_PREVIEW || skipHolidayCheck)
                     return false;
 
-                if (task.TaskType == 1 && task.InitiatedFrom != 6)
+                if (task.TaskType == (int)TaskTypeConst.IMMEDIATE && task.InitiatedFrom != (int)initFromConst.automatic)
                     return false;
 
                 return true;
@@ -125,9 +125,9 @@ namespace EvTaskMgrManaged
             string fun = "TaskSubmitter.StartWorkFlow";
 
             var encodedResponse = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(startWF);
-            // Responses are sent back to the caller only for requests from init sources 1 or 2 or
-            // task type 1, and only when the sequence number parsed to a nonzero id.
-            var called_FromGUI = (workflowData._initFrom == 1 || workflowData._initFrom == 2 || taskType == 1);
+            // Responses are sent back to the caller only for requests from the GUI or the command
+            // line or for immediate tasks, and only when the sequence number parsed to a nonzero id.
+            var called_FromGUI = (workflowData._initFrom == (int)initFromConst.GUI || workflowData._initFrom == (int)initFromConst.CommandLine || taskType == (int)TaskTypeConst.IMMEDIATE);
 
             /* For async calls returning Job ID */
             long subCltId = 0;

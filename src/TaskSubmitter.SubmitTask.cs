@@ -102,10 +102,10 @@ namespace EvTaskMgrManaged
 					}
 				}
 
-				// Only patterns in time zone 1001 that are not of frequency type 4096 keep the
+				// Only patterns in the client's time zone that are not continuous keep the
 				// run-time time zone and start time; every other pattern clears them before the
 				// jobs are built.
-				if (patternAssoc.Pattern.TzId != 1001 || patternAssoc.Pattern.FreqType == 4096)
+				if (patternAssoc.Pattern.TzId != (int)PatternTimeZone.CLIENT || patternAssoc.Pattern.FreqType == Util.EvFreq_Types.EV_FREQ_CONTINUOUS)
 				{
 					runTimeAssocTimezone = "";
 					jobStartTime = null;
