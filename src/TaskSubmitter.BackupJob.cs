@@ -275,7 +275,7 @@ namespace EvTaskMgrManaged
                                     errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                     EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                     evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                        (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
+                                        Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
                                 }
                                 errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Sending alert for job skipped");
@@ -283,7 +283,7 @@ namespace EvTaskMgrManaged
                                 // entity. Three entities and two associations send six alerts.
                                 foreach (var assocTask in task.TmAssocEntities)
                                 {
-                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                 }
                                 errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId {2} with backup level {3}", holidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
                                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, errorString);
@@ -299,7 +299,7 @@ namespace EvTaskMgrManaged
                                 errorString = String.Format("Step 4 Job is skipped because of activity disabled for appId {0} with backup level {1}", backupEnt.appId, backupEnt.bkpLevel);
                                 EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                 evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                    (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_JobDroppedActivtyDisabled, errorString);
+                                    Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_JobDroppedActivtyDisabled, errorString);
                                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, errorString);
                             }
                             return;
@@ -337,7 +337,7 @@ namespace EvTaskMgrManaged
                                         errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                         EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                         evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                            (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
+                                            Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
                                     }
                                     errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                     debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Sending alert for job skipped");
@@ -345,7 +345,7 @@ namespace EvTaskMgrManaged
                                     {
                                         if(assocTask.SubclientId == backupEnt.appId)
                                         {
-                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                         }
                                     }
                                     errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId [{2}] with backup level {3}", foundHolidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
@@ -476,7 +476,7 @@ namespace EvTaskMgrManaged
                                 // added to jobIdList, including those from failed inserts.
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
-                                errorCode = (int)returnValueParam.Value;
+                                errorCode = returnValueParam.Value;
                                 errorString = errorString1;
                                 // Only a positive return value counts as a failure. The loop keeps
                                 // going, so later jobs are still inserted.
@@ -520,7 +520,7 @@ namespace EvTaskMgrManaged
 
                                     debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", 0, "Calling TM_InsertRunTaskOptions for VSA Synthetic Full with inputs: taskId [{0}], subTaskId [{1}], jobId [{2}], request [{3}]", task.TaskId, subTask.SubTaskId, jobId, inputDoc);
                                     GetService<ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, inputDoc, ref returnValueParam, ref errorString1, Db);
-                                    errorCode = (int)returnValueParam.Value;
+                                    errorCode = returnValueParam.Value;
                                     errorString = errorString1;
                                     if (errorCode != 0)
                                     {
@@ -567,7 +567,7 @@ namespace EvTaskMgrManaged
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job submission returned for subTaskId [{0}]", subTask.SubTaskId);
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
-                                errorCode = (int)returnValueParam.Value;
+                                errorCode = returnValueParam.Value;
                                 errorString = errorString1;
                                 jobTaskNo++;
                                 if (errorCode > 0)
@@ -604,7 +604,7 @@ namespace EvTaskMgrManaged
                                         // Synthetic full entities are left out. Only entities with
                                         // other levels have their continuous next start time
                                         // recomputed.
-                                        if (backupEnt.bkpLevel != (int)Util.Backup_Level.SYNTHFULL_JOB)
+                                        if (backupEnt.bkpLevel != Util.Backup_Level.SYNTHFULL_JOB)
                                         {
                                             GenericEntity ge = new GenericEntity();
                                             ge._type_ = EntityType.subclientEntity;

@@ -459,22 +459,22 @@ namespace EvTaskMgrManaged
                     // errorString is overwritten several times in this method. The stats record
                     // gets the "Skipped due to Holiday" text, and after return errorString holds
                     // the step 3 message.
-                    this.errorString = String.Format((string)"Creating stats for job skipped due to Holiday {0}", (object)this.holidayName);
+                    this.errorString = String.Format("Creating stats for job skipped due to Holiday {0}", this.holidayName);
                     debug.LogFunction(5, function, 0, this.errorString);
-                    this.errorString = String.Format((string)"Skipped due to Holiday '{0}'.", (object)cholidayname);
+                    this.errorString = String.Format("Skipped due to Holiday '{0}'.", cholidayname);
 
                     JMDropJobStatsCppSharp jmDropJobStatsCppSharp = new JMDropJobStatsCppSharp();
                     jmDropJobStatsCppSharp.createAdmStats(JMDropJobStatsCppSharp.CV_Initiated_From.TASKMGR,
                                                           (ulong)this.subTaskid,
                                                           0,
-                                                          (Int32)Util.GetUnixTime(DateTime.Now),
+                                                          Util.GetUnixTime(DateTime.Now),
                                                           jmType,
                                                           JMDropJobStatsCppSharp.CVJob_Submit_Error.JOB_NOT_SUBMITTED_DUE_TO_HOLIDAYS,
                                                           this.errorString);
                 }
             }
 
-            this.errorString = String.Format((string)"Skipped due to Holiday '{0}'.", (object)cholidayname);
+            this.errorString = String.Format("Skipped due to Holiday '{0}'.", cholidayname);
             debug.LogFunction(5, function, 0,
                               "Sending alert for job skipped");
 
@@ -484,14 +484,14 @@ namespace EvTaskMgrManaged
             {
                 foreach (var entity in entityList)
                 {
-                    this.SendJobSkippedAlert(subTask, entity, this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
+                    this.SendJobSkippedAlert(subTask, entity, this.taskid, 0, Util.GetUnixTime(DateTime.Now),
                                               (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                               SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
                 }
             }
             else
             {
-                this.SendJobSkippedAlert(subTask, new TmAssocEntity(), this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
+                this.SendJobSkippedAlert(subTask, new TmAssocEntity(), this.taskid, 0, Util.GetUnixTime(DateTime.Now),
                                          (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                          SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
             }

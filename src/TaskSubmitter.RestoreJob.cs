@@ -330,7 +330,7 @@ namespace EvTaskMgrManaged
                             errorString);
                         errorString = $"Skipped due to Holiday '{holidayName}'.";
                         new EvExternalCppSharp.JMDropJobStatsCppSharp().createRstStats((EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From)3, (UInt64)subTaskid, 0,
-                            (int)Util.GetUnixTime(DateTime.Now),
+                            Util.GetUnixTime(DateTime.Now),
                             (EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error)12,
                             errorString);
                     }
@@ -341,7 +341,7 @@ namespace EvTaskMgrManaged
 
                     foreach (var taskAssoc in task.TmAssocEntities)
                     {
-                        SendJobSkippedAlert(subTask, taskAssoc, taskid, 0, (Int32)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.RESTORE, TMMsgMsg.TaskOperationType.TASK_RESTORE);
+                        SendJobSkippedAlert(subTask, taskAssoc, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.RESTORE, TMMsgMsg.TaskOperationType.TASK_RESTORE);
                     }
 
                     // This message uses the field this.holidayId, not the local holidayId filled
@@ -354,7 +354,7 @@ namespace EvTaskMgrManaged
                 {
                     errorString = $"Step 3 Job is skipped because of activity disabled for runtimeAssocId [{runTimeAssocId}]";
                     new EvExternalCppSharp.JMDropJobStatsCppSharp().createRstStats((EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From)3, (UInt64)subTaskid, 0,
-                        (int)Util.GetUnixTime(DateTime.Now),
+                        Util.GetUnixTime(DateTime.Now),
                         (EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error)7,
                         errorString);
                     debug.LogFunction(1, "TaskSubmitter.SubmitRestoreJob", 0,
@@ -371,7 +371,7 @@ namespace EvTaskMgrManaged
                 {
                     var jobRequest = new CV.WebServer.Services.TmJobRequest()
                     {
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         InitiatedFrom = (int)initFrom,
                         OperationType = subTask.OperationType,
                         SubTaskId = subTask.SubTaskId,

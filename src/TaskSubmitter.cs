@@ -474,7 +474,7 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, (object)genericEntityList);
+                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, genericEntityList);
                             List<GenericCopyEntity> genericEntities = genericEntityList.auxCopyEntityList;
                             var auxCopyAssocsToRun = new List<TmAssocEntity>();
 
@@ -600,7 +600,7 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, (object)genericEntityList);
+                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, genericEntityList);
                             List<GenericCopyEntity> genericEntities = genericEntityList.auxCopyEntityList;
                             var auxCopyAssocsToRun = new List<TmAssocEntity>();
 
@@ -806,7 +806,7 @@ namespace EvTaskMgrManaged
                     evGui.setGUIAuditOperation((int)TMMsgMsg.EventId.EvTmGuiAudit_LIBRARY_PROPERTIES_4555010, userId);
                     evMessageSdt.SetMessageID((int)TMMsgMsg.EventId.EvTmGuiAudit_LIBRARY_DDB_OPERATION_4555011, true);
                     // Any operation other than REMOVE is audited as START.
-                    evMessageSdt.push((option.adminOpts.libraryOption.operation == (TMMsgMsg.LibraryOperationType.REMOVE) ? ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.REMOVE)).ToString() : ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.START)).ToString()));
+                    evMessageSdt.push((option.adminOpts.libraryOption.operation == (TMMsgMsg.LibraryOperationType.REMOVE) ? TMMsgMsg.LibraryOperationType.REMOVE.ToString() : TMMsgMsg.LibraryOperationType.START.ToString()));
                     evMessageSdt.push(option.adminOpts.libraryOption.library?.libraryName ?? "");
                     evGui.addGUIAuditParam(evMessageSdt);
                     evGui.guiAudit();
@@ -1016,7 +1016,7 @@ namespace EvTaskMgrManaged
 
                         jobRequest = new TmJobRequest
                         {
-                            Created = (int)Util.GetUnixTime(DateTime.Now),
+                            Created = Util.GetUnixTime(DateTime.Now),
                             InitiatedFrom = (int)initFrom,
                             OperationType = subTask.OperationType,
                             SubTaskId = subTask.SubTaskId,
@@ -1051,7 +1051,7 @@ namespace EvTaskMgrManaged
                 {
                     jobRequest = new TmJobRequest
                     {
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         InitiatedFrom = (int)initFrom,
                         OperationType = subTask.OperationType,
                         SubTaskId = subTask.SubTaskId,
