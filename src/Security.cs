@@ -34,9 +34,7 @@ namespace EvTaskMgrManaged
         {
             string function = "Security.CanModifyTask";
             int impersonatedUser = 0;
-            bool ret = CanCreateTask(taskInfo, userId, localeId, endUser, reqXml, function, ref impersonatedUser, true);
-
-            return ret;
+            return CanCreateTask(taskInfo, userId, localeId, endUser, reqXml, function, ref impersonatedUser, true);
         }
         public bool isUnixFSIda(int appTypeId)
         {
@@ -1515,9 +1513,7 @@ namespace EvTaskMgrManaged
 
         static bool CanRunPowerRestore()
         {
-            bool returnVal = true;
-
-            return returnVal;
+            return true;
         }
 
 

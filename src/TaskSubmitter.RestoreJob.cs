@@ -155,10 +155,9 @@ namespace EvTaskMgrManaged
                         // jobSlots and messages.
                         base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
-                        Int32? noTasks = 0;
                         // Comparing with a nullable 0 is only true when the value is exactly 0. A
                         // null result takes the run path.
-                        if (noTasks == bRevertVSAReplication)
+                        if (bRevertVSAReplication == 0)
                         {
                             // A zero jobSlots maps to the empty response error. Otherwise jobSlots
                             // itself is used as the error code.
@@ -260,8 +259,7 @@ namespace EvTaskMgrManaged
 
                         base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
-                        Int32? noTasks1 = 0;
-                        if (noTasks1 == bRunNBMVersionAndRollOver)
+                        if (bRunNBMVersionAndRollOver == 0)
                         {
                             errorCode = (jobSlots == 0) ? ((int)(uint)CvEvEnumAppMsg.LpError.LP_ER_VSA_REPLICATION_RESPONSE_IS_EMPTY) : jobSlots.Value;
                             errorString = string.IsNullOrEmpty(messages) ? $"Do not run Site Replication for subTaskId [{subTask.SubTaskId}] [{messages}]" : messages;

@@ -415,7 +415,7 @@ namespace EvTaskMgrManaged
                         foreach (TmSubTaskOptions s in stos)
                         {
                             UserEntity user = new UserEntity();
-                            var stream = XmlManagedMsg.XMLDecoder.ReadXml(s.Value, user);
+                            XmlManagedMsg.XMLDecoder.ReadXml(s.Value, user);
                             queryOp.galaxyUsers.Add(user);
                         }
                     }
@@ -831,7 +831,7 @@ namespace EvTaskMgrManaged
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
-                                    var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                    XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
                                     option2.virtualMachineOption.Add(vmOpt);
                                 }
                                 if ((int)(TMMsgMsg.VMOperationType.VMDK_RECOVERY) == VMOperation)
@@ -883,7 +883,7 @@ namespace EvTaskMgrManaged
                             foreach (TmSubTaskOptions vm in vmOptions)
                             {
                                 VMSnapOpReq vmOpt = new VMSnapOpReq();
-                                var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
                                 option2.vmSnapOption.Add(vmOpt);
                             }
                             jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
@@ -923,7 +923,7 @@ namespace EvTaskMgrManaged
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
-                                    var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                    XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
                                     option2.virtualMachineOption.Add(vmOpt);
                                 }
                                 jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
