@@ -407,7 +407,7 @@ namespace EvTaskMgrManaged
                                 // The SAP MaxDB backup type comes from its own option, not from
                                 // each entity's bkpLevel.
                                 int backupLevel = Util.GetOptionValue(subTask.TmSubTaskOptions, 150853164L);
-                                WaitCallback sapMaxDBsubclientWorkItem = new WaitCallback(BackupSAPMAxDBSubclients);
+                                WaitCallback sapMaxDBsubclientWorkItem = new WaitCallback(BackupSAPMaxDBSubclients);
                                 SAPMaxDBBackupData sapMaxBackupData = new SAPMaxDBBackupData
                                 {
                                     _sapMaxBackupLevel = (SAPMaxDBBackupType)backupLevel,

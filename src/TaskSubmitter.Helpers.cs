@@ -193,12 +193,12 @@ namespace EvTaskMgrManaged
         /// Thread-pool body: submits the SAP MaxDB subclients' backup jobs at the level the
         /// subtask asked for.
         /// </summary>
-        private void BackupSAPMAxDBSubclients(object state)
+        private void BackupSAPMaxDBSubclients(object state)
         {
             SAPMaxDBBackupData data = (SAPMaxDBBackupData)state;
             using (CommServDBORMContext db = GetService<CommServDBORMContext>())
             {
-                SubmitBackupEntities(db, data._taskId, data._subTaskId, data._sapMaxBackupList, e => (int)data._sapMaxBackupLevel, "TaskSubmitter.BackupSAPMAxDBSubclients");
+                SubmitBackupEntities(db, data._taskId, data._subTaskId, data._sapMaxBackupList, e => (int)data._sapMaxBackupLevel, "TaskSubmitter.BackupSAPMaxDBSubclients");
             }
         }
 

@@ -55,7 +55,7 @@ namespace EvTaskMgrManaged
             return response;
         }
         private List<TMMsg.EntityListResp> getVMsForReplication(Int32 subTaskId, AppMsg.GetVSAReplicationResp vsaResp,
-            bool hasReverseVMs, Int32 maxJobsPerSyncSchedule, Int32 totalSubclients, Int32 maxNumOfVMPerJob, bool isFaillBack)
+            bool hasReverseVMs, Int32 maxJobsPerSyncSchedule, Int32 totalSubclients, Int32 maxNumOfVMPerJob, bool isFailBack)
         {
             string function = "TaskSubmitter.getVMsForReplication";
             Int32 totalReverseReplicatedVM = 0;
@@ -77,7 +77,7 @@ namespace EvTaskMgrManaged
 
             // Failback without a bucket means a cap of 0, which would otherwise leave 0 jobs for
             // more than 0 VMs. It is forced to a single job.
-            if (isFaillBack && maxJobsPerSyncSchedule == 0)
+            if (isFailBack && maxJobsPerSyncSchedule == 0)
             {
                 debug.LogFunction(function, (ulong)this.runTimeAssocId, "Request is for failback without bucket");
                 totalJobs = 1;

@@ -232,10 +232,10 @@ namespace EvTaskMgrManaged
                     // with each job later.
                     case 1007:
                         //these are the run task options from command center
-                        System.Xml.Linq.XElement xmlManagedMSg = (inputXml == null || String.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
+                        System.Xml.Linq.XElement runTaskOptionsXml = (inputXml == null || String.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         if (inputXml != null && !String.IsNullOrEmpty(inputXml))
                         {
-                            XmlManagedMsg.XMLDecoder.ReadXml(xmlManagedMSg.ToString(), taskReq);
+                            XmlManagedMsg.XMLDecoder.ReadXml(runTaskOptionsXml.ToString(), taskReq);
                         }
                         break;
                     default:
