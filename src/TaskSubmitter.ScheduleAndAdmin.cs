@@ -130,12 +130,12 @@ namespace EvTaskMgrManaged
             var called_FromGUI = (workflowData._initFrom == (int)initFromConst.GUI || workflowData._initFrom == (int)initFromConst.CommandLine || taskType == (int)TaskTypeConst.IMMEDIATE);
 
             /* For async calls returning Job ID */
-            long subCltId = 0;
+            long subscriptionId = 0;
             var defaultErrString = "Could not start workflow job. Please refer to logs for more details";
 
-            // A sequence number that does not parse leaves subCltId at 0, which only suppresses
+            // A sequence number that does not parse leaves subscriptionId at 0, which only suppresses
             // the job id reply; the workflow is still started.
-            if (!long.TryParse(sequenceNumber, out subCltId))
+            if (!long.TryParse(sequenceNumber, out subscriptionId))
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, 0, "Invalid sequence number [{0}]", sequenceNumber);
             /* End:For async calls returning Job ID */
 
@@ -163,10 +163,10 @@ namespace EvTaskMgrManaged
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, 0, string.Format("Got Workflow JobId [{0}]", jobId));
 
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(jobId, taskType, 0, "", workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(jobId, taskType, 0, "", workflowData?._subscriptionInfo);
                         }
                     }
                     else if (response.GetHashCode() == EVGUIMSG.EVGUI_MSG.GENERIC_RESP)
@@ -179,10 +179,10 @@ namespace EvTaskMgrManaged
 
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
                         }
                         
                         return errorCode;
@@ -197,10 +197,10 @@ namespace EvTaskMgrManaged
 
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
                         }
                         
                         return errorCode;
@@ -214,10 +214,10 @@ namespace EvTaskMgrManaged
                         errorString = string.Format("Could not start workflowId [{0}] for clientId [{1}] because of error [{2}]", startWF.workflow.workflowId, startWF.client.clientId, encodedResponse);
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                         }
                         return errorCode;
                     }
@@ -228,10 +228,10 @@ namespace EvTaskMgrManaged
                     errorString = string.Format("Could not start workflowId [{0}] for clientId [{1}], error out [{2}]", startWF.workflow.workflowId, startWF.client.clientId, encodedResponse);
                     debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                    if (called_FromGUI && subCltId != 0)
+                    if (called_FromGUI && subscriptionId != 0)
                     {
-                        var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                        useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                        var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                        jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                     }
                     return errorCode;
                 }
@@ -245,10 +245,10 @@ namespace EvTaskMgrManaged
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.stackTrace, fun, 0, SQlwriter.GetStringBuilder().ToString());
                 errorString = string.Format("Failed to submit job for run time assoc id= {0} [{1}]", runTimeAssocId, errorString);
 
-                if (called_FromGUI && subCltId != 0)
+                if (called_FromGUI && subscriptionId != 0)
                 {
-                    var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                    useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                    var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                    jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                 }
                 Util.LogException(fun, runTimeAssocId, errorString, e);
                 // Database exceptions are flagged separately so callers can tell them apart from

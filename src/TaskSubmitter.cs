@@ -713,10 +713,10 @@ namespace EvTaskMgrManaged
                     {
                         // Log level 5 for scheduled runs, 1 when a user started the job, so GUI
                         // and manual runs are logged at a lower debug level.
-                        int subTaskLevel = 5;
+                        int logLevel = 5;
                         if (initFromGuiOrManual)
                         {
-                            subTaskLevel = 1;
+                            logLevel = 1;
                         }
                         List<TmAssocEntity> arIds = new List<TmAssocEntity>();
                         // The loop runs over a copy because RemoveAll changes
@@ -725,14 +725,14 @@ namespace EvTaskMgrManaged
                         foreach (var assoc in arIds)
                         {
                             int archGrpId = assoc.PolicyId;
-                            debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if Snap Backup Copy Auto Copy job needs to be run for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
+                            debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if Snap Backup Copy Auto Copy job needs to be run for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
                             if (ADMIN.doesAutoSnapBackupCopyTaskNeedToBeRun(archGrpId) == false)
                             {
                                 // All entities with that storage policy are removed from both
                                 // lists.
                                 fileteredAssociations.RemoveAll(x => x.PolicyId == archGrpId);
                                 filteredGenericAssociations.RemoveAll(x => x.storagePolicyId == archGrpId);
-                                debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not run Snap Backup Copy Auto Copy for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
+                                debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not run Snap Backup Copy Auto Copy for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
                             }
                         }
 
@@ -745,7 +745,7 @@ namespace EvTaskMgrManaged
                                 errorCode = (int)TMMsgMsg.EventId.EvJmJOB_DONT_RUN_NO_ELIGIBLE_STORE_POLICY;
                                 errorString = string.Format("No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
                             }
-                            debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
+                            debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
                             return;
                         }
                     }
@@ -767,24 +767,24 @@ namespace EvTaskMgrManaged
                     // The sub-task XML options are parsed into the shared option object; the audit
                     // branch below parses them again into the same object.
                     XmlManagedMsg.XMLDecoder.ReadXml(XElement.Parse(subTask.TmSubTaskXmloptions.XmlValue).ToString(), option);
-                    int dbHardeningOptions = 0;
+                    int sidbStoreId = 0;
                     if (option.adminOpts != null &&
                         option.adminOpts.dedupDBSyncOption != null)
                     {
-                        dbHardeningOptions = option.adminOpts.dedupDBSyncOption.SIDBStoreId;
+                        sidbStoreId = option.adminOpts.dedupDBSyncOption.SIDBStoreId;
                     }
 
                     foreach (TmAssocEntity assoc in fileteredAssociations)
                     {
                         int copyId = assoc.CopyId;
-                        debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking for valid SIDB Version for taskid [{0}] copyId [{1}] SIDBStoreId [{2}]", taskid, copyId, dbHardeningOptions);
+                        debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking for valid SIDB Version for taskid [{0}] copyId [{1}] SIDBStoreId [{2}]", taskid, copyId, sidbStoreId);
                         // One copy with an unsupported SIDB version stops the whole sub-task,
                         // including copies already checked.
-                        if (ADMIN.isValidSIDBVersion(copyId, dbHardeningOptions) == false)
+                        if (ADMIN.isValidSIDBVersion(copyId, sidbStoreId) == false)
                         {
                             errorCode = (int)TMMsgMsg.EventId.EV_JM_JOB_DONT_RUN_WORKFLOW_REP_ADDCANDIDATE_INVALID_SIDB_VERSION;
-                            errorString = String.Format("Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, dbHardeningOptions);
-                            debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, dbHardeningOptions);
+                            errorString = String.Format("Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, sidbStoreId);
+                            debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, sidbStoreId);
                             return;
                         }
                     }
