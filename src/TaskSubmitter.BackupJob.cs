@@ -32,7 +32,7 @@ namespace EvTaskMgrManaged
             // Holds error XML or text from the stored procedures. It is passed by ref into several
             // calls, so it keeps the last value written. Later branches check whether it is empty
             // to decide which error message wins.
-            string errorString1 = "";
+            string procErrorString = "";
             try
             {
                 // This reads the same option as bAutoCopySchedJobsToBeStarted, but regardless of
@@ -196,17 +196,17 @@ namespace EvTaskMgrManaged
                         }
                     }
 
-                    // errorString1 may come back as GetBackupEntityResp XML. That XML carries
+                    // procErrorString may come back as GetBackupEntityResp XML. That XML carries
                     // either a generic error or a list of cloud laptop clients, and the list is
                     // not an error.
-                    backupEnts = GetService<ICVTMDataContext>().TM_GetBackupEntity(taskid, subTask.SubTaskId, runTimeAssocTimezone, 1, (int)initFrom, runtaskoptionsXML, ref errorString1, jobStartTime, associationsXML, Db, LocaleId);
-                    if (!String.IsNullOrEmpty(errorString1))
+                    backupEnts = GetService<ICVTMDataContext>().TM_GetBackupEntity(taskid, subTask.SubTaskId, runTimeAssocTimezone, 1, (int)initFrom, runtaskoptionsXML, ref procErrorString, jobStartTime, associationsXML, Db, LocaleId);
+                    if (!String.IsNullOrEmpty(procErrorString))
                     {
                         GetBackupEntityResp getBackupEntityResp = new GetBackupEntityResp();
                         bool bErrorResp = false;
                         try
                         {
-                            XMLDecoder.ReadXml(errorString1, getBackupEntityResp);
+                            XMLDecoder.ReadXml(procErrorString, getBackupEntityResp);
                             GenericResp genericResp = getBackupEntityResp.genericResp;
                             if (genericResp != null)
                             {
@@ -227,15 +227,15 @@ namespace EvTaskMgrManaged
                         catch (Exception e)
                         {
                             Util.LogException("TaskSubmitter.SubmitBackupJob", runTimeAssocId, errorString, e);
-                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", errorString1, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
+                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", procErrorString, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
                         }
                         if (bErrorResp)
                         {
-                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", errorString1, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
+                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", procErrorString, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
                         }
-                        // errorString1 is replaced with errorString, which may have been set from
+                        // procErrorString is replaced with errorString, which may have been set from
                         // genericResp. The immediate-request branches below test it for emptiness.
-                        errorString1 = errorString;
+                        procErrorString = errorString;
                     }
                 }
                 
@@ -428,16 +428,16 @@ namespace EvTaskMgrManaged
                         {
                             if (!bWaitForQueueUserWorkItem && bImmediateRequest)
                             {
-                                if (string.IsNullOrEmpty(errorString1))
+                                if (string.IsNullOrEmpty(procErrorString))
                                 {
                                     FillErrorMessageForImmediateReq(associations);
                                 }
                                 if (string.IsNullOrEmpty(errorString))
                                 {
                                     errorCode = noEntityErrorCode;
-                                    if (!string.IsNullOrEmpty(errorString1))
+                                    if (!string.IsNullOrEmpty(procErrorString))
                                     {
-                                        errorString = errorString1;
+                                        errorString = procErrorString;
                                     }
                                     else
                                     {
@@ -468,7 +468,7 @@ namespace EvTaskMgrManaged
                                 int backupJobStatus = (int)TM_BackupJobstatus.JOBSTATUS_PENDING_READY;
                                 debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Calling TM_InsertJobAndOptions with inputs: JobRequestId [{0}], taskId [{1}], subtaskId [{2}], subTaskType [{3}], predecessor [{4}], sequeceNumber [{5}], appId [{6}], status [{7}], userid [{8}], assocPos [{9}]", jobReq.JobRequestId, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, backupEnt.appId, backupJobStatus, userId, jobTaskNo);
                                 GetService<ICVTMDataContext>().TM_InsertJobAndOptions(jobReq.JobRequestId, (int)TM_BackupJobType.JOBTYPE_BACKUP, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor,
-                                    sequenceNumber, backupEnt.appId, backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref errorString1, Db);
+                                    sequenceNumber, backupEnt.appId, backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref procErrorString, Db);
 
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job submission returned jobId [{1}] for subTaskId [{0}]", subTask.SubTaskId, (int)JobIdParam.Value);
                                 // jobId, errorCode and errorString are overwritten by each insert.
@@ -477,7 +477,7 @@ namespace EvTaskMgrManaged
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
                                 errorCode = returnValueParam.Value;
-                                errorString = errorString1;
+                                errorString = procErrorString;
                                 // Only a positive return value counts as a failure. The loop keeps
                                 // going, so later jobs are still inserted.
                                 if (errorCode > 0)
@@ -519,9 +519,9 @@ namespace EvTaskMgrManaged
                                     XElement inputDoc = XElement.Parse(inputXml);
 
                                     debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", 0, "Calling TM_InsertRunTaskOptions for VSA Synthetic Full with inputs: taskId [{0}], subTaskId [{1}], jobId [{2}], request [{3}]", task.TaskId, subTask.SubTaskId, jobId, inputDoc);
-                                    GetService<ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, inputDoc, ref returnValueParam, ref errorString1, Db);
+                                    GetService<ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, inputDoc, ref returnValueParam, ref procErrorString, Db);
                                     errorCode = returnValueParam.Value;
-                                    errorString = errorString1;
+                                    errorString = procErrorString;
                                     if (errorCode != 0)
                                     {
                                         debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", 0, "Failed to insert run task options for subtaskId [{0}] and jobId [{1}] with errorCode [{2}] errorString [{3}].", subTask.SubTaskId, jobId, errorCode, errorString);
@@ -562,13 +562,13 @@ namespace EvTaskMgrManaged
                                 debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job is getting submitted for appId [{0}] with backup level [{1}] for subTaskId [{2}]", backupEnt.appId, backupEnt.bkpLevel, subTask.SubTaskId);
                                 debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Calling TM_InsertJobAndOptions with inputs: JobRequestId [{0}], taskId [{1}], subtaskId [{2}], subTaskType [{3}], predecessor [{4}], sequeceNumber [{5}], appId [{6}], status [{7}], userid [{8}], assocPos [{9}]", jobReq.JobRequestId, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, jobTaskNo);
                                 GetService<ICVTMDataContext>().TM_InsertJobAndOptions(jobReq.JobRequestId, (int)TM_BackupJobType.JOBTYPE_BACKUP, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor,
-                                    sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref errorString1, Db);
+                                    sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref procErrorString, Db);
 
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job submission returned for subTaskId [{0}]", subTask.SubTaskId);
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
                                 errorCode = returnValueParam.Value;
-                                errorString = errorString1;
+                                errorString = procErrorString;
                                 jobTaskNo++;
                                 if (errorCode > 0)
                                 {
@@ -641,16 +641,16 @@ namespace EvTaskMgrManaged
                         }
                         else if (bImmediateRequest)
                         {
-                            if (string.IsNullOrEmpty(errorString1))
+                            if (string.IsNullOrEmpty(procErrorString))
                             {
                                 FillErrorMessageForImmediateReq(associations);
                             }
                             if (string.IsNullOrEmpty(errorString))
                             {
                                 errorCode = noEntityErrorCode;
-                                if (!string.IsNullOrEmpty(errorString1))
+                                if (!string.IsNullOrEmpty(procErrorString))
                                 {
-                                    errorString = errorString1;
+                                    errorString = procErrorString;
                                 }
                                 else
                                 {
@@ -692,7 +692,7 @@ namespace EvTaskMgrManaged
                 // Any exception marks the submission failed with TM_ERROR_SUBMIT_JOB. Database
                 // exceptions are flagged separately through dbExceptionOccurred.
                 bException = true;
-                debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got SQL exception errorString [{0}]", errorString1);
+                debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got SQL exception errorString [{0}]", procErrorString);
                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got exception errorString [{0}]", errorString);
                 errorCode = (int)MSG_CODE.TM_ERROR_SUBMIT_JOB;
                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, SQlwriter.GetStringBuilder().ToString());

@@ -431,7 +431,7 @@ namespace EvTaskMgrManaged
 
                 // A positive SIDB store option, or the registry switch for AuxCopy below, enables
                 // the "does the copy need to run" check.
-                int OptionValue = Util.GetOptionValue(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_L_SIDB_STORE_Id);
+                int sidbStoreOption = Util.GetOptionValue(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_L_SIDB_STORE_Id);
 
                 bool bCheckAuxCopyNeedsToRun = false;
                 if (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.AuxCopy)
@@ -568,14 +568,14 @@ namespace EvTaskMgrManaged
 
                 // Auto copy and auto CI checks run only when the store option or the registry
                 // switch enables them.
-                if ((OptionValue > 0) || bCheckAuxCopyNeedsToRun)
+                if ((sidbStoreOption > 0) || bCheckAuxCopyNeedsToRun)
                 {
                     AdminObjectApiManagedCppSharp ADMIN = new AdminObjectApiManagedCppSharp();
                     if ((subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.AuxCopy) ||
                         (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.BackupCopy))
                     {
                         {
-                            if (OptionValue > 0)
+                            if (sidbStoreOption > 0)
                             {
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if AuxCopy Auto Copy job needs to be run for taskId [{0}]", taskid);
                             }
@@ -822,17 +822,17 @@ namespace EvTaskMgrManaged
                         case (int)TMMsgMsg.VMOperationType.INSTANT_RECOVERY:
                         case (int)TMMsgMsg.VMOperationType.VMDK_RECOVERY:
                             {
-                                TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                                TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                                 string jobOptionsXml = String.Empty;
 
                                 List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_MANAGEMENT_OPTIONS);
-                                option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                                option2.virtualMachineOption = new List<VMOpReq>();
+                                vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                                vmProvisioningOption.virtualMachineOption = new List<VMOpReq>();
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
                                     XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                    option2.virtualMachineOption.Add(vmOpt);
+                                    vmProvisioningOption.virtualMachineOption.Add(vmOpt);
                                 }
                                 if ((int)(TMMsgMsg.VMOperationType.VMDK_RECOVERY) == VMOperation)
                                 {
@@ -843,10 +843,10 @@ namespace EvTaskMgrManaged
                                     {
                                         VirtualAppEntity vApp = new VirtualAppEntity();
                                         vApp.vAppId = vAppId;
-                                        option2.vAppEntity = vApp;
+                                        vmProvisioningOption.vAppEntity = vApp;
                                     }
                                 }
-                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                                 XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded VM quota for taskId [{1}]", userId, taskid);
@@ -872,21 +872,21 @@ namespace EvTaskMgrManaged
 
                         case (int)TMMsgMsg.VMOperationType.VIRTUAL_MACHINE_REMOVAL:
                         {
-                            TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                            TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                             string jobOptionsXml = String.Empty;
 
                             // Removal reads the snap option list, unlike recovery, which reads the
                             // management option list.
                             List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_SNAP_OPTIONS);
-                            option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                            option2.vmSnapOption = new List<VMSnapOpReq>();
+                            vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                            vmProvisioningOption.vmSnapOption = new List<VMSnapOpReq>();
                             foreach (TmSubTaskOptions vm in vmOptions)
                             {
                                 VMSnapOpReq vmOpt = new VMSnapOpReq();
                                 XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                option2.vmSnapOption.Add(vmOpt);
+                                vmProvisioningOption.vmSnapOption.Add(vmOpt);
                             }
-                            jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                            jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                             XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                             debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded VM quota for taskId [{1}]", userId, taskid);
@@ -914,19 +914,19 @@ namespace EvTaskMgrManaged
                             // concurrent submissions do not both pass the same quota.
                             lock (autoProxyRequestLock)
                             {
-                                TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                                TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                                 string jobOptionsXml = String.Empty;
 
                                 List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_MANAGEMENT_OPTIONS);
-                                option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                                option2.virtualMachineOption = new List<VMOpReq>();
+                                vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                                vmProvisioningOption.virtualMachineOption = new List<VMOpReq>();
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
                                     XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                    option2.virtualMachineOption.Add(vmOpt);
+                                    vmProvisioningOption.virtualMachineOption.Add(vmOpt);
                                 }
-                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                                 XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded Auto Proxy VM quota for taskId [{1}]", userId, taskid);
