@@ -2,15 +2,11 @@
 using System;
 using System.Xml.Linq;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using TimeZoneConverter;
 
 // --- Packages included
 using CV.WebServer.Handlers;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Primitives;
 using CV.WebServer.Services;
 
 namespace EvTaskMgrManaged

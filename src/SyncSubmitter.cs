@@ -1,5 +1,4 @@
 using System;
-using CV.WebServer.Messages;
 using CV.WebServer.Handlers;
 using System.Collections.Generic;
 using CvEntitiesMsg;
@@ -9,7 +8,6 @@ using CV.WebServer.Services;
 using CVWebLibStandard;
 using System.Linq;
 using databrowseMsg = CV.WebServer.Messages.Browse;
-using System.IO;
 
 namespace EvTaskMgrManaged
 {

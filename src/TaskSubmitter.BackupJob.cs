@@ -8,13 +8,10 @@ using AppMsg;
 using System.Threading;
 using XmlManagedMsg;
 using TMMsgMsg;
-using CVWebLibStandard;
 using CV.WebServer.Services;
 using AppMgrCppSharp;
-using System.Transactions;
 using GenericResp = TMMsgMsg.GenericResp;
 using EntityType = CvEntitiesMsg.EntityType;
-using Microsoft.EntityFrameworkCore;
 using EvExternalCppSharp;
 
 namespace EvTaskMgrManaged

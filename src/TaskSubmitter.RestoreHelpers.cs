@@ -7,9 +7,7 @@ using TMMsg = TMMsgMsg;
 using XmlManagedMsg;
 using CvEntitiesMsg;
 using EvExternalCppSharp;
-using CVWebLibStandard;
 using AppMgrCppSharp;
-using TimeZoneConverter;
 
 namespace EvTaskMgrManaged
 {

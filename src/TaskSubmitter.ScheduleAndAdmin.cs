@@ -5,10 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CV.WebServer.Services;
-using TimeZoneConverter;
 using TMMsgMsg;
-using static EduJobWfMsgStandard.EDUJobWfMsg;
-using static WorkflowMsg.WorkFlowMsg;
 
 namespace EvTaskMgrManaged
 {

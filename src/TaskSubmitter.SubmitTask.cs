@@ -4,7 +4,6 @@ using System.Linq;
 using System.Transactions;
 using CV.WebServer.Handlers;
 using CV.WebServer.Services;
-using CVWebLibStandard;
 using Microsoft.EntityFrameworkCore;
 
 namespace EvTaskMgrManaged

@@ -8,9 +8,7 @@ using CV.WebServer.Services;
 namespace EvTaskMgrManaged
 {
     using CvEntitiesMsg;
-    using AppMsg;
     using System.Xml.Linq;
-    using IdaMsg;
     using EvExternalCppSharp;
 
     partial class TaskSubmitter : CVWebHandlerBase, IDisposable
