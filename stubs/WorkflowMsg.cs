@@ -29,10 +29,6 @@ namespace WorkflowMsg
         public int workflowId;
     }
 
-    public class WorkFlowMsg
-    {
-    }
-
     public class WorkflowSubTask
     {
         public string taskId;
