@@ -290,19 +290,19 @@ namespace EvTaskMgrManaged
             }
 
             List<AppMsg.LiveSyncReplicationResp> response = new List<AppMsg.LiveSyncReplicationResp>();
-            var isCrashCosistentVMs = siteReplicationResp.siteInfo.Where(x => x.isisDumpEnabledScSet && x.isDumpEnabledSc).ToList();
-            if (isCrashCosistentVMs != null && isCrashCosistentVMs.Count > 0)
+            var isCrashConsistentVMs = siteReplicationResp.siteInfo.Where(x => x.isisDumpEnabledScSet && x.isDumpEnabledSc).ToList();
+            if (isCrashConsistentVMs != null && isCrashConsistentVMs.Count > 0)
             {
                 response.Add(new AppMsg.LiveSyncReplicationResp());
                 // The crash-consistent group, when present, is always at index 0. The
                 // application-consistent group is always last.
-                response[0].siteInfo = isCrashCosistentVMs;
+                response[0].siteInfo = isCrashConsistentVMs;
             }
-            var isAppCosistentVMs = siteReplicationResp.siteInfo.Where(x => !x.isisDumpEnabledScSet || !x.isDumpEnabledSc).ToList();
-            if (isAppCosistentVMs != null && isAppCosistentVMs.Count > 0)
+            var isAppConsistentVMs = siteReplicationResp.siteInfo.Where(x => !x.isisDumpEnabledScSet || !x.isDumpEnabledSc).ToList();
+            if (isAppConsistentVMs != null && isAppConsistentVMs.Count > 0)
             {
                 response.Add(new AppMsg.LiveSyncReplicationResp());
-                response[response.Count - 1].siteInfo = isAppCosistentVMs;
+                response[response.Count - 1].siteInfo = isAppConsistentVMs;
             }
 
             return response;

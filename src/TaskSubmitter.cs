@@ -29,11 +29,11 @@ namespace EvTaskMgrManaged
                 String holidayName = "";
                 int holidayId = 0;
                 bool TMScheduleExists = false;
-                // Two parallel lists are kept: fileteredAssociations holds TmAssocEntity rows and
+                // Two parallel lists are kept: filteredAssociations holds TmAssocEntity rows and
                 // filteredGenericAssociations holds the matching GenericEntity rows. Later steps
                 // filter both together, so a change to one filter usually needs the same change to
                 // the other.
-                List<TmAssocEntity> fileteredAssociations = new List<TmAssocEntity>();
+                List<TmAssocEntity> filteredAssociations = new List<TmAssocEntity>();
                 List<GenericEntity> filteredGenericAssociations = new List<GenericEntity>();
 
                 // Null input is treated as empty so every later Count check and LINQ filter on
@@ -173,15 +173,15 @@ namespace EvTaskMgrManaged
                         }
                         else
                         {
-                            bool bVaidAssoc = true;
+                            bool bValidAssoc = true;
                             // A task whose single association is a cloud volume gets no
                             // associations; with more than one association the cloud volume check
                             // is not applied.
                             if (1 == task.TmAssocEntities.Count)
                             {
-                                bVaidAssoc = !(task.TmAssocEntities.ElementAt(0).AssocType == (int)TMMsgMsg.EntityType.CVClCloudVolume);
+                                bValidAssoc = !(task.TmAssocEntities.ElementAt(0).AssocType == (int)TMMsgMsg.EntityType.CVClCloudVolume);
                             }
-                            if (bVaidAssoc)
+                            if (bValidAssoc)
                                 assocs = task.TmAssocEntities.ToList();
                         }
                     }
@@ -221,7 +221,7 @@ namespace EvTaskMgrManaged
 
                 foreach (TmAssocEntity filteredAssoc in assocs)
                 {
-                    // Entities with Exclude equal to 1 are left out of fileteredAssociations but
+                    // Entities with Exclude equal to 1 are left out of filteredAssociations but
                     // stay in assocs.
                     if (filteredAssoc.Exclude != 1)
                     {
@@ -236,7 +236,7 @@ namespace EvTaskMgrManaged
                            SendHolidayAlert(subTask, "TaskSubmitter.SubmitAdminJob", holidayName, task.TmAssocEntities.ToList());
                             return;
                         }
-                        fileteredAssociations.Add(filteredAssoc);
+                        filteredAssociations.Add(filteredAssoc);
                     }
                 }
 
@@ -262,7 +262,7 @@ namespace EvTaskMgrManaged
                         assocs.Add(assoc);
                     }
 
-                    fileteredAssociations = fileteredAssociations.Where(x => inputAssociations.Where(y => Util.DoesGenericEntityMatchToAssocEntity(x, y)).ToList().Count > 0).ToList();
+                    filteredAssociations = filteredAssociations.Where(x => inputAssociations.Where(y => Util.DoesGenericEntityMatchToAssocEntity(x, y)).ToList().Count > 0).ToList();
                     // Generic entities are matched with DoesGenericEntityMatch while the
                     // association lists use DoesGenericEntityMatchToAssocEntity; both comparisons
                     // must stay consistent for the lists to line up.
@@ -302,7 +302,7 @@ namespace EvTaskMgrManaged
                     string workFlowOptions = Util.GetOptionString(subTask.TmSubTaskOptions, (long)TMMsgMsg.TMOption.PARAM_L_WORKFLOW_OP);
                     string subscriptionInfo = Util.GetOptionString(subTask.TmSubTaskOptions, (long)TMMsgMsg.TMOption.PARAM_S_ALERT_SUBSCRIPTION);
 
-                    foreach (var assocToSubmit in fileteredAssociations)
+                    foreach (var assocToSubmit in filteredAssociations)
                     {
                         long? wfJobId = 0;
 
@@ -484,7 +484,7 @@ namespace EvTaskMgrManaged
                                 {
                                     // do not queue workflow if assoc with policyId and copyId is not part of the schedule
 
-                                    var matchingAuxCopyAssoc = fileteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId && x.SidbStoreId == entity.sidbStoreId);
+                                    var matchingAuxCopyAssoc = filteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId && x.SidbStoreId == entity.sidbStoreId);
                                     // Entities the API returns but the schedule does not contain
                                     // are logged and skipped, so verification never runs outside
                                     // the schedule.
@@ -530,8 +530,8 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            fileteredAssociations.Clear();
-                            fileteredAssociations.AddRange(auxCopyAssocsToRun);
+                            filteredAssociations.Clear();
+                            filteredAssociations.AddRange(auxCopyAssocsToRun);
 
                             // The generic list is rebuilt to match the new associations only when
                             // schedule entities exist, because only then is it used per entity in
@@ -539,10 +539,10 @@ namespace EvTaskMgrManaged
                             if (TMScheduleExists)
                             {
                                 var genericAssocsToRun = new List<GenericEntity>();
-                                foreach (var assoc in fileteredAssociations)
+                                foreach (var assoc in filteredAssociations)
                                 {
-                                    var matchingGeneicAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId && x.sidbStoreId == assoc.SidbStoreId);
-                                    if (matchingGeneicAssoc == null)
+                                    var matchingGenericAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId && x.sidbStoreId == assoc.SidbStoreId);
+                                    if (matchingGenericAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find DDB Data Verification entity from associations for taskId [{0}] policyId[{1}] copyId [{2}] storeId [{3}].",
                                             taskid, assoc.PolicyId, assoc.CopyId, assoc.SidbStoreId);
@@ -550,7 +550,7 @@ namespace EvTaskMgrManaged
                                     }
                                     else
                                     {
-                                        genericAssocsToRun.Add(matchingGeneicAssoc);
+                                        genericAssocsToRun.Add(matchingGenericAssoc);
                                     }
                                 }
                                 filteredGenericAssociations.Clear();
@@ -607,7 +607,7 @@ namespace EvTaskMgrManaged
                                 if (entity.eventId == 0)
                                 {
                                     // do not queue workflow if assoc with policyId and copyId is not part of the schedule
-                                    var matchingAuxCopyAssoc = fileteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId);
+                                    var matchingAuxCopyAssoc = filteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId);
                                     if (matchingAuxCopyAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find auxcopy entity from associations for taskId [{0}] policyId[{1}] copyId [{2}].",
@@ -646,16 +646,16 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            fileteredAssociations.Clear();
-                            fileteredAssociations.AddRange(auxCopyAssocsToRun);
+                            filteredAssociations.Clear();
+                            filteredAssociations.AddRange(auxCopyAssocsToRun);
 
                             if (TMScheduleExists)
                             {
                                 var genericAssocsToRun = new List<GenericEntity>();
-                                foreach (var assoc in fileteredAssociations)
+                                foreach (var assoc in filteredAssociations)
                                 {
-                                    var matchingGeneicAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId);
-                                    if (matchingGeneicAssoc == null)
+                                    var matchingGenericAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId);
+                                    if (matchingGenericAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find auxcopy entity from associations for taskId [{0}] policyId[{1}] copyId [{2}].",
                                             taskid, assoc.PolicyId, assoc.CopyId);
@@ -663,7 +663,7 @@ namespace EvTaskMgrManaged
                                     }
                                     else
                                     {
-                                        genericAssocsToRun.Add(matchingGeneicAssoc);
+                                        genericAssocsToRun.Add(matchingGenericAssoc);
                                     }
                                 }
                                 filteredGenericAssociations.Clear();
@@ -718,8 +718,8 @@ namespace EvTaskMgrManaged
                         }
                         List<TmAssocEntity> arIds = new List<TmAssocEntity>();
                         // The loop runs over a copy because RemoveAll changes
-                        // fileteredAssociations in place.
-                        arIds.AddRange(fileteredAssociations);
+                        // filteredAssociations in place.
+                        arIds.AddRange(filteredAssociations);
                         foreach (var assoc in arIds)
                         {
                             int archGrpId = assoc.PolicyId;
@@ -728,13 +728,13 @@ namespace EvTaskMgrManaged
                             {
                                 // All entities with that storage policy are removed from both
                                 // lists.
-                                fileteredAssociations.RemoveAll(x => x.PolicyId == archGrpId);
+                                filteredAssociations.RemoveAll(x => x.PolicyId == archGrpId);
                                 filteredGenericAssociations.RemoveAll(x => x.storagePolicyId == archGrpId);
                                 debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not run Snap Backup Copy Auto Copy for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
                             }
                         }
 
-                        if ((fileteredAssociations.Count()) == 0)
+                        if ((filteredAssociations.Count()) == 0)
                         {
                             // Only user-started runs get an error code; scheduled runs with no
                             // eligible policy end quietly.
@@ -752,7 +752,7 @@ namespace EvTaskMgrManaged
                 // Verification with no associations left stops here, whether or not the check
                 // above ran.
                 if (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.VERIFY_AUX_COPY &&
-                    (fileteredAssociations.Count()) == 0)
+                    (filteredAssociations.Count()) == 0)
                 {
                     errorString = string.Format("Nothing will be run. No associations are set for taskId [{0}]", taskid);
                     debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Nothing will be run. No associations are set for taskId [{0}]", taskid);
@@ -772,7 +772,7 @@ namespace EvTaskMgrManaged
                         sidbStoreId = option.adminOpts.dedupDBSyncOption.SIDBStoreId;
                     }
 
-                    foreach (TmAssocEntity assoc in fileteredAssociations)
+                    foreach (TmAssocEntity assoc in filteredAssociations)
                     {
                         int copyId = assoc.CopyId;
                         debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking for valid SIDB Version for taskid [{0}] copyId [{1}] SIDBStoreId [{2}]", taskid, copyId, sidbStoreId);
@@ -1067,7 +1067,7 @@ namespace EvTaskMgrManaged
 
                 // Operations reports, and runs with no filtered associations, submit once with the
                 // whole generic list and AssocId 0.
-                if ((fileteredAssociations.Count > 0) && (subTask.OperationType != (int)TMMsgMsg.PrimTaskOpType.OperationsReport))
+                if ((filteredAssociations.Count > 0) && (subTask.OperationType != (int)TMMsgMsg.PrimTaskOpType.OperationsReport))
                 {
                     // With schedule entities each generic entity is submitted on its own with
                     // AssocId 0; without them each association is submitted with its AssocId and
@@ -1103,7 +1103,7 @@ namespace EvTaskMgrManaged
                     }
                     else
                     {
-                        foreach (TmAssocEntity assocData in fileteredAssociations)
+                        foreach (TmAssocEntity assocData in filteredAssociations)
                         {
                             SubmitAdminJob(subTask, predecessor, jobRequest, assocData.AssocId, filteredGenericAssociations, null);
                         }
