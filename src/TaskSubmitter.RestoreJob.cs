@@ -101,7 +101,7 @@ namespace EvTaskMgrManaged
                     // these values get passed back in close, global param fetch, replication flags get used in spLaunchJob
                     case 1007 when isVMReplicationSchedule:
                         Int32? bRevertVSAReplication = 0;
-                        Int32? submitScriptJobs = (Int32)initFrom;
+                        Int32? initiatedFrom = (Int32)initFrom;
                         System.Xml.Linq.XElement TMInputXML = (inputXml == null || string.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         if (inputXml != null && !string.IsNullOrEmpty(inputXml))
                         {
@@ -152,7 +152,7 @@ namespace EvTaskMgrManaged
                         // The stored procedure decides whether replication should run. It also
                         // replaces TMInputXML with the replication entities it returns and fills
                         // jobSlots and messages.
-                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, initiatedFrom, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
                         // Comparing with a nullable 0 is only true when the value is exactly 0. A
                         // null result takes the run path.
@@ -250,13 +250,13 @@ namespace EvTaskMgrManaged
                         // schedule. A zero result stops submission just as the site replication
                         // path does.
                         Int32? bRunNBMVersionAndRollOver = 0;
-                        Int32? submitScriptJobs = (Int32)initFrom;
+                        Int32? initiatedFrom = (Int32)initFrom;
                         System.Xml.Linq.XElement TMInputXML = (inputXml == null || string.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         debug.LogFunction("TaskSubmitter.SubmitRestoreJob", (UInt64)runTimeAssocId,
                                 "Checking if Live Sync Replication needs to be run for subTaskId [{0}] request from [{1}]",
                                 subTask.SubTaskId, initFrom.ToString());
 
-                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, initiatedFrom, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
                         if (bRunNBMVersionAndRollOver == 0)
                         {
