@@ -121,7 +121,7 @@ namespace EvTaskMgrManaged
         {
             string fun = "TaskSubmitter.StartWorkFlow";
 
-            var encodedResponse = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(startWF);
+            var encodedResponse = XmlManagedMsg.XMLEncoder.encode(startWF);
             // Responses are sent back to the caller only for requests from the GUI or the command
             // line or for immediate tasks, and only when the sequence number parsed to a nonzero id.
             var called_FromGUI = (workflowData._initFrom == (int)initFromConst.GUI || workflowData._initFrom == (int)initFromConst.CommandLine || taskType == (int)TaskTypeConst.IMMEDIATE);
@@ -146,14 +146,14 @@ namespace EvTaskMgrManaged
                 wfControl.SendWorkflowRequest(startWF.client.clientId, ref encodedResponse);
 
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.detail, fun, runTimeAssocId, "StartWorkflowRequest output [{0}]", encodedResponse);
-                var response = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.getTagType(encodedResponse);
+                var response = XmlManagedMsg.XMLDecoder.getTagType(encodedResponse);
                 if (response != null)
                 {
                     // Response has workflow job id
                     if (response.GetHashCode() == WorkflowMsg.WORKFLOW_MSG.START_WORKFLOW_RESP)
                     {
                         WorkflowMsg.StartWorkflowResponse resp = new WorkflowMsg.StartWorkflowResponse();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         this.jobId = resp.jobId;
                         jobIdList.Add(this.jobId.ToString());
                         
@@ -169,7 +169,7 @@ namespace EvTaskMgrManaged
                     else if (response.GetHashCode() == EVGUIMSG.EVGUI_MSG.GENERIC_RESP)
                     {
                         GenericResp resp = new GenericResp();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         errorCode = resp.errorCode;
                         errorString = resp.errorMessage;
                         displayErrorString = errorString;
@@ -187,7 +187,7 @@ namespace EvTaskMgrManaged
                     else if (response.GetHashCode() == AppMsg.APP_MSG.GENERIC_RESP)
                     {
                         AppMsg.GenericResp resp = new AppMsg.GenericResp();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         errorCode = resp.errorCode;
                         errorString = resp.errorMessage;
                         displayErrorString = errorString;
@@ -280,7 +280,7 @@ namespace EvTaskMgrManaged
                 return;
             }
             debug.LogFunction((uint)CV.WebServer.VerbosityLevels.debug, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Step 4 Admin Job is getting submitted for subTaskId [{0}]", subTask.SubTaskId);
-            string encodedAssociations = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(new OperationEntity() { associations = associations });
+            string encodedAssociations = XmlManagedMsg.XMLEncoder.encode(new OperationEntity() { associations = associations });
             XElement xmlAssociationsAsXElement = XElement.Parse(encodedAssociations);
             
             XElement xmlCrawlJobOptions = null;
@@ -370,7 +370,7 @@ namespace EvTaskMgrManaged
                             {
                                 var vMailBoxInfo = new IdaMsg.UserMailBoxInfo();
                                 string encodedMailBoxInfo = "";
-                                encodedMailBoxInfo = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(XmlManagedMsgBaseStandard.XmlManagedMsg.JsonDecoder.ReadJson(jsonMailBox, vMailBoxInfo) as IdaMsg.UserMailBoxInfo);
+                                encodedMailBoxInfo = XmlManagedMsg.XMLEncoder.encode(XmlManagedMsg.JsonDecoder.ReadJson(jsonMailBox, vMailBoxInfo) as IdaMsg.UserMailBoxInfo);
                                 runTaskOptions.options.Add(new OptionFilter()
                                 {
                                     optionId = crawlJobOption.optionId,
@@ -390,7 +390,7 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                return XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(runTaskOptions);
+                return XmlManagedMsg.XMLEncoder.encode(runTaskOptions);
             }
             catch (Exception e)
             {

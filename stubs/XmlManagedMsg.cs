@@ -146,6 +146,22 @@ namespace XmlManagedMsg
         }
     }
 
+    public static class JsonDecoder
+    {
+        /// <summary>Fills the message's public fields from the JSON object of the same names.</summary>
+        public static object ReadJson(string json, object message)
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(json);
+            foreach (var property in document.RootElement.EnumerateObject())
+            {
+                var field = message.GetType().GetField(property.Name);
+                if (field != null)
+                    field.SetValue(message, System.Text.Json.JsonSerializer.Deserialize(property.Value.GetRawText(), field.FieldType));
+            }
+            return message;
+        }
+    }
+
     internal static class Codec
     {
         internal static IEnumerable<FieldInfo> Fields(Type type)
