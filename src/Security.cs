@@ -2,15 +2,11 @@
 using System;
 using System.Xml.Linq;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using TimeZoneConverter;
 
 // --- Packages included
 using CV.WebServer.Handlers;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Primitives;
 using CV.WebServer.Services;
 
 namespace EvTaskMgrManaged
@@ -34,9 +30,7 @@ namespace EvTaskMgrManaged
         {
             string function = "Security.CanModifyTask";
             int impersonatedUser = 0;
-            bool ret = CanCreateTask(taskInfo, userId, localeId, endUser, reqXml, function, ref impersonatedUser, true);
-
-            return ret;
+            return CanCreateTask(taskInfo, userId, localeId, endUser, reqXml, function, ref impersonatedUser, true);
         }
         public bool isUnixFSIda(int appTypeId)
         {
@@ -1515,9 +1509,7 @@ namespace EvTaskMgrManaged
 
         static bool CanRunPowerRestore()
         {
-            bool returnVal = true;
-
-            return returnVal;
+            return true;
         }
 
 

@@ -1,16 +1,13 @@
 using System;
-using CV.WebServer.Messages;
 using CV.WebServer.Handlers;
 using System.Collections.Generic;
 using CvEntitiesMsg;
 using EntityType = CvEntitiesMsg.EntityType;
 using TMMsgMsg;
-using branchMsg = XmlManagedMsg;
 using CV.WebServer.Services;
 using CVWebLibStandard;
 using System.Linq;
 using databrowseMsg = CV.WebServer.Messages.Browse;
-using System.IO;
 
 namespace EvTaskMgrManaged
 {
@@ -173,7 +170,7 @@ namespace EvTaskMgrManaged
             jobId = 0;
 
             TaskMgr taskmgr = new TaskMgr();
-            taskmgr.CommcellId = 0x2;
+            taskmgr.CommcellId = SchedulerConstants.DefaultCommcellId;
             taskmgr.LocaleId = this.LocaleId;
             taskmgr.SequenceNumber = sequenceNumber;
             taskmgr.UserId = UserId;
@@ -181,13 +178,13 @@ namespace EvTaskMgrManaged
             taskmgr.EndUser = false;
             taskmgr.ignoreChecks = false;
             taskmgr.ConnectionString = "";
-            taskmgr.MessageType = 216380445;
+            taskmgr.MessageType = (int)TMMsgMsg.TagType.TAG_TMMSG_CREATETASKREQ;
 
             debug.LogFunction(0x3, "TaskSubmitter.submitSyncJob", 0, "Creating sync job request");
             TMMsgMsg.CreateTaskReq createTaskReq = CreateSyncJobRequest(srcEntity, destClient, sourceItems,useMapFile, syncOptions, timeRange, syncJobFlags, sourceConfigOptions, destConfigOptions);
 
             // The request is sent to the task manager as encoded XML, not as an object.
-            taskmgr.InputXML = branchMsg.XMLEncoder.encode(createTaskReq);
+            taskmgr.InputXML = XmlManagedMsg.XMLEncoder.encode(createTaskReq);
             err = taskmgr.ControlTaskMgr();
 
             // A zero return from ControlTaskMgr means success, and only then is OutputXML decoded
@@ -197,7 +194,7 @@ namespace EvTaskMgrManaged
                 TMMsgMsg.CreateTaskResp createTaskResp = new TMMsgMsg.CreateTaskResp();
 
                 debug.LogFunction(0x3, "TaskSubmitter.submitSyncJob", 0, "XML response = {0}", taskmgr.OutputXML);
-                branchMsg.XMLDecoder.ReadXml(taskmgr.OutputXML, createTaskResp);
+                XmlManagedMsg.XMLDecoder.ReadXml(taskmgr.OutputXML, createTaskResp);
                 this.jobIdList = createTaskResp.jobIds;
 
                 // Only the first returned job ID is kept. An empty list leaves jobId at 0, which
@@ -229,7 +226,7 @@ namespace EvTaskMgrManaged
             TMMsgMsg.BrowseOption browseOption = new TMMsgMsg.BrowseOption();
             destination.destClient = new ClientEntity();
             destination.destClient.clientId = destClient.clientId;
-            browseOption.commCellId = 2;
+            browseOption.commCellId = SchedulerConstants.DefaultCommcellId;
             browseOption.timeRange = timeRange;
             browseOption.includeMetaData = true;
             // Deleted items are included in the browse, so files that were later deleted can still
@@ -248,7 +245,7 @@ namespace EvTaskMgrManaged
             if (destConfigOptionsXML != null && destConfigOptionsXML.Length > 0)
             {
                 AppMsg.SyncConfigOptions destConfigOptions = new AppMsg.SyncConfigOptions();
-                branchMsg.XMLDecoder.ReadXml(destConfigOptionsXML, destConfigOptions);
+                XmlManagedMsg.XMLDecoder.ReadXml(destConfigOptionsXML, destConfigOptions);
 
                 if (destConfigOptions.destinationOptions != null && destConfigOptions.destinationOptions.filterCriteria != null)
                 {
@@ -317,7 +314,7 @@ namespace EvTaskMgrManaged
                             browseFilter.whereClause.Add(browseFilterCriteria);
                         }
                         //Convert Query schema to xml
-                        string xmlBrowseFilter = branchMsg.XMLEncoder.encode(browseFilter);
+                        string xmlBrowseFilter = XmlManagedMsg.XMLEncoder.encode(browseFilter);
                         fileOption.browseFilters = new List<String>();
                         fileOption.browseFilters.Add(xmlBrowseFilter);
                         debug.LogFunction(0x5, "TaskSubmitter.CreateSyncJobRequest", 0, "Browse Filter XML is [{0}].", xmlBrowseFilter);
@@ -335,7 +332,7 @@ namespace EvTaskMgrManaged
             {
                 // From here on the same string is treated as sync option XML. In the non-map-file
                 // branch below it is also added as the literal destination path.
-                branchMsg.XMLDecoder.ReadXml(syncOptions, syncOpts);
+                XmlManagedMsg.XMLDecoder.ReadXml(syncOptions, syncOpts);
                 // With a map file, no destPath is set. The map file is attached only when the
                 // marker file exists on the local disk.
                 if (useMapFile)

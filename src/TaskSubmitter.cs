@@ -8,9 +8,7 @@ using CV.WebServer.Services;
 namespace EvTaskMgrManaged
 {
     using CvEntitiesMsg;
-    using AppMsg;
     using System.Xml.Linq;
-    using IdaMsg;
     using EvExternalCppSharp;
 
     partial class TaskSubmitter : CVWebHandlerBase, IDisposable
@@ -31,11 +29,11 @@ namespace EvTaskMgrManaged
                 String holidayName = "";
                 int holidayId = 0;
                 bool TMScheduleExists = false;
-                // Two parallel lists are kept: fileteredAssociations holds TmAssocEntity rows and
+                // Two parallel lists are kept: filteredAssociations holds TmAssocEntity rows and
                 // filteredGenericAssociations holds the matching GenericEntity rows. Later steps
                 // filter both together, so a change to one filter usually needs the same change to
                 // the other.
-                List<TmAssocEntity> fileteredAssociations = new List<TmAssocEntity>();
+                List<TmAssocEntity> filteredAssociations = new List<TmAssocEntity>();
                 List<GenericEntity> filteredGenericAssociations = new List<GenericEntity>();
 
                 // Null input is treated as empty so every later Count check and LINQ filter on
@@ -175,15 +173,15 @@ namespace EvTaskMgrManaged
                         }
                         else
                         {
-                            bool bVaidAssoc = true;
+                            bool bValidAssoc = true;
                             // A task whose single association is a cloud volume gets no
                             // associations; with more than one association the cloud volume check
                             // is not applied.
                             if (1 == task.TmAssocEntities.Count)
                             {
-                                bVaidAssoc = !(task.TmAssocEntities.ElementAt(0).AssocType == (int)TMMsgMsg.EntityType.CVClCloudVolume);
+                                bValidAssoc = !(task.TmAssocEntities.ElementAt(0).AssocType == (int)TMMsgMsg.EntityType.CVClCloudVolume);
                             }
-                            if (bVaidAssoc)
+                            if (bValidAssoc)
                                 assocs = task.TmAssocEntities.ToList();
                         }
                     }
@@ -223,7 +221,7 @@ namespace EvTaskMgrManaged
 
                 foreach (TmAssocEntity filteredAssoc in assocs)
                 {
-                    // Entities with Exclude equal to 1 are left out of fileteredAssociations but
+                    // Entities with Exclude equal to 1 are left out of filteredAssociations but
                     // stay in assocs.
                     if (filteredAssoc.Exclude != 1)
                     {
@@ -238,7 +236,7 @@ namespace EvTaskMgrManaged
                            SendHolidayAlert(subTask, "TaskSubmitter.SubmitAdminJob", holidayName, task.TmAssocEntities.ToList());
                             return;
                         }
-                        fileteredAssociations.Add(filteredAssoc);
+                        filteredAssociations.Add(filteredAssoc);
                     }
                 }
 
@@ -264,7 +262,7 @@ namespace EvTaskMgrManaged
                         assocs.Add(assoc);
                     }
 
-                    fileteredAssociations = fileteredAssociations.Where(x => inputAssociations.Where(y => Util.DoesGenericEntityMatchToAssocEntity(x, y)).ToList().Count > 0).ToList();
+                    filteredAssociations = filteredAssociations.Where(x => inputAssociations.Where(y => Util.DoesGenericEntityMatchToAssocEntity(x, y)).ToList().Count > 0).ToList();
                     // Generic entities are matched with DoesGenericEntityMatch while the
                     // association lists use DoesGenericEntityMatchToAssocEntity; both comparisons
                     // must stay consistent for the lists to line up.
@@ -304,7 +302,7 @@ namespace EvTaskMgrManaged
                     string workFlowOptions = Util.GetOptionString(subTask.TmSubTaskOptions, (long)TMMsgMsg.TMOption.PARAM_L_WORKFLOW_OP);
                     string subscriptionInfo = Util.GetOptionString(subTask.TmSubTaskOptions, (long)TMMsgMsg.TMOption.PARAM_S_ALERT_SUBSCRIPTION);
 
-                    foreach (var assocToSubmit in fileteredAssociations)
+                    foreach (var assocToSubmit in filteredAssociations)
                     {
                         long? wfJobId = 0;
 
@@ -415,7 +413,7 @@ namespace EvTaskMgrManaged
                         foreach (TmSubTaskOptions s in stos)
                         {
                             UserEntity user = new UserEntity();
-                            var stream = XmlManagedMsg.XMLDecoder.ReadXml(s.Value, user);
+                            XmlManagedMsg.XMLDecoder.ReadXml(s.Value, user);
                             queryOp.galaxyUsers.Add(user);
                         }
                     }
@@ -431,7 +429,7 @@ namespace EvTaskMgrManaged
 
                 // A positive SIDB store option, or the registry switch for AuxCopy below, enables
                 // the "does the copy need to run" check.
-                int OptionValue = Util.GetOptionValue(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_L_SIDB_STORE_Id);
+                int sidbStoreOption = Util.GetOptionValue(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_L_SIDB_STORE_Id);
 
                 bool bCheckAuxCopyNeedsToRun = false;
                 if (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.AuxCopy)
@@ -474,7 +472,7 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, (object)genericEntityList);
+                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, genericEntityList);
                             List<GenericCopyEntity> genericEntities = genericEntityList.auxCopyEntityList;
                             var auxCopyAssocsToRun = new List<TmAssocEntity>();
 
@@ -486,7 +484,7 @@ namespace EvTaskMgrManaged
                                 {
                                     // do not queue workflow if assoc with policyId and copyId is not part of the schedule
 
-                                    var matchingAuxCopyAssoc = fileteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId && x.SidbStoreId == entity.sidbStoreId);
+                                    var matchingAuxCopyAssoc = filteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId && x.SidbStoreId == entity.sidbStoreId);
                                     // Entities the API returns but the schedule does not contain
                                     // are logged and skipped, so verification never runs outside
                                     // the schedule.
@@ -532,8 +530,8 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            fileteredAssociations.Clear();
-                            fileteredAssociations.AddRange(auxCopyAssocsToRun);
+                            filteredAssociations.Clear();
+                            filteredAssociations.AddRange(auxCopyAssocsToRun);
 
                             // The generic list is rebuilt to match the new associations only when
                             // schedule entities exist, because only then is it used per entity in
@@ -541,10 +539,10 @@ namespace EvTaskMgrManaged
                             if (TMScheduleExists)
                             {
                                 var genericAssocsToRun = new List<GenericEntity>();
-                                foreach (var assoc in fileteredAssociations)
+                                foreach (var assoc in filteredAssociations)
                                 {
-                                    var matchingGeneicAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId && x.sidbStoreId == assoc.SidbStoreId);
-                                    if (matchingGeneicAssoc == null)
+                                    var matchingGenericAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId && x.sidbStoreId == assoc.SidbStoreId);
+                                    if (matchingGenericAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find DDB Data Verification entity from associations for taskId [{0}] policyId[{1}] copyId [{2}] storeId [{3}].",
                                             taskid, assoc.PolicyId, assoc.CopyId, assoc.SidbStoreId);
@@ -552,7 +550,7 @@ namespace EvTaskMgrManaged
                                     }
                                     else
                                     {
-                                        genericAssocsToRun.Add(matchingGeneicAssoc);
+                                        genericAssocsToRun.Add(matchingGenericAssoc);
                                     }
                                 }
                                 filteredGenericAssociations.Clear();
@@ -568,14 +566,14 @@ namespace EvTaskMgrManaged
 
                 // Auto copy and auto CI checks run only when the store option or the registry
                 // switch enables them.
-                if ((OptionValue > 0) || bCheckAuxCopyNeedsToRun)
+                if ((sidbStoreOption > 0) || bCheckAuxCopyNeedsToRun)
                 {
                     AdminObjectApiManagedCppSharp ADMIN = new AdminObjectApiManagedCppSharp();
                     if ((subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.AuxCopy) ||
                         (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.BackupCopy))
                     {
                         {
-                            if (OptionValue > 0)
+                            if (sidbStoreOption > 0)
                             {
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if AuxCopy Auto Copy job needs to be run for taskId [{0}]", taskid);
                             }
@@ -600,7 +598,7 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, (object)genericEntityList);
+                            XmlManagedMsg.XMLDecoder.ReadXml(OutputString, genericEntityList);
                             List<GenericCopyEntity> genericEntities = genericEntityList.auxCopyEntityList;
                             var auxCopyAssocsToRun = new List<TmAssocEntity>();
 
@@ -609,7 +607,7 @@ namespace EvTaskMgrManaged
                                 if (entity.eventId == 0)
                                 {
                                     // do not queue workflow if assoc with policyId and copyId is not part of the schedule
-                                    var matchingAuxCopyAssoc = fileteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId);
+                                    var matchingAuxCopyAssoc = filteredAssociations.Find(x => x.PolicyId == entity.policyId && x.CopyId == entity.copyId);
                                     if (matchingAuxCopyAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find auxcopy entity from associations for taskId [{0}] policyId[{1}] copyId [{2}].",
@@ -648,16 +646,16 @@ namespace EvTaskMgrManaged
                                 return;
                             }
 
-                            fileteredAssociations.Clear();
-                            fileteredAssociations.AddRange(auxCopyAssocsToRun);
+                            filteredAssociations.Clear();
+                            filteredAssociations.AddRange(auxCopyAssocsToRun);
 
                             if (TMScheduleExists)
                             {
                                 var genericAssocsToRun = new List<GenericEntity>();
-                                foreach (var assoc in fileteredAssociations)
+                                foreach (var assoc in filteredAssociations)
                                 {
-                                    var matchingGeneicAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId);
-                                    if (matchingGeneicAssoc == null)
+                                    var matchingGenericAssoc = filteredGenericAssociations.Find(x => x.storagePolicyId == assoc.PolicyId && x.copyId == assoc.CopyId);
+                                    if (matchingGenericAssoc == null)
                                     {
                                         errorString = string.Format("Failed to find auxcopy entity from associations for taskId [{0}] policyId[{1}] copyId [{2}].",
                                             taskid, assoc.PolicyId, assoc.CopyId);
@@ -665,7 +663,7 @@ namespace EvTaskMgrManaged
                                     }
                                     else
                                     {
-                                        genericAssocsToRun.Add(matchingGeneicAssoc);
+                                        genericAssocsToRun.Add(matchingGenericAssoc);
                                     }
                                 }
                                 filteredGenericAssociations.Clear();
@@ -713,30 +711,30 @@ namespace EvTaskMgrManaged
                     {
                         // Log level 5 for scheduled runs, 1 when a user started the job, so GUI
                         // and manual runs are logged at a lower debug level.
-                        int subTaskLevel = 5;
+                        int logLevel = 5;
                         if (initFromGuiOrManual)
                         {
-                            subTaskLevel = 1;
+                            logLevel = 1;
                         }
                         List<TmAssocEntity> arIds = new List<TmAssocEntity>();
                         // The loop runs over a copy because RemoveAll changes
-                        // fileteredAssociations in place.
-                        arIds.AddRange(fileteredAssociations);
+                        // filteredAssociations in place.
+                        arIds.AddRange(filteredAssociations);
                         foreach (var assoc in arIds)
                         {
                             int archGrpId = assoc.PolicyId;
-                            debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if Snap Backup Copy Auto Copy job needs to be run for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
+                            debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if Snap Backup Copy Auto Copy job needs to be run for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
                             if (ADMIN.doesAutoSnapBackupCopyTaskNeedToBeRun(archGrpId) == false)
                             {
                                 // All entities with that storage policy are removed from both
                                 // lists.
-                                fileteredAssociations.RemoveAll(x => x.PolicyId == archGrpId);
+                                filteredAssociations.RemoveAll(x => x.PolicyId == archGrpId);
                                 filteredGenericAssociations.RemoveAll(x => x.storagePolicyId == archGrpId);
-                                debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not run Snap Backup Copy Auto Copy for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
+                                debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not run Snap Backup Copy Auto Copy for taskId [{0}] storage policy [{1}]", taskid, archGrpId);
                             }
                         }
 
-                        if ((fileteredAssociations.Count()) == 0)
+                        if ((filteredAssociations.Count()) == 0)
                         {
                             // Only user-started runs get an error code; scheduled runs with no
                             // eligible policy end quietly.
@@ -745,7 +743,7 @@ namespace EvTaskMgrManaged
                                 errorCode = (int)TMMsgMsg.EventId.EvJmJOB_DONT_RUN_NO_ELIGIBLE_STORE_POLICY;
                                 errorString = string.Format("No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
                             }
-                            debug.LogFunction(subTaskLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
+                            debug.LogFunction(logLevel, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "No jobs will be triggered. No eligible storage policies found for backup copy for taskId [{0}]", taskid);
                             return;
                         }
                     }
@@ -754,7 +752,7 @@ namespace EvTaskMgrManaged
                 // Verification with no associations left stops here, whether or not the check
                 // above ran.
                 if (subTask.OperationType == (int)TMMsgMsg.PrimTaskOpType.VERIFY_AUX_COPY &&
-                    (fileteredAssociations.Count()) == 0)
+                    (filteredAssociations.Count()) == 0)
                 {
                     errorString = string.Format("Nothing will be run. No associations are set for taskId [{0}]", taskid);
                     debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Nothing will be run. No associations are set for taskId [{0}]", taskid);
@@ -767,24 +765,24 @@ namespace EvTaskMgrManaged
                     // The sub-task XML options are parsed into the shared option object; the audit
                     // branch below parses them again into the same object.
                     XmlManagedMsg.XMLDecoder.ReadXml(XElement.Parse(subTask.TmSubTaskXmloptions.XmlValue).ToString(), option);
-                    int dbHardeningOptions = 0;
+                    int sidbStoreId = 0;
                     if (option.adminOpts != null &&
                         option.adminOpts.dedupDBSyncOption != null)
                     {
-                        dbHardeningOptions = option.adminOpts.dedupDBSyncOption.SIDBStoreId;
+                        sidbStoreId = option.adminOpts.dedupDBSyncOption.SIDBStoreId;
                     }
 
-                    foreach (TmAssocEntity assoc in fileteredAssociations)
+                    foreach (TmAssocEntity assoc in filteredAssociations)
                     {
                         int copyId = assoc.CopyId;
-                        debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking for valid SIDB Version for taskid [{0}] copyId [{1}] SIDBStoreId [{2}]", taskid, copyId, dbHardeningOptions);
+                        debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking for valid SIDB Version for taskid [{0}] copyId [{1}] SIDBStoreId [{2}]", taskid, copyId, sidbStoreId);
                         // One copy with an unsupported SIDB version stops the whole sub-task,
                         // including copies already checked.
-                        if (ADMIN.isValidSIDBVersion(copyId, dbHardeningOptions) == false)
+                        if (ADMIN.isValidSIDBVersion(copyId, sidbStoreId) == false)
                         {
                             errorCode = (int)TMMsgMsg.EventId.EV_JM_JOB_DONT_RUN_WORKFLOW_REP_ADDCANDIDATE_INVALID_SIDB_VERSION;
-                            errorString = String.Format("Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, dbHardeningOptions);
-                            debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, dbHardeningOptions);
+                            errorString = String.Format("Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, sidbStoreId);
+                            debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Do not create deDup job for copyId [{0}] SIDBStoreId[{1}]. Version not supported", copyId, sidbStoreId);
                             return;
                         }
                     }
@@ -806,7 +804,7 @@ namespace EvTaskMgrManaged
                     evGui.setGUIAuditOperation((int)TMMsgMsg.EventId.EvTmGuiAudit_LIBRARY_PROPERTIES_4555010, userId);
                     evMessageSdt.SetMessageID((int)TMMsgMsg.EventId.EvTmGuiAudit_LIBRARY_DDB_OPERATION_4555011, true);
                     // Any operation other than REMOVE is audited as START.
-                    evMessageSdt.push((option.adminOpts.libraryOption.operation == (TMMsgMsg.LibraryOperationType.REMOVE) ? ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.REMOVE)).ToString() : ((TMMsgMsg.LibraryOperationType)(TMMsgMsg.LibraryOperationType.START)).ToString()));
+                    evMessageSdt.push((option.adminOpts.libraryOption.operation == (TMMsgMsg.LibraryOperationType.REMOVE) ? TMMsgMsg.LibraryOperationType.REMOVE.ToString() : TMMsgMsg.LibraryOperationType.START.ToString()));
                     evMessageSdt.push(option.adminOpts.libraryOption.library?.libraryName ?? "");
                     evGui.addGUIAuditParam(evMessageSdt);
                     evGui.guiAudit();
@@ -822,17 +820,17 @@ namespace EvTaskMgrManaged
                         case (int)TMMsgMsg.VMOperationType.INSTANT_RECOVERY:
                         case (int)TMMsgMsg.VMOperationType.VMDK_RECOVERY:
                             {
-                                TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                                TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                                 string jobOptionsXml = String.Empty;
 
                                 List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_MANAGEMENT_OPTIONS);
-                                option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                                option2.virtualMachineOption = new List<VMOpReq>();
+                                vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                                vmProvisioningOption.virtualMachineOption = new List<VMOpReq>();
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
-                                    var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                    option2.virtualMachineOption.Add(vmOpt);
+                                    XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                    vmProvisioningOption.virtualMachineOption.Add(vmOpt);
                                 }
                                 if ((int)(TMMsgMsg.VMOperationType.VMDK_RECOVERY) == VMOperation)
                                 {
@@ -843,10 +841,10 @@ namespace EvTaskMgrManaged
                                     {
                                         VirtualAppEntity vApp = new VirtualAppEntity();
                                         vApp.vAppId = vAppId;
-                                        option2.vAppEntity = vApp;
+                                        vmProvisioningOption.vAppEntity = vApp;
                                     }
                                 }
-                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                                 XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded VM quota for taskId [{1}]", userId, taskid);
@@ -872,21 +870,21 @@ namespace EvTaskMgrManaged
 
                         case (int)TMMsgMsg.VMOperationType.VIRTUAL_MACHINE_REMOVAL:
                         {
-                            TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                            TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                             string jobOptionsXml = String.Empty;
 
                             // Removal reads the snap option list, unlike recovery, which reads the
                             // management option list.
                             List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_SNAP_OPTIONS);
-                            option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                            option2.vmSnapOption = new List<VMSnapOpReq>();
+                            vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                            vmProvisioningOption.vmSnapOption = new List<VMSnapOpReq>();
                             foreach (TmSubTaskOptions vm in vmOptions)
                             {
                                 VMSnapOpReq vmOpt = new VMSnapOpReq();
-                                var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                option2.vmSnapOption.Add(vmOpt);
+                                XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                vmProvisioningOption.vmSnapOption.Add(vmOpt);
                             }
-                            jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                            jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                             XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                             debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded VM quota for taskId [{1}]", userId, taskid);
@@ -914,19 +912,19 @@ namespace EvTaskMgrManaged
                             // concurrent submissions do not both pass the same quota.
                             lock (autoProxyRequestLock)
                             {
-                                TMMsgMsg.VMProvisioningOption option2 = new TMMsgMsg.VMProvisioningOption();
+                                TMMsgMsg.VMProvisioningOption vmProvisioningOption = new TMMsgMsg.VMProvisioningOption();
                                 string jobOptionsXml = String.Empty;
 
                                 List<TmSubTaskOptions> vmOptions = Util.GetOptionStringList(subTask.TmSubTaskOptions, (Int32)TMMsgMsg.TMOption.PARAM_LS_VM_MANAGEMENT_OPTIONS);
-                                option2.operationType = (TMMsgMsg.VMOperationType)VMOperation;
-                                option2.virtualMachineOption = new List<VMOpReq>();
+                                vmProvisioningOption.operationType = (TMMsgMsg.VMOperationType)VMOperation;
+                                vmProvisioningOption.virtualMachineOption = new List<VMOpReq>();
                                 foreach (TmSubTaskOptions vm in vmOptions)
                                 {
                                     VMOpReq vmOpt = new VMOpReq();
-                                    var stream = XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
-                                    option2.virtualMachineOption.Add(vmOpt);
+                                    XmlManagedMsg.XMLDecoder.ReadXml(vm.Value, vmOpt);
+                                    vmProvisioningOption.virtualMachineOption.Add(vmOpt);
                                 }
-                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(option2);
+                                jobOptionsXml = XmlManagedMsg.XMLEncoder.encode(vmProvisioningOption);
                                 XElement JobOptions = XElement.Parse(jobOptionsXml);
 
                                 debug.LogFunction("TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Checking if user [{0}] has exceeded Auto Proxy VM quota for taskId [{1}]", userId, taskid);
@@ -1016,7 +1014,7 @@ namespace EvTaskMgrManaged
 
                         jobRequest = new TmJobRequest
                         {
-                            Created = (int)Util.GetUnixTime(DateTime.Now),
+                            Created = Util.GetUnixTime(DateTime.Now),
                             InitiatedFrom = (int)initFrom,
                             OperationType = subTask.OperationType,
                             SubTaskId = subTask.SubTaskId,
@@ -1051,7 +1049,7 @@ namespace EvTaskMgrManaged
                 {
                     jobRequest = new TmJobRequest
                     {
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         InitiatedFrom = (int)initFrom,
                         OperationType = subTask.OperationType,
                         SubTaskId = subTask.SubTaskId,
@@ -1069,7 +1067,7 @@ namespace EvTaskMgrManaged
 
                 // Operations reports, and runs with no filtered associations, submit once with the
                 // whole generic list and AssocId 0.
-                if ((fileteredAssociations.Count > 0) && (subTask.OperationType != (int)TMMsgMsg.PrimTaskOpType.OperationsReport))
+                if ((filteredAssociations.Count > 0) && (subTask.OperationType != (int)TMMsgMsg.PrimTaskOpType.OperationsReport))
                 {
                     // With schedule entities each generic entity is submitted on its own with
                     // AssocId 0; without them each association is submitted with its AssocId and
@@ -1105,7 +1103,7 @@ namespace EvTaskMgrManaged
                     }
                     else
                     {
-                        foreach (TmAssocEntity assocData in fileteredAssociations)
+                        foreach (TmAssocEntity assocData in filteredAssociations)
                         {
                             SubmitAdminJob(subTask, predecessor, jobRequest, assocData.AssocId, filteredGenericAssociations, null);
                         }

@@ -8,13 +8,10 @@ using AppMsg;
 using System.Threading;
 using XmlManagedMsg;
 using TMMsgMsg;
-using CVWebLibStandard;
 using CV.WebServer.Services;
 using AppMgrCppSharp;
-using System.Transactions;
 using GenericResp = TMMsgMsg.GenericResp;
 using EntityType = CvEntitiesMsg.EntityType;
-using Microsoft.EntityFrameworkCore;
 using EvExternalCppSharp;
 
 namespace EvTaskMgrManaged
@@ -32,7 +29,7 @@ namespace EvTaskMgrManaged
             // Holds error XML or text from the stored procedures. It is passed by ref into several
             // calls, so it keeps the last value written. Later branches check whether it is empty
             // to decide which error message wins.
-            string errorString1 = "";
+            string procErrorString = "";
             try
             {
                 // This reads the same option as bAutoCopySchedJobsToBeStarted, but regardless of
@@ -66,9 +63,9 @@ namespace EvTaskMgrManaged
                 bool bAutomatic = initFrom == initFromConst.automatic;
                 bool bGotBackupEntity = false;
                 bool bHandleMultiVMContinuousSchedFromScript = false;
-                // For GUI runs and TaskType 1, the caller waits for an answer. An empty result
+                // For GUI runs and immediate tasks, the caller waits for an answer. An empty result
                 // must then give a caller-visible error message.
-                bool bImmediateRequest = initFrom == initFromConst.GUI || task.TaskType == 1;
+                bool bImmediateRequest = initFrom == initFromConst.GUI || task.TaskType == (int)TaskType.IMMEDIATE;
                 bool bWaitForQueueUserWorkItem = false;
                 List<int> cloudLaptopClients = new List<int>();
                 int noEntityErrorCode = (int)MSG_CODE.TM_ERROR_NO_BACKUP_ENTITY;
@@ -79,10 +76,10 @@ namespace EvTaskMgrManaged
 
                 debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 2 Job is getting submitted for taskId [{0}] with subTaskId [{1}]", taskid, subTask.SubTaskId);
                 
-                // A script run of a TaskType 1 task with exactly one association of a
+                // A script run of an immediate task with exactly one association of a
                 // virtualization-style app type builds its entity directly. It does not call
                 // TM_GetBackupEntity.
-                if (task.TaskType == 1 && initFrom == initFromConst.script)
+                if (task.TaskType == (int)TaskType.IMMEDIATE && initFrom == initFromConst.script)
                 {
                     if (task?.TmAssocEntities != null && task.TmAssocEntities.Count == 1 &&
                         (task.TmAssocEntities.ElementAt(0).ApptypeId == (int)App_Type.ESX || task.TmAssocEntities.ElementAt(0).ApptypeId == (int)App_Type.HYPERV ||
@@ -196,17 +193,17 @@ namespace EvTaskMgrManaged
                         }
                     }
 
-                    // errorString1 may come back as GetBackupEntityResp XML. That XML carries
+                    // procErrorString may come back as GetBackupEntityResp XML. That XML carries
                     // either a generic error or a list of cloud laptop clients, and the list is
                     // not an error.
-                    backupEnts = GetService<ICVTMDataContext>().TM_GetBackupEntity(taskid, subTask.SubTaskId, runTimeAssocTimezone, 1, (int)initFrom, runtaskoptionsXML, ref errorString1, jobStartTime, associationsXML, Db, LocaleId);
-                    if (!String.IsNullOrEmpty(errorString1))
+                    backupEnts = GetService<ICVTMDataContext>().TM_GetBackupEntity(taskid, subTask.SubTaskId, runTimeAssocTimezone, 1, (int)initFrom, runtaskoptionsXML, ref procErrorString, jobStartTime, associationsXML, Db, LocaleId);
+                    if (!String.IsNullOrEmpty(procErrorString))
                     {
                         GetBackupEntityResp getBackupEntityResp = new GetBackupEntityResp();
                         bool bErrorResp = false;
                         try
                         {
-                            XMLDecoder.ReadXml(errorString1, getBackupEntityResp);
+                            XMLDecoder.ReadXml(procErrorString, getBackupEntityResp);
                             GenericResp genericResp = getBackupEntityResp.genericResp;
                             if (genericResp != null)
                             {
@@ -227,15 +224,15 @@ namespace EvTaskMgrManaged
                         catch (Exception e)
                         {
                             Util.LogException("TaskSubmitter.SubmitBackupJob", runTimeAssocId, errorString, e);
-                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", errorString1, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
+                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", procErrorString, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
                         }
                         if (bErrorResp)
                         {
-                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", errorString1, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
+                            debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Error [{0}] returned by GetBackupEntity for taskId [{1}], subtaskId [{2}], timezone [{3}], jobstartTime [{4}] ", procErrorString, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString());
                         }
-                        // errorString1 is replaced with errorString, which may have been set from
+                        // procErrorString is replaced with errorString, which may have been set from
                         // genericResp. The immediate-request branches below test it for emptiness.
-                        errorString1 = errorString;
+                        procErrorString = errorString;
                     }
                 }
                 
@@ -275,7 +272,7 @@ namespace EvTaskMgrManaged
                                     errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                     EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                     evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                        (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
+                                        Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
                                 }
                                 errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Sending alert for job skipped");
@@ -283,7 +280,7 @@ namespace EvTaskMgrManaged
                                 // entity. Three entities and two associations send six alerts.
                                 foreach (var assocTask in task.TmAssocEntities)
                                 {
-                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), 1010, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                    SendJobSkippedAlert(subTask, assocTask, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                 }
                                 errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId {2} with backup level {3}", holidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
                                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, errorString);
@@ -299,7 +296,7 @@ namespace EvTaskMgrManaged
                                 errorString = String.Format("Step 4 Job is skipped because of activity disabled for appId {0} with backup level {1}", backupEnt.appId, backupEnt.bkpLevel);
                                 EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                 evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                    (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_JobDroppedActivtyDisabled, errorString);
+                                    Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_JobDroppedActivtyDisabled, errorString);
                                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, errorString);
                             }
                             return;
@@ -337,7 +334,7 @@ namespace EvTaskMgrManaged
                                         errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                         EvExternalCppSharp.JMDropJobStatsCppSharp evJMDropper = new JMDropJobStatsCppSharp();
                                         evJMDropper.createBkpStats(JMDropJobStatsCppSharp.CV_Initiated_From.CVInitiatedFrom_SCHEDULE, (ulong)subTaskid, backupEnt.bkpLevel, 0, (uint)backupEnt.appId,
-                                            (int)Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
+                                            Util.GetUnixTime(DateTime.Now), JMDropJobStatsCppSharp.CVJob_Submit_Error.SubmitError_HolidaySkip, errorString);
                                     }
                                     errorString = String.Format("Skipped due to Holiday '{0}'.", sHolidayName);
                                     debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Sending alert for job skipped");
@@ -345,7 +342,7 @@ namespace EvTaskMgrManaged
                                     {
                                         if(assocTask.SubclientId == backupEnt.appId)
                                         {
-                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, (int)Util.GetUnixTime(DateTime.Now), 1010, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
+                                            SendJobSkippedAlert(subTask, assocTask, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.BACKUP, TaskOperationType.STOP);
                                         }
                                     }
                                     errorString = String.Format("Step 4 Job is skipped because of holidayid [{0}], holidayName [{1}] for appId [{2}] with backup level {3}", foundHolidayId, sHolidayName, backupEnt.appId, backupEnt.bkpLevel);
@@ -407,7 +404,7 @@ namespace EvTaskMgrManaged
                                 // The SAP MaxDB backup type comes from its own option, not from
                                 // each entity's bkpLevel.
                                 int backupLevel = Util.GetOptionValue(subTask.TmSubTaskOptions, 150853164L);
-                                WaitCallback sapMaxDBsubclientWorkItem = new WaitCallback(BackupSAPMAxDBSubclients);
+                                WaitCallback sapMaxDBsubclientWorkItem = new WaitCallback(BackupSAPMaxDBSubclients);
                                 SAPMaxDBBackupData sapMaxBackupData = new SAPMaxDBBackupData
                                 {
                                     _sapMaxBackupLevel = (SAPMaxDBBackupType)backupLevel,
@@ -428,16 +425,16 @@ namespace EvTaskMgrManaged
                         {
                             if (!bWaitForQueueUserWorkItem && bImmediateRequest)
                             {
-                                if (string.IsNullOrEmpty(errorString1))
+                                if (string.IsNullOrEmpty(procErrorString))
                                 {
                                     FillErrorMessageForImmediateReq(associations);
                                 }
                                 if (string.IsNullOrEmpty(errorString))
                                 {
                                     errorCode = noEntityErrorCode;
-                                    if (!string.IsNullOrEmpty(errorString1))
+                                    if (!string.IsNullOrEmpty(procErrorString))
                                     {
-                                        errorString = errorString1;
+                                        errorString = procErrorString;
                                     }
                                     else
                                     {
@@ -468,7 +465,7 @@ namespace EvTaskMgrManaged
                                 int backupJobStatus = (int)TM_BackupJobstatus.JOBSTATUS_PENDING_READY;
                                 debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Calling TM_InsertJobAndOptions with inputs: JobRequestId [{0}], taskId [{1}], subtaskId [{2}], subTaskType [{3}], predecessor [{4}], sequeceNumber [{5}], appId [{6}], status [{7}], userid [{8}], assocPos [{9}]", jobReq.JobRequestId, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, backupEnt.appId, backupJobStatus, userId, jobTaskNo);
                                 GetService<ICVTMDataContext>().TM_InsertJobAndOptions(jobReq.JobRequestId, (int)TM_BackupJobType.JOBTYPE_BACKUP, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor,
-                                    sequenceNumber, backupEnt.appId, backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref errorString1, Db);
+                                    sequenceNumber, backupEnt.appId, backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref procErrorString, Db);
 
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job submission returned jobId [{1}] for subTaskId [{0}]", subTask.SubTaskId, (int)JobIdParam.Value);
                                 // jobId, errorCode and errorString are overwritten by each insert.
@@ -476,8 +473,8 @@ namespace EvTaskMgrManaged
                                 // added to jobIdList, including those from failed inserts.
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
-                                errorCode = (int)returnValueParam.Value;
-                                errorString = errorString1;
+                                errorCode = returnValueParam.Value;
+                                errorString = procErrorString;
                                 // Only a positive return value counts as a failure. The loop keeps
                                 // going, so later jobs are still inserted.
                                 if (errorCode > 0)
@@ -491,10 +488,10 @@ namespace EvTaskMgrManaged
                                 {
                                     debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, string.Format("Backup Job with jobId [{0}] is submitted for appId [{1}] with backup level [{2}] for taskId [{3}] subTaskId [{4}] timezone [{5}] jobStartTime [{6}]", jobId, backupEnt.appId, backupEnt.bkpLevel, taskid, subTask.SubTaskId, String.IsNullOrEmpty(runTimeAssocTimezone) ? "" : runTimeAssocTimezone, (!jobStartTime.HasValue || !jobStartTime.HasValue) ? "NULL" : jobStartTime.Value.ToString()));
                                 }
-                                // For a VSA synthetic full (level 4) started from a parent job,
+                                // For a VSA synthetic full started from a parent job,
                                 // the parent job id, parent app id and a start reason are saved as
                                 // run task options of the new job.
-                                if (backupEnt.bkpLevel == 4 && backupEnt.appTypeId == (int)App_Type.VSA && backupEnt.parentJobId > 0)
+                                if (backupEnt.bkpLevel == Util.Backup_Level.SYNTHFULL_JOB && backupEnt.appTypeId == (int)App_Type.VSA && backupEnt.parentJobId > 0)
                                 {
 
                                     TaskOperationReq taskOperationReq = new TaskOperationReq();
@@ -519,9 +516,9 @@ namespace EvTaskMgrManaged
                                     XElement inputDoc = XElement.Parse(inputXml);
 
                                     debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", 0, "Calling TM_InsertRunTaskOptions for VSA Synthetic Full with inputs: taskId [{0}], subTaskId [{1}], jobId [{2}], request [{3}]", task.TaskId, subTask.SubTaskId, jobId, inputDoc);
-                                    GetService<ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, inputDoc, ref returnValueParam, ref errorString1, Db);
-                                    errorCode = (int)returnValueParam.Value;
-                                    errorString = errorString1;
+                                    GetService<ICVTMDataContext>().TM_InsertRunTaskOptions(task.TaskId, subTask.SubTaskId, jobId, inputDoc, ref returnValueParam, ref procErrorString, Db);
+                                    errorCode = returnValueParam.Value;
+                                    errorString = procErrorString;
                                     if (errorCode != 0)
                                     {
                                         debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", 0, "Failed to insert run task options for subtaskId [{0}] and jobId [{1}] with errorCode [{2}] errorString [{3}].", subTask.SubTaskId, jobId, errorCode, errorString);
@@ -562,13 +559,13 @@ namespace EvTaskMgrManaged
                                 debug.LogFunction(3, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job is getting submitted for appId [{0}] with backup level [{1}] for subTaskId [{2}]", backupEnt.appId, backupEnt.bkpLevel, subTask.SubTaskId);
                                 debug.LogFunction(2, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Calling TM_InsertJobAndOptions with inputs: JobRequestId [{0}], taskId [{1}], subtaskId [{2}], subTaskType [{3}], predecessor [{4}], sequeceNumber [{5}], appId [{6}], status [{7}], userid [{8}], assocPos [{9}]", jobReq.JobRequestId, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor, sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, jobTaskNo);
                                 GetService<ICVTMDataContext>().TM_InsertJobAndOptions(jobReq.JobRequestId, (int)TM_BackupJobType.JOBTYPE_BACKUP, taskid, subTask.SubTaskId, subTask.SubTaskType, predecessor,
-                                    sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref errorString1, Db);
+                                    sequenceNumber, backupEnt.appId, (int)backupJobStatus, userId, backupEnt.bkpLevel, jobTaskNo, null, null, ref JobIdParam, ref returnValueParam, ref procErrorString, Db);
 
                                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Step 4 Backup Job submission returned for subTaskId [{0}]", subTask.SubTaskId);
                                 jobId = (int)JobIdParam.Value;
                                 jobIdList.Add(jobId.ToString());
-                                errorCode = (int)returnValueParam.Value;
-                                errorString = errorString1;
+                                errorCode = returnValueParam.Value;
+                                errorString = procErrorString;
                                 jobTaskNo++;
                                 if (errorCode > 0)
                                 {
@@ -604,7 +601,7 @@ namespace EvTaskMgrManaged
                                         // Synthetic full entities are left out. Only entities with
                                         // other levels have their continuous next start time
                                         // recomputed.
-                                        if (backupEnt.bkpLevel != (int)Util.Backup_Level.SYNTHFULL_JOB)
+                                        if (backupEnt.bkpLevel != Util.Backup_Level.SYNTHFULL_JOB)
                                         {
                                             GenericEntity ge = new GenericEntity();
                                             ge._type_ = EntityType.subclientEntity;
@@ -641,16 +638,16 @@ namespace EvTaskMgrManaged
                         }
                         else if (bImmediateRequest)
                         {
-                            if (string.IsNullOrEmpty(errorString1))
+                            if (string.IsNullOrEmpty(procErrorString))
                             {
                                 FillErrorMessageForImmediateReq(associations);
                             }
                             if (string.IsNullOrEmpty(errorString))
                             {
                                 errorCode = noEntityErrorCode;
-                                if (!string.IsNullOrEmpty(errorString1))
+                                if (!string.IsNullOrEmpty(procErrorString))
                                 {
-                                    errorString = errorString1;
+                                    errorString = procErrorString;
                                 }
                                 else
                                 {
@@ -692,7 +689,7 @@ namespace EvTaskMgrManaged
                 // Any exception marks the submission failed with TM_ERROR_SUBMIT_JOB. Database
                 // exceptions are flagged separately through dbExceptionOccurred.
                 bException = true;
-                debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got SQL exception errorString [{0}]", errorString1);
+                debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got SQL exception errorString [{0}]", procErrorString);
                 debug.LogFunction(1, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, "Got exception errorString [{0}]", errorString);
                 errorCode = (int)MSG_CODE.TM_ERROR_SUBMIT_JOB;
                 debug.LogFunction(5, "TaskSubmitter.SubmitBackupJob", (ulong)runTimeAssocId, SQlwriter.GetStringBuilder().ToString());

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
-using System.Transactions;
 
 namespace EvTaskMgrManaged
 {
@@ -22,7 +21,7 @@ namespace EvTaskMgrManaged
                 Int32? jobSlots = 0;
                 int maxNumberOfThreads = 0;
                 // Takes the value 1 only when the request came from a script. It can later be
-                // reset to 0 for release 15 clients, or forced to 2 for task type 6, and it is
+                // reset to 0 for release 15 clients, or forced to 2 for file system preview tasks, and it is
                 // passed as the status to TM_InsertJobAndOptions.
                 int SubmitScriptJobs = (initFrom == initFromConst.script) ? 1 : 0;
 
@@ -102,7 +101,7 @@ namespace EvTaskMgrManaged
                     // these values get passed back in close, global param fetch, replication flags get used in spLaunchJob
                     case 1007 when isVMReplicationSchedule:
                         Int32? bRevertVSAReplication = 0;
-                        Int32? submitScriptJobs = (Int32)initFrom;
+                        Int32? initiatedFrom = (Int32)initFrom;
                         System.Xml.Linq.XElement TMInputXML = (inputXml == null || string.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         if (inputXml != null && !string.IsNullOrEmpty(inputXml))
                         {
@@ -153,12 +152,11 @@ namespace EvTaskMgrManaged
                         // The stored procedure decides whether replication should run. It also
                         // replaces TMInputXML with the replication entities it returns and fills
                         // jobSlots and messages.
-                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesReplicationTaskNeedToRun(subTask.SubTaskId, initiatedFrom, LocaleId, ref bRevertVSAReplication, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
-                        Int32? noTasks = 0;
                         // Comparing with a nullable 0 is only true when the value is exactly 0. A
                         // null result takes the run path.
-                        if (noTasks == bRevertVSAReplication)
+                        if (bRevertVSAReplication == 0)
                         {
                             // A zero jobSlots maps to the empty response error. Otherwise jobSlots
                             // itself is used as the error code.
@@ -233,10 +231,10 @@ namespace EvTaskMgrManaged
                     // with each job later.
                     case 1007:
                         //these are the run task options from command center
-                        System.Xml.Linq.XElement xmlManagedMSg = (inputXml == null || String.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
+                        System.Xml.Linq.XElement runTaskOptionsXml = (inputXml == null || String.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         if (inputXml != null && !String.IsNullOrEmpty(inputXml))
                         {
-                            XmlManagedMsg.XMLDecoder.ReadXml(xmlManagedMSg.ToString(), taskReq);
+                            XmlManagedMsg.XMLDecoder.ReadXml(runTaskOptionsXml.ToString(), taskReq);
                         }
                         break;
                     default:
@@ -252,16 +250,15 @@ namespace EvTaskMgrManaged
                         // schedule. A zero result stops submission just as the site replication
                         // path does.
                         Int32? bRunNBMVersionAndRollOver = 0;
-                        Int32? submitScriptJobs = (Int32)initFrom;
+                        Int32? initiatedFrom = (Int32)initFrom;
                         System.Xml.Linq.XElement TMInputXML = (inputXml == null || string.IsNullOrEmpty(inputXml)) ? null : System.Xml.Linq.XElement.Parse(inputXml);
                         debug.LogFunction("TaskSubmitter.SubmitRestoreJob", (UInt64)runTimeAssocId,
                                 "Checking if Live Sync Replication needs to be run for subTaskId [{0}] request from [{1}]",
                                 subTask.SubTaskId, initFrom.ToString());
 
-                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, submitScriptJobs, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
+                        base.GetService<CV.WebServer.Services.ICVTMDataContext>().TM_doesLiveSyncTaskNeedToRun(subTask.SubTaskId, initiatedFrom, LocaleId, ref bRunNBMVersionAndRollOver, ref jobSlots, ref messages, ref TMInputXML, Db);
                         Db.SaveChanges();
-                        Int32? noTasks1 = 0;
-                        if (noTasks1 == bRunNBMVersionAndRollOver)
+                        if (bRunNBMVersionAndRollOver == 0)
                         {
                             errorCode = (jobSlots == 0) ? ((int)(uint)CvEvEnumAppMsg.LpError.LP_ER_VSA_REPLICATION_RESPONSE_IS_EMPTY) : jobSlots.Value;
                             errorString = string.IsNullOrEmpty(messages) ? $"Do not run Site Replication for subTaskId [{subTask.SubTaskId}] [{messages}]" : messages;
@@ -283,9 +280,9 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                // Task type 6 always submits with status 2, overriding both the script and release
-                // checks.
-                if (task.TaskType == 6)
+                // A file system preview task always submits with status 2, overriding both the
+                // script and release checks.
+                if (task.TaskType == (int)CV.WebServer.Services.TaskTypeConst.IMMEDIATE_FS_PREVIEW)
                 {
                     SubmitScriptJobs = 2;
                 }
@@ -330,7 +327,7 @@ namespace EvTaskMgrManaged
                             errorString);
                         errorString = $"Skipped due to Holiday '{holidayName}'.";
                         new EvExternalCppSharp.JMDropJobStatsCppSharp().createRstStats((EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From)3, (UInt64)subTaskid, 0,
-                            (int)Util.GetUnixTime(DateTime.Now),
+                            Util.GetUnixTime(DateTime.Now),
                             (EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error)12,
                             errorString);
                     }
@@ -341,7 +338,7 @@ namespace EvTaskMgrManaged
 
                     foreach (var taskAssoc in task.TmAssocEntities)
                     {
-                        SendJobSkippedAlert(subTask, taskAssoc, taskid, 0, (Int32)Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.RESTORE, TMMsgMsg.TaskOperationType.TASK_RESTORE);
+                        SendJobSkippedAlert(subTask, taskAssoc, taskid, 0, Util.GetUnixTime(DateTime.Now), (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, errorString, SubTaskTypeConst.RESTORE, TMMsgMsg.TaskOperationType.TASK_RESTORE);
                     }
 
                     // This message uses the field this.holidayId, not the local holidayId filled
@@ -354,7 +351,7 @@ namespace EvTaskMgrManaged
                 {
                     errorString = $"Step 3 Job is skipped because of activity disabled for runtimeAssocId [{runTimeAssocId}]";
                     new EvExternalCppSharp.JMDropJobStatsCppSharp().createRstStats((EvExternalCppSharp.JMDropJobStatsCppSharp.CV_Initiated_From)3, (UInt64)subTaskid, 0,
-                        (int)Util.GetUnixTime(DateTime.Now),
+                        Util.GetUnixTime(DateTime.Now),
                         (EvExternalCppSharp.JMDropJobStatsCppSharp.CVJob_Submit_Error)7,
                         errorString);
                     debug.LogFunction(1, "TaskSubmitter.SubmitRestoreJob", 0,
@@ -371,7 +368,7 @@ namespace EvTaskMgrManaged
                 {
                     var jobRequest = new CV.WebServer.Services.TmJobRequest()
                     {
-                        Created = (int)Util.GetUnixTime(DateTime.Now),
+                        Created = Util.GetUnixTime(DateTime.Now),
                         InitiatedFrom = (int)initFrom,
                         OperationType = subTask.OperationType,
                         SubTaskId = subTask.SubTaskId,

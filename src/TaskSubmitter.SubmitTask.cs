@@ -4,7 +4,6 @@ using System.Linq;
 using System.Transactions;
 using CV.WebServer.Handlers;
 using CV.WebServer.Services;
-using CVWebLibStandard;
 using Microsoft.EntityFrameworkCore;
 
 namespace EvTaskMgrManaged
@@ -102,10 +101,10 @@ namespace EvTaskMgrManaged
 					}
 				}
 
-				// Only patterns in time zone 1001 that are not of frequency type 4096 keep the
+				// Only patterns in the client's time zone that are not continuous keep the
 				// run-time time zone and start time; every other pattern clears them before the
 				// jobs are built.
-				if (patternAssoc.Pattern.TzId != 1001 || patternAssoc.Pattern.FreqType == 4096)
+				if (patternAssoc.Pattern.TzId != (int)PatternTimeZone.CLIENT || patternAssoc.Pattern.FreqType == Util.EvFreq_Types.EV_FREQ_CONTINUOUS)
 				{
 					runTimeAssocTimezone = "";
 					jobStartTime = null;
@@ -419,7 +418,7 @@ namespace EvTaskMgrManaged
 							SubTask = subTask,
 							InstanceId = assoc.InstanceId,
 							SubClientId = assoc.SubclientId,
-							CommCellId = 2,
+							CommCellId = SchedulerConstants.DefaultCommcellId,
 							SourceClientId = assoc.ClientId,
 							AppTypeId = assoc.ApptypeId
 						};

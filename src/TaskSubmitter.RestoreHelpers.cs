@@ -7,9 +7,7 @@ using TMMsg = TMMsgMsg;
 using XmlManagedMsg;
 using CvEntitiesMsg;
 using EvExternalCppSharp;
-using CVWebLibStandard;
 using AppMgrCppSharp;
-using TimeZoneConverter;
 
 namespace EvTaskMgrManaged
 {
@@ -55,7 +53,7 @@ namespace EvTaskMgrManaged
             return response;
         }
         private List<TMMsg.EntityListResp> getVMsForReplication(Int32 subTaskId, AppMsg.GetVSAReplicationResp vsaResp,
-            bool hasReverseVMs, Int32 maxJobsPerSyncSchedule, Int32 totalSubclients, Int32 maxNumOfVMPerJob, bool isFaillBack)
+            bool hasReverseVMs, Int32 maxJobsPerSyncSchedule, Int32 totalSubclients, Int32 maxNumOfVMPerJob, bool isFailBack)
         {
             string function = "TaskSubmitter.getVMsForReplication";
             Int32 totalReverseReplicatedVM = 0;
@@ -77,7 +75,7 @@ namespace EvTaskMgrManaged
 
             // Failback without a bucket means a cap of 0, which would otherwise leave 0 jobs for
             // more than 0 VMs. It is forced to a single job.
-            if (isFaillBack && maxJobsPerSyncSchedule == 0)
+            if (isFailBack && maxJobsPerSyncSchedule == 0)
             {
                 debug.LogFunction(function, (ulong)this.runTimeAssocId, "Request is for failback without bucket");
                 totalJobs = 1;
@@ -292,19 +290,19 @@ namespace EvTaskMgrManaged
             }
 
             List<AppMsg.LiveSyncReplicationResp> response = new List<AppMsg.LiveSyncReplicationResp>();
-            var isCrashCosistentVMs = siteReplicationResp.siteInfo.Where(x => x.isisDumpEnabledScSet && x.isDumpEnabledSc).ToList();
-            if (isCrashCosistentVMs != null && isCrashCosistentVMs.Count > 0)
+            var isCrashConsistentVMs = siteReplicationResp.siteInfo.Where(x => x.isisDumpEnabledScSet && x.isDumpEnabledSc).ToList();
+            if (isCrashConsistentVMs != null && isCrashConsistentVMs.Count > 0)
             {
                 response.Add(new AppMsg.LiveSyncReplicationResp());
                 // The crash-consistent group, when present, is always at index 0. The
                 // application-consistent group is always last.
-                response[0].siteInfo = isCrashCosistentVMs;
+                response[0].siteInfo = isCrashConsistentVMs;
             }
-            var isAppCosistentVMs = siteReplicationResp.siteInfo.Where(x => !x.isisDumpEnabledScSet || !x.isDumpEnabledSc).ToList();
-            if (isAppCosistentVMs != null && isAppCosistentVMs.Count > 0)
+            var isAppConsistentVMs = siteReplicationResp.siteInfo.Where(x => !x.isisDumpEnabledScSet || !x.isDumpEnabledSc).ToList();
+            if (isAppConsistentVMs != null && isAppConsistentVMs.Count > 0)
             {
                 response.Add(new AppMsg.LiveSyncReplicationResp());
-                response[response.Count - 1].siteInfo = isAppCosistentVMs;
+                response[response.Count - 1].siteInfo = isAppConsistentVMs;
             }
 
             return response;
@@ -459,22 +457,22 @@ namespace EvTaskMgrManaged
                     // errorString is overwritten several times in this method. The stats record
                     // gets the "Skipped due to Holiday" text, and after return errorString holds
                     // the step 3 message.
-                    this.errorString = String.Format((string)"Creating stats for job skipped due to Holiday {0}", (object)this.holidayName);
+                    this.errorString = String.Format("Creating stats for job skipped due to Holiday {0}", this.holidayName);
                     debug.LogFunction(5, function, 0, this.errorString);
-                    this.errorString = String.Format((string)"Skipped due to Holiday '{0}'.", (object)cholidayname);
+                    this.errorString = String.Format("Skipped due to Holiday '{0}'.", cholidayname);
 
                     JMDropJobStatsCppSharp jmDropJobStatsCppSharp = new JMDropJobStatsCppSharp();
                     jmDropJobStatsCppSharp.createAdmStats(JMDropJobStatsCppSharp.CV_Initiated_From.TASKMGR,
                                                           (ulong)this.subTaskid,
                                                           0,
-                                                          (Int32)Util.GetUnixTime(DateTime.Now),
+                                                          Util.GetUnixTime(DateTime.Now),
                                                           jmType,
                                                           JMDropJobStatsCppSharp.CVJob_Submit_Error.JOB_NOT_SUBMITTED_DUE_TO_HOLIDAYS,
                                                           this.errorString);
                 }
             }
 
-            this.errorString = String.Format((string)"Skipped due to Holiday '{0}'.", (object)cholidayname);
+            this.errorString = String.Format("Skipped due to Holiday '{0}'.", cholidayname);
             debug.LogFunction(5, function, 0,
                               "Sending alert for job skipped");
 
@@ -484,15 +482,15 @@ namespace EvTaskMgrManaged
             {
                 foreach (var entity in entityList)
                 {
-                    this.SendJobSkippedAlert(subTask, entity, this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
-                                              1010, this.errorString,
+                    this.SendJobSkippedAlert(subTask, entity, this.taskid, 0, Util.GetUnixTime(DateTime.Now),
+                                              (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                               SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
                 }
             }
             else
             {
-                this.SendJobSkippedAlert(subTask, new TmAssocEntity(), this.taskid, (Int32)0, (Int32)Util.GetUnixTime(DateTime.Now),
-                                         1010, this.errorString,
+                this.SendJobSkippedAlert(subTask, new TmAssocEntity(), this.taskid, 0, Util.GetUnixTime(DateTime.Now),
+                                         (int)TMMsgTaskMsg.TaskManagerErrorId.TM_ERR_SKIP_HOLIDAY, this.errorString,
                                          SubTaskTypeConst.ADMIN, (TMMsg.TaskOperationType)subTask.OperationType);
             }
 

@@ -5,10 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CV.WebServer.Services;
-using TimeZoneConverter;
 using TMMsgMsg;
-using static EduJobWfMsgStandard.EDUJobWfMsg;
-using static WorkflowMsg.WorkFlowMsg;
 
 namespace EvTaskMgrManaged
 {
@@ -76,17 +73,17 @@ namespace EvTaskMgrManaged
         // runtimeassoc defined tart time
         public int? jobStartTime { get; set; }
         /// <summary>
-        /// Holiday checks are skipped for task type 6, when explicitly suppressed, and for task
-        /// type 1 unless it was initiated from source 6.
+        /// Holiday checks are skipped for file system preview tasks, when explicitly suppressed,
+        /// and for immediate tasks unless they were initiated automatically.
         /// </summary>
         private bool checkForHoliday
         {
             get
             {
-                if (task.TaskType == 6 || skipHolidayCheck)
+                if (task.TaskType == (int)TaskTypeConst.IMMEDIATE_FS_PREVIEW || skipHolidayCheck)
                     return false;
 
-                if (task.TaskType == 1 && task.InitiatedFrom != 6)
+                if (task.TaskType == (int)TaskTypeConst.IMMEDIATE && task.InitiatedFrom != (int)initFromConst.automatic)
                     return false;
 
                 return true;
@@ -124,18 +121,18 @@ namespace EvTaskMgrManaged
         {
             string fun = "TaskSubmitter.StartWorkFlow";
 
-            var encodedResponse = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(startWF);
-            // Responses are sent back to the caller only for requests from init sources 1 or 2 or
-            // task type 1, and only when the sequence number parsed to a nonzero id.
-            var called_FromGUI = (workflowData._initFrom == 1 || workflowData._initFrom == 2 || taskType == 1);
+            var encodedResponse = XmlManagedMsg.XMLEncoder.encode(startWF);
+            // Responses are sent back to the caller only for requests from the GUI or the command
+            // line or for immediate tasks, and only when the sequence number parsed to a nonzero id.
+            var called_FromGUI = (workflowData._initFrom == (int)initFromConst.GUI || workflowData._initFrom == (int)initFromConst.CommandLine || taskType == (int)TaskTypeConst.IMMEDIATE);
 
             /* For async calls returning Job ID */
-            long subCltId = 0;
+            long subscriptionId = 0;
             var defaultErrString = "Could not start workflow job. Please refer to logs for more details";
 
-            // A sequence number that does not parse leaves subCltId at 0, which only suppresses
+            // A sequence number that does not parse leaves subscriptionId at 0, which only suppresses
             // the job id reply; the workflow is still started.
-            if (!long.TryParse(sequenceNumber, out subCltId))
+            if (!long.TryParse(sequenceNumber, out subscriptionId))
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, 0, "Invalid sequence number [{0}]", sequenceNumber);
             /* End:For async calls returning Job ID */
 
@@ -149,40 +146,40 @@ namespace EvTaskMgrManaged
                 wfControl.SendWorkflowRequest(startWF.client.clientId, ref encodedResponse);
 
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.detail, fun, runTimeAssocId, "StartWorkflowRequest output [{0}]", encodedResponse);
-                var response = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.getTagType(encodedResponse);
+                var response = XmlManagedMsg.XMLDecoder.getTagType(encodedResponse);
                 if (response != null)
                 {
                     // Response has workflow job id
                     if (response.GetHashCode() == WorkflowMsg.WORKFLOW_MSG.START_WORKFLOW_RESP)
                     {
                         WorkflowMsg.StartWorkflowResponse resp = new WorkflowMsg.StartWorkflowResponse();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         this.jobId = resp.jobId;
                         jobIdList.Add(this.jobId.ToString());
                         
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, 0, string.Format("Got Workflow JobId [{0}]", jobId));
 
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(jobId, taskType, 0, "", workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(jobId, taskType, 0, "", workflowData?._subscriptionInfo);
                         }
                     }
                     else if (response.GetHashCode() == EVGUIMSG.EVGUI_MSG.GENERIC_RESP)
                     {
                         GenericResp resp = new GenericResp();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         errorCode = resp.errorCode;
                         errorString = resp.errorMessage;
                         displayErrorString = errorString;
 
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
                         }
                         
                         return errorCode;
@@ -190,17 +187,17 @@ namespace EvTaskMgrManaged
                     else if (response.GetHashCode() == AppMsg.APP_MSG.GENERIC_RESP)
                     {
                         AppMsg.GenericResp resp = new AppMsg.GenericResp();
-                        XmlManagedMsgBaseStandard.XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
+                        XmlManagedMsg.XMLDecoder.ReadXml(encodedResponse, resp);
                         errorCode = resp.errorCode;
                         errorString = resp.errorMessage;
                         displayErrorString = errorString;
 
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, displayErrorString, workflowData?._subscriptionInfo);
                         }
                         
                         return errorCode;
@@ -214,10 +211,10 @@ namespace EvTaskMgrManaged
                         errorString = string.Format("Could not start workflowId [{0}] for clientId [{1}] because of error [{2}]", startWF.workflow.workflowId, startWF.client.clientId, encodedResponse);
                         debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                        if (called_FromGUI && subCltId != 0)
+                        if (called_FromGUI && subscriptionId != 0)
                         {
-                            var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                            useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                            var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                            jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                         }
                         return errorCode;
                     }
@@ -228,10 +225,10 @@ namespace EvTaskMgrManaged
                     errorString = string.Format("Could not start workflowId [{0}] for clientId [{1}], error out [{2}]", startWF.workflow.workflowId, startWF.client.clientId, encodedResponse);
                     debug.LogFunction((uint)CV.WebServer.VerbosityLevels.error, fun, runTimeAssocId, "ErrorString [{0}]", errorString);
 
-                    if (called_FromGUI && subCltId != 0)
+                    if (called_FromGUI && subscriptionId != 0)
                     {
-                        var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                        useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                        var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                        jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                     }
                     return errorCode;
                 }
@@ -245,10 +242,10 @@ namespace EvTaskMgrManaged
                 debug.LogFunction((uint)CV.WebServer.VerbosityLevels.stackTrace, fun, 0, SQlwriter.GetStringBuilder().ToString());
                 errorString = string.Format("Failed to submit job for run time assoc id= {0} [{1}]", runTimeAssocId, errorString);
 
-                if (called_FromGUI && subCltId != 0)
+                if (called_FromGUI && subscriptionId != 0)
                 {
-                    var useCase = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subCltId);
-                    useCase.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
+                    var jobIdReturn = new EvExternalCppSharp.EvJobIdReturnManagedCppSharp(subscriptionId);
+                    jobIdReturn.SendResponse(0, taskType, 0, defaultErrString, workflowData?._subscriptionInfo);
                 }
                 Util.LogException(fun, runTimeAssocId, errorString, e);
                 // Database exceptions are flagged separately so callers can tell them apart from
@@ -283,7 +280,7 @@ namespace EvTaskMgrManaged
                 return;
             }
             debug.LogFunction((uint)CV.WebServer.VerbosityLevels.debug, "TaskSubmitter.SubmitAdminJob", runTimeAssocId, "Step 4 Admin Job is getting submitted for subTaskId [{0}]", subTask.SubTaskId);
-            string encodedAssociations = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(new OperationEntity() { associations = associations });
+            string encodedAssociations = XmlManagedMsg.XMLEncoder.encode(new OperationEntity() { associations = associations });
             XElement xmlAssociationsAsXElement = XElement.Parse(encodedAssociations);
             
             XElement xmlCrawlJobOptions = null;
@@ -373,7 +370,7 @@ namespace EvTaskMgrManaged
                             {
                                 var vMailBoxInfo = new IdaMsg.UserMailBoxInfo();
                                 string encodedMailBoxInfo = "";
-                                encodedMailBoxInfo = XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(XmlManagedMsgBaseStandard.XmlManagedMsg.JsonDecoder.ReadJson(jsonMailBox, vMailBoxInfo) as IdaMsg.UserMailBoxInfo);
+                                encodedMailBoxInfo = XmlManagedMsg.XMLEncoder.encode(XmlManagedMsg.JsonDecoder.ReadJson(jsonMailBox, vMailBoxInfo) as IdaMsg.UserMailBoxInfo);
                                 runTaskOptions.options.Add(new OptionFilter()
                                 {
                                     optionId = crawlJobOption.optionId,
@@ -393,7 +390,7 @@ namespace EvTaskMgrManaged
                     }
                 }
 
-                return XmlManagedMsgBaseStandard.XmlManagedMsg.XMLEncoder.encode(runTaskOptions);
+                return XmlManagedMsg.XMLEncoder.encode(runTaskOptions);
             }
             catch (Exception e)
             {
