@@ -178,19 +178,19 @@ namespace EvTaskMgrManaged
             // only when it is non-empty.
             if (string.IsNullOrEmpty(message))
             {
-                _debug.LogFunction((int)LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}]",
+                _debug.LogFunction(LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}]",
                     ErrorCode, ErrorString);
             }
             else
             {
                 if (string.IsNullOrEmpty(ErrorString))
                 {
-                    _debug.LogFunction((int)LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}]",
+                    _debug.LogFunction(LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}]",
                        ErrorCode, message);
                 }
                 else
                 {
-                    _debug.LogFunction((int)LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}], Message[{2}]",
+                    _debug.LogFunction(LogLevel.CV_SUMMARY, function, jobId, "ERROR: ErrorCode[{0}], ErrorString [{1}], Message[{2}]",
                         ErrorCode, ErrorString, message);
                 }
             }

@@ -30,7 +30,7 @@ namespace EvTaskMgrManaged
         {
             TaskInfo taskInfo = taskReq.taskInfo;
             TMMsgMsg.Task task = taskInfo.task;
-            int taskId = (int)(task.task != null ? task.task.taskId : (int)task.taskId);
+            int taskId = task.task != null ? task.task.taskId : (int)task.taskId;
             string taskName = task.task != null ? task.task.taskName : task.taskName;
             
             // Both flags are read from the stored task, not from the request, so a request cannot
@@ -267,7 +267,7 @@ namespace EvTaskMgrManaged
                                 var code = _error.ErrorCode;
                                 var errorString = "";
                                 var evEvent = new EVEventCppSharp();
-                                evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                                evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
                                 _error.ErrorString = errorString;
                                 _error.DisplayErrorString = errorString;
                                 _error.LogError("TaskMgr.ModifySubTasks");
@@ -317,7 +317,7 @@ namespace EvTaskMgrManaged
                             var code = _error.ErrorCode;
                             var errorString = "";
                             var evEvent = new EVEventCppSharp();
-                            evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                            evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
                             _error.ErrorString = errorString;
                             _error.DisplayErrorString = errorString;
                             _error.LogError("TaskMgr.ModifySubTasks");
@@ -390,7 +390,7 @@ namespace EvTaskMgrManaged
                         var code = _error.ErrorCode;
                         var errorString = "";
                         var evEvent = new EVEventCppSharp();
-                        evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                        evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
                         _error.ErrorString = errorString;
                         _error.DisplayErrorString = errorString;
                         _error.LogError("TaskMgr.ModifySubTasks");
@@ -415,7 +415,7 @@ namespace EvTaskMgrManaged
                         _error.ErrorCode = 587207024;
                         var errorString = "";
                         var evEvent = new EVEventCppSharp();
-                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, (int)LocaleId);
+                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                         _error.ErrorString = errorString;
                         _error.DisplayErrorString = errorString;
                         _error.LogError("TaskMgr.ModifySubTasks");

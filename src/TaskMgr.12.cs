@@ -141,7 +141,7 @@ namespace EvTaskMgrManaged
             oldPattern.LocalEndDate = (int)subtaskInfo.pattern.active_end_date;
             oldPattern.LocalStartDate = subtaskInfo.pattern.active_start_date > 0
                 ? (int)subtaskInfo.pattern.active_start_date
-                : (int)Util.GetUnixTime(Util.GetDayStart(DateTime.Now));
+                : Util.GetUnixTime(Util.GetDayStart(DateTime.Now));
             oldPattern.Name = subtaskInfo.pattern.name;
             oldPattern.OwnerId = UserId;
             oldPattern.SkipDayNumber = (int)subtaskInfo.pattern.skipDayNumber;
@@ -334,7 +334,7 @@ namespace EvTaskMgrManaged
                 {
                     var patternRepeatData = dbList[vectorIndex];
                     patternRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                    patternRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                    patternRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                     patternRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                     patternRepeatData.PatternId = (int)newPattern.patternId;
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -361,7 +361,7 @@ namespace EvTaskMgrManaged
                     {
                         var curRepeatData = dbList[vectorIndex];
                         curRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                        curRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                        curRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                         curRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                         curRepeatData.PatternId = (int)newPattern.patternId;
                         curRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -398,7 +398,7 @@ namespace EvTaskMgrManaged
                 {
                     var patternRepeatData = dbList[vectorIndex];
                     patternRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                    patternRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                    patternRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                     patternRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                     patternRepeatData.PatternId = (int)newPattern.patternId;
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -474,7 +474,7 @@ namespace EvTaskMgrManaged
         /// either leave that type or change its interval.
         /// </summary>
         private void CheckAndResetNextRunTimeForContSchedules(TmPattern oldPattern, TMMsgMsg.SubTaskInfo subTaskInfo, TMMsgMsg.TaskType taskType, CommServDBORMContext dbContext) {
-            if ((TMMsgMsg.TaskType)taskType != TMMsgMsg.TaskType.TASKTYPE_AUTOMATIC) {
+            if (taskType != TMMsgMsg.TaskType.TASKTYPE_AUTOMATIC) {
                 return;
             }
             if (!(subTaskInfo.options?.commonOpts?.useJobStartTimeForContinuousSchedule).GetValueOrDefault()) {

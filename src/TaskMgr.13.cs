@@ -174,7 +174,7 @@ namespace EvTaskMgrManaged
 
                             if (!_security.CheckCredentials(task, UserId, LocaleId, taskReq.opType, db))
                             {
-                                _error.ErrorCode = (int) _security.ErrorCode;
+                                _error.ErrorCode = _security.ErrorCode;
                                 _error.DisplayErrorString = _security.ErrorString;
                                 _error.LogError("TaskMgr._runTask",
                                     $"Security check failed with error [{_security.ErrorString}]");

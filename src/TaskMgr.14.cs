@@ -195,7 +195,7 @@ namespace EvTaskMgrManaged
 
                         if (canDelDDB)
                         {
-                            _error.ErrorCode = (int)ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
+                            _error.ErrorCode = ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
                             _error.LogError(string.Format("Can not delete system created DDB schedule"));
                             _debug.LogFunction(2, 0, string.Format("Can not delete system created DDB schedule"));
                             return;

@@ -31,7 +31,7 @@ namespace EvTaskMgrManaged
                 List<CvEntitiesMsg.TaskEntity> taskEntities = taskReq.taskEntities;
                 // The timestamp is captured once, so every task changed by this request gets the
                 // same Modified value.
-                int enableTime = (int)Util.GetUnixTime(DateTime.Now);
+                int enableTime = Util.GetUnixTime(DateTime.Now);
                 // An explicit task list takes priority. Only when it is absent are task ids
                 // derived, first from subtask ids and otherwise from entity associations. With
                 // neither supplied, the request is rejected before any task is touched.
