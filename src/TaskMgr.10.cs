@@ -264,10 +264,9 @@ namespace EvTaskMgrManaged
                             if (IsSimanSchedPolicy && subTask.pattern != null && FreqType.EvFreqTypeAutomatic == subTask.pattern.freq_type)
                             {
                                 _error.ErrorCode = 587206502;
-                                var code = _error.ErrorCode;
                                 var errorString = "";
                                 var evEvent = new EVEventCppSharp();
-                                evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
+                                evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                                 _error.ErrorString = errorString;
                                 _error.DisplayErrorString = errorString;
                                 _error.LogError("TaskMgr.ModifySubTasks");
@@ -314,10 +313,9 @@ namespace EvTaskMgrManaged
                         if ((int)(backupLevel ?? TMMsgMsg.BackupLevel.EvLvlFull) != (int)TMMsgMsg.BackupLevel.EvLvlFull)
                         {
                             _error.ErrorCode = 587206536;
-                            var code = _error.ErrorCode;
                             var errorString = "";
                             var evEvent = new EVEventCppSharp();
-                            evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
+                            evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                             _error.ErrorString = errorString;
                             _error.DisplayErrorString = errorString;
                             _error.LogError("TaskMgr.ModifySubTasks");
@@ -387,10 +385,9 @@ namespace EvTaskMgrManaged
                     if (taskData.TmSubTask.Where(st => st.Deleted == 1).Count() == taskData.TmSubTask.Count)
                     {
                         _error.ErrorCode = 587207023;
-                        var code = _error.ErrorCode;
                         var errorString = "";
                         var evEvent = new EVEventCppSharp();
-                        evEvent.evPrintf((uint)code, ref errorString, 1024, LocaleId);
+                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                         _error.ErrorString = errorString;
                         _error.DisplayErrorString = errorString;
                         _error.LogError("TaskMgr.ModifySubTasks");

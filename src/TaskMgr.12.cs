@@ -112,8 +112,7 @@ namespace EvTaskMgrManaged
 
             // The comparison must run before the fields below are copied onto oldPattern, or it
             // would always find no change.
-            var isChanged = IsPatternChanged(oldPattern, subtaskInfo.pattern, calendarId, (int)timezoneId);
-            if (isChanged)
+            if (IsPatternChanged(oldPattern, subtaskInfo.pattern, calendarId, (int)timezoneId))
             {
                 oldSubtaskData.Flags = oldSubtaskData.Flags | 0x00000400;
             }
@@ -247,8 +246,7 @@ namespace EvTaskMgrManaged
                         entityMAs.Add(tempEntity);
                     }
 
-                    Util tempUtil = new Util();
-                    tempUtil.AddLogSweepEntitiesToWorkQueue(entityMAs, ref workQueueEntities, db);
+                    new Util().AddLogSweepEntitiesToWorkQueue(entityMAs, ref workQueueEntities, db);
                 }
 
                 // Operation type 4020 queues according to the new and old options, whatever
@@ -575,8 +573,7 @@ namespace EvTaskMgrManaged
                         if (taskReq.opType == TMMsgMsg.TaskOpType.TASK_OP_DELETE)
                         {
                             XElement sMaintenanceOutput = null;
-                            Util oUtil = new Util();
-                            oUtil.TM_maintenance(ref sMaintenanceOutput);
+                            new Util().TM_maintenance(ref sMaintenanceOutput);
                             db.SaveChanges();
                             if (sMaintenanceOutput != null && !string.IsNullOrEmpty(sMaintenanceOutput.ToString()))
                             {

@@ -331,10 +331,9 @@ namespace EvTaskMgrManaged
                         var auditParam = CreateAuditObject(auditOperation, param, log);
                         // 35 is passed as the entity type for the task id in the audit record.
                         auditParam.SetEntityParam(35, task.TaskId);
-                        var oldInfo = cvTask;
                         // A null new info records the task as removed in the audit difference.
                         TaskInfo newInfo = null;
-                        DoAuditTaskInfoDifference(oldInfo, newInfo, auditParam, UserId);
+                        DoAuditTaskInfoDifference(cvTask, newInfo, auditParam, UserId);
 
                         // Only the first association of an immediate task fills the alert context.
                         // Ids of 0 or less are skipped, and null names become empty strings.
