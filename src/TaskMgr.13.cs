@@ -63,12 +63,12 @@ namespace EvTaskMgrManaged
                     if (taskReq?.runTaskOptions?.options?.Count > 0)
                     {
                         int numOptions = 0;
-                        var userIdOptions = taskReq.runTaskOptions.options.Where(x => x.optionId == 140019);
+                        var userIdOptions = taskReq.runTaskOptions.options.Where(x => x.optionId == (int)CommonOption.COM_USER_ID);
                         if (userIdOptions != null && userIdOptions.Count() > 0)
                         {
                             if (userIdOptions.Count() > 1)
                             {
-                                taskReq.runTaskOptions.options.RemoveAll(x => x.optionId == 140019);
+                                taskReq.runTaskOptions.options.RemoveAll(x => x.optionId == (int)CommonOption.COM_USER_ID);
                                 // since we removed this option from the xml we stored to the taskList, we need to update
                                 // inputXml before we store it
                                 InputXML = XMLEncoder.encode(taskReq);
@@ -106,7 +106,7 @@ namespace EvTaskMgrManaged
                             /** Skip disabled tasks for Schedule requests **/
                             _debug.LogFunction(2, "TaskMgr._runTask", 0,
                                 "For Automatic schedules, ignore disabled schedules except when final sweep is set");
-                            var opt = taskReq?.runTaskOptions?.options?.Where(x => x.optionId == 160004)
+                            var opt = taskReq?.runTaskOptions?.options?.Where(x => x.optionId == TaskRunTimeConstants.TM_RUN_TASK_IS_FINAL_PROXY_SWEEP)
                                 .FirstOrDefault();
                             task = db.TmTask.Include(t => t.TmAssocEntities)
                                 .Include(t => t.TmAssocFilter)
