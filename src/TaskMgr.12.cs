@@ -76,23 +76,23 @@ namespace EvTaskMgrManaged
 
             // 1000 is the fallback time zone. Zero, an unknown id, or a row with Flags > 0 all
             // fall back to it, while 1000 and 1001 skip the lookup.
-            uint timezoneId = 1000;
+            uint timezoneId = (uint)PatternTimeZone.COMMSERVE;
             if (subtaskInfo.pattern.timeZone != null)
             {
                 timezoneId = subtaskInfo.pattern.timeZone.TimeZoneID;
                 if (timezoneId == 0)
                 {
                     _debug.LogFunction(1, function, 0, "Pattern does not have TimeZone ID. Used Commcell Time Zone");
-                    timezoneId = 1000;
+                    timezoneId = (uint)PatternTimeZone.COMMSERVE;
                 }
-                else if (timezoneId != 1001 && timezoneId != 1000)
+                else if (timezoneId != (uint)PatternTimeZone.CLIENT && timezoneId != (uint)PatternTimeZone.COMMSERVE)
                 {
                     var curTz = db.SchedTimeZone.Where(tz => tz.TimeZoneId == timezoneId).FirstOrDefault();
                     if (curTz == null || curTz.Flags > 0)
                     {
                         _debug.LogFunction(1, function, 0,
                             "Pattern has invalid TimeZone ID. Using Commcell Time Zone");
-                        timezoneId = 1000;
+                        timezoneId = (uint)PatternTimeZone.COMMSERVE;
                     }
                 }
             }
@@ -269,9 +269,9 @@ namespace EvTaskMgrManaged
             {
 
                 // This frequency type always stores time zone 1000, whatever was resolved above.
-                if (subtaskInfo?.pattern?.tzId == null || subtaskInfo.pattern?.tzId != 1000)
+                if (subtaskInfo?.pattern?.tzId == null || subtaskInfo.pattern?.tzId != (int)PatternTimeZone.COMMSERVE)
                 {
-                    oldPatternAssoc.Pattern.TzId = 1000;
+                    oldPatternAssoc.Pattern.TzId = (int)PatternTimeZone.COMMSERVE;
                 }
             }
 
