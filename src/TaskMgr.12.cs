@@ -154,8 +154,8 @@ namespace EvTaskMgrManaged
 
             // For these frequency types, freq_interval wins when positive. Otherwise it is derived
             // from daysToRun, and it defaults to 1 when neither gives a value.
-            if ((int)subtaskInfo.pattern.freq_type == 0x00000008 ||
-                (int)subtaskInfo.pattern.freq_type == 0x00000800)
+            if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.WEEKLY ||
+                subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_WEEKLY_NON_TMR)
             {
                 int iFreqInth = 1;
 
@@ -170,8 +170,8 @@ namespace EvTaskMgrManaged
 
                 oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00000010 ||
-                     (int)subtaskInfo.pattern.freq_type == 0x00000020)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY ||
+                     subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY_RELATIVE)
             {
                 int iFreqInth = 1;
                 int iFreqReli = 0;
@@ -190,7 +190,7 @@ namespace EvTaskMgrManaged
                 oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
                 oldPatternAssoc.Pattern.FreqRelativeInterval = iFreqReli;
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00000400)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.EvFreqTypeAutomatic)
             {
                 bool isFreqChanged = false;
                 TMMsgMsg.JobOption oldOption = new TMMsgMsg.JobOption();
@@ -265,7 +265,7 @@ namespace EvTaskMgrManaged
                     }
                 }
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00001000)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_CONTINUOUS)
             {
 
                 // This frequency type always stores time zone 1000, whatever was resolved above.

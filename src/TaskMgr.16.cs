@@ -466,7 +466,7 @@ namespace EvTaskMgrManaged
                         // Schedules are skipped when they have no positive subtask id or no
                         // frequency set, or when their frequency type is 1024 or 4096.
                         if ((schInfo?.scheduleEntity?.subtaskId ?? 0) <= 0 || !schInfo.isfreqTypeSet ||
-                            (int)schInfo.freqType == 1024 || (int)schInfo.freqType == 4096)
+                            schInfo.freqType == (int)FreqType.EvFreqTypeAutomatic || schInfo.freqType == (int)FreqType.FREQ_TYPE_CONTINUOUS)
                             continue;
                         SubtaskMapKey mapKey = new SubtaskMapKey();
                         if (addToMap)

@@ -27,7 +27,7 @@ namespace EvTaskMgrManaged
                             join pa in db.TmPatternAssoc on st.SubTaskId equals pa.SubTaskId
                             join p in db.TmPattern on pa.PatternId equals p.PatternId
                             where t.Deleted == 0 && t.Disabled == 0 && st.Deleted == 0 && p.Deleted == 0 && p.Disabled == 0
-                                  && p.FreqType != 512 && p.FreqType != 1024 && p.FreqType != 4096
+                                  && p.FreqType != (int)PatternFreqType.AFTER_JOB && p.FreqType != (int)PatternFreqType.AUTOMATIC && p.FreqType != (int)PatternFreqType.SMART
                             select new { t.TaskId, t.TaskName, st.SubTaskId, st.SubTaskType, st.OperationType, Pattern = p }).ToList();
                 foreach (var row in rows)
                 {
