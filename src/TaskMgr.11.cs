@@ -256,7 +256,7 @@ namespace EvTaskMgrManaged
                         // Only the subtask of the index copy task that has flag bit 65536 set is
                         // picked. More than one such subtask makes SingleOrDefault throw, which is
                         // handled by the catch.
-                        var subtask = db.TmSubTask.Where(t => t.TaskId == Convert.ToInt32(indexCopyPolicyId.AttrVal) && (t.Flags & 65536) == 65536).SingleOrDefault();
+                        var subtask = db.TmSubTask.Where(t => t.TaskId == Convert.ToInt32(indexCopyPolicyId.AttrVal) && (t.Flags & SLACONSTANTS.SUBTASK_FLAGS_DEFAULT_DAILYINCR) == SLACONSTANTS.SUBTASK_FLAGS_DEFAULT_DAILYINCR).SingleOrDefault();
                         if(subtask != null && subtask.TmPatternAssocs != null)
                         {
 
