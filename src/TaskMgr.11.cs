@@ -263,7 +263,7 @@ namespace EvTaskMgrManaged
                             // Single throws unless the subtask has exactly one pattern
                             // association; the catch then returns false even though the RPO was
                             // already set above.
-                            var pattern = ((subtask.TmPatternAssocs.Single())?.Pattern) ?? null;
+                            var pattern = subtask.TmPatternAssocs.Single()?.Pattern;
                             if (pattern != null)
                             {
                                 _debug.LogFunction(2, "UpdateRPOPlanProp", 0, "Index Copy Schedule with Id[{0}], Pattern Id[{1}] is being changed", subtask.SubTaskId, pattern.PatternId);
