@@ -633,16 +633,16 @@ namespace EvTaskMgrManaged
                 count++;
                 // On the third attempt no sleep happens and the loop exits even if bRetry is still
                 // set.
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.EnableDisableTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -658,16 +658,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _deleteTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -682,16 +682,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _runTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.RunTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -706,16 +706,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _deleteAlertOfTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteAlertOfTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
 
@@ -731,16 +731,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _cloneTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.CloneTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -755,16 +755,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _decoupleTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DecoupleTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
     }
 }

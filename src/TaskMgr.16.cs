@@ -138,14 +138,14 @@ namespace EvTaskMgrManaged
                     _debug.LogFunction(3, "TaskMgr.ResubmitJob", 0, "Starting job request");
                     _resubmitJob(tm);
                     retryCount++;
-                    if (!bRetry || retryCount >= 3)
+                    if (!bRetry || retryCount >= SchedulerConstants.retryCount)
                         break;
                     // The flag is cleared so that a later attempt which succeeds, or fails without
                     // a DbException, ends the loop.
                     bRetry = false;
                     Random random = new Random();
                     int secNext = 5 + random.Next(0, 5);
-                    _debug.LogFunction(1, "TaskMgr.ResubmitJob", 0, "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.", retryCount, (3 - retryCount), secNext);
+                    _debug.LogFunction(1, "TaskMgr.ResubmitJob", 0, "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.", retryCount, (SchedulerConstants.retryCount - retryCount), secNext);
                     System.Threading.Thread.Sleep(secNext * 1000);
                 }
                 while (true);
@@ -311,12 +311,12 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _createTask();
                 retryCount++;
-                if (!bRetry || retryCount >= 3)
+                if (!bRetry || retryCount >= SchedulerConstants.retryCount)
                     break;
                 bRetry = false;
                 Random random = new Random();
                 int secNext = 5 + random.Next(0, 5);
-                _debug.LogFunction(1, "TaskMgr.CreateTask", 0, "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.", retryCount, (3 - retryCount), secNext);
+                _debug.LogFunction(1, "TaskMgr.CreateTask", 0, "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.", retryCount, (SchedulerConstants.retryCount - retryCount), secNext);
                 System.Threading.Thread.Sleep(secNext * 1000);
             }
             while (true);
