@@ -432,7 +432,7 @@ namespace EvTaskMgrManaged
                 {
                     // Unmatched stored options are removed unless their option type is 3. Type 3
                     // options survive even when absent from the new XML.
-                    if (oUtil.GetTypeOfOption(oldoption.OptionId) != 3)
+                    if (oUtil.GetTypeOfOption(oldoption.OptionId) != (int)OptionTypeConst.TM_OPTION_TYPE_BYTE)
                         subTaskOptions.RemoveAt(oldIndex);
                     else
                         oldIndex++;
