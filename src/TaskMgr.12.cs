@@ -25,15 +25,15 @@ namespace EvTaskMgrManaged
         {
             // The name from the nested subTask is preferred. The top-level name replaces it only
             // when it differs both from that name and from the stored name.
-            string oldName = subtaskInfo.subTask.subTask != null
+            string newName = subtaskInfo.subTask.subTask != null
                 ? subtaskInfo.subTask.subTask.subtaskName
                 : subtaskInfo.subTask.subTaskName;
             bool isOscDumpSweepSchedule = false;
             //copy only when actual subtask name has changed
-            if (oldName.CompareTo(subtaskInfo.subTask.subTaskName) != 0 &&
+            if (newName.CompareTo(subtaskInfo.subTask.subTaskName) != 0 &&
                 subtaskInfo.subTask.subTaskName.CompareTo(oldSubtaskData.SubTaskName) != 0)
-                oldName = subtaskInfo.subTask.subTaskName;
-            oldSubtaskData.SubTaskName = oldName;
+                newName = subtaskInfo.subTask.subTaskName;
+            oldSubtaskData.SubTaskName = newName;
             oldSubtaskData.OperationType = (int) subtaskInfo.subTask.operationType;
             oldSubtaskData.Flags = subtaskInfo.subTask.flags;
             oldSubtaskData.SubTaskOrder = subtaskInfo.subTask.subTaskOrder;
