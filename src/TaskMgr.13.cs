@@ -62,7 +62,7 @@ namespace EvTaskMgrManaged
                     };
                     if (taskReq?.runTaskOptions?.options?.Count > 0)
                     {
-                        int numOptions = 0;
+                        int optionUserId = 0;
                         var userIdOptions = taskReq.runTaskOptions.options.Where(x => x.optionId == (int)CommonOption.COM_USER_ID);
                         if (userIdOptions != null && userIdOptions.Count() > 0)
                         {
@@ -78,10 +78,10 @@ namespace EvTaskMgrManaged
                             }
                             else
                             {
-                                Int32.TryParse(userIdOptions.ToList()[0].value, out numOptions);
+                                Int32.TryParse(userIdOptions.ToList()[0].value, out optionUserId);
                                 using (EvSecurityCheckManagedCppSharp sec = new EvSecurityCheckManagedCppSharp(LocaleId))
                                 {
-                                    if (!sec.canManageUser(UserId, numOptions))
+                                    if (!sec.canManageUser(UserId, optionUserId))
                                     {
                                         _error.ErrorCode = (int) TaskMgrErrors.InvalidSubtaskCommand;
                                         _error.DisplayErrorString = sec.getResponseString();
