@@ -93,16 +93,16 @@ namespace EvTaskMgrManaged
                         // name.
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_SCHEDULE_POLICY || task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
-                            bool canDelete = false;
+                            bool deleteNotAllowed = false;
                             if (((task.Flags & (int)ECVTaskFlags.UM_TASK_IS_VSA) == (int)ECVTaskFlags.UM_TASK_IS_VSA))
                             {
-                                canDelete = true;
+                                deleteNotAllowed = true;
                             }
-                            if (!canDelete)
+                            if (!deleteNotAllowed)
                             {
-                                canDelete = GetService<ICVTaskMgrUtilDBContext>().GetIsScheduleAssociatedToPlan(taskEntity.taskId, ref planId, ref planName);
+                                deleteNotAllowed = GetService<ICVTaskMgrUtilDBContext>().GetIsScheduleAssociatedToPlan(taskEntity.taskId, ref planId, ref planName);
                             }
-                            if (canDelete)
+                            if (deleteNotAllowed)
                             {
                                 _error.ErrorCode = ECommCellHandlersBase.ErrorCode.SCHEDULE_PLAN_ASSOCIATION_FAILED;
                                 _error.Container.Add(planName);
