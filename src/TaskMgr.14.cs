@@ -130,7 +130,7 @@ namespace EvTaskMgrManaged
                         _debug.LogFunction(2, string.Format("Checking if user [{0}] can manage tasks", UserId));
                         bool securityCheckResult = false;
 
-                        bool canDelDDB = false;
+                        bool isDDBBackupPolicy = false;
 
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
@@ -190,10 +190,10 @@ namespace EvTaskMgrManaged
                         {
                             if (((task.Flags & (int)TaskFlags.DDB_DR_BACKUP_POLICY)
                             == (int)TaskFlags.DDB_DR_BACKUP_POLICY))
-                                canDelDDB = true;
+                                isDDBBackupPolicy = true;
                         }
 
-                        if (canDelDDB)
+                        if (isDDBBackupPolicy)
                         {
                             _error.ErrorCode = ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
                             _error.LogError(string.Format("Can not delete system created DDB schedule"));
