@@ -85,7 +85,7 @@ namespace EvTaskMgrManaged
                                     // example, clientId 5 with every other id 0 selects every
                                     // subtask-type task associated with client 5, whatever its
                                     // group, agent, backup set or policy.
-                                    List<TmTask> task = db.TmTask.Join(db.TmAssocEntity,
+                                    List<TmTask> matchedTasks = db.TmTask.Join(db.TmAssocEntity,
                                                                         t => t.TaskId,
                                                                         a => a.TaskId,
                                                                         (t, a) => new { t, a })
@@ -102,15 +102,15 @@ namespace EvTaskMgrManaged
                                                                 .Where(h0 => (h0.a.WorkflowId == entity.workflowId || entity.workflowId == 0))
                                                                 .Where(h0 => (h0.a.TrackingPolicyId == entity.trackingPolicyId || entity.trackingPolicyId == 0))
                                                                 .Select(h0 => h0.t).ToList();
-                                    if (task.Count > 0)
+                                    if (matchedTasks.Count > 0)
                                     {
-                                        foreach (TmTask tasks in task)
+                                        foreach (TmTask matchedTask in matchedTasks)
                                         {
                                             CvEntitiesMsg.TaskEntity taskEntity = new CvEntitiesMsg.TaskEntity();
-                                            taskEntity.taskId = tasks.TaskId;
+                                            taskEntity.taskId = matchedTask.TaskId;
                                             taskEntities.Add(taskEntity);
                                             _debug.LogFunction(2, "TaskMgr._enableDisableTask", 0,
-                                                        "Perform operation on taskId [{0}]", new object[] { tasks.TaskId });
+                                                        "Perform operation on taskId [{0}]", new object[] { matchedTask.TaskId });
                                         }
                                     }
                                     else
