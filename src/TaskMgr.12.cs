@@ -157,38 +157,38 @@ namespace EvTaskMgrManaged
             if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.WEEKLY ||
                 subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_WEEKLY_NON_TMR)
             {
-                int iFreqInth = 1;
+                int freqInterval = 1;
 
                 if (subtaskInfo.pattern.freq_interval > 0)
                 {
-                    iFreqInth = (int)subtaskInfo.pattern.freq_interval;
+                    freqInterval = (int)subtaskInfo.pattern.freq_interval;
                 }
                 else if (subtaskInfo.pattern.daysToRun != null)
                 {
-                    FormFreqIntervalFromDaysToRun(subtaskInfo.pattern.daysToRun, ref iFreqInth);
+                    FormFreqIntervalFromDaysToRun(subtaskInfo.pattern.daysToRun, ref freqInterval);
                 }
 
-                oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
+                oldPatternAssoc.Pattern.FreqInterval = freqInterval;
             }
             else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY ||
                      subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY_RELATIVE)
             {
-                int iFreqInth = 1;
-                int iFreqReli = 0;
+                int freqInterval = 1;
+                int freqRelativeInterval = 0;
 
                 if (subtaskInfo.pattern.freq_interval > 0)
                 {
-                    iFreqInth = (int)subtaskInfo.pattern.freq_interval;
-                    iFreqReli = (int)subtaskInfo.pattern.freq_relative_interval;
+                    freqInterval = (int)subtaskInfo.pattern.freq_interval;
+                    freqRelativeInterval = (int)subtaskInfo.pattern.freq_relative_interval;
                 }
                 else if (subtaskInfo.pattern.daysToRun != null)
                 {
                     FormFreqIntervalsFromDaysToRun(subtaskInfo.pattern.daysToRun, (int)subtaskInfo.pattern.freq_type,
-                        ref iFreqInth, ref iFreqReli);
+                        ref freqInterval, ref freqRelativeInterval);
                 }
 
-                oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
-                oldPatternAssoc.Pattern.FreqRelativeInterval = iFreqReli;
+                oldPatternAssoc.Pattern.FreqInterval = freqInterval;
+                oldPatternAssoc.Pattern.FreqRelativeInterval = freqRelativeInterval;
             }
             else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.EvFreqTypeAutomatic)
             {
