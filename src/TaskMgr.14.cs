@@ -66,7 +66,7 @@ namespace EvTaskMgrManaged
                 foreach (CvEntitiesMsg.TaskEntity taskEntity in taskEntityToDelete)
                 {
                     {
-                        string log = "";
+                        string taskName = "";
                         EvGuiAuditCppSharp.GUIAuditParams param;
                         EvGuiAuditCppSharp.GUIAuditOperation auditOperation;
                         bool removeAssociationInLMUS = false;
@@ -203,14 +203,14 @@ namespace EvTaskMgrManaged
 
                         // The audit and alert name defaults to the task name. For immediate tasks
                         // the first subtask's name is used instead, when it exists.
-                        log = task.TaskName;
+                        taskName = task.TaskName;
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
                             var subTask = db.TmSubTask.Where(s => s.TaskId == taskEntity.taskId).FirstOrDefault();
                             param = EvGuiAuditCppSharp.GUIAuditParams.DeleteStdTasksGUIAuditParams;
                             auditOperation = EvGuiAuditCppSharp.GUIAuditOperation.GUIAuditOperationDelete;
                             if (subTask != null)
-                                log = subTask.SubTaskName;
+                                taskName = subTask.SubTaskName;
 
                         }
                         else
@@ -221,8 +221,8 @@ namespace EvTaskMgrManaged
 
                         // Falls back to an empty string so that audit creation and setScheduleName
                         // never receive null.
-                        if (log == null)
-                            log = "";
+                        if (taskName == null)
+                            taskName = "";
 
                         // If the agentless policy is deleted, then deactivate all the entity
                         // level policies associated with this agentless policy.
@@ -328,7 +328,7 @@ namespace EvTaskMgrManaged
                         }
 
                         // Audit param for delete 
-                        var auditParam = CreateAuditObject(auditOperation, param, log);
+                        var auditParam = CreateAuditObject(auditOperation, param, taskName);
                         // 35 is passed as the entity type for the task id in the audit record.
                         auditParam.SetEntityParam(35, task.TaskId);
                         // A null new info records the task as removed in the audit difference.
@@ -383,7 +383,7 @@ namespace EvTaskMgrManaged
                             }
                         }
 
-                        alert.setScheduleName(log);
+                        alert.setScheduleName(taskName);
                         _debug.LogFunction(2, string.Format("Soft delete the task with taskId [{0}]", task.TaskId));
                         // The alert is raised after the soft delete, using the schedule name
                         // chosen above.
