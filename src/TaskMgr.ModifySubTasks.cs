@@ -30,7 +30,7 @@ namespace EvTaskMgrManaged
         {
             TaskInfo taskInfo = taskReq.taskInfo;
             TMMsgMsg.Task task = taskInfo.task;
-            int taskId = (int)(task.task != null ? task.task.taskId : (int)task.taskId);
+            int taskId = task.task != null ? task.task.taskId : (int)task.taskId;
             string taskName = task.task != null ? task.task.taskName : task.taskName;
             
             // Both flags are read from the stored task, not from the request, so a request cannot
@@ -264,10 +264,9 @@ namespace EvTaskMgrManaged
                             if (IsSimanSchedPolicy && subTask.pattern != null && FreqType.EvFreqTypeAutomatic == subTask.pattern.freq_type)
                             {
                                 _error.ErrorCode = 587206502;
-                                var code = _error.ErrorCode;
                                 var errorString = "";
                                 var evEvent = new EVEventCppSharp();
-                                evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                                evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                                 _error.ErrorString = errorString;
                                 _error.DisplayErrorString = errorString;
                                 _error.LogError("TaskMgr.ModifySubTasks");
@@ -314,10 +313,9 @@ namespace EvTaskMgrManaged
                         if ((int)(backupLevel ?? TMMsgMsg.BackupLevel.EvLvlFull) != (int)TMMsgMsg.BackupLevel.EvLvlFull)
                         {
                             _error.ErrorCode = 587206536;
-                            var code = _error.ErrorCode;
                             var errorString = "";
                             var evEvent = new EVEventCppSharp();
-                            evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                            evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                             _error.ErrorString = errorString;
                             _error.DisplayErrorString = errorString;
                             _error.LogError("TaskMgr.ModifySubTasks");
@@ -387,10 +385,9 @@ namespace EvTaskMgrManaged
                     if (taskData.TmSubTask.Where(st => st.Deleted == 1).Count() == taskData.TmSubTask.Count)
                     {
                         _error.ErrorCode = 587207023;
-                        var code = _error.ErrorCode;
                         var errorString = "";
                         var evEvent = new EVEventCppSharp();
-                        evEvent.evPrintf((uint)code, ref errorString, 1024, (int)LocaleId);
+                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                         _error.ErrorString = errorString;
                         _error.DisplayErrorString = errorString;
                         _error.LogError("TaskMgr.ModifySubTasks");
@@ -415,7 +412,7 @@ namespace EvTaskMgrManaged
                         _error.ErrorCode = 587207024;
                         var errorString = "";
                         var evEvent = new EVEventCppSharp();
-                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, (int)LocaleId);
+                        evEvent.evPrintf((uint)_error.ErrorCode, ref errorString, 1024, LocaleId);
                         _error.ErrorString = errorString;
                         _error.DisplayErrorString = errorString;
                         _error.LogError("TaskMgr.ModifySubTasks");

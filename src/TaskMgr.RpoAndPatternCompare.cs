@@ -256,14 +256,14 @@ namespace EvTaskMgrManaged
                         // Only the subtask of the index copy task that has flag bit 65536 set is
                         // picked. More than one such subtask makes SingleOrDefault throw, which is
                         // handled by the catch.
-                        var subtask = db.TmSubTask.Where(t => t.TaskId == Convert.ToInt32(indexCopyPolicyId.AttrVal) && (t.Flags & 65536) == 65536).SingleOrDefault();
+                        var subtask = db.TmSubTask.Where(t => t.TaskId == Convert.ToInt32(indexCopyPolicyId.AttrVal) && (t.Flags & SLACONSTANTS.SUBTASK_FLAGS_DEFAULT_DAILYINCR) == SLACONSTANTS.SUBTASK_FLAGS_DEFAULT_DAILYINCR).SingleOrDefault();
                         if(subtask != null && subtask.TmPatternAssocs != null)
                         {
 
                             // Single throws unless the subtask has exactly one pattern
                             // association; the catch then returns false even though the RPO was
                             // already set above.
-                            var pattern = ((subtask.TmPatternAssocs.Single())?.Pattern) ?? null;
+                            var pattern = subtask.TmPatternAssocs.Single()?.Pattern;
                             if (pattern != null)
                             {
                                 _debug.LogFunction(2, "UpdateRPOPlanProp", 0, "Index Copy Schedule with Id[{0}], Pattern Id[{1}] is being changed", subtask.SubTaskId, pattern.PatternId);

@@ -25,15 +25,15 @@ namespace EvTaskMgrManaged
         {
             // The name from the nested subTask is preferred. The top-level name replaces it only
             // when it differs both from that name and from the stored name.
-            string oldName = subtaskInfo.subTask.subTask != null
+            string newName = subtaskInfo.subTask.subTask != null
                 ? subtaskInfo.subTask.subTask.subtaskName
                 : subtaskInfo.subTask.subTaskName;
             bool isOscDumpSweepSchedule = false;
             //copy only when actual subtask name has changed
-            if (oldName.CompareTo(subtaskInfo.subTask.subTaskName) != 0 &&
+            if (newName.CompareTo(subtaskInfo.subTask.subTaskName) != 0 &&
                 subtaskInfo.subTask.subTaskName.CompareTo(oldSubtaskData.SubTaskName) != 0)
-                oldName = subtaskInfo.subTask.subTaskName;
-            oldSubtaskData.SubTaskName = oldName;
+                newName = subtaskInfo.subTask.subTaskName;
+            oldSubtaskData.SubTaskName = newName;
             oldSubtaskData.OperationType = (int) subtaskInfo.subTask.operationType;
             oldSubtaskData.Flags = subtaskInfo.subTask.flags;
             oldSubtaskData.SubTaskOrder = subtaskInfo.subTask.subTaskOrder;
@@ -76,23 +76,23 @@ namespace EvTaskMgrManaged
 
             // 1000 is the fallback time zone. Zero, an unknown id, or a row with Flags > 0 all
             // fall back to it, while 1000 and 1001 skip the lookup.
-            uint timezoneId = 1000;
+            uint timezoneId = (uint)PatternTimeZone.COMMSERVE;
             if (subtaskInfo.pattern.timeZone != null)
             {
                 timezoneId = subtaskInfo.pattern.timeZone.TimeZoneID;
                 if (timezoneId == 0)
                 {
                     _debug.LogFunction(1, function, 0, "Pattern does not have TimeZone ID. Used Commcell Time Zone");
-                    timezoneId = 1000;
+                    timezoneId = (uint)PatternTimeZone.COMMSERVE;
                 }
-                else if (timezoneId != 1001 && timezoneId != 1000)
+                else if (timezoneId != (uint)PatternTimeZone.CLIENT && timezoneId != (uint)PatternTimeZone.COMMSERVE)
                 {
                     var curTz = db.SchedTimeZone.Where(tz => tz.TimeZoneId == timezoneId).FirstOrDefault();
                     if (curTz == null || curTz.Flags > 0)
                     {
                         _debug.LogFunction(1, function, 0,
                             "Pattern has invalid TimeZone ID. Using Commcell Time Zone");
-                        timezoneId = 1000;
+                        timezoneId = (uint)PatternTimeZone.COMMSERVE;
                     }
                 }
             }
@@ -112,8 +112,7 @@ namespace EvTaskMgrManaged
 
             // The comparison must run before the fields below are copied onto oldPattern, or it
             // would always find no change.
-            var isChanged = IsPatternChanged(oldPattern, subtaskInfo.pattern, calendarId, (int)timezoneId);
-            if (isChanged)
+            if (IsPatternChanged(oldPattern, subtaskInfo.pattern, calendarId, (int)timezoneId))
             {
                 oldSubtaskData.Flags = oldSubtaskData.Flags | 0x00000400;
             }
@@ -141,7 +140,7 @@ namespace EvTaskMgrManaged
             oldPattern.LocalEndDate = (int)subtaskInfo.pattern.active_end_date;
             oldPattern.LocalStartDate = subtaskInfo.pattern.active_start_date > 0
                 ? (int)subtaskInfo.pattern.active_start_date
-                : (int)Util.GetUnixTime(Util.GetDayStart(DateTime.Now));
+                : Util.GetUnixTime(Util.GetDayStart(DateTime.Now));
             oldPattern.Name = subtaskInfo.pattern.name;
             oldPattern.OwnerId = UserId;
             oldPattern.SkipDayNumber = (int)subtaskInfo.pattern.skipDayNumber;
@@ -155,43 +154,43 @@ namespace EvTaskMgrManaged
 
             // For these frequency types, freq_interval wins when positive. Otherwise it is derived
             // from daysToRun, and it defaults to 1 when neither gives a value.
-            if ((int)subtaskInfo.pattern.freq_type == 0x00000008 ||
-                (int)subtaskInfo.pattern.freq_type == 0x00000800)
+            if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.WEEKLY ||
+                subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_WEEKLY_NON_TMR)
             {
-                int iFreqInth = 1;
+                int freqInterval = 1;
 
                 if (subtaskInfo.pattern.freq_interval > 0)
                 {
-                    iFreqInth = (int)subtaskInfo.pattern.freq_interval;
+                    freqInterval = (int)subtaskInfo.pattern.freq_interval;
                 }
                 else if (subtaskInfo.pattern.daysToRun != null)
                 {
-                    FormFreqIntervalFromDaysToRun(subtaskInfo.pattern.daysToRun, ref iFreqInth);
+                    FormFreqIntervalFromDaysToRun(subtaskInfo.pattern.daysToRun, ref freqInterval);
                 }
 
-                oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
+                oldPatternAssoc.Pattern.FreqInterval = freqInterval;
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00000010 ||
-                     (int)subtaskInfo.pattern.freq_type == 0x00000020)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY ||
+                     subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.MONTHLY_RELATIVE)
             {
-                int iFreqInth = 1;
-                int iFreqReli = 0;
+                int freqInterval = 1;
+                int freqRelativeInterval = 0;
 
                 if (subtaskInfo.pattern.freq_interval > 0)
                 {
-                    iFreqInth = (int)subtaskInfo.pattern.freq_interval;
-                    iFreqReli = (int)subtaskInfo.pattern.freq_relative_interval;
+                    freqInterval = (int)subtaskInfo.pattern.freq_interval;
+                    freqRelativeInterval = (int)subtaskInfo.pattern.freq_relative_interval;
                 }
                 else if (subtaskInfo.pattern.daysToRun != null)
                 {
                     FormFreqIntervalsFromDaysToRun(subtaskInfo.pattern.daysToRun, (int)subtaskInfo.pattern.freq_type,
-                        ref iFreqInth, ref iFreqReli);
+                        ref freqInterval, ref freqRelativeInterval);
                 }
 
-                oldPatternAssoc.Pattern.FreqInterval = iFreqInth;
-                oldPatternAssoc.Pattern.FreqRelativeInterval = iFreqReli;
+                oldPatternAssoc.Pattern.FreqInterval = freqInterval;
+                oldPatternAssoc.Pattern.FreqRelativeInterval = freqRelativeInterval;
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00000400)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.EvFreqTypeAutomatic)
             {
                 bool isFreqChanged = false;
                 TMMsgMsg.JobOption oldOption = new TMMsgMsg.JobOption();
@@ -247,8 +246,7 @@ namespace EvTaskMgrManaged
                         entityMAs.Add(tempEntity);
                     }
 
-                    Util tempUtil = new Util();
-                    tempUtil.AddLogSweepEntitiesToWorkQueue(entityMAs, ref workQueueEntities, db);
+                    new Util().AddLogSweepEntitiesToWorkQueue(entityMAs, ref workQueueEntities, db);
                 }
 
                 // Operation type 4020 queues according to the new and old options, whatever
@@ -267,13 +265,13 @@ namespace EvTaskMgrManaged
                     }
                 }
             }
-            else if ((int)subtaskInfo.pattern.freq_type == 0x00001000)
+            else if (subtaskInfo.pattern.freq_type == TMMsgMsg.FreqType.FREQ_TYPE_CONTINUOUS)
             {
 
                 // This frequency type always stores time zone 1000, whatever was resolved above.
-                if (subtaskInfo?.pattern?.tzId == null || subtaskInfo.pattern?.tzId != 1000)
+                if (subtaskInfo?.pattern?.tzId == null || subtaskInfo.pattern?.tzId != (int)PatternTimeZone.COMMSERVE)
                 {
-                    oldPatternAssoc.Pattern.TzId = 1000;
+                    oldPatternAssoc.Pattern.TzId = (int)PatternTimeZone.COMMSERVE;
                 }
             }
 
@@ -334,7 +332,7 @@ namespace EvTaskMgrManaged
                 {
                     var patternRepeatData = dbList[vectorIndex];
                     patternRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                    patternRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                    patternRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                     patternRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                     patternRepeatData.PatternId = (int)newPattern.patternId;
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -361,7 +359,7 @@ namespace EvTaskMgrManaged
                     {
                         var curRepeatData = dbList[vectorIndex];
                         curRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                        curRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                        curRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                         curRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                         curRepeatData.PatternId = (int)newPattern.patternId;
                         curRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -398,7 +396,7 @@ namespace EvTaskMgrManaged
                 {
                     var patternRepeatData = dbList[vectorIndex];
                     patternRepeatData.Exception = (byte)(newRepeatPattern.exception ? 1 : 0);
-                    patternRepeatData.Modified = (int)Util.GetUnixTime(DateTime.Now);
+                    patternRepeatData.Modified = Util.GetUnixTime(DateTime.Now);
                     patternRepeatData.OnDayNumber = newRepeatPattern.onDayNumber;
                     patternRepeatData.PatternId = (int)newPattern.patternId;
                     patternRepeatData.OnDay = (int)newRepeatPattern.onDay;
@@ -434,7 +432,7 @@ namespace EvTaskMgrManaged
                 {
                     // Unmatched stored options are removed unless their option type is 3. Type 3
                     // options survive even when absent from the new XML.
-                    if (oUtil.GetTypeOfOption(oldoption.OptionId) != 3)
+                    if (oUtil.GetTypeOfOption(oldoption.OptionId) != (int)OptionTypeConst.TM_OPTION_TYPE_BYTE)
                         subTaskOptions.RemoveAt(oldIndex);
                     else
                         oldIndex++;
@@ -474,7 +472,7 @@ namespace EvTaskMgrManaged
         /// either leave that type or change its interval.
         /// </summary>
         private void CheckAndResetNextRunTimeForContSchedules(TmPattern oldPattern, TMMsgMsg.SubTaskInfo subTaskInfo, TMMsgMsg.TaskType taskType, CommServDBORMContext dbContext) {
-            if ((TMMsgMsg.TaskType)taskType != TMMsgMsg.TaskType.TASKTYPE_AUTOMATIC) {
+            if (taskType != TMMsgMsg.TaskType.TASKTYPE_AUTOMATIC) {
                 return;
             }
             if (!(subTaskInfo.options?.commonOpts?.useJobStartTimeForContinuousSchedule).GetValueOrDefault()) {
@@ -575,8 +573,7 @@ namespace EvTaskMgrManaged
                         if (taskReq.opType == TMMsgMsg.TaskOpType.TASK_OP_DELETE)
                         {
                             XElement sMaintenanceOutput = null;
-                            Util oUtil = new Util();
-                            oUtil.TM_maintenance(ref sMaintenanceOutput);
+                            new Util().TM_maintenance(ref sMaintenanceOutput);
                             db.SaveChanges();
                             if (sMaintenanceOutput != null && !string.IsNullOrEmpty(sMaintenanceOutput.ToString()))
                             {
@@ -636,16 +633,16 @@ namespace EvTaskMgrManaged
                 count++;
                 // On the third attempt no sleep happens and the loop exits even if bRetry is still
                 // set.
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.EnableDisableTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -661,16 +658,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _deleteTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -685,16 +682,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _runTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.RunTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -709,16 +706,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _deleteAlertOfTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DeleteAlertOfTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
 
@@ -734,16 +731,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _cloneTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.CloneTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
 
         /// <summary>
@@ -758,16 +755,16 @@ namespace EvTaskMgrManaged
                 _error.ErrorCode = 0;
                 _decoupleTask(taskReq, db);
                 count++;
-                if (bRetry && count < 3)
+                if (bRetry && count < SchedulerConstants.retryCount)
                 {
                     var random = new Random();
                     int retrySeconds = 5 + random.Next(0, 5);
                     _debug.LogFunction(1, "TaskMgr.DecoupleTask", 0,
                         "Exception Occurred in attempt [{0}]. Will retry for [{1}] more attempts. Next attempt in [{2}] secs.",
-                        count, 3 - count, retrySeconds);
+                        count, SchedulerConstants.retryCount - count, retrySeconds);
                     System.Threading.Thread.Sleep(retrySeconds * 1000);
                 }
-            } while (bRetry && count < 3);
+            } while (bRetry && count < SchedulerConstants.retryCount);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace EvTaskMgrManaged
                 foreach (CvEntitiesMsg.TaskEntity taskEntity in taskEntityToDelete)
                 {
                     {
-                        string log = "";
+                        string taskName = "";
                         EvGuiAuditCppSharp.GUIAuditParams param;
                         EvGuiAuditCppSharp.GUIAuditOperation auditOperation;
                         bool removeAssociationInLMUS = false;
@@ -93,16 +93,16 @@ namespace EvTaskMgrManaged
                         // name.
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_SCHEDULE_POLICY || task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
-                            bool canDelete = false;
+                            bool deleteNotAllowed = false;
                             if (((task.Flags & (int)ECVTaskFlags.UM_TASK_IS_VSA) == (int)ECVTaskFlags.UM_TASK_IS_VSA))
                             {
-                                canDelete = true;
+                                deleteNotAllowed = true;
                             }
-                            if (!canDelete)
+                            if (!deleteNotAllowed)
                             {
-                                canDelete = GetService<ICVTaskMgrUtilDBContext>().GetIsScheduleAssociatedToPlan(taskEntity.taskId, ref planId, ref planName);
+                                deleteNotAllowed = GetService<ICVTaskMgrUtilDBContext>().GetIsScheduleAssociatedToPlan(taskEntity.taskId, ref planId, ref planName);
                             }
-                            if (canDelete)
+                            if (deleteNotAllowed)
                             {
                                 _error.ErrorCode = ECommCellHandlersBase.ErrorCode.SCHEDULE_PLAN_ASSOCIATION_FAILED;
                                 _error.Container.Add(planName);
@@ -130,7 +130,7 @@ namespace EvTaskMgrManaged
                         _debug.LogFunction(2, string.Format("Checking if user [{0}] can manage tasks", UserId));
                         bool securityCheckResult = false;
 
-                        bool canDelDDB = false;
+                        bool isDDBBackupPolicy = false;
 
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
@@ -190,12 +190,12 @@ namespace EvTaskMgrManaged
                         {
                             if (((task.Flags & (int)TaskFlags.DDB_DR_BACKUP_POLICY)
                             == (int)TaskFlags.DDB_DR_BACKUP_POLICY))
-                                canDelDDB = true;
+                                isDDBBackupPolicy = true;
                         }
 
-                        if (canDelDDB)
+                        if (isDDBBackupPolicy)
                         {
-                            _error.ErrorCode = (int)ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
+                            _error.ErrorCode = ErrorCode.PSEUDO_CLIENT_SCHEDULE_NOT_ALLOWED;
                             _error.LogError(string.Format("Can not delete system created DDB schedule"));
                             _debug.LogFunction(2, 0, string.Format("Can not delete system created DDB schedule"));
                             return;
@@ -203,14 +203,14 @@ namespace EvTaskMgrManaged
 
                         // The audit and alert name defaults to the task name. For immediate tasks
                         // the first subtask's name is used instead, when it exists.
-                        log = task.TaskName;
+                        taskName = task.TaskName;
                         if (task.TaskType == (int)ECVTaskTypes.TASK_TYPE_IMMEDIATE)
                         {
                             var subTask = db.TmSubTask.Where(s => s.TaskId == taskEntity.taskId).FirstOrDefault();
                             param = EvGuiAuditCppSharp.GUIAuditParams.DeleteStdTasksGUIAuditParams;
                             auditOperation = EvGuiAuditCppSharp.GUIAuditOperation.GUIAuditOperationDelete;
                             if (subTask != null)
-                                log = subTask.SubTaskName;
+                                taskName = subTask.SubTaskName;
 
                         }
                         else
@@ -221,8 +221,8 @@ namespace EvTaskMgrManaged
 
                         // Falls back to an empty string so that audit creation and setScheduleName
                         // never receive null.
-                        if (log == null)
-                            log = "";
+                        if (taskName == null)
+                            taskName = "";
 
                         // If the agentless policy is deleted, then deactivate all the entity
                         // level policies associated with this agentless policy.
@@ -328,13 +328,12 @@ namespace EvTaskMgrManaged
                         }
 
                         // Audit param for delete 
-                        var auditParam = CreateAuditObject(auditOperation, param, log);
+                        var auditParam = CreateAuditObject(auditOperation, param, taskName);
                         // 35 is passed as the entity type for the task id in the audit record.
                         auditParam.SetEntityParam(35, task.TaskId);
-                        var oldInfo = cvTask;
                         // A null new info records the task as removed in the audit difference.
                         TaskInfo newInfo = null;
-                        DoAuditTaskInfoDifference(oldInfo, newInfo, auditParam, UserId);
+                        DoAuditTaskInfoDifference(cvTask, newInfo, auditParam, UserId);
 
                         // Only the first association of an immediate task fills the alert context.
                         // Ids of 0 or less are skipped, and null names become empty strings.
@@ -384,7 +383,7 @@ namespace EvTaskMgrManaged
                             }
                         }
 
-                        alert.setScheduleName(log);
+                        alert.setScheduleName(taskName);
                         _debug.LogFunction(2, string.Format("Soft delete the task with taskId [{0}]", task.TaskId));
                         // The alert is raised after the soft delete, using the schedule name
                         // chosen above.
