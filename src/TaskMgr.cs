@@ -554,21 +554,21 @@ namespace EvTaskMgrManaged
             }
             foreach (var clId in uniqueClients)
             {
-                _debug.LogFunction(EvDebugLevelWrapper.Debug3,"TaskMgr.inserIntotWorkQueue", 0,
+                _debug.LogFunction(EvDebugLevelWrapper.Debug3,"TaskMgr.insertIntoWorkQueue", 0,
                         "Insert work token for clientId [{0}].", clId);
                 if (!workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, clId, 0, ""))
                 {
-                    _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.inserIntotWorkQueue", 0,
+                    _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.insertIntoWorkQueue", 0,
                         "ErrorString [Unable to insert work token for clientId [{0}].]", clId);
                 }
             }
             foreach (var grpId in uniqueClientGroups)
             {
-                _debug.LogFunction(EvDebugLevelWrapper.Debug3, "TaskMgr.inserIntotWorkQueue", 0,
+                _debug.LogFunction(EvDebugLevelWrapper.Debug3, "TaskMgr.insertIntoWorkQueue", 0,
                         "Insert work token for clientGroupId [{0}].", grpId);
                 if (!workQueue.SubmitWorkQueueRequestManaged(WorkToken.osSchedule, 0, grpId, ""))
                 {
-                    _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.inserIntotWorkQueue", 0,
+                    _debug.LogFunction(EvDebugLevelWrapper.Debug1, "TaskMgr.insertIntoWorkQueue", 0,
                         "ErrorString [Unable to insert work token for clientGroupId [{0}].]", grpId);
                 }
             }
